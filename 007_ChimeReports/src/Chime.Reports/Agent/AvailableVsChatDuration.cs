@@ -1,0 +1,168 @@
+namespace Chime.Reports.Agent
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Globalization;
+    using System.Linq;
+    using DataLayer;
+    using DataLayer.DTOs;
+    using DataLayer.DTOs.Dashboard;
+    using FusionCharts;
+    using ReportUtilities;
+    using Utils;
+
+    public class AvailableVsChatDuration : IQueueReport
+    {
+        private readonly IAgentAvailabilityData _data;
+
+        public string Title => "Available Time vs In-Chat Time by Agent";
+        public string ChartType => "mscolumn2d";
+        public bool StartOnly => true;
+        public ReportUtilities.ReportCategory Category => ReportUtilities.ReportCategory.Activity;
+
+        public AvailableVsChatDuration()
+            : this(null)
+        {
+        }
+
+        internal AvailableVsChatDuration(IAgentAvailabilityData data)
+        {
+            _data = data ?? DashboardData.Instance;
+        }
+
+        public ChartBase Queue(ReportParams p)
+        {
+            var agents = _data.GetAgentsInQueue(p.QueueId);
+
+            var endTime = p.StartTime.AddDays(1);
+            if (endTime > DateTime.UtcNow)
+            {
+                // If we are viewing today, then set the end time to now
+                endTime = DateTime.UtcNow;
+            }
+            var presences = _data.PresenceHistoryForAgents(p.QueueId, agents, p.StartTime, endTime);
+
+            var allSessions = DashboardData.Instance.GetQueueSessionDetails(p.QueueIds, p.StartTime, endTime,
+                SessionStateFilter.Connected);
+
+            var data = new Dictionary<DataLayer.DTOs.Dashboard.Agent, Temp>();
+            foreach (var id in agents.Keys)
+            {
+                var temp = new List<TempPresence>();
+                var log = presences[id];
+                foreach (var item in log.OrderBy(h => h.Timestamp).ToList().Where(h => h.Timestamp > p.StartTime.AddDays(-1)))
+                {
+                    var a = new TempPresence { State = item.IMPresenceStr, StartTime = item.Timestamp < p.StartTime ? p.StartTime : item.Timestamp };
+                    temp.Add(a);
+                }
+                for (var i = 0; i < temp.Count - 1; i++)
+                {
+                    if (temp[i].StartTime < p.StartTime)
+                    {
+                        temp[i].StartTime = p.StartTime;
+                    }
+                    temp[i].EndTime = temp[i + 1].StartTime;
+                }
+                var last = temp.LastOrDefault();
+                if (last != null)
+                {
+                    last.EndTime = endTime;
+                }
+
+                var agentSessions = allSessions.Where(s => s.ExpertID == id);
+
+                data[agents[id]] =
+                new Temp
+                {
+                    ConnectedTime =
+                            TimeSpan.FromSeconds(agentSessions.Sum(s => s.ConnectedTime.TotalSeconds)),
+                    AvailableTime =
+                            TimeSpan.FromSeconds(
+                                temp.Where(a => a.State == "Online").Sum(a => a.Duration.TotalSeconds))
+                };
+            }
+
+            var title = Title + " on " + ReportTimeUtilities.FormatDateTimeWithOffset(p.StartTime, p.Offset, "MMM dd yyyy");
+
+            var categories = new List<string>();
+            var dictionary = new Dictionary<string, List<Tuple<string, string>>>
+            {
+                ["Available Time"] = new List<Tuple<string, string>>(),
+                ["In-Chat Time"] = new List<Tuple<string, string>>()
+            };
+            foreach (var item in data)
+            {
+                categories.Add(item.Key.DisplayName);
+                dictionary["Available Time"].Add(new Tuple<string, string>(((int)item.Value.AvailableTime.TotalSeconds).ToString(CultureInfo.InvariantCulture), 
+                    this.DrilldownLink(p.QueueId.ToString(), p.StartTime, endTime, $"{item.Key.DisplayName}|{item.Key.ExpertId}|{p.Offset.GetUtcOffset(p.StartTime).TotalMinutes}|presence")
+                    ));
+                dictionary["In-Chat Time"].Add(new Tuple<string, string>(((int)item.Value.ConnectedTime.TotalSeconds).ToString(CultureInfo.InvariantCulture), 
+                    this.DrilldownLink(p.QueueId.ToString(), p.StartTime, endTime, item.Key.DisplayName)
+                    ));
+            }
+            return new MultiSeriesChart(ChartInfo.TimeScaled(title), categories, dictionary) { LeaveLabelsAlone = true, LabelHeader = "Agent" };
+        }
+
+        public GridResult DrillDown(string parameters)
+        {
+            if (parameters.EndsWith("|presence"))
+            {
+                var args = new DrillDownArgs2(parameters);
+                var mid = args.FilterParam.Split('|');
+                var name = mid[0];
+                var expertid = int.Parse(mid[1]);
+                var offset = int.Parse(mid[2]);
+                var queueid = int.Parse(args.QueueIds.FirstOrDefault() ?? "0");
+                var log = DashboardData.Instance.AvailabilityHistoryForAgentInQueue(queueid, expertid, args.StartTime, args.EndTime);
+
+                var temp = new List<TempPresence>();
+
+                var timestamps = log.OrderBy(h => h.Timestamp).ToList();
+                if (timestamps.Any(h => h.Timestamp > args.StartTime.AddDays(-1)))
+                {
+                    foreach (var item in timestamps.Where(h => h.Timestamp > args.StartTime.AddDays(-1)))
+                    {
+                        if (item.Timestamp < args.StartTime)
+                        {
+                            item.Timestamp = args.StartTime;
+                        }
+                        var a = new TempPresence
+                        {
+                            Agent = name,
+                            State = item.IMPresenceStr,
+                            StartTime = item.Timestamp.AddMinutes(offset)
+                        };
+                        temp.Add(a);
+                    }
+                    for (var i = 0; i < temp.Count - 1; i++)
+                    {
+                        temp[i].EndTime = temp[i + 1].StartTime;
+                    }
+                    temp.Last().EndTime = args.EndTime;
+                }
+                var labels = new GridLabel[]
+                {
+                    new GridLabel("Agent", "Agent"),
+                    new GridLabel("State", "State"),
+                    new GridLabel("Start Time", "StartTime"),
+                    new GridLabel("End Time", "EndTime"),
+                    new GridLabel("Duration", "Duration"),
+                };
+                return GridHelpers.CustomGrid(temp.Select(d => new { d.Agent, d.State, StartTime = d.StartTime.ToString("hh:mm:ss tt"), EndTime = d.EndTime.ToString("hh:mm:ss tt"), Duration = d.Duration.ToString(@"hh\:mm\:ss") }).ToList(), labels.ToArray());
+            }
+            return DrillDownHelpers.ByAgentSessions(parameters);
+        }
+
+        private class TempPresence
+        {
+            public string Agent, State;
+            public DateTime StartTime, EndTime;
+            public TimeSpan Duration => EndTime - StartTime;
+        }
+
+        private class Temp
+        {
+            public TimeSpan AvailableTime, ConnectedTime;
+        }
+    }
+}

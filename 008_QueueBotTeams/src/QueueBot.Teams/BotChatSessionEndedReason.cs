@@ -1,0 +1,19 @@
+namespace QueueBot.Teams
+{
+	public enum BotChatSessionEndedReason
+	{
+		None,
+		AgentPromptChatTakenByOther,
+		AgentPromptIgnored,
+		AgentRemoved,
+		SeekerRemoved,
+		SeekerIsAgentInQueue,
+		ErroneousWebClientRefresh,
+		WebClientChatAlreadyEnded,
+		IncomingChatError,
+		SurveyPostBack,
+		BotCheckRequest,
+		TeamsChannelPromptResponseReceived,
+		BotMentionedRequest
+	}
+}

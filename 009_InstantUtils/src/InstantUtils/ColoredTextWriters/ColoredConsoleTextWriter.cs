@@ -1,0 +1,39 @@
+using System;
+using System.Drawing;
+
+namespace InstantUtils
+{
+
+  public class ColoredConsoleTextWriter : ColoredTextWriter
+  {
+    private readonly object _consoleSync = new object();
+
+    internal IConsole Console = new ConsoleImpl();
+
+    public override void WriteLineColored(string value, Color color)
+    {
+      lock (_consoleSync)
+      {
+        Console.ForegroundColor = (ConsoleColor)Enum.Parse(typeof(ConsoleColor), color.Name);
+        Console.WriteLine(value);
+      }
+    }
+  }
+
+  public interface IConsole
+  {
+    ConsoleColor ForegroundColor { get; set; }
+    void WriteLine(string text);
+  }
+
+  public class ConsoleImpl : IConsole
+  {
+    public ConsoleColor ForegroundColor
+    {
+      get => Console.ForegroundColor;
+      set => Console.ForegroundColor = value;
+    }
+
+    public void WriteLine(string text) => Console.Out.WriteLine(text);
+  }
+}

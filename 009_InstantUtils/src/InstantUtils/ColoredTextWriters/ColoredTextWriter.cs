@@ -1,0 +1,9 @@
+using System.Drawing;
+
+namespace InstantUtils
+{
+    public abstract class ColoredTextWriter
+    {
+        public abstract void WriteLineColored(string value, Color color);
+    }
+}

@@ -1,0 +1,11 @@
+using ChimeSH.Model.Common;
+using Nancy;
+
+namespace ChimeSH.Model.API
+{
+    public class SessionAPIModel
+    {
+        public int sessionID { get; set; }  
+    }
+    
+}

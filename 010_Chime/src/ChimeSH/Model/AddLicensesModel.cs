@@ -1,0 +1,13 @@
+using System.Data.SqlClient;
+using Chime;
+using Chime.Licensing;
+using log4net;
+using DataLayer.Queries;
+
+namespace ChimeSH.Model.Admin
+{
+    public class AddLicensesModel
+    {
+        public string superKey { get; set; }
+    }
+}

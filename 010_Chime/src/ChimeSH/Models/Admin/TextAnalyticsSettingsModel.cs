@@ -1,0 +1,41 @@
+using System.Threading.Tasks;
+using Chime.Settings;
+using DataLayer.Queries;
+using DataLayer.TextAnalytics;
+
+namespace ChimeSH.Model.Admin
+{
+    public class TextAnalyticsSettingsModel
+    {
+        public TextAnalyticsSettingsModel()
+        {
+        }
+
+        public string EndpointUrl { get; set; }
+        public string SubscriptionKey { get; set; }
+
+        public static TextAnalyticsSettingsModel FromSettings()
+        {
+            var model = new TextAnalyticsSettingsModel
+            {
+                EndpointUrl = ChimeSettings.TextAnalytics.TextAnalyticsEndpoint,
+                SubscriptionKey = ChimeSettings.TextAnalytics.TextAnalyticsSubscriptionKey
+            };
+            return model;
+        }
+        
+        public void SaveToSettings()
+        {
+            ChimeSettings.TextAnalytics.TextAnalyticsSubscriptionKey = SubscriptionKey;
+            ChimeSettings.TextAnalytics.TextAnalyticsEndpoint = EndpointUrl;
+            ChimeSettings.Save();
+        }
+
+        public async Task<bool> TestAnalyticsSettings()
+        {
+            var tas = new TextAnalyticsService();
+            var score = await tas.GetSentiment(this.SubscriptionKey, this.EndpointUrl, "hello", "en-US");
+            return score != 0;
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using Nancy;
+using System.Data.SqlClient;
+using Chime;
+using DataLayer.Queries;
+using log4net;
+using QueueBot.WebClient;
+
+namespace ChimeSH.Model.Admin
+{
+    public class WebclientSeekerModel
+    {
+
+        public string sipuri { get; set; }
+        public string username { get; set; }
+        public string password { get; set; }
+        public string domain { get; set; }
+        public string server { get; set; }
+
+
+        // For NancyFx Deserialization
+        public WebclientSeekerModel()
+        {
+
+        }
+
+    }
+
+
+}

@@ -1,0 +1,15 @@
+using DataLayer;
+using log4net;
+using Newtonsoft.Json;
+using DataLayer.DTOs.Session;
+using QueueBot.Base.Models;
+
+namespace ChimeSH.Model.Queues
+{
+	public class PreviewTextModel
+	{
+		public string textResource { get; set; }
+		public int type { get; set; } = 2;
+		public string ContentType { get; set; }
+	}
+}

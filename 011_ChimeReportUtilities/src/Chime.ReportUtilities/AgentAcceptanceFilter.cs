@@ -1,0 +1,9 @@
+namespace Chime.ReportUtilities
+{
+    public enum AgentAcceptanceFilter
+    {
+        Accepted,
+        Invited,
+        Total
+    }
+}

@@ -1,0 +1,9 @@
+using Chime.FusionCharts;
+
+namespace Chime.ReportUtilities
+{
+    public interface IDrillDownReport
+    {
+        GridResult DrillDown( string parameters );
+    }
+}

@@ -1,0 +1,9 @@
+using Chime.FusionCharts;
+
+namespace Chime.ReportUtilities
+{
+    public interface IGlobalReport : IReport
+    {
+        ChartBase Global(ReportParams p);
+    }
+}

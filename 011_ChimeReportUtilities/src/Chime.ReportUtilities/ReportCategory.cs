@@ -1,0 +1,14 @@
+namespace Chime.ReportUtilities
+{
+    public enum ReportCategory
+    {
+        Basic,
+        Agent,
+        Performance,
+        Analytics,
+        Alert,
+        Global,
+        Sentiment,
+        Bot
+    }
+}

@@ -1,0 +1,9 @@
+namespace DataLayer.DTOs
+{
+    public enum AgentRole
+    {
+        Agent,
+        Reviewer,
+        Manager
+    }
+}

@@ -1,0 +1,7 @@
+namespace DataLayer.DTOs.Dashboard
+{
+    public enum QueueState
+    {
+        Enabled, Disabled, Expired
+    }
+}

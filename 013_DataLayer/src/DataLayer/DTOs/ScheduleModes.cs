@@ -1,0 +1,9 @@
+namespace DataLayer.DTOs
+{
+    public static class ScheduleModes
+    {
+        public const int Availability = 0;
+
+        public const int Scheduled = 1;
+    }
+}

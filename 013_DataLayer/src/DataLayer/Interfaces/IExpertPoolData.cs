@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using DataLayer.DTOs;
+
+namespace DataLayer
+{
+    public interface IExpertPoolData
+    {
+	    List<ExpertRecord> GetActiveExperts();
+	    List<string> ArchivedExpertUris();
+    }
+}

@@ -1,0 +1,7 @@
+namespace QueueBot.Interfaces.HubInterfaces
+{
+    public class AgentMessageModel
+    {
+        public string Text { get; set; }
+    }
+}

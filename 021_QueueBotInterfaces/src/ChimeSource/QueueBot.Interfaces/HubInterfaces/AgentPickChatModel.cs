@@ -1,0 +1,8 @@
+namespace QueueBot.Interfaces.HubInterfaces
+{
+    public class AgentPickChatModel
+    {
+        public string SessionGuid { get; set; }
+        public int QueueId { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace QueueBot.Interfaces
+{
+    public enum AliasState
+    {
+        Unknown = 0,
+        SignedIn = 1,
+        SignedOut = 2,
+        Reconnecting = 3,
+        Connecting = 4
+    }
+}

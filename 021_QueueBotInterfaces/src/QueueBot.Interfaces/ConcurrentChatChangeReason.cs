@@ -1,0 +1,11 @@
+namespace QueueBot.Interfaces
+{
+    public enum ConcurrentChatChangeReason
+    {
+        ExpertPrompted = 1,
+        ExpertDeclined = 2,
+        ChatEnded = 3,
+        ExpertJoined = 4,
+        ExpertLeft = 5
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace QueueBot.Interfaces
+{
+    public interface ISessionCache
+    {
+        IReadOnlyList<int> ConnectedSessionIds { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace QueueBot.Interfaces.HubInterfaces
+{
+    public interface IAgentSessionHub
+    {
+        void SendMessage(AgentMessageModel msg);
+    }
+}
