@@ -1,6 +1,7 @@
 using AdaptiveCards;
 using CsQuery.Utility;
 using Chime.Enums;
+using SessionState = Chime.Enums.SessionState;
 using Chime.Utils;
 using DataLayer.Data;
 using DataLayer.DTOs;

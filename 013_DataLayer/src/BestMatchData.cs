@@ -1,5 +1,4 @@
 using DataLayer.Data;
-using DataLayer.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;

@@ -8,7 +8,6 @@ using DataLayer;
 using DataLayer.DTOs;
 using DataLayer.DTOs.Alert;
 using DataLayer.DTOs.Health;
-using DataLayer.DTOs.Status;
 using log4net;
 using Microsoft.Bot.Connector.DirectLine;
 using Newtonsoft.Json;

@@ -13,7 +13,6 @@ using log4net;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Bot.Schema;
-using DataLayer.DTOs.SearchResult;
 using QueueBot.SessionStateMachine;
 
 namespace QueueBot.VirtualAgents

@@ -13,7 +13,6 @@ using log4net;
 using Microsoft.Bot.Schema;
 using Newtonsoft.Json;
 using QueueBot.Base;
-using ChimeTeams.Helpers;
 using Chime.Settings;
 using QueueBot.Interfaces;
 

@@ -7,7 +7,6 @@ using QueueBot.Base;
 using QueueBot.Interfaces;
 using log4net;
 using Microsoft.Bot.Connector;
-using QueueBot.BotFramework;
 using Microsoft.Bot.Connector.Authentication;
 using Microsoft.Bot.Schema;
 using Newtonsoft.Json;

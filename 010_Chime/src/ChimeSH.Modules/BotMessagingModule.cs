@@ -1,5 +1,4 @@
 using Chime;
-using ChimeSH.Extensions;
 using ChimeSH.WebClientHub;
 using DataLayer;
 using DataLayer.DTOs.Alert;
@@ -21,7 +20,6 @@ using QueueBot.Core.TextResources;
 using QueueBot.Interfaces;
 using QueueBot.Interfaces.HubInterfaces;
 using QueueBot.Teams;
-using QueueBot.Utils;
 using QueueBot.VirtualAgents;
 using System;
 using System.Collections.Concurrent;

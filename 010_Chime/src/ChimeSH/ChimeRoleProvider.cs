@@ -7,7 +7,6 @@ using System.Security.Principal;
 using Chime.Enums;
 using DataLayer;
 using DataLayer.DTOs;
-using ExtensionLibrary;
 using log4net;
 
 namespace ChimeSH

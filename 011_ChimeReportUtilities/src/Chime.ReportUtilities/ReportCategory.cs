@@ -9,6 +9,16 @@ namespace Chime.ReportUtilities
         Alert,
         Global,
         Sentiment,
-        Bot
+        Bot,
+
+        // other names the reports use for the same categories
+        BasicReport = Basic,
+        CustomerContact = Basic,
+        Activity = Agent,
+        Dashboard = Performance,
+        ChatAnalytics = Analytics,
+        Qualitative = Analytics,
+        TextAnalytics = Sentiment,
+        Bots = Bot
     }
 }

@@ -9,7 +9,6 @@ using System.Data;
 using System.Data.SqlClient;
 using DataLayer.DTOs;
 using DataLayer.DTOs.Queue;
-using DataLayer.DTOs.ReportCache;
 
 namespace DataLayer
 {

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using Chime.Enums;
+using SessionState = Chime.Enums.SessionState;
 using DataLayer.Data;
 using log4net;
 

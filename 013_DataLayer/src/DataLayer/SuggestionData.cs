@@ -8,7 +8,6 @@ using System.Text;
 using Chime.Enums;
 using DataLayer.Data;
 using DataLayer.DTOs;
-using DataLayer.Interfaces;
 using log4net;
 using Suggestion = DataLayer.Data.Suggestion;
 

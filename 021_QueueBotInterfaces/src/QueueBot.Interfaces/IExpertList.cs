@@ -1,5 +1,5 @@
 using Chime.Enums;
-using DataLayer.DTOs.QueueRecord;
+using static DataLayer.DTOs.QueueRecord;
 using Chime.Utils;
 using System;
 using System.Collections.Generic;

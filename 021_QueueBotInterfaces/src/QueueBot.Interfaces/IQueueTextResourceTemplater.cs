@@ -1,7 +1,7 @@
 using System;
 using DataLayer.DTOs.Queue;
 using Chime.Enums;
-using DataLayer.DTOs.QueueRecord;
+using static DataLayer.DTOs.QueueRecord;
 
 namespace QueueBot.Interfaces
 {

@@ -6,6 +6,7 @@ using Chime.ReportUtilities;
 using Chime.FusionCharts;
 using static Chime.ReportUtilities.ReportExtensions;
 using Chime.Enums;
+using SessionState = Chime.Enums.SessionState;
 using Chime.Utils;
 using DataLayer;
 using DataLayer.Data;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Chime.Enums;
-using ExtensionLibrary;
 using log4net;
 using QueueBot.Base;
 using QueueBot.Interfaces;

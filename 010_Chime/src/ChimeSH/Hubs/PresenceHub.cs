@@ -6,7 +6,6 @@ using DataLayer;
 using Chime.Enums;
 using Chime.IPC;
 using Chime.IPC.Messages;
-using Chime.Presence;
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hubs;
 

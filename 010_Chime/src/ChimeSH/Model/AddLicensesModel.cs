@@ -1,6 +1,5 @@
 using System.Data.SqlClient;
 using Chime;
-using Chime.Licensing;
 using log4net;
 using DataLayer.Queries;
 

@@ -1,4 +1,3 @@
-using Chime.Multilingual;
 using Chime.Settings;
 using ChimeSH.Modules;
 using log4net;

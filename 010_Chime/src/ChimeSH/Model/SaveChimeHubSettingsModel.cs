@@ -1,10 +1,8 @@
 using System.Data.SqlClient;
 using System.Xml.Serialization;
 using Chime;
-using Chime.Diagnostics;
 using Chime.Enums;
 using Chime.IPC;
-using Chime.Licensing;
 using Chime.Settings;
 using ChimeSH.Model.Admin;
 using ChimeSH.PresencePolling;

@@ -10,7 +10,6 @@ using Chime.DirectoryServices;
 using Chime.Enums;
 using Chime.Settings;
 using ChimeSH.Model.Queues;
-using ChimeSH.Model.RazorPageModels;
 using DataLayer;
 using log4net;
 using Microsoft.Owin.Security;

@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using Chime;
 using DataLayer.Queries;
 using log4net;
-using QueueBot.WebClient;
 
 namespace ChimeSH.Model.Admin
 {

@@ -28,7 +28,7 @@ using ChimeSH.Model;
 using ChimeSH.Model.Common;
 using ChimeSH.Model.WebClient;
 using Newtonsoft.Json;
-using Queue = DataLayer.Queue;
+using Queue = DataLayer.Data.Queue;
 using Chime.Utils;
 using QueueBot.Base;
 using System.Net.Mail;

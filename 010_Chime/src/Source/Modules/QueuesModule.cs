@@ -10,7 +10,6 @@ using log4net;
 using Nancy;
 using Nancy.ModelBinding;
 using Nancy.Security;
-using ChimeUtils;
 
 namespace ChimeSH.Modules.Queues
 {

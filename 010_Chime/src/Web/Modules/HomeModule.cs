@@ -1,5 +1,4 @@
 using Chime.DirectoryServices;
-using Chime.DirectoryServices.Models;
 using Chime.Settings;
 using ChimeSH.Model;
 using ChimeSH.Model.Common;
@@ -24,7 +23,6 @@ using Microsoft.Owin.Logging;
 using QueueBot.Interfaces;
 using DataLayer.DTOs.Expert;
 using DataLayer.DTOs.Queue;
-using DataLayer.DTOs.Auth;
 
 namespace ChimeSH.Modules
 {

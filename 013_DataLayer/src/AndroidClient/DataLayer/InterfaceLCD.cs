@@ -9,7 +9,6 @@ using DataLayer.DTOs.Admin;
 using DataLayer.DTOs.Alert;
 using DataLayer.DTOs.Dashboard;
 using DataLayer.DTOs.Queue;
-using DataLayer.Interfaces;
 
 
 namespace DataLayer

@@ -1,4 +1,3 @@
-using Chime.DirectoryServices.Models;
 using DataLayer.DTOs;
 using System.Linq;
 using System.Linq.Expressions;

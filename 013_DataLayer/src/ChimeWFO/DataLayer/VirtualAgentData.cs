@@ -5,10 +5,8 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using DataLayer.Data;
-using DataLayer.DataObjects;
 using DataLayer.DTOs;
 using DataLayer.DTOs.Queue;
-using DataLayer.Interfaces;
 using log4net;
 
 namespace DataLayer

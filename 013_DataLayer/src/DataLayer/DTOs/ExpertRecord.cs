@@ -1,4 +1,3 @@
-using Chime.Utils.SQL;
 using DataLayer.Data;
 using Newtonsoft.Json;
 using System;

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using DataLayer.DTOs.Report;
-using DataLayer.DTOs.Bot;
 using Newtonsoft.Json.Linq;
 using Chime.Enums;
 using Newtonsoft.Json;

@@ -1,5 +1,4 @@
 using DataLayer.DTOs;
-using DataLayer.DTOs.Bot;
 using DataLayer.DTOs.Expert;
 using DataLayer.DTOs.Queue;
 using DataLayer.DTOs.Report;

@@ -7,7 +7,7 @@ using System.Security.Principal;
 using DataLayer.Data;
 using Chime.Utils;
 using DataLayer.DTOs.Expert;
-using Chime.Enums.NetStandard;
+using Chime.Enums;
 using DataLayer.DTOs;
 using DataLayer.DTOs.Admin;
 using log4net;

@@ -28,10 +28,10 @@ namespace QueueBot.Core
     using DataLayer.DTOs.Dashboard;
     using DataLayer.DTOs.Queue;
     using DataLayer.DTOs.Report;
-    using DataLayer.DTOs.RoutingMap;
     using DataLayer.Eventing;
 
     using global::QueueBot.Interfaces;
+    using QueueInfo = global::QueueBot.Interfaces.QueueInfo;
 
     #endregion
 

@@ -13,7 +13,6 @@ using DataLayer.Eventing;
 using log4net;
 using Chime.DirectoryServices;
 using Chime.Enums;
-using DataLayer.DataAccess;
 using QueueBot.Base;
 using QueueBot.Interfaces;
 

@@ -1,4 +1,3 @@
-using CpsDataBase;
 using DataLayer;
 using DataLayer.DTOs;
 using log4net;

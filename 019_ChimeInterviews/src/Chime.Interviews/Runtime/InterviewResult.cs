@@ -1,12 +1,5 @@
 namespace Chime.Interviews.Runtime
 {
-    public interface IInterviewResult
-    {
-        bool IsTerminal { get; }
-        string Title { get; set; }
-        bool WasAutomatic { get; set; }
-    }
-
     public class RouteToQueueResult : IInterviewResult
     {
         public int QueueId { get; }

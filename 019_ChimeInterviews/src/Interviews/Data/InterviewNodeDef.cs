@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Chime.Settings;
 using AdaptiveCards;
 using QueueBot.Interfaces;
-using QueueBot.Interfaces.Context;
 
 
 namespace Chime.Interviews.Data

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Chime.SessionStateMachine;
 using Chime.Settings;
 using log4net;
 using QueueBot.Base;
-using QueueBot.Interfaces.Logic;
 
 namespace QueueBot.VirtualAgents
 {

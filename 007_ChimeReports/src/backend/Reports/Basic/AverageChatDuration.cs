@@ -1,14 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Quarera.FusionCharts;
-using Quarera.ReportUtilities;
-using Quarera.Utils;
+using Chime.FusionCharts;
+using Chime.ReportUtilities;
+using Chime.Utils;
 using DataLayer;
 using DataLayer.DTOs;
 using DataLayer.DTOs.Report;
 
-namespace Quarera.Reports.Basic
+namespace Chime.Reports.Basic
 {
     public class AverageChatDuration : IQueueReport, IGlobalReport, IDrillDownReport
     {

@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Quarera.FusionCharts;
-using Quarera.ReportUtilities;
-using Quarera.Utils;
+using Chime.FusionCharts;
+using Chime.ReportUtilities;
+using Chime.Utils;
 using DataLayer;
 
-namespace Quarera.Reports.Basic
+namespace Chime.Reports.Basic
 {
     public class ConnectedOverTime : IQueueReport, IGlobalReport, IDrillDownReport
     {

@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Quarera.FusionCharts;
-using Quarera.ReportUtilities;
+using Chime.FusionCharts;
+using Chime.ReportUtilities;
 using DataLayer;
 using DataLayer.DTOs;
 using DataLayer.DTOs.Report;
 
-namespace Quarera.Reports.Basic
+namespace Chime.Reports.Basic
 {
     public interface IConsolidatedQueueStatsData
     {

@@ -7,7 +7,6 @@ using log4net;
 using ChimeSH.Model.Common;
 
 using Chime.Enums;
-using Chime.Utils.HelperClasses;
 
 using Microsoft.AspNet.SignalR.Infrastructure;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Web;
 using System.Web.UI;
-using ChimeSH.Helpers;
 using DataLayer;
 using DataLayer.DTOs;
 using log4net;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Web;
 using System.Web.UI;
-using ChimeSH.Helpers;
 using ChimeSH.Model.Common;
 using DataLayer;
 using DataLayer.DTOs;

@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using Nancy;
-using ChimeSH.Transits;
 using ChimeSH.Modules;
 using Nancy.Security;
 using Chime.Enums;

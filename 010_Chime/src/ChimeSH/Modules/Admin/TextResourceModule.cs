@@ -1,5 +1,4 @@
 using Nancy;
-using ChimeSH.Transits;
 using ChimeSH.Modules;
 using ChimeSH.Model.Common;
 using Chime.Enums;
@@ -9,7 +8,6 @@ using DataLayer;
 using System.IO;
 using Newtonsoft.Json;
 using DataLayer.DTOs;
-using ExtensionLibrary;
 using log4net;
 using System.Reflection;
 

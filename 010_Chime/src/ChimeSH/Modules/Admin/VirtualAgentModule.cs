@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ChimeSH.Model.Admin;
-using ChimeSH.Model.Analytics;
 using Chime.Enums;
 using Chime.IPC;
 using Chime.Settings;

@@ -11,7 +11,7 @@ using Nancy.ModelBinding;
 using DataLayer;
 using DataLayer.DTOs;
 using DataLayer.DTOs.Queue;
-using DataLayer.DTOs.QueueRecord;
+using static DataLayer.DTOs.QueueRecord;
 using DataLayer.Eventing;
 
 using QueueBot.Core;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Principal;
 using QueueBot.Interfaces;
-using DataLayer.DTOs.FanOut;
 using Chime.Settings;
 using DataLayer.DTOs;
 using DataLayer.DTOs.Dashboard;

@@ -7,7 +7,6 @@ using QueueBot.Core;
 using QueueBot.Interfaces;
 using System.Collections.Generic;
 using Chime.Enums;
-using ExtensionLibrary;
 
 namespace ChimeSH.Model
 {

@@ -1,8 +1,6 @@
 using DataLayer;
 using log4net;
 using Newtonsoft.Json;
-using DataLayer.DTOs.Session;
-using QueueBot.Base.Models;
 
 namespace ChimeSH.Model.Queues
 {

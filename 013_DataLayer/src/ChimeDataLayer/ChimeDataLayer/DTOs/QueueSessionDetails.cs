@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Chime.Enums;
 using Chime.Utils;
-using DataLayer.DbHelpers;
 using DataLayer.DTOs.Dashboard;
 using Newtonsoft.Json;
 

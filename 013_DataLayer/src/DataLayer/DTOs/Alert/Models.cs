@@ -1,6 +1,4 @@
 using Chime.Settings;
-using DataLayer.Database;
-using DataLayer.Utils;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

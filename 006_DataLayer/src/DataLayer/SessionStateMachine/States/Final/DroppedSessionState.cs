@@ -3,7 +3,6 @@ using Chime.Enums;
 using Chime.Interviews;
 using QueueBot.Base;
 using DataLayer;
-using DataLayer.Entities;
 using DataLayer.Eventing;
 using System;
 using System.Threading.Tasks;

@@ -4,7 +4,6 @@ using Chime.IPC.Messages;
 using Chime.IPC;
 using Chime.Interviews;
 using DataLayer.DTOs;
-using DataLayer.Entities;
 using DataLayer.Eventing;
 using DataLayer;
 using log4net;

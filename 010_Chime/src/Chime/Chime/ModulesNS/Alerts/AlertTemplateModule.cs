@@ -6,7 +6,6 @@ using Nancy;
 using Nancy.Security;
 using DataLayer;
 using Chime.Enums;
-using ChimeSH.Security;
 using DataLayer.DTOs.Alert;
 
 #endregion

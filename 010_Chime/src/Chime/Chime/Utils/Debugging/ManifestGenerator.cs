@@ -1,4 +1,3 @@
-using Chime.FusionCharts.Class;
 using Chime.Settings;
 using Chime.Utils.ConsoleTables;
 using ChimeSH.Modules.Admin;

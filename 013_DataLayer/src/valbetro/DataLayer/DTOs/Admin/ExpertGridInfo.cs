@@ -3,7 +3,6 @@ using System.Web;
 using DataLayer.Data;
 using Chime.Utils;
 using Chime.Enums;
-using ExtensionLibrary;
 
 namespace DataLayer.DTOs.Admin
 {

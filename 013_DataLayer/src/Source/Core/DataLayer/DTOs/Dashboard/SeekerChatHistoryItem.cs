@@ -1,5 +1,6 @@
 using System;
 using Chime.Enums;
+using SessionState = Chime.Enums.SessionState;
 using DataLayer.Data;
 using Newtonsoft.Json;
 

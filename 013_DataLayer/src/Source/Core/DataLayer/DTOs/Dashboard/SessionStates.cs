@@ -1,4 +1,5 @@
 using Chime.Enums;
+using SessionState = Chime.Enums.SessionState;
 using DataLayer.Data;
 using Newtonsoft.Json;
 

@@ -1,0 +1,24 @@
+using System;
+using System.Data.Linq.Mapping;
+
+namespace DataLayer.Data
+{
+    [Table(Name = "dbo.QueueAgentAvailabilityArchives")]
+    public partial class QueueAgentAvailabilityArchive
+    {
+        [Column(IsPrimaryKey = true, IsDbGenerated = true, AutoSync = AutoSync.OnInsert, DbType = "Int NOT NULL IDENTITY")]
+        public int ID { get; set; }
+
+        [Column(DbType = "Int NOT NULL")]
+        public int QueueID { get; set; }
+
+        [Column(DbType = "Int NOT NULL")]
+        public int ExpertID { get; set; }
+
+        [Column(DbType = "Bit NOT NULL")]
+        public bool BecameAvailable { get; set; }
+
+        [Column(DbType = "DateTime NOT NULL")]
+        public DateTime Timestamp { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+#!/usr/bin/env bash
+# Starts the services Chime needs, builds, then runs Chime.exe from out/.
+set -euo pipefail
+cd "$(dirname "$0")"
+source ./services.sh
+install_missing
+start_services
+dotnet build Chime.sln -v q -clp:NoSummary
+cd out && exec mono Chime.exe "$@"

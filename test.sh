@@ -1,0 +1,15 @@
+#!/usr/bin/env bash
+# Installs what is missing, starts the services, builds everything and runs all tests.
+set -euo pipefail
+cd "$(dirname "$0")"
+source ./services.sh
+install_missing
+start_services
+dotnet build Chime.sln -v q -clp:NoSummary
+set +e
+dotnet test tests/Chime.Tests/Chime.Tests.csproj --no-build 2>&1 | tee /tmp/chime-test.log
+status=${PIPESTATUS[0]}
+set -e
+# The plain closing line: N passed, N failed
+grep -E "^(Passed|Failed)!" /tmp/chime-test.log | tail -1 | sed -E 's/.*Failed: *([0-9]+), Passed: *([0-9]+).*/\2 passed, \1 failed/'
+exit $status
