@@ -5,6 +5,10 @@ cd "$(dirname "$0")"
 source ./services.sh
 install_missing
 start_services
+# The tests' own database, made anew from create.sql on every run, behind its own stand-in on port 14331
+pkill -f "SqlServer.dll --port 14331" || true
+runuser -u postgres -- dropdb --if-exists chime_test
+start_sqlserver 14331 chime_test
 dotnet build Chime.sln -v q -clp:NoSummary
 set +e
 dotnet test tests/Chime.Tests/Chime.Tests.csproj --no-build 2>&1 | tee /tmp/chime-test.log
