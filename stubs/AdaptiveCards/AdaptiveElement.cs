@@ -1,0 +1,10 @@
+// Stand-in for the AdaptiveCards package (not served here): only the members Chime calls.
+using Newtonsoft.Json;
+
+namespace AdaptiveCards;
+
+public abstract class AdaptiveElement : AdaptiveTypedElement
+{
+    [JsonProperty(DefaultValueHandling = DefaultValueHandling.Ignore)]
+    public bool Separator { get; set; }
+}
