@@ -1,5 +1,4 @@
 using AdaptiveCards;
-using CsQuery.Utility;
 using Chime.Enums;
 using SessionState = Chime.Enums.SessionState;
 using Chime.Utils;

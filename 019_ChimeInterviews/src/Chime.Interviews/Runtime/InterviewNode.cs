@@ -14,6 +14,7 @@ using RazorEngine;
 using RazorEngine.Configuration;
 using RazorEngine.Text;
 using RazorEngine.Templating;
+using Language = RazorEngine.Language;
 
 namespace Chime.Interviews.Runtime
 {

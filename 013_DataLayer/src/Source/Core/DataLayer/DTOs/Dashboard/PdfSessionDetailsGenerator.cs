@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using PdfSharp.Pdf;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using PdfSharpCore.Pdf;
 using System.IO;
 using Chime.Utils;
-using MigraDoc.Rendering;
+using MigraDocCore.Rendering;
 
 namespace DataLayer.DTOs.Dashboard
 {
@@ -15,6 +15,7 @@ namespace DataLayer.DTOs.Dashboard
     {
         private readonly SessionDetails _details;
         private Section _section;
+        static PdfSessionDetailsGenerator() => PdfSharpCore.Fonts.GlobalFontSettings.FontResolver = new FontConfigFontResolver();
 
         public PdfSessionDetailsGenerator(SessionDetails details)
         {
@@ -35,7 +36,7 @@ namespace DataLayer.DTOs.Dashboard
             AddRoutingHistory();
             AddMetaData();
 
-            var renderer = new PdfDocumentRenderer(true, PdfFontEmbedding.Default) {Document = document};
+            var renderer = new PdfDocumentRenderer(true) {Document = document};
 
             renderer.RenderDocument();
 
