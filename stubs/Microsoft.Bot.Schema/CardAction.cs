@@ -1,0 +1,15 @@
+// Stand-in for the Microsoft.Bot.Schema package (not served here): only the members Chime calls.
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+
+namespace Microsoft.Bot.Schema
+{
+    [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy), ItemNullValueHandling = NullValueHandling.Ignore)]
+    public class CardAction
+    {
+        public string Type { get; set; }
+        public string Title { get; set; }
+        public string Image { get; set; }
+        public object Value { get; set; }
+    }
+}

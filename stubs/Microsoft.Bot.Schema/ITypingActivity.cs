@@ -1,0 +1,7 @@
+// Stand-in for the Microsoft.Bot.Schema package (not served here): only the members Chime calls.
+namespace Microsoft.Bot.Schema
+{
+    public interface ITypingActivity : IActivity
+    {
+    }
+}
