@@ -9,6 +9,8 @@ install_missing() {
     command -v Xvfb >/dev/null || missing+=(xvfb)
     [ -e /usr/lib/libgdiplus.so ] || missing+=(libgdiplus)
     [ -d /usr/lib/postgresql ] || missing+=(postgresql)
+    command -v fc-match >/dev/null || missing+=(fontconfig)
+    [ -d /usr/share/fonts/truetype/dejavu ] || missing+=(fonts-dejavu-core)
     if [ ${#missing[@]} -gt 0 ]; then
         apt-get update -qq
         DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null

@@ -12,6 +12,11 @@ namespace Chime.Tests.DataLayer
     {
         public DatabaseFixture()
         {
+            PointAtTestDatabase();
+        }
+
+        public static void PointAtTestDatabase()
+        {
             XmlConfigurationManager.Initialize("settings.xml");
             var connection = new SqlConnectionStringBuilder(ChimeSettings.DB.ConnectionString) { DataSource = "127.0.0.1,14331" };
             ChimeSettings.DB.ConnectionString = connection.ToString();

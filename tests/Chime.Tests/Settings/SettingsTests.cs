@@ -37,7 +37,7 @@ namespace Chime.Tests.Settings
             finally
             {
                 File.Delete(file);
-                XmlConfigurationManager.Initialize("settings.xml");
+                Chime.Tests.DataLayer.DatabaseFixture.PointAtTestDatabase();
             }
         }
     }
