@@ -583,6 +583,14 @@ CREATE TABLE [dbo].[QueueExperts] (
 )
 GO
 
+CREATE TABLE [dbo].[QueueGroups] (
+    [GroupID] INT IDENTITY(1,1) NOT NULL,
+    [GroupName] NVARCHAR(250) NULL,
+    [Priority] INT NOT NULL,
+    CONSTRAINT [PK_QueueGroups] PRIMARY KEY ([GroupID])
+)
+GO
+
 CREATE TABLE [dbo].[QueueKnowledgeBaseJoins] (
     [Id] INT IDENTITY(1,1) NOT NULL,
     [QueueId] INT NOT NULL,

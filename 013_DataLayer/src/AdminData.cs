@@ -954,7 +954,7 @@ namespace DataLayer
                         foreach (var ss in spuriousSessions)
                         {
                             sb.AppendLine(string.Format("\tSession {0} started: {1} state: {2}", ss.SessionID, ss.SessionStartTime, (SessionState)ss.SeekerStatus));
-                            ss.SetState(SessionState.InvalidState);
+                            ss.SetState((int)SessionState.InvalidState);
                         }
                         db.SubmitChanges();
                         mssg = sb.ToString();

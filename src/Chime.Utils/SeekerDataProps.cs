@@ -55,7 +55,7 @@ namespace Chime.Utils
         /// <summary>
         /// The guest's skill (routing) tags, separated by ';', or null when there are none.
         /// </summary>
-        public static string GetSeekerSkillTags(SeekerDataDictionary seekerData)
+        public static string GetSeekerSkillTags(this SeekerDataDictionary seekerData)
         {
             var tags = seekerData?.Get(SkillTags);
             return string.IsNullOrEmpty(tags) ? null : tags;

@@ -32,7 +32,7 @@ namespace Chime.ReportUtilities
                 report.Category,
                 report.StartOnly);
         }
-        public static string ConcatQueueIds( IEnumerable<int> queueIds )
+        public static string ConcatQueueIds( this IEnumerable<int> queueIds )
         {
             return queueIds.Aggregate( "", ( current, queueId ) => current + queueId + "," );
         }

@@ -11,6 +11,7 @@ using log4net;
 
 namespace DataLayer
 {
+    using DataLayer.Data;
     #region Virtual Agent Data
     public abstract class VirtualAgentData
     {

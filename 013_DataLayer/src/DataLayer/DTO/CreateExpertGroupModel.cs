@@ -25,7 +25,7 @@ namespace DataLayer.DTOs
 
         public Data.Expert CreateExpert (Dictionary<string, string> expertProps, Data.QMLyncDataContext db)
         {
-            Expert expert = new Expert ()
+            Data.Expert expert = new Data.Expert ()
             {
                 FirstName = expertProps[NameProperty.FirstName.Display],
                 LastName = expertProps[NameProperty.LastName.Display],

@@ -1,6 +1,5 @@
 using DataLayer.Data;
 
-using AEVM = AdaptiveCards.Rendering.Html.AdaptiveElementViewModel;
 
 namespace DataLayer.DTOs
 {

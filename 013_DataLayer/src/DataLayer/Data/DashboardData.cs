@@ -16,6 +16,7 @@ using log4net;
 using LinqKit;
 using SessionComment = DataLayer.DTOs.Expert.SessionComment;
 using SessionTag = DataLayer.DTOs.Admin.SessionTag;
+using QueueExpert = DataLayer.Data.QueueExpert;
 
 namespace DataLayer
 {

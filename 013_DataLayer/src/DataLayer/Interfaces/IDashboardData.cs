@@ -11,6 +11,8 @@ using DataLayer.DTOs.Report;
 using Newtonsoft.Json.Linq;
 using Chime.Enums;
 using Newtonsoft.Json;
+using SessionComment = DataLayer.DTOs.Expert.SessionComment;
+using SessionTag = DataLayer.DTOs.Admin.SessionTag;
 
 namespace DataLayer
 {

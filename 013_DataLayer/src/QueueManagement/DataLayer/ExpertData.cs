@@ -15,6 +15,8 @@ using static DataLayer.Data.SessionFilters;
 using static DataLayer.Data.QueueExpertFilters;
 using static DataLayer.Data.FilterExtensions;
 using static DataLayer.Data.DataExtensions;
+using SessionComment = DataLayer.DTOs.Expert.SessionComment;
+using SessionTag = DataLayer.DTOs.Admin.SessionTag;
 
 
 namespace DataLayer

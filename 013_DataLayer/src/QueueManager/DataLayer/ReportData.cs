@@ -776,7 +776,7 @@ namespace DataLayer
                     {
                         var ratings = session
                             .Where(s => s.Rating.HasValue)
-                            .Select(s => s.Rating.GetValueOrDefault())
+                            .Select(s => (float)s.Rating.GetValueOrDefault())
                             .ToList();
 
                         dic[agent.FullName] = ratings;

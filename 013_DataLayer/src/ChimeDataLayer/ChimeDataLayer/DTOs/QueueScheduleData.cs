@@ -102,7 +102,7 @@ namespace DataLayer.DTOs
 
         /// <summary>Copies values from DTO to the given entity. <see cref="QueueSchedule.ScheduleMode"/> is set to <c>1</c>.</summary>
         /// <param name="queue">Current queue.</param>
-        public void Assign(Queue queue)
+        public void Assign(Data.Queue queue)
         {
             var qs = queue.QueueSchedule ?? new QueueSchedule();
             qs.ScheduleMode = 1;

@@ -8,7 +8,7 @@ namespace DataLayer.DTOs
     public class ExpertFormattingData
     {
         /// <inheritdoc />
-        public ExpertFormattingData(string queueName, Expert expert)
+        public ExpertFormattingData(string queueName, Data.Expert expert)
         {
             QueueName = queueName;
             ExpertFullName = expert.FirstName + " " + expert.LastName;

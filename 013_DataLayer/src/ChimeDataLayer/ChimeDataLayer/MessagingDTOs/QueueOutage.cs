@@ -10,7 +10,7 @@ namespace DataLayer.DTOs
     {
         /// <summary>Initializes a new instance of the <see cref="QueueOutage" /> class.</summary>
         /// <param name="o">Outage entity.</param>
-        public QueueOutage(Outage o)
+        public QueueOutage(Data.Outage o)
         {
             Title = o.Title;
             Body = o.Body;
@@ -71,7 +71,7 @@ namespace DataLayer.DTOs
         /// <summary>Checks if the given outage is upcoming or not.</summary>
         /// <param name="outage">Outage to check.</param>
         /// <returns>Returns if outageStart is after the current time and the outage is scheduled.</returns>
-        private static bool CheckOutageUpcomingStatus(Outage outage)
+        private static bool CheckOutageUpcomingStatus(Data.Outage outage)
         {
             if (!outage.isScheduled)
                 return false;

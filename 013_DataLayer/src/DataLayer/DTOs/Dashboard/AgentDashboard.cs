@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 
 namespace DataLayer.DTOs.Dashboard {
+	using DataLayer.Data;
 	public class AgentDashboard {
 		public string name { get; set; }
 		public int id { get; set; }

@@ -11,6 +11,7 @@ using Newtonsoft.Json;
 
 namespace DataLayer.DTOs.Expert
 {
+    using DataLayer.Data;
     /// <summary>
     /// This was originally crafted for the admin page, where expert details were 
     /// required.  Later was also used for logging into the expert page, more 

@@ -7,6 +7,7 @@ using System.ComponentModel.DataAnnotations;
 
 namespace DataLayer.DTOs.Expert
 {
+    using DataLayer.Data;
     public class QueueMembershipDetails
     { 
         public QueueMembershipDetails(QueueExpert q)

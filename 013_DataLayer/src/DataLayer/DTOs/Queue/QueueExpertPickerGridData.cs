@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 
 namespace DataLayer.DTOs.Queue
 {
+    using DataLayer.Data;
     public class QueueExpertPickerGridData
     {
         public QueueExpertPickerGridData(Expert e)

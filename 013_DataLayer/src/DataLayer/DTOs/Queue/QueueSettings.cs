@@ -11,6 +11,7 @@ using System.Linq;
 
 namespace DataLayer.DTOs.Queue
 {
+    using DataLayer.Data;
     public class QueueSettings
     {
         public QueueSettings(DataLayer.Data.Queue queue)
@@ -167,7 +168,7 @@ namespace DataLayer.DTOs.Queue
             isManager = qe.IsManager;
             readOnly = qe.ReadOnly;
             uri = qe.Expert.URI;
-            role = qe.IsManager ? QueueExpertRole.manager : qe.ReadOnly.GetValueOrDefault() ? QueueExpertRole.observer : QueueExpertRole.agent;
+            role = qe.IsManager ? QueueExpertRole.Manager : qe.ReadOnly.GetValueOrDefault() ? QueueExpertRole.Reviewer : QueueExpertRole.Agent;
             tags = qe.Expert.BestMatchJoins.Select(bm => new SkillTag(bm.BestMatch)).Distinct().ToList();
             this.Guid = qe.Expert.GUID;
         }
@@ -353,7 +354,7 @@ namespace DataLayer.DTOs.Queue
                 {
                     [VirtualAgentType.PreConversation] = preConversation,
                     [VirtualAgentType.Conversational] = conversational,
-                    [VirtualAgentType.PostConversational] = postConversational,
+                    [VirtualAgentType.PostConversation] = postConversational,
                     [VirtualAgentType.AgentConnected] = agentConnected,
                 };
             }

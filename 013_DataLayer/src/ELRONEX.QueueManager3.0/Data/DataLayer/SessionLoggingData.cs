@@ -643,7 +643,7 @@ namespace DataLayer
                             Session = session,
                             Participated = false,
                             Timestamp = DateTime.UtcNow,
-                            DeclineReason = (int)ExpertResponse.SessionKilled
+                            DeclineReason = (int)ExpertResponse.Killed
                         };
 
                         db.SessionExperts.InsertOnSubmit(se);
@@ -685,7 +685,7 @@ namespace DataLayer
                             Session = session,
                             Participated = false,
                             Timestamp = DateTime.UtcNow,
-                            DeclineReason = (int)ExpertResponse.SessionCompleted
+                            DeclineReason = (int)ExpertResponse.Completed
                         };
 
                         db.SessionExperts.InsertOnSubmit(se);

@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 
 namespace DataLayer.DTOs.Report
 {
+    using DataLayer.Data;
     public class AgentASA
     {
         public AgentASA(Expert expert, TimeSpan? waitTime)

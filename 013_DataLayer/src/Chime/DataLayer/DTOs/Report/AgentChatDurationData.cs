@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 
 namespace DataLayer.DTOs.Report
 {
+    using DataLayer.Data;
     public class AgentChatDurationData
     {
         public AgentChatDurationData(Session s, Expert expert, SessionExpert sessionExpert)

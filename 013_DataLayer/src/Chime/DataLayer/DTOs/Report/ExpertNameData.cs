@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 
 namespace DataLayer.DTOs.Report
 {
+    using DataLayer.Data;
     public class ExpertNameData
     {
         public ExpertNameData(Expert e)

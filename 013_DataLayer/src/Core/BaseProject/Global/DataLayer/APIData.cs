@@ -65,6 +65,7 @@ namespace DataLayer
 
         private class SQLAPIData : IAPIData
         {
+            public List<ChatMessage> GetSessionChatMessages(int sessionId) => ChatData.GetSessionChatMessages(sessionId);
 
             public SessionExportData GetSessionData(int sessionID)
             {

@@ -112,7 +112,7 @@ namespace DataLayer.Data
 
         public static IQueryable<Session> WithStateConnected(this IQueryable<Session> sessions)
         {
-            return sessions.Where(s => s.SeekerStatus == (int)Chime.Enums.SessionStates.Open
+            return sessions.Where(s => s.SeekerStatus == (int)Chime.Enums.SessionState.Connected
                 && s.ConnectedTime == null);
         }
 

@@ -9,6 +9,7 @@ using System.ComponentModel.DataAnnotations;
 
 namespace DataLayer.DTOs.Admin
 {
+    using DataLayer.Data;
 
     public class ArchivedQueue
     {

@@ -2,6 +2,7 @@ using DataLayer.Data;
 
 namespace DataLayer.DTOs.Admin
 {
+    using DataLayer.Data;
     public class QueueNameId
     {
         public int QueueId { get; }

@@ -2,6 +2,7 @@ using DataLayer.Data;
 
 namespace DataLayer.DTOs.Dashboard
 {
+    using DataLayer.Data;
     public class QueryQueueSuggestions
     {
         public int QueueId;

@@ -1,0 +1,10 @@
+namespace DataLayer.Eventing
+{
+    public enum MessageSenderType
+    {
+        Agent,
+        Seeker,
+        Guest = Seeker,
+        System
+    }
+}

@@ -1,0 +1,7 @@
+namespace DataLayer
+{
+    public interface ISuggestionData : ITestableData
+    {
+        void ArchiveSuggestion(int suggestionId);
+    }
+}

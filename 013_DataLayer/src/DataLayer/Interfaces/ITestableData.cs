@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace DataLayer
+{
+    public interface ITestableData
+    {
+        void SetInMemoryDB(List<object> data);
+    }
+}

@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Chime.Utils
+{
+    public static class EnumerableExtensions
+    {
+        /// <summary>
+        /// The items for a log line or a report: "[a, b, c]".
+        /// </summary>
+        public static string Stringify<T>(this IEnumerable<T> items)
+        {
+            return "[" + string.Join(", ", (items ?? Enumerable.Empty<T>()).Select(i => i?.ToString())) + "]";
+        }
+    }
+}
