@@ -19,7 +19,7 @@ namespace DataLayer
                     {
                         SenderName = m.SessionExpert != null
                             ? m.SessionExpert.Expert.FirstName + " " + m.SessionExpert.Expert.LastName
-                            : m.SentBySeeker ? m.Session.Seeker.GetSeekerName() : m.SenderURI,
+                            : m.SentBySeeker ? (m.Session.Seeker.FirstName + " " + m.Session.Seeker.LastName).Trim() : m.SenderURI,
                         Message = m.Message1,
                         MessageSentTime = m.SentTime
                     }).ToList();
