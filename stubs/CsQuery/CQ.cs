@@ -23,6 +23,14 @@ namespace CsQuery
             _selection = selection?.ToList();
         }
 
+        public CQ(string html) : this(Create(html))
+        {
+        }
+
+        private CQ(CQ parsed) : this(parsed._document, parsed._isDocument, null)
+        {
+        }
+
         public static CQ Create(string html)
         {
             html = html ?? string.Empty;
