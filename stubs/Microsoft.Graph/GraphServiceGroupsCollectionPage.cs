@@ -1,0 +1,8 @@
+// Stand-in for the Microsoft.Graph package (not served here): only the members Chime calls.
+namespace Microsoft.Graph
+{
+    /// <summary>A page of groups.</summary>
+    public class GraphServiceGroupsCollectionPage : CollectionPage<Group>, IGraphServiceGroupsCollectionPage
+    {
+    }
+}
