@@ -1,0 +1,147 @@
+// Stand-in for the Katana (Microsoft.Owin) packages (not served here): only the members Chime calls.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Owin.Logging;
+using Owin;
+using AppFunc = System.Func<System.Collections.Generic.IDictionary<string, object>, System.Threading.Tasks.Task>;
+
+namespace Microsoft.Owin.Host.HttpListener
+{
+    /// <summary>
+    /// The OWIN server over System.Net.HttpListener: maxAccepts accept loops, at most maxRequests requests at once.
+    /// The request queue limit belongs to HTTP.sys; HttpListener has none, so it is only kept.
+    /// </summary>
+    public sealed class OwinHttpListener : IDisposable
+    {
+        private readonly System.Net.HttpListener _listener = new System.Net.HttpListener();
+        private readonly CancellationTokenSource _stopping = new CancellationTokenSource();
+        private int _maxAccepts = 5 * Environment.ProcessorCount;
+        private int _maxRequests = int.MaxValue;
+        private long _requestQueueLimit = 1000;
+        private SemaphoreSlim _requests;
+        private AppFunc _app;
+        private IAppBuilder _builder;
+
+        public void GetRequestProcessingLimits(out int maxAccepts, out int maxRequests)
+        {
+            maxAccepts = _maxAccepts;
+            maxRequests = _maxRequests;
+        }
+
+        public void SetRequestProcessingLimits(int maxAccepts, int maxRequests)
+        {
+            _maxAccepts = Math.Max(1, maxAccepts);
+            _maxRequests = Math.Max(1, maxRequests);
+        }
+
+        public void SetRequestQueueLimit(long limit)
+        {
+            _requestQueueLimit = limit;
+        }
+
+        internal void Start(IEnumerable<string> urls, AppFunc app, IAppBuilder builder)
+        {
+            _app = app;
+            _builder = builder;
+            _requests = new SemaphoreSlim(_maxRequests);
+            foreach (var url in urls)
+            {
+                _listener.Prefixes.Add(url.EndsWith("/") ? url : url + "/");
+            }
+            _listener.Start();
+            for (var i = 0; i < _maxAccepts; i++)
+            {
+                Task.Run(AcceptLoop);
+            }
+        }
+
+        private async Task AcceptLoop()
+        {
+            while (!_stopping.IsCancellationRequested)
+            {
+                System.Net.HttpListenerContext context;
+                try
+                {
+                    await _requests.WaitAsync(_stopping.Token);
+                    context = await _listener.GetContextAsync();
+                }
+                catch (Exception)
+                {
+                    if (_stopping.IsCancellationRequested || !_listener.IsListening)
+                    {
+                        return;
+                    }
+                    _requests.Release();
+                    continue;
+                }
+                var _ = ProcessAsync(context).ContinueWith(t => _requests.Release());
+            }
+        }
+
+        private async Task ProcessAsync(System.Net.HttpListenerContext context)
+        {
+            var request = context.Request;
+            var headers = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+            foreach (string key in request.Headers)
+            {
+                headers[key] = request.Headers.GetValues(key);
+            }
+            var env = new Dictionary<string, object>(StringComparer.Ordinal);
+            var body = new ResponseBodyStream(context.Response, env);
+            env["owin.Version"] = "1.0";
+            env["owin.RequestProtocol"] = "HTTP/" + request.ProtocolVersion;
+            env["owin.RequestMethod"] = request.HttpMethod;
+            env["owin.RequestScheme"] = request.Url.Scheme;
+            env["owin.RequestPathBase"] = string.Empty;
+            env["owin.RequestPath"] = Uri.UnescapeDataString(request.Url.AbsolutePath);
+            env["owin.RequestQueryString"] = request.Url.Query.TrimStart('?');
+            env["owin.RequestHeaders"] = headers;
+            env["owin.RequestBody"] = request.InputStream;
+            env["owin.ResponseHeaders"] = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+            env["owin.ResponseBody"] = body;
+            env["owin.CallCancelled"] = _stopping.Token;
+            env["server.RemoteIpAddress"] = request.RemoteEndPoint?.Address.ToString();
+            env["server.RemotePort"] = request.RemoteEndPoint?.Port.ToString();
+            env["server.LocalIpAddress"] = request.LocalEndPoint?.Address.ToString();
+            env["server.LocalPort"] = request.LocalEndPoint?.Port.ToString();
+            env["server.IsLocal"] = request.IsLocal;
+            env["server.OnSendingHeaders"] = new Action<Action<object>, object>(body.OnSendingHeaders);
+            try
+            {
+                await _app(env);
+                body.Complete();
+            }
+            catch (Exception ex)
+            {
+                _builder.Write(typeof(OwinHttpListener).FullName, TraceEventType.Error, "Unhandled exception in " + request.HttpMethod + " " + request.Url, ex);
+                body.Fail();
+            }
+            finally
+            {
+                try
+                {
+                    context.Response.Close();
+                }
+                catch (Exception)
+                {
+                    // the client has gone
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            _stopping.Cancel();
+            try
+            {
+                _listener.Close();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+        }
+    }
+}
