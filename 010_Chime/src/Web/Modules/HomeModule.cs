@@ -140,7 +140,7 @@ namespace ChimeSH.Modules
                 throw new NotSupportedException("An OWIN authentication manager cannot be extracted from NancyContext");
             }
             authenticationManager.SignOut(
-                CookieAuthenticationDefaults.AuthenticationType,
+                "cookie",
                 OpenIdConnectAuthenticationDefaults.AuthenticationType);
 
             var loginName = Context.GetUsername();
