@@ -42,7 +42,7 @@ namespace Microsoft.Owin
 
         public HeaderDictionary Headers => new HeaderDictionary(Get<IDictionary<string, string[]>>("owin.RequestHeaders"));
 
-        public Uri Uri => new Uri(Scheme + "://" + Headers["Host"] + PathBase.ToUriComponent() + Path.ToUriComponent()
+        public Uri Uri => new Uri(Scheme + "://" + (Headers["Host"] ?? LocalIpAddress + ":" + LocalPort) + PathBase.ToUriComponent() + Path.ToUriComponent()
             + (QueryString.Length > 0 ? "?" + QueryString : string.Empty));
 
         public string LocalIpAddress => Get<string>("server.LocalIpAddress");

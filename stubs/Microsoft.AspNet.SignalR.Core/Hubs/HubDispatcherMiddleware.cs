@@ -120,10 +120,14 @@ namespace Microsoft.AspNet.SignalR.Hubs
                                 return;
                             }
                             connection.Connected = true;
+                            var cursor = _manager.Cursor;
+                            await _manager.RaiseAsync(connection, request, hub => hub.OnConnected());
+                            await ReceiveAsync(context, query, connection, cursor, true);
                         }
-                        var cursor = _manager.Cursor;
-                        await _manager.RaiseAsync(connection, request, hub => hub.OnConnected());
-                        await ReceiveAsync(context, query, connection, cursor, true);
+                        else
+                        {
+                            await ReceiveAsync(context, query, connection, _manager.Cursor, true);
+                        }
                         break;
                     case "/reconnect":
                         await _manager.RaiseAsync(connection, request, hub => hub.OnReconnected());

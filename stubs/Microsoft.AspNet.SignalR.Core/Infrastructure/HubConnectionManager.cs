@@ -26,6 +26,7 @@ namespace Microsoft.AspNet.SignalR.Infrastructure
         private readonly ConcurrentDictionary<string, Connection> _byId = new ConcurrentDictionary<string, Connection>();
         private readonly ConcurrentDictionary<Type, MethodInfo[]> _methods = new ConcurrentDictionary<Type, MethodInfo[]>();
         private Dictionary<string, Type> _hubs;
+        private int _scannedAssemblies;
         private Timer _sweeper;
         private long _cursor;
 
@@ -48,7 +49,7 @@ namespace Microsoft.AspNet.SignalR.Infrastructure
         public KeyValuePair<string, Type> FindHub(string name)
         {
             var hub = Hubs.FirstOrDefault(h => h.Key.Equals(name, StringComparison.OrdinalIgnoreCase));
-            if (hub.Value == null && name != null)
+            if (hub.Value == null && name != null && AppDomain.CurrentDomain.GetAssemblies().Length != _scannedAssemblies)
             {
                 _hubs = ScanHubs();
                 hub = Hubs.FirstOrDefault(h => h.Key.Equals(name, StringComparison.OrdinalIgnoreCase));
@@ -154,10 +155,12 @@ namespace Microsoft.AspNet.SignalR.Infrastructure
         private static bool IsBelowHub(Type type) => typeof(Hub).IsAssignableFrom(type) && type != typeof(Hub)
             && !(type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Hub<>));
 
-        private static Dictionary<string, Type> ScanHubs()
+        private Dictionary<string, Type> ScanHubs()
         {
             var hubs = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
+            var assemblies = AppDomain.CurrentDomain.GetAssemblies();
+            _scannedAssemblies = assemblies.Length;
+            foreach (var assembly in assemblies.Where(a => !a.IsDynamic))
             {
                 Type[] types;
                 try

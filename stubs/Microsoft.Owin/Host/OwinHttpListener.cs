@@ -65,8 +65,8 @@ namespace Microsoft.Owin.Host.HttpListener
                 System.Net.HttpListenerContext context;
                 try
                 {
-                    await _requests.WaitAsync(_stopping.Token);
                     context = await _listener.GetContextAsync();
+                    await _requests.WaitAsync(_stopping.Token);
                 }
                 catch (Exception)
                 {
@@ -74,7 +74,6 @@ namespace Microsoft.Owin.Host.HttpListener
                     {
                         return;
                     }
-                    _requests.Release();
                     continue;
                 }
                 var _ = ProcessAsync(context).ContinueWith(t => _requests.Release());

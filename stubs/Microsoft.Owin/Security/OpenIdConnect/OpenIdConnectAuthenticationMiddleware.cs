@@ -30,7 +30,7 @@ namespace Microsoft.Owin.Security.OpenIdConnect
         private const string StatePrefix = "OpenIdConnect.AuthenticationProperties=";
         private const string CodeVerifierKey = "code_verifier";
         private const string NonceKey = "nonce";
-        private static readonly HttpClient Backchannel = new HttpClient();
+        private static readonly HttpClient Backchannel = new HttpClient { Timeout = TimeSpan.FromMinutes(1) };
         private readonly IAppBuilder _app;
         private readonly OpenIdConnectAuthenticationOptions _options;
         private readonly DataProtector _protector;
