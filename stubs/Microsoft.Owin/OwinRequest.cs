@@ -16,11 +16,7 @@ namespace Microsoft.Owin
 
         public IDictionary<string, object> Environment { get; }
 
-        public string Method
-        {
-            get => Get<string>("owin.RequestMethod");
-            set => Environment["owin.RequestMethod"] = value;
-        }
+        public string Method => Get<string>("owin.RequestMethod");
 
         public string Scheme => Get<string>("owin.RequestScheme");
 
@@ -55,11 +51,7 @@ namespace Microsoft.Owin
 
         public Stream Body => Get<Stream>("owin.RequestBody");
 
-        public IPrincipal User
-        {
-            get => Get<IPrincipal>("server.User");
-            set => Environment["server.User"] = value;
-        }
+        public IPrincipal User => Get<IPrincipal>("server.User");
 
         public CancellationToken CallCancelled => Environment.TryGetValue("owin.CallCancelled", out var token) ? (CancellationToken)token : CancellationToken.None;
 

@@ -36,11 +36,7 @@ namespace Microsoft.Owin
             set => Headers["Content-Type"] = value;
         }
 
-        public Stream Body
-        {
-            get => (Stream)Environment["owin.ResponseBody"];
-            set => Environment["owin.ResponseBody"] = value;
-        }
+        public Stream Body => (Stream)Environment["owin.ResponseBody"];
 
         public void Redirect(string location)
         {
