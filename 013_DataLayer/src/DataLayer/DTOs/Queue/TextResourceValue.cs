@@ -23,7 +23,7 @@ namespace DataLayer.DTOs.Queue
 
         private TextResourceTypes _type;
         private string _contentType;
-        private static readonly TextResourceTypes[] PlainOnlyTypes;
+        private static readonly TextResourceTypes[] PlainOnlyTypes = { TextResourceTypes.AlertFooter };
 
         public int Id { get; set; }
 
