@@ -19,7 +19,7 @@ namespace ChimeSH.Modules
     {
         private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
-        public static string GetUsername(NancyContext context)
+        public static string GetUsername(this NancyContext context)
         {
             bool useless;
             return GetUsername(context, out useless);
@@ -165,7 +165,7 @@ namespace ChimeSH.Modules
 
         public static int GetQueryParam(this DynamicDictionary query, string paramName, int @default = -1)
         {
-            if ((query[paramName] != null) && Int32.TryParse(query[paramName], out int id))
+            if ((bool)(query[paramName] != null) && Int32.TryParse((string)query[paramName], out int id))
             {
                 return id;
             }
@@ -175,7 +175,7 @@ namespace ChimeSH.Modules
 
         public static int GetQueryParam(this Request req, string paramName, int @default = -1)
         {
-            if ((req.Query[paramName] != null) && int.TryParse(req.Query[paramName], out int id))
+            if ((bool)(req.Query[paramName] != null) && int.TryParse((string)req.Query[paramName], out int id))
             {
                 return id;
             }

@@ -33,6 +33,7 @@ using Chime.Utils;
 using QueueBot.Base;
 using System.Net.Mail;
 using ChimeSH.WebClientHub;
+using HttpStatusCode = Nancy.HttpStatusCode;
 
 namespace ChimeSH.Modules
 {
