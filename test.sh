@@ -10,6 +10,11 @@ pkill -f "SqlServer.dll --port 14331" || true
 runuser -u postgres -- dropdb --if-exists chime_test
 start_sqlserver 14331 chime_test
 dotnet build Chime.sln -v q -clp:NoSummary
+# The configuration wizard's test opens its Windows Forms dialog: give it a display
+if [ -z "${DISPLAY:-}" ]; then
+    [ -e /tmp/.X11-unix/X99 ] || { Xvfb :99 -screen 0 1024x768x24 >/dev/null 2>&1 & sleep 1; }
+    export DISPLAY=:99
+fi
 set +e
 dotnet test tests/Chime.Tests/Chime.Tests.csproj --no-build 2>&1 | tee /tmp/chime-test.log
 status=${PIPESTATUS[0]}

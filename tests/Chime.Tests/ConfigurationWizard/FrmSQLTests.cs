@@ -1,0 +1,69 @@
+using System;
+using System.Data.SqlClient;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Chime.Settings;
+using Chime.Tests.DataLayer;
+using Configuration_Wizard;
+using Xunit;
+
+namespace Chime.Tests.ConfigurationWizard
+{
+    /// <summary>
+    /// The SQL dialog's own steps, as its buttons run them (needs a display: test.sh starts Xvfb).
+    /// </summary>
+    [Collection("Settings")]
+    public class FrmSQLTests
+    {
+        private static object Call(FrmSQL form, string method, params object[] args)
+        {
+            return typeof(FrmSQL).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args);
+        }
+
+        private static T Field<T>(FrmSQL form, string name)
+        {
+            return (T)typeof(FrmSQL).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+        }
+
+        [Fact]
+        public void TheDialogChecksTheDatabaseRunsAScriptAndSavesTheConnection()
+        {
+            var file = Path.Combine(Path.GetTempPath(), $"chime-wizard-{Guid.NewGuid():N}.xml");
+            File.Copy("settings.xml", file);
+            try
+            {
+                XmlConfigurationManager.Initialize(file);
+                using (var form = new FrmSQL())
+                {
+                    Assert.Equal("127.0.0.1,14330", Field<TextBox>(form, "txtServer").Text);
+                    Field<TextBox>(form, "txtServer").Text = "127.0.0.1,14331";
+                    Field<TextBox>(form, "txtChimeSQLPass").Text = "wizard pass";
+                    var connection = (SqlConnectionStringBuilder)Call(form, "BuildConnString", "Chime");
+
+                    Assert.True((bool)Call(form, "CheckDatabaseExists", connection));
+                    Assert.True((bool)Call(form, "CheckTablesExist", connection));
+                    Call(form, "ExecuteBatchNonQuery", "CREATE TABLE [dbo].[WizardCheck] ([Id] INT NOT NULL)\nGO\nINSERT INTO [dbo].[WizardCheck] ([Id]) VALUES (7)\ngo\nSELECT * FROM [dbo].[NoSuchTable]\nGO\nINSERT INTO [dbo].[WizardCheck] ([Id]) VALUES (8)", connection);
+                    using (var sql = new SqlConnection(connection.ToString()))
+                    {
+                        sql.Open();
+                        Assert.Equal(15, (int)new SqlCommand("SELECT SUM([Id]) FROM [dbo].[WizardCheck]", sql).ExecuteScalar());
+                    }
+
+                    Call(form, "btnOK_Click", form, EventArgs.Empty);
+                }
+
+                var saved = File.ReadAllText(file);
+                Assert.Contains("127.0.0.1,14331", saved);
+                Assert.DoesNotContain("wizard pass", saved);
+                XmlConfigurationManager.Initialize(file);
+                Assert.Equal("wizard pass", new SqlConnectionStringBuilder(ChimeSettings.DB.GetConnectionString().ToString()).Password);
+            }
+            finally
+            {
+                File.Delete(file);
+                DatabaseFixture.PointAtTestDatabase();
+            }
+        }
+    }
+}
