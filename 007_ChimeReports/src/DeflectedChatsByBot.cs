@@ -6,6 +6,7 @@ using Chime.Reports.Basic;
 using Chime.ReportUtilities;
 using DataLayer;
 using DataLayer.Data;
+using SessionState = Chime.Enums.SeekerState;
 using DataLayer.DTOs;
 
 namespace Chime.Reports.Bot

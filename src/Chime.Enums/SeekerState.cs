@@ -11,6 +11,7 @@ namespace Chime.Enums
 
         /// <summary>Connected with an agent.</summary>
         public const int Assigned = 0;
+        public const int Chatting = Assigned;
 
         public const int Dropped = 1;
         public const int Aborted = Dropped;
@@ -22,6 +23,7 @@ namespace Chime.Enums
         /// <summary>The chat with the agent ended.</summary>
         public const int Closed = 4;
         public const int Inactive = Closed;
+        public const int Answered = Closed;
 
         /// <summary>The session was cut off (counted as "disconnected").</summary>
         public const int Completed = 5;
@@ -31,5 +33,6 @@ namespace Chime.Enums
 
         public const int Deflected = 7;
         public const int QueueFull = Deflected;
+        public const int AutoDeflected = Deflected;
     }
 }

@@ -33,7 +33,7 @@ namespace Chime.Utils
         /// Formats a UTC time as local time of the given time zone (null: the server's). Formats that show an
         /// offset ("O", "zzz") show the time zone's offset at that time.
         /// </summary>
-        public static string FormatDateTimeWithOffset(DateTime date, TimeZoneInfo offset, string format)
+        public static string FormatDateTimeWithOffset(this DateTime date, TimeZoneInfo offset, string format)
         {
             try
             {
@@ -148,7 +148,7 @@ namespace Chime.Utils
         /// <summary>
         /// Average of the time spans; zero for none.
         /// </summary>
-        public static TimeSpan AverageTimeSpan(IEnumerable<TimeSpan> timeSpans)
+        public static TimeSpan AverageTimeSpan(this IEnumerable<TimeSpan> timeSpans)
         {
             var list = (timeSpans ?? Enumerable.Empty<TimeSpan>()).ToList();
             return list.Count == 0 ? TimeSpan.Zero : TimeSpan.FromTicks((long)list.Average(t => (double)t.Ticks));

@@ -90,7 +90,7 @@ namespace Chime.ReportUtilities
         private static string CreateDetailsLink(QueueSessionDetails d)
             => string.Format("<button class='btn btn-primary btn-xs view-session' data-sessionid='{0}'><i class='glyphicons glyphicons-new-window'></i></button>", d.id);
 
-        public static void AddDetailsLinks(IEnumerable<QueueSessionDetails> sessions)
+        public static void AddDetailsLinks(this IEnumerable<QueueSessionDetails> sessions)
         {
             foreach (var session in sessions)
             {
@@ -127,8 +127,9 @@ namespace Chime.ReportUtilities
         }
 
         public static GridResult BasicDetailsGrid( 
-            IEnumerable<QueueSessionDetails> data, bool isCsv = false, TimeZoneInfo offset = null)
+            this IEnumerable<QueueSessionDetails> data, bool isCsv = false, TimeZoneInfo timeZone = null, bool includeDisposition = true)
         {
+            var offset = timeZone;
             var sessions = data.ToList();
             GridLabel[] gridLabels;
             if (!isCsv)
@@ -147,6 +148,7 @@ namespace Chime.ReportUtilities
                     ID.CopyWith(hidden: true),DetailsLink,SessionStartedDate(offset),SessionStartedTime(offset),SessionAcceptedDate(offset),SessionAcceptedTime(offset),SessionEndDate(offset),SessionEndTime(offset),SeekerName,Question,ChatType,ProblemTag,State,WaitTime,ConnectedTime,AgentName
                 };
            }
+           gridLabels = includeDisposition ? gridLabels : gridLabels.Where(l => l != State).ToArray();
 
            AdjustTimezonesForSessions(isCsv, offset, sessions);
 
@@ -206,7 +208,7 @@ namespace Chime.ReportUtilities
             return CreateGrid(gridLabels, sessions, sessions.Count);
         }
 
-        public static GridResult DeflectedGrid(IEnumerable<QueueSessionDetails> data, bool isCsv=false, TimeZoneInfo offset = null)
+        public static GridResult DeflectedGrid(this IEnumerable<QueueSessionDetails> data, bool isCsv=false, TimeZoneInfo offset = null)
         {
             var sessions = data.ToList<QueueSessionDetails>();
             GridLabel[] gridLabels;
@@ -368,7 +370,7 @@ namespace Chime.ReportUtilities
             };
             return CreateGrid( gridLabels, sessions, sessions.Count );
         }
-        public static GridResult BasicDetailsGridWithRating( IEnumerable<QueueSessionDetails> data )
+        public static GridResult BasicDetailsGridWithRating( this IEnumerable<QueueSessionDetails> data )
         {
             var sessions = data.ToList();
             AddDetailsLinks( sessions );

@@ -11,7 +11,7 @@ namespace Chime.Reports.Agent
     using ReportUtilities;
     using Utils;
 
-    public class AvailableVsChatDuration : IQueueReport
+    public class AvailableVsChatDuration : IQueueReport, IDrillDownReport
     {
         private readonly IAgentAvailabilityData _data;
 

@@ -1,5 +1,6 @@
 namespace Chime.Reports.Agent
 {
+    using System;
     using System.Collections.Generic;
     using System.Globalization;
     using System.Linq;
@@ -9,7 +10,7 @@ namespace Chime.Reports.Agent
     using ReportUtilities;
     using Utils;
 
-    public class AverageChatDurationByAgent : IQueueReport, IGlobalReport
+    public class AverageChatDurationByAgent : IQueueReport, IGlobalReport, IDrillDownReport
     {
         public bool StartOnly => false;
         public string Title => "Average Chat Duration by Agent";

@@ -7,7 +7,7 @@ namespace Chime.Reports.Agent
     using FusionCharts;
     using ReportUtilities;
 
-    public class ConversationsByAgent : IQueueReport, IGlobalReport
+    public class ConversationsByAgent : IQueueReport, IGlobalReport, IDrillDownReport
     {
         public bool StartOnly => false;
         public string Title => "Conversations by Agent";

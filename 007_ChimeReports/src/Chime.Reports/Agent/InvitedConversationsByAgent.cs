@@ -7,7 +7,7 @@ namespace Chime.Reports.Agent
     using DataLayer.DTOs.Report;
     using FusionCharts;
 
-    public class InvitedConversationsByAgent : IQueueReport, IGlobalReport
+    public class InvitedConversationsByAgent : IQueueReport, IGlobalReport, IDrillDownReport
     {
         public bool StartOnly => false;
         public string Title => "Invited Conversations by Agent";

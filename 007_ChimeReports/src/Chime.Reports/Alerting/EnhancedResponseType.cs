@@ -43,7 +43,7 @@ namespace Chime.Reports.Alerting
 					{ "No Response", deliveries.Count(d => !d.OptionSelected.HasValue && d.DeliveryTime.HasValue) }
 				};
 			}
-			else if (alert.EnhancedSettings.AlertStyle.HasFlag(AlertStyle.YesOrNoNoAck))
+			else if (alert.EnhancedSettings.AlertStyle.HasFlag(AlertStyle.Ok))
 			{
 				return new Dictionary<string, int>
 				{
@@ -52,7 +52,7 @@ namespace Chime.Reports.Alerting
 					{ "OK", deliveries.Count(d => d.OptionSelected == 0)  }
 				};
 			}
-			else if (alert.EnhancedSettings.AlertStyle.HasFlag(AlertStyle.YesOrNoWithAck))
+			else if (alert.EnhancedSettings.AlertStyle.HasFlag(AlertStyle.YesNo))
 			{
 				return new Dictionary<string, int>
 				{
@@ -62,7 +62,7 @@ namespace Chime.Reports.Alerting
 					{ "No", deliveries.Count(d => d.OptionSelected == 2)  }
 				};
 			}
-			else if (alert.EnhancedSettings.AlertStyle.HasFlag(AlertStyle.UrgentWithNoAck))
+			else if (alert.EnhancedSettings.AlertStyle.HasFlag(AlertStyle.Acknowledge))
 			{
 				return new Dictionary<string, int>
 				{
@@ -71,7 +71,7 @@ namespace Chime.Reports.Alerting
 					{ "Acknolwedged", deliveries.Count(d => d.OptionSelected == 4) }
 				};
 			}
-			else if (alert.EnhancedSettings.AlertStyle.HasFlag(AlertStyle.UrgentWithAck))
+			else if (alert.EnhancedSettings.AlertStyle.HasFlag(AlertStyle.NoButton))
 			{
 				return new Dictionary<string, int>
 				{

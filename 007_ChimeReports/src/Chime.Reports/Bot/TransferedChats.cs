@@ -7,13 +7,14 @@ using Chime.ReportUtilities;
 using Chime.Utils;
 using DataLayer;
 using DataLayer.Data;
+using SessionState = Chime.Enums.SeekerState;
 using DataLayer.DTOs;
 using DataLayer.DTOs.Queue;
 
 // ReSharper disable once CheckNamespace
 namespace Chime.Reports.Bot
 {
-    public class TransferedChats : IQueueReport
+    public class TransferedChats : IQueueReport, IDrillDownReport
     {
         public string Title => "Answered vs Transferred vs Deflected Chats";
 

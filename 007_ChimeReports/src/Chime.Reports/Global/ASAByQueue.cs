@@ -10,7 +10,7 @@ using DataLayer;
 // ReSharper disable once CheckNamespace
 namespace Chime.Reports.Global
 {
-    public class ASAByQueue : IGlobalReport
+    public class ASAByQueue : IGlobalReport, IDrillDownReport
     {
         public bool StartOnly => false;
 

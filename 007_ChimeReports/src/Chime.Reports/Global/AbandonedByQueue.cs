@@ -9,7 +9,7 @@ using DataLayer.DTOs.Report;
 // ReSharper disable once CheckNamespace
 namespace Chime.Reports.Global
 {
-    public class AbandonedByQueue : IGlobalReport
+    public class AbandonedByQueue : IGlobalReport, IDrillDownReport
     {
         public bool StartOnly => false;
 

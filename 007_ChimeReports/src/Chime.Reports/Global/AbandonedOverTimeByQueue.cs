@@ -11,7 +11,7 @@ using DataLayer.DTOs.Report;
 // ReSharper disable once CheckNamespace
 namespace Chime.Reports.Global
 {
-    public class AbandonedOverTimeByQueue : IGlobalReport
+    public class AbandonedOverTimeByQueue : IGlobalReport, IDrillDownReport
     {
 
         public bool StartOnly => false;

@@ -10,7 +10,7 @@ using DataLayer;
 // ReSharper disable once CheckNamespace
 namespace Chime.Reports.Global
 {
-    public class AverageChatDurationByQueue : IGlobalReport
+    public class AverageChatDurationByQueue : IGlobalReport, IDrillDownReport
     {
         public bool StartOnly => false;
 

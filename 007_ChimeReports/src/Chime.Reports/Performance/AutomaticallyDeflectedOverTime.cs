@@ -70,7 +70,7 @@ namespace Chime.Reports.Performance
                     {
                         label = r.Item1.ToString("O"),
                         count = temp2.Count(s => s.SessionStartTime >= r.Item1 && s.SessionStartTime <= r.Item2 && s.SeekerData.Get("DeflectionReason") == DeflectionReason.Conditionally_Deflected.ToString()),
-                        link = DrilldownLink(this, queueIdStr, r.Item1, r.Item2, DeflectionReason.Conditionally_Deflected.ToString())
+                        link = ReportExtensions.DrilldownLink(this, queueIdStr, r.Item1, r.Item2, DeflectionReason.Conditionally_Deflected.ToString())
                     }).ToArray();
 
                 var counts2 = formatAndIntervals.Intervals.Select(
@@ -78,7 +78,7 @@ namespace Chime.Reports.Performance
                     {
                         label = r.Item1.ToString("O"),
                         count = temp2.Count(s => s.SessionStartTime >= r.Item1 && s.SessionStartTime <= r.Item2 && s.SeekerData.Get("DeflectionReason") == DeflectionReason.Deflected.ToString()),
-                        link = DrilldownLink(this, queueIdStr, r.Item1, r.Item2, DeflectionReason.Deflected.ToString())
+                        link = ReportExtensions.DrilldownLink(this, queueIdStr, r.Item1, r.Item2, DeflectionReason.Deflected.ToString())
                     }).ToArray();
 
                 var results = new Dictionary<string, List<Tuple<string, string>>>

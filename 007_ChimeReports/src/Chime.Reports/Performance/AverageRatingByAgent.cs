@@ -56,7 +56,7 @@ namespace Chime.Reports.Performance
 
             var chart = new Chart(new ChartInfo(title, "", "", 1) { Decimals = 2 },
                 results.Select(kv => new ChartData(kv.Key, kv.Value.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                DrilldownLink(this, queueIdStr, p.StartTime, p.EndTime, kv.Key)))
+                ReportExtensions.DrilldownLink(this, queueIdStr, p.StartTime, p.EndTime, kv.Key)))
                 .ToArray())
             {
                 LeaveLabelsAlone = true

@@ -6,6 +6,7 @@ namespace Chime.Reports.Performance
     using DataLayer;
     using DataLayer.Data;
     using DataLayer.DTOs;
+    using SeekerStatus = Chime.Enums.SessionState;
     using System;
     using System.Collections.Generic;
     using System.Linq;

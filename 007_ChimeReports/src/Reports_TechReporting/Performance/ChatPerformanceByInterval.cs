@@ -12,6 +12,7 @@ using DataLayer.DTOs.Report;
 
 namespace Chime.Reports.Performance
 {
+    using Agent = DataLayer.DTOs.Dashboard.Agent;
 	public class ChatPerformanceByInterval : IQueueReport
 	{
 		public string Title

@@ -34,7 +34,14 @@ namespace DataLayer
         WaitingConnected = Waiting + Connected,
         DroppedTimedOut = Dropped + TimedOut,
         ConnectedCompleted = Connected + Completed,
-        AcceptanceRate = Connected + Dropped + TimedOut + Completed
+        AcceptanceRate = Connected + Dropped + TimedOut + Completed,
+        Any = All, NoFilter = All, Total = All, Unknown = All, Declined = All,
+        Expert = Connected, Closed = Completed, NoAnswer = Completed,
+        AnsweredOrAdded = ConnectedCompleted, Accepted = ConnectedCompleted,
+        Abandoned = DroppedTimedOut, Unconnected = DroppedTimedOut,
+        Transferred = RolledOver, AutoDeflected = Deflected,
+        InProgress = WaitingConnected,
+        EntryDequeued = Dropped + TimedOut + Disconnected + Completed + RolledOver + QueueUnavailable + Deflected
     }
 
     public interface IDashboardData: IAgentAvailabilityData

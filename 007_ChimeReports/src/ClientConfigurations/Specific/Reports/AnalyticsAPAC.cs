@@ -7,6 +7,7 @@ using Chime.ReportUtilities;
 using DataLayer;
 using DataLayer.Data;
 using DataLayer.DTOs;
+using SeekerSessionState = Chime.Enums.SeekerState;
 using log4net;
 
 namespace Chime.Reports.Analytics

@@ -10,7 +10,7 @@ using System.Linq;
 
 namespace Chime.Reports.Basic
 {
-    public class ConversationsBySeeker : IQueueReport
+    public class ConversationsBySeeker : IQueueReport, IDrillDownReport
     {
         public bool StartOnly => false;
         public string Title => "Conversations by Guest";

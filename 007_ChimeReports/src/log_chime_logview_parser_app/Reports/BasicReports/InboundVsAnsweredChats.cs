@@ -10,7 +10,7 @@ using System.Linq;
 
 namespace Chime.Reports.Basic
 {
-    public class InboundVsAnsweredChats : IQueueReport
+    public class InboundVsAnsweredChats : IQueueReport, IDrillDownReport
     {
         public bool StartOnly => false;
         public string Title => "Inbound vs Answered";

@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace Chime.Reports.Basic
 {
-    public class NumInboundChats : IQueueReport
+    public class NumInboundChats : IQueueReport, IDrillDownReport
     {
         public bool StartOnly => false;
         public string Title => "Number of Inbound Chats";

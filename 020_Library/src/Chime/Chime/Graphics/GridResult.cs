@@ -14,9 +14,13 @@ namespace Chime.FusionCharts
 		public string field { get; private set; }
 		public bool visible { get; private set; }
 		public string style { get; private set; }
+		public bool right { get; private set; }
+		public bool hidden { get; private set; }
 
-		public GridLabel(string text, string field, string style, bool visible = true)
+		public GridLabel(string text, string field, string style = null, bool visible = true, bool right = false, bool hidden = false)
 		{
+			this.right = right;
+			this.hidden = hidden;
 			this.text = text;
 			this.field = field;
 			this.visible = visible;
@@ -33,13 +37,13 @@ namespace Chime.FusionCharts
 
 		public GridLabel Copy()
 		{
-			return new GridLabel(text, field, style, visible);
+			return new GridLabel(text, field, style, visible, right, hidden);
 		}
 
-		public GridLabel CopyWith(string newText = null, string newField = null, string newStyle = null,
-			bool? newVisible = null)
+		public GridLabel CopyWith(string newText = null, string newField = null, string style = null,
+			bool? newVisible = null, bool? hidden = null, bool isCsv = false)
 		{
-			return new GridLabel(newText ?? text, newField ?? field, newStyle ?? style, newVisible ?? visible);
+			return new GridLabel(newText ?? text, newField ?? field, style ?? this.style, newVisible ?? visible, right, hidden ?? (isCsv || this.hidden));
 		}
 	}
 
@@ -60,7 +64,8 @@ namespace Chime.FusionCharts
 			var writer = new StringWriter();
 			var csv = new CsvWriter(writer);
 
-			foreach (var l in labels.Where(l => l.visible && !string.IsNullOrEmpty(l.text)))
+			var columns = labels.Where(l => l.visible && !l.hidden && !string.IsNullOrEmpty(l.text)).ToList();
+			foreach (var l in columns)
 			{
 				csv.WriteField(l.text);
 			}
@@ -68,7 +73,7 @@ namespace Chime.FusionCharts
 
 			foreach (var d in data)
 			{
-				foreach (var l in labels.Where(l => l.visible))
+				foreach (var l in columns)
 				{
 					var lf = l.field;
 					var value = (object) string.Empty;

@@ -115,7 +115,7 @@ namespace DataLayer.DTOs.Report
             AbandonedChats = abandonedSessions.Count;
             AnsweredChatsWithinASATarget = targetAsa.HasValue ? answeredSessions.Count(s => s.WaitTime.TotalSeconds <= (double)targetAsa) : answeredSessions.Count;
             AbandonedChatsAfterASATarget = targetAsa.HasValue ? abandonedSessions.Count(s => s.WaitTime.TotalSeconds > (double)targetAsa) : 0;
-            AverageChatDuration = ReportTimeUtilities.AverageTimeSpan( answeredSessions.Select( s => s.WaitTime ).ToList() );
+            AverageChatDuration = ReportTimeUtilities.AverageTimeSpan( answeredSessions.Select( s => s.ConnectedTime ).ToList() );
             AverageWaitTime = ReportTimeUtilities.AverageTimeSpan( sessions.Select( s => s.WaitTime ).ToList() );
             AverageAbandonedWaitTime = ReportTimeUtilities.AverageTimeSpan( abandonedSessions.Select( s => s.WaitTime ).ToList() );
         }

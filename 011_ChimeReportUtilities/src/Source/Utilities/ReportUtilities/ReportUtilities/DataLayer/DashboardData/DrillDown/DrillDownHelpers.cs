@@ -58,7 +58,7 @@ namespace Chime.ReportUtilities
             return data;
         }
 
-        public static void AddQueueNameColumnForGlobals(int numQueues, IEnumerable<QueueSessionDetails> ret, GridResult data)
+        public static void AddQueueNameColumnForGlobals(this int numQueues, IEnumerable<QueueSessionDetails> ret, GridResult data)
         {
             if (numQueues <= 1) return;
 
