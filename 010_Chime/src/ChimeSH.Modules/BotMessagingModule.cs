@@ -32,6 +32,7 @@ using Microsoft.Bot.Connector;
 using Chime.Enums;
 using System.Runtime.Caching;
 using System.Text;
+using Activity = Microsoft.Bot.Schema.Activity;
 
 namespace ChimeSH.Modules
 {

@@ -89,7 +89,7 @@ namespace ChimeSH.Modules
             return this.TryCatchJson2((object)parameters, p =>
             {
                 var queues = QueueData.Instance.GetQueues()
-                    .Where(q => q.isEnabled == QueueState.Online && q.PubliclyPublished).ToList();
+                    .Where(q => q.isEnabled == QueueState.Enabled && q.PubliclyPublished).ToList();
                 queues.ForEach(q => q.QueueState = QueueController.IsQueueOnline(q.id));
                 return NancyUtils.JsonResponse(queues);
             });

@@ -68,7 +68,7 @@ namespace ChimeSH.Modules
             return null;
         }
 
-        public static Response JsonResponse(object data)
+        public static Response JsonResponse(this object data)
         {
             var response = (Response)JsonConvert.SerializeObject(data);
             response.ContentType = "application/json";
@@ -124,7 +124,7 @@ namespace ChimeSH.Modules
 
                 var filename = Path.GetFileName(path);
 
-                var response = new StreamResponse(() => file, MimeTypes.GetMimeType(filename));
+                var response = new StreamResponse(() => file, Nancy.MimeTypes.GetMimeType(filename));
 
                 response.Headers.Add("Content-Length", file.Length.ToString());
 

@@ -833,7 +833,7 @@ namespace DataLayer
 			/// <summary>
 			/// Gets the list of queue ids matching the filter.
 			/// </summary>
-			public List<int> GetQueueIds(QueueFilter filter)
+			public List<int> GetQueueIds(QueueFilter filter = QueueFilter.All)
 			{
 				using (var dc = DataExtensions.GetContext())
 				{

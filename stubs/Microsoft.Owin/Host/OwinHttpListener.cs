@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Owin.Logging;
@@ -22,6 +23,7 @@ namespace Microsoft.Owin.Host.HttpListener
         private int _maxRequests = int.MaxValue;
         private long _requestQueueLimit = 1000;
         private SemaphoreSlim _requests;
+        private readonly List<string> _pathBases = new List<string>();
         private AppFunc _app;
         private IAppBuilder _builder;
 
@@ -50,6 +52,8 @@ namespace Microsoft.Owin.Host.HttpListener
             foreach (var url in urls)
             {
                 _listener.Prefixes.Add(url.EndsWith("/") ? url : url + "/");
+                var path = url.Substring(url.IndexOf("://", StringComparison.Ordinal) + 3);
+                _pathBases.Add(path.IndexOf('/') < 0 ? string.Empty : Uri.UnescapeDataString(path.Substring(path.IndexOf('/'))).TrimEnd('/'));
             }
             _listener.Start();
             for (var i = 0; i < _maxAccepts; i++)
@@ -94,14 +98,18 @@ namespace Microsoft.Owin.Host.HttpListener
             env["owin.RequestProtocol"] = "HTTP/" + request.ProtocolVersion;
             env["owin.RequestMethod"] = request.HttpMethod;
             env["owin.RequestScheme"] = request.Url.Scheme;
-            env["owin.RequestPathBase"] = string.Empty;
-            env["owin.RequestPath"] = Uri.UnescapeDataString(request.Url.AbsolutePath);
+            var requestPath = Uri.UnescapeDataString(request.Url.AbsolutePath);
+            var pathBase = _pathBases.Where(b => requestPath.StartsWith(b, StringComparison.OrdinalIgnoreCase) && (requestPath.Length == b.Length || requestPath[b.Length] == '/'))
+                .OrderByDescending(b => b.Length).FirstOrDefault() ?? string.Empty;
+            env["owin.RequestPathBase"] = requestPath.Substring(0, pathBase.Length);
+            env["owin.RequestPath"] = requestPath.Length > pathBase.Length ? requestPath.Substring(pathBase.Length) : "/";
             env["owin.RequestQueryString"] = request.Url.Query.TrimStart('?');
             env["owin.RequestHeaders"] = headers;
             env["owin.RequestBody"] = request.InputStream;
             env["owin.ResponseHeaders"] = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
             env["owin.ResponseBody"] = body;
             env["owin.CallCancelled"] = _stopping.Token;
+            env["server.User"] = context.User;
             env["server.RemoteIpAddress"] = request.RemoteEndPoint?.Address.ToString();
             env["server.RemotePort"] = request.RemoteEndPoint?.Port.ToString();
             env["server.LocalIpAddress"] = request.LocalEndPoint?.Address.ToString();

@@ -141,7 +141,7 @@ namespace ChimeSH.Modules.API
                         id = q.id,
                         name = q.name,
                         description = q.description,
-                        isQueueEnabled =  q.isEnabled == QueueState.Queuing,
+                        isQueueEnabled =  q.isEnabled == QueueState.Enabled,
                         isDirectoryEnabled = QueueController.IsQueueOnline(q.id),
                         doWrapupAtQueueLevel =  AdminData.Instance.GetWebClientForQueue(q.id),
                         dispatcherUri = q.dispatcherUri

@@ -6,8 +6,6 @@ using Chime.DirectoryServices;
 using Chime.Settings;
 using Chime.Utils;
 using log4net;
-using Configuration_Wizard;
-using DataLayer.Queries;
 using Nancy;
 
 namespace ChimeSH.Model.Admin

@@ -3,7 +3,6 @@ using System.Net.Security;
 using System.Net.Sockets;
 using Chime;
 using ChimeSH.Model.Admin;
-using DataLayer.Queries;
 using log4net;
 using Nancy;
 

@@ -34,30 +34,30 @@ namespace ChimeSH.Modules
         [Obsolete]
         private object TestConnection(dynamic parameters)
         {
-            return this.TryCatchJson(parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => (dynamic)this.FailureResponse("Obsolete")));
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => (dynamic)this.FailureResponse("Obsolete")));
         }
 
         [Obsolete]
         private object DeleteConnection(dynamic parameters)
         {
-            return this.TryCatchJson(parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => (dynamic)this.FailureResponse("Obsolete")));
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => (dynamic)this.FailureResponse("Obsolete")));
         }
 
         [Obsolete]
         private object AddOrUpdateConnection(dynamic parameters)
         {
-            return this.TryCatchJson(parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => (dynamic)this.FailureResponse("Obsolete")));
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => (dynamic)this.FailureResponse("Obsolete")));
         }
 
         [Obsolete]
         private object GetConnections(dynamic parameters)
         {
-            return this.TryCatchJson(parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => (dynamic)this.FailureResponse("Obsolete")));
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => (dynamic)this.FailureResponse("Obsolete")));
         }
 
         private object GetUsers(dynamic parameters)
         {
-            return this.TryCatchJson(parameters, this.MinRoleJson(MaxRolePermissions.Agent, o =>
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Agent, o =>
             {
                 string searchFragment = (string)Request.Query["searchFragment"] ?? "";
                 List<ADUser> directoryUsers = ADHelper.Get().SearchUsers(searchFragment).Result;
@@ -88,7 +88,7 @@ namespace ChimeSH.Modules
 
         private object GetUser(dynamic parameters)
         {
-            return this.TryCatchJson(parameters, this.MinRoleJson(MaxRolePermissions.Agent, o =>
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Agent, o =>
             {
                 string sipURI = (string)Request.Query["sipUri"] ?? "";
                 string connection = (string)Request.Query["connection"];
@@ -102,7 +102,7 @@ namespace ChimeSH.Modules
 
         private object GetGroups(dynamic parameters)
         {
-            return this.TryCatchJson(parameters, this.MinRoleJson(MaxRolePermissions.Admin, o =>
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, o =>
             {
                 string searchFragment = (string)Request.Query["searchFragment"] ?? string.Empty;
                 var groups = ADHelper.Get().SearchGroups(searchFragment, NameProperty.DisplayName, NameProperty.DisplayName).Result.Select(g => new

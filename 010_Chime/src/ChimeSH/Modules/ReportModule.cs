@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Data.Linq;
 
-using DataLayer.Control.DataObjects;
 
 using Chime.ReportUtilities;
 using Chime.Settings;

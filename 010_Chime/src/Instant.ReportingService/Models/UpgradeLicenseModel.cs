@@ -1,7 +1,6 @@
 using System.Data.SqlClient;
 using Chime;
 using log4net;
-using DataLayer.Queries;
 
 namespace ChimeSH.Model.Admin
 {

@@ -1,7 +1,6 @@
 using Nancy;
 using System.Data.SqlClient;
 using Chime;
-using DataLayer.Queries;
 using log4net;
 
 namespace ChimeSH.Model.Admin

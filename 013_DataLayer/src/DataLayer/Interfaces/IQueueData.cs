@@ -74,7 +74,7 @@ namespace DataLayer
         string LicenceKey(int queueID);
 
         string LicenceKeyByLID(int licxID);
-        List<int> GetQueueIds(QueueFilter filter);
+        List<int> GetQueueIds(QueueFilter filter = QueueFilter.All);
 
         List<DirectorySearchResult> GetWhitelistedGroupsForQueue(int queueId);
         bool IsWhitelistEnabledForQueue(int queueId);

@@ -31,7 +31,7 @@ namespace ChimeSH.Model.Dashboard
         internal QueueDetailsParams(int queueId)
         {
             this.Id = queueId;
-            Filter = SessionStateFilter.waiting_connected;
+            Filter = SessionStateFilter.WaitingConnected;
             StartDate = DateTime.UtcNow.AddDays(-1);
         }
 
@@ -45,29 +45,29 @@ namespace ChimeSH.Model.Dashboard
             switch (stateFilter)
             {
                 case "waiting":
-                    return SessionStateFilter.waiting;
+                    return SessionStateFilter.Waiting;
                 case "dropped":
-                    return SessionStateFilter.dropped;
+                    return SessionStateFilter.Dropped;
                 case "connected":
-                    return SessionStateFilter.connected;
+                    return SessionStateFilter.Connected;
                 case "disconnected":
-                    return SessionStateFilter.disconnected;
+                    return SessionStateFilter.Disconnected;
                 case "completed":
-                    return SessionStateFilter.completed;
+                    return SessionStateFilter.Completed;
                 case "rolledOver":
-                    return SessionStateFilter.rolledOver;
+                    return SessionStateFilter.RolledOver;
                 case "timedout":
-                    return SessionStateFilter.timedout;
+                    return SessionStateFilter.TimedOut;
                 case "waiting_connected":
-                    return SessionStateFilter.waiting_connected;
+                    return SessionStateFilter.WaitingConnected;
                 case "queueUnavailable":
-                    return SessionStateFilter.queueUnavailable;
+                    return SessionStateFilter.QueueUnavailable;
                 case "deflected":
-                    return SessionStateFilter.deflected;
+                    return SessionStateFilter.Deflected;
                 case "prechat":
-                    return SessionStateFilter.prechat;
+                    return SessionStateFilter.PreChatVirtualAgent;
                 default:
-                    return SessionStateFilter.all;
+                    return SessionStateFilter.All;
             }
         }
 

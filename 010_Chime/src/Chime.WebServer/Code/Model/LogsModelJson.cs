@@ -43,6 +43,10 @@ namespace ChimeSH.Model.Logs
         {
         }
 
+        public LogsModelJson(Nancy.Request request) : this(0, (string)request.Query["filename"] ?? TodaysMainLog())
+        {
+        }
+
         /// <summary>
         /// Initializes a new instance of the <see cref="LogsModelJson" /> class.
         /// </summary>

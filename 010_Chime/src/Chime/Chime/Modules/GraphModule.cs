@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Chime.DirectoryServices;
+using GraphApi = Chime.DirectoryServices.GraphApi;
 using log4net;
 using Nancy;
 using Newtonsoft.Json;

@@ -30,25 +30,25 @@ namespace ChimeSH.Modules.Admin
         private object CustomFormBuilder(dynamic parameters)
         {
             this.RequiresMSOwinAuthentication();
-            return this.TryCatchView(parameters, this.MinRoleView(MaxRolePermissions.Admin, p => View["Views/Admin/_formBuilder", new ModelBase(Context)]));
+            return this.TryCatchView((object)parameters, this.MinRoleView(MaxRolePermissions.Admin, p => View["Views/Admin/_formBuilder", new ModelBase(Context)]));
         }
 
         private object GetWebClients(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters,
+            return this.TryCatchJson2((object)parameters,
                 this.MinRoleJson(MaxRolePermissions.Admin, p => NancyUtils.JsonResponse(AdminData.Instance.GetWebClientModels())));
         }
 
         private object GetWebClient(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters,
+            return this.TryCatchJson2((object)parameters,
                 this.MinRoleJson(MaxRolePermissions.Admin,
                     this.BindModel<DeleteByIdModel>((model, o) => NancyUtils.JsonResponse(AdminData.Instance.GetWebClientModel(parameters.id)))));
         }
 
         private object CreateWebClient(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters,
+            return this.TryCatchJson2((object)parameters,
                 this.MinRoleJson(MaxRolePermissions.Admin,
                     this.BindModel<CreateWebClientModel>((model, o) =>
                     {
@@ -59,7 +59,7 @@ namespace ChimeSH.Modules.Admin
 
         private object UpdateWebClient(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters,
+            return this.TryCatchJson2((object)parameters,
                 this.MinRoleJson(MaxRolePermissions.Admin,
                     this.BindModel<WebClientModel>((model, o) =>
                     {
@@ -70,7 +70,7 @@ namespace ChimeSH.Modules.Admin
 
         private object DeleteWebClient(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters,
+            return this.TryCatchJson2((object)parameters,
                 this.MinRoleJson(MaxRolePermissions.Admin,
                     _ =>
                     {
@@ -81,7 +81,7 @@ namespace ChimeSH.Modules.Admin
 
         private object PreviewWebClient(dynamic parameters)
         {
-            return this.TryCatchView(parameters, v => {
+            return this.TryCatchView((object)parameters, v => {
                 var id = parameters.webClientID ?? 1;
 
                 var webChatModel = new WebchatModel(Context);

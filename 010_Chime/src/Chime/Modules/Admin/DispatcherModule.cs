@@ -35,26 +35,26 @@ namespace ChimeSH.Modules.Admin
 
         private object GetDispatchers(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, 
+            return this.TryCatchJson2((object)parameters, 
                 this.MinRoleJson(MaxRolePermissions.Admin, p => NancyUtils.JsonResponse(AdminData.Instance.GetDispatchers())));
         }
 
         private object GetDispatcher(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, 
+            return this.TryCatchJson2((object)parameters, 
                 this.MinRoleJson(MaxRolePermissions.Admin, 
                     p => NancyUtils.JsonResponse(AdminData.Instance.GetDispatcher(parameters.dispatcherid))));
         }
 
         private object GetDispatcherSettings(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, 
+            return this.TryCatchJson2((object)parameters, 
                 this.MinRoleJson(MaxRolePermissions.Admin, p => NancyUtils.JsonResponse(new { userMax = 6, pass = string.Empty })));
         }
 
         private object ValidateDispatcher(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, 
+            return this.TryCatchJson2((object)parameters, 
                 this.MinRoleJson(MaxRolePermissions.Admin, this.BindModel<ValidateDispatcherModel>((model, o) =>
                 {
                     // The edit ui will send back a fake string if the user didn't change the password.
@@ -76,7 +76,7 @@ namespace ChimeSH.Modules.Admin
 
         private object UpdateDispatcher(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, 
+            return this.TryCatchJson2((object)parameters, 
                 this.MinRoleJson(MaxRolePermissions.Admin, this.BindModel<UpdateDispatcherModel>((model, o) =>
                 {
                     model.Fixup();
@@ -94,7 +94,7 @@ namespace ChimeSH.Modules.Admin
 
         private object CreateDispatcher(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, 
+            return this.TryCatchJson2((object)parameters, 
                 this.MinRoleJson(MaxRolePermissions.Admin, this.BindModel<CreateDispatcherModel>((model, o) =>
                 {
                     model.Fixup();
@@ -105,7 +105,7 @@ namespace ChimeSH.Modules.Admin
 
         private object DeleteDispatcher(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, 
+            return this.TryCatchJson2((object)parameters, 
                 this.MinRoleJson(MaxRolePermissions.Admin, o =>
                 {
                     AdminData.Instance.ArchiveDispatcher(parameters.dispatcherid);

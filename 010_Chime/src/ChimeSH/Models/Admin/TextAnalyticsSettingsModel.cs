@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Chime.Settings;
-using DataLayer.Queries;
 using DataLayer.TextAnalytics;
 
 namespace ChimeSH.Model.Admin

@@ -27,7 +27,7 @@ namespace ChimeSH.Modules.Admin
 
         private object TestEmail(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.Admin,
+            return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin,
                 this.BindModel<TestSmtpModel>((model, o) =>
                 {
                     // Validate email present
@@ -65,7 +65,7 @@ namespace ChimeSH.Modules.Admin
 
         private object GetSmtpSettings(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
+            return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
             {
                 return NancyUtils.JsonResponse(new {
                     SmtpSendErrorsToAdmins = ChimeSettings.Smtp.SmtpSendErrorsToAdmins,
@@ -83,7 +83,7 @@ namespace ChimeSH.Modules.Admin
 
         private object SaveSmtpSettings(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.Admin, 
+            return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, 
                 this.BindModel<SaveSmtpSettingsModel>((model, o) =>
                 {
                     model.UpdateChimeSettings();
@@ -95,7 +95,7 @@ namespace ChimeSH.Modules.Admin
 
         private object SaveSmtpRecipients(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.Admin,
+            return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin,
                 this.BindModel<SaveSmtpSettingsModel>((model, o) =>
                 {
                     model.UpdateRecipientSettings();

@@ -22,7 +22,7 @@ namespace ChimeSH.Modules.Admin
 
         private object GetTextAnalyticsSettings(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.Admin, o =>
+            return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, o =>
             {
                 return NancyUtils.JsonResponse(TextAnalyticsSettingsModel.FromSettings());
             }));
@@ -30,7 +30,7 @@ namespace ChimeSH.Modules.Admin
 
         private object SetTextAnalyticsSettings(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.Admin,
+            return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin,
                 this.BindModel<TextAnalyticsSettingsModel>((model, o) =>
                 {
                     model.SaveToSettings();
@@ -40,7 +40,7 @@ namespace ChimeSH.Modules.Admin
 
         private object TestTextAnalyticsSettings(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.Admin,
+            return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin,
                 this.BindModel<TextAnalyticsSettingsModel>((model, o) =>
                 {
                     try

@@ -29,14 +29,14 @@ namespace ChimeSH.Modules.Admin
 
         private object GetTextResourceGrid(dynamic parameters)
         {
-            return this.TryCatchJson(parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
             {
                 return NancyUtils.JsonResponse(AdminData.Instance.GetTextResourceGridInfo());
             }));
         }
         private object GetTextResource(dynamic parameters)
         {
-            return this.TryCatchJson(parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
             {
                 int id = this.Request.GetQueryParam("ID", -1);
                 var result = AdminData.Instance.GetTextResource(id);
@@ -51,7 +51,7 @@ namespace ChimeSH.Modules.Admin
         }
         private object ExportTextResource(dynamic parameters)
         {
-            return this.TryCatchJson(parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
             {
                 int trId = parameters.trId;
                 var item = AdminData.Instance.GetTextResource(trId);
@@ -62,7 +62,7 @@ namespace ChimeSH.Modules.Admin
         }
         private object ImportTextResource(dynamic parameters)
         {
-            return this.TryCatchJson(parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
             {
                 Log.Debug("Uploading a file for logo");
                 var file = Request.Files.FirstOrDefault();
@@ -91,7 +91,7 @@ namespace ChimeSH.Modules.Admin
 
         private object CreateTextResource(dynamic parameters)
         {
-            return this.TryCatchJson(parameters, this.MinRoleJson(MaxRolePermissions.Admin, 
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, 
                 this.BindModel<TextResourceDetails>((model, o) =>
                 {
                     AdminData.Instance.CreateTextResource(model);
@@ -101,7 +101,7 @@ namespace ChimeSH.Modules.Admin
 
         private object UpdateTextResource(dynamic parameters)
         {
-            return this.TryCatchJson(parameters, this.MinRoleJson(MaxRolePermissions.Admin, 
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, 
                 this.BindModel<TextResourceDetails>((model, o) =>
                 {
                     AdminData.Instance.UpdateTextResource(model);
@@ -111,7 +111,7 @@ namespace ChimeSH.Modules.Admin
 
         private object DeleteTextResource(dynamic parameters)
         {
-            return this.TryCatchJson(parameters, this.MinRoleJson(MaxRolePermissions.Admin,
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin,
                 this.BindModel<DeleteByIdModel>((model, o) =>
                 {
                     AdminData.Instance.DeleteTextResource(model.id);

@@ -17,7 +17,7 @@ namespace ChimeSH.Modules.Admin
 
         private object GetThemeSettings(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
+            return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
             {
                 return NancyUtils.JsonResponse(new
                 {
@@ -35,7 +35,7 @@ namespace ChimeSH.Modules.Admin
 
         private object SetThemeSettings(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.Admin,
+            return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin,
                 this.BindModel<ThemeSettings>((model, o) =>
                 {
                     model.Save();
@@ -55,7 +55,7 @@ namespace ChimeSH.Modules.Admin
 
         private object GetAvailableBackgrounds(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
+            return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
             {
                 return NancyUtils.JsonResponse(new
                 {

@@ -45,13 +45,13 @@ namespace ChimeSH.Modules.Admin
 
 		private dynamic GetExperts(dynamic parameters)
 		{
-			return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.Admin, p => NancyUtils.JsonResponse(
+			return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, p => NancyUtils.JsonResponse(
 				AdminData.Instance.GetExperts())));
 		}
 
 		private dynamic CreateExpert(dynamic parameters)
 		{
-			return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.Admin, this.BindModel<CreateExpertModel>((model, p) =>
+			return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, this.BindModel<CreateExpertModel>((model, p) =>
 			{
 				model.FixUp();
 				string username = NancyUtils.GetUsername(Context);
@@ -68,7 +68,7 @@ namespace ChimeSH.Modules.Admin
 
 		private dynamic UpdateExpert(dynamic parameters)
 		{
-			return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.Admin, this.BindModel<CreateExpertModel>((model, p) =>
+			return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, this.BindModel<CreateExpertModel>((model, p) =>
 			{
 				model.FixUp();
 				string username = NancyUtils.GetUsername(Context);
@@ -86,7 +86,7 @@ namespace ChimeSH.Modules.Admin
 
 		private dynamic GetUser(dynamic parameters)
 		{
-			return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
+			return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, p =>
 			{
 				var expertId = GetExpertIdFromParameter(parameters.id);
 				var expert = AdminData.Instance.GetExpert(expertId);
@@ -96,7 +96,7 @@ namespace ChimeSH.Modules.Admin
 
 		private dynamic DeleteExpert(dynamic parameters)
 		{
-			return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.Admin, _ =>
+			return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, _ =>
 			{
 				var expertId = GetExpertIdFromParameter(parameters.id);
 				AdminData.Instance.ArchiveExpert(expertId);
@@ -111,7 +111,7 @@ namespace ChimeSH.Modules.Admin
 
 		private dynamic CreateExpertADGroup(dynamic parameters)
 		{
-			return this.TryCatchJson(parameters, this.MinRoleJson(MaxRolePermissions.Admin, this.BindModel<CreateExpertGroupModel>((model, p) =>
+			return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, this.BindModel<CreateExpertGroupModel>((model, p) =>
 			{
 				model.FixUp();
 

@@ -82,7 +82,7 @@ namespace ChimeSH.Modules.Queues
 
                     Log.Info($"Setting settings for queue {model.qName}({model.qID}):\r\n{model}");
                     var changes = QueueData.Instance.SetBasicSettingsForQueue(model.qID, settings);
-                    if (changes.HasFlag(ComponentRequiresRestart.QueueEngine))
+                    if (changes.HasFlag(ComponentRequiresRestart.Queue))
                     {
                         Log.Info($"Settings update requires bouncing queue {model.qName} ({model.qID})");
                         // queue needs to be bounced, RestartAlertManager gets set as a side effect...

@@ -24,7 +24,7 @@ namespace ChimeSH.Modules.Admin
 
         private dynamic GetApiKeys(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.ApiKeys, o =>
+            return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.ApiKeys, o =>
             {
                 return NancyUtils.JsonResponse(ApiKeyStore.GetKeys());
             }));
@@ -32,7 +32,7 @@ namespace ChimeSH.Modules.Admin
 
         private dynamic CreateKey(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.ApiKeys, o =>
+            return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.ApiKeys, o =>
             {
                 var agentId = GetExpertIdFromParameter(o.agentId);
                 var expert = AdminData.Instance.GetExpert(agentId);
@@ -50,7 +50,7 @@ namespace ChimeSH.Modules.Admin
 
         private dynamic DeleteApiKey(dynamic parameters)
         {
-            return this.TryCatchJson2(parameters, this.MinRoleJson(MaxRolePermissions.ApiKeys, o =>
+            return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.ApiKeys, o =>
             {
                 ApiKeyStore.RemoveKey((Guid)o.key);
 

@@ -23,8 +23,8 @@ namespace ChimeSH.Modules
 
         public UserModule() : base("/User")
         {
-            Get["/"] = a => { return this.TryCatchJson2(a, p => GetUser(p)); };
-            Get["/Role/{queue:int}"] = a => this.TryCatchJson2(a, p => NancyUtils.JsonResponse(ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), p.queue) ) );
+            Get["/"] = a => { return this.TryCatchJson2((object)a, p => GetUser(p)); };
+            Get["/Role/{queue:int}"] = a => this.TryCatchJson2((object)a, p => NancyUtils.JsonResponse(ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), p.queue) ) );
             Post["/me/presence"] = SetPresence;
         }
 

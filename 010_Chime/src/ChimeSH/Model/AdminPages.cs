@@ -1,0 +1,8 @@
+namespace ChimeSH.Model.Admin
+{
+    /// <summary>The admin pages a model belongs to.</summary>
+    public enum AdminPages
+    {
+        Status
+    }
+}
