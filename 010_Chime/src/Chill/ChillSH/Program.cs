@@ -16,7 +16,7 @@ namespace ChimeSH
             Console.SetError(System.IO.TextWriter.Synchronized(new Log4NetTextWriter()));
 
             // Running as a service
-            if (!Environment.UserInteractive)
+            if (!Environment.UserInteractive && Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 // More than one user Service may run within the same process. To add
                 // more services to this process, separate them with ",".
