@@ -17,7 +17,7 @@ namespace Chime.Tests.Settings
             try
             {
                 XmlConfigurationManager.Initialize(file);
-                Assert.Equal("http://127.0.0.1:8080/", ChimeSettings.WebServer.BaseHttpUrl);
+                Assert.Equal("http://127.0.0.1:8080/Chime/", ChimeSettings.WebServer.BaseHttpUrl);
                 var connection = new SqlConnectionStringBuilder(ChimeSettings.DB.GetConnectionString().ToString());
                 Assert.Equal("127.0.0.1,14330", connection.DataSource);
                 Assert.NotEqual(new SqlConnectionStringBuilder(ChimeSettings.DB.ConnectionString).Password, connection.Password);
