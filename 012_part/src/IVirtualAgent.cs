@@ -89,7 +89,8 @@ public enum VirtualAgentType
     PreConversation = 0, // This Virtual Agent will deal with a seeker before they are connected to queue.
     Conversational = 1, // Mode is used for Intelligent Queus on Chime that are up and transfer the session to an expert...
     PostConversation = 2, // Mode is used to deal with session after initial disconnect..
-    AgentConnected = 3
+    AgentConnected = 3,
+    AudioEntry, Experience, Queue, Secondary, Sequence, TextAndHearFeedback, TextAndSeeFeedback, TextEntry, VirtualSeekerFacing, WhisperAgent
 }
 
 public enum PreviousSessionState
@@ -149,5 +150,6 @@ public enum TextResourceTypes
     AlertFooter,
     RoutingTagMenuGreeting,
     RoutingTagMenuOption0,
-    RoutingTagMenuInvalidResponse
+    RoutingTagMenuInvalidResponse,
+    AddedToTeams, AgentConnectedText, AgentDisconnectedText, AgentEndChatText, AgentHelpText, AgentTemplateMessage, BotChoiceString, BotDeflected, BotName, ChatBotMessage, DroppedMessage, EndQueueChat, ExpertsAvailable_StillWaiting, FileTransfer, GraduateQueueJavascriptFunction, HelpText, InterviewResponseResourceType, MemberMentionedBotInTeam, MessageSenderText, NextSessionAgentCrd, NextSessionCrd, NextSessionGoneCrd, NextSessionInqCrd, NoExpert_StillWaiting, None, PostChatFeedbackAcknowledgement, PostchatAckResourceType, PostctsurveyAutoDeflectResourceType, PostctsurveyDeflectResourceType, PostctsurveyResourceType, QueueSystemOffline, RepeatResourceType, RoutingTagHeaderMentionRequest, RoutingTagPromptTeamsMCS, SeekerHangUp, SeekerTemplateMessage, SessionDonePostChat, SubmitButtonText, Success, SysTextVariableReplace, TransferChat, TransferResourceType, WEBCHAT_OFFLINE, WebInviteToChatText, XferAccepted, XferDeclined, XferFailed
 }

@@ -445,7 +445,7 @@ namespace QueueBot.VirtualAgents
                 Time = expADRecord.Timestamp.Value,
                 ExpertName = expADRecord.ExpertName,
                 Accepted = expADRecord.Accepted,
-                DeclineReason = expADRecord.DeclineReason
+                DeclineReason = (RoutingRecord.ExpertResponse)expADRecord.DeclineReason
             }).ToList();
         }
 

@@ -14,6 +14,7 @@ namespace QueueBot.Teams
 		SurveyPostBack,
 		BotCheckRequest,
 		TeamsChannelPromptResponseReceived,
-		BotMentionedRequest
+		BotMentionedRequest,
+		ForceEnd, InitiatingChatWithBotInChannel, MovedToAgent
 	}
 }

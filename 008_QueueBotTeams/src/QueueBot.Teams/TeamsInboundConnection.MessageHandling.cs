@@ -308,7 +308,7 @@ namespace QueueBot.Teams
             var listener = this.Queue.QueueListener as TeamsQueueListener;
             if (listener != null)
             {
-                listener.ReleaseAlias(agentSession.AgentId, this.Session.SessionID);
+                listener.ReleaseAlias(this.Session.SessionID, agentSession.AgentId);
             }
 
             // OnLeft must be the last thing called in the function to ensure the agent count is accurate when recorded

@@ -24,7 +24,6 @@ using System.Threading;
 using Chime.IPC;
 using Chime.IPC.Messages;
 using DataLayer.DTOs.Queue;
-using QueueBot.BotFramework.SkypeRooms;
 
 namespace QueueBot.Teams
 {

@@ -1,9 +1,9 @@
 using DataLayer;
-using Html2Markdown;
 using log4net;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using Activity = Microsoft.Bot.Schema.Activity;
 using System.Globalization;
 using System.Linq;
 using System.Net.Mail;

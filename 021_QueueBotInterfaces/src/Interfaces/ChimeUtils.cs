@@ -60,7 +60,7 @@ namespace QueueBot.Interfaces
         /// stopped</param>
         /// <param name="minSeconds">The minimum amount of time the timer must have run in
         /// order that the onStop function is called</param>
-        public SessionTimer(int sessionId, Func<DateTime> startTime, Action<int, TimeSpan> onStop, double minSeconds = 0)
+        public SessionTimer(int sessionId, Func<DateTime> startTime, Action<int, TimeSpan> onStop = null, double minSeconds = 0)
         {
             if (sessionId == 0)
                 throw new ArgumentOutOfRangeException(nameof(sessionId), "SessionID cannot be 0");

@@ -8,7 +8,6 @@ namespace QueueBot.Interfaces
     using DataLayer.DTOs;
     using DataLayer.DTOs.Alert;
     using DataLayer.DTOs.Dashboard;
-    using ExtensionLibrary.Extensions;
     using Microsoft.Bot.Connector;
     using Microsoft.Bot.Schema;
     using Newtonsoft.Json;

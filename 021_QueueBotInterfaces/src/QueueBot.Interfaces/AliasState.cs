@@ -6,6 +6,7 @@ namespace QueueBot.Interfaces
         SignedIn = 1,
         SignedOut = 2,
         Reconnecting = 3,
-        Connecting = 4
+        Connecting = 4,
+        Offline = SignedOut, Error = 5, Up = SignedIn
     }
 }

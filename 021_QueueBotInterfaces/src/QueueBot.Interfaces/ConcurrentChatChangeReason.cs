@@ -6,6 +6,7 @@ namespace QueueBot.Interfaces
         ExpertDeclined = 2,
         ChatEnded = 3,
         ExpertJoined = 4,
-        ExpertLeft = 5
+        ExpertLeft = 5,
+        ChatJoined = ExpertJoined, ChatDisconnected = ExpertLeft, Answered = ExpertJoined, Reject = ExpertDeclined, End = ChatEnded, Requeue = ExpertPrompted, TimeoutTransfer = ExpertLeft, TERMINATED = ChatEnded
     }
 }

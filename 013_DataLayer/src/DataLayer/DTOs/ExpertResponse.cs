@@ -16,6 +16,7 @@ namespace DataLayer.DTOs
         Killed = 7,
         Completed = 8,
         DeclinedInvite = 9,
-        IgnoredInvite = 10
+        IgnoredInvite = 10,
+        Accepted = Accept, Connect = Picked, WebInviteAccepted = Invited, WebInviteDeclined = DeclinedInvite, WebInviteTimeout = IgnoredInvite
     }
 }

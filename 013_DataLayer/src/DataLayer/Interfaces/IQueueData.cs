@@ -18,7 +18,8 @@ namespace DataLayer
         SignalR = 8,
         EnabledLync = Enabled + Lync,
         EnabledOffice365 = Enabled + Office365,
-        EnabledSignalR= Enabled + SignalR
+        EnabledSignalR= Enabled + SignalR,
+        AllIds = All, Definitions = All
     }
 
     public interface IQueueData

@@ -298,7 +298,7 @@ namespace QueueBot.Core
             this.Info = new QueueInfo(queueDef, credentials);
 
             this.Routing = new QueueRoutingSettings(queueDef);
-            this.ExtensionManager = new MyExtensionManager(this);
+            this.ExtensionManager = new ExtensionManager(this);
 
             this._queueUri = queueDef.ChannelUri;
 
@@ -448,7 +448,7 @@ namespace QueueBot.Core
                 return false;
             }
 
-            if (!this.Router.ValidateSettings(ref result))
+            if (!this.Router.ValidateSettings(out result))
             {
                 return false;
             }

@@ -15,7 +15,7 @@ using QueueBot.Interfaces;
 
 namespace QueueBot.Core
 {
-    public class ExpertPool : IExpertPool
+    public class ExpertPool : IExpertPool, IEnumerable<IExpert>
     {
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private static readonly Lazy<ExpertPool> Lazy = new Lazy<ExpertPool>(() => new ExpertPool(EngineData.Instance));

@@ -14,7 +14,8 @@ namespace Chime.IPC.Messages
 
         ConnectedChat = 2,
 
-        Invite = 3
+        Invite = 3,
+        TeamsConversation = ConnectedChat, AgentConnection = ConnectedChat
     }
 
     public class AgentChannelStartedMessage : IpcMessage

@@ -77,7 +77,8 @@ namespace Chime.Interviews.Data
     {
         RadioButtons,
         Combobox,
-        Buttons
+        Buttons,
+        Radio = RadioButtons, Combo = Combobox, Dropdown = Combobox
     }
 
 

@@ -53,6 +53,7 @@ namespace Chime.Interviews.Runtime
         /// <summary>
         /// Silently drop the user out of chat
         /// </summary>
-        DropChat = 5
+        DropChat = 5,
+        Nothing = None, Repeat = RepeatCard, Deflect = DeflectChat, RouteToAgent = ConnectToAgent, Drop = DropChat
     }
 }

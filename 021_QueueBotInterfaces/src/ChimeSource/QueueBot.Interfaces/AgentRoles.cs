@@ -11,6 +11,7 @@ namespace QueueBot.Interfaces
         Manager = 1 << 2,
         Admin = 1 << 3,
         NoChats = 1 << 4,
+        NoChat = NoChats,
         Disabled = 1 << 5
     }
 }

@@ -8,6 +8,8 @@ namespace DataLayer.DTOs.Alert
     /// </summary>
     public class QueueLoginCredentials
     {
+        public QueueLoginCredentials() { }
+
         public QueueLoginCredentials(Data.Queue queue) : this(queue.Channel)
         {
             QueueId = queue.QueueID;

@@ -11,5 +11,6 @@ namespace DataLayer.DTOs.Report
         AllAvailableAgentsAtMaxChatsPerDayLimit,
         AgentsAvailable,
         RefreshingAvailability,
+        QueueStart = QueueStartedWaitingForPresence, QueueStop = QueueShutdown, OffHoursLockout = ScheduleOffline, ExpertsUnavailable = NoAgentsAvailable, ExpertsMaxedForDay = AllAvailableAgentsAtMaxChatsPerDayLimit, ExpertAvailable = AgentsAvailable, ExpertAvailabilityUpdate = RefreshingAvailability,
     }
 }

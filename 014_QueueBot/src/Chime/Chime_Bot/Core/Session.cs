@@ -1,3 +1,4 @@
+extern alias MediaTypeMap;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -22,13 +23,12 @@ using DataLayer.DTOs.Queue;
 using DataLayer.Eventing;
 using log4net;
 using Microsoft.Bot.Schema;
-using MimeTypes;
+using MediaTypeMap::MimeTypes;
 using Newtonsoft.Json;
 using QueueBot.Base;
 using QueueBot.Interfaces;
 using QueueBot.SessionStateMachine;
 using QueueBot.Teams;
-using IMessageSink = QueueBot.Interfaces.IMessageSink;
 
 namespace QueueBot.Core
 {
@@ -292,6 +292,14 @@ namespace QueueBot.Core
             Log.Info($"Session {SessionID}: Queue {IMQueue.QueueName} is {(IMQueue.Online ? "online" : "offline")}");
 
             await SendActiveOutages();
+        }
+
+        public async Task Start()
+        {
+            Logger.LogSessionStart();
+            WaitTime = new SessionTimer(SessionID, () => ActualStartedRoutingAt, SessionLoggingData.Instance.LogWaitTime);
+            ConnectedTime = new SessionTimer(SessionID, () => ActualConnectedAt, SessionLoggingData.Instance.LogConnectedTime);
+            await ConnectSeeker(_inboundCall);
         }
 
         public Task KickOffSession()

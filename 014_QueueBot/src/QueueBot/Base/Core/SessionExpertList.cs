@@ -24,7 +24,7 @@ namespace QueueBot.Core
 
         private readonly IExpertPool ExpertPool = QueueBot.Core.ExpertPool.Instance;
 
-        public SessionExpertList(ISession session, Action<ExpertConcurrentSeekerChangedEventArgs> onSeekerCountChanged)
+        public SessionExpertList(ISession session, Action<ExpertConcurrentSeekerChangedEventArgs> onSeekerCountChanged = null)
         {
             _session = session;
             _onSeekerCountChanged = onSeekerCountChanged;

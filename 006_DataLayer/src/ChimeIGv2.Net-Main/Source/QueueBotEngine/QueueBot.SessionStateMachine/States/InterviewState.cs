@@ -386,7 +386,7 @@ namespace QueueBot.SessionStateMachine.States
                     TransferTo = QueueData.Instance.GetQueueName(transferQueueId)
                 };
                 await Session.SendTextResourceToSeeker(TextResourceTypes.TransferResourceType, sysVars);
-                await Session.Disconnect(bySeeker: false);
+                await Session.Disconnect(keepAlive: false);
 
                 // Post state change event
                 var e = Session.CreateStateChange(SessionState.TransferringStateEnum, State);
@@ -556,7 +556,7 @@ namespace QueueBot.SessionStateMachine.States
             StopTimeoutTimer();
 
             var botId = routeToBot.BotId;
-            var bots = AdminData.Instance.GetBots(includeEnabledOnly:true);
+            var bots = AdminData.Instance.GetBots(withPw:true);
             var bot = bots.FirstOrDefault(b => b.BotId == botId);
 
             if (bot == null)
