@@ -32,6 +32,7 @@ using QueueBot.Core;
 using QueueBot.Interfaces;
 using QueueBot.SessionStateMachine;
 using QueueBot.Teams;
+using Activity = Microsoft.Bot.Schema.Activity;
 
 namespace LyncOnlineQueue
 {
