@@ -8,6 +8,8 @@ using Chime.IPC.Commands;
 using Chime.IPC.Messages;
 using Chime.Settings;
 using log4net;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace LyncOnlineQueue
 {
@@ -19,6 +21,7 @@ namespace LyncOnlineQueue
         private readonly BlockingCollection<IpcMessage> _messages = new BlockingCollection<IpcMessage>();
         private readonly Thread _thread;
         private readonly byte[] _readBuffer = new byte[ReadBufferSize];
+        private JsonTextReader _reader;
         private bool _isSending;
         private static readonly object SendLock = new object();
         public bool IsConnected => _pipe.IsConnected;
@@ -39,7 +42,7 @@ namespace LyncOnlineQueue
         public async Task Connect()
         {
             await _pipe.ConnectAsync();
-            _pipe.ReadMode = PipeTransmissionMode.Message;
+            _pipe.ReadMode = PipeTransmissionMode.Byte;
         }
 
         public void Dispose()
@@ -47,7 +50,7 @@ namespace LyncOnlineQueue
             try
             {
                 _messages.CompleteAdding();
-                _thread.Abort();
+                if (!_thread.Join(TimeSpan.FromSeconds(5))) _thread.Abort();
             }
             catch (Exception e)
             {
@@ -96,7 +99,7 @@ namespace LyncOnlineQueue
                         {
                             try
                             {
-                                _pipe.WaitForPipeDrain();
+                                if (Environment.OSVersion.Platform == PlatformID.Win32NT) _pipe.WaitForPipeDrain();
                             }
                             catch (Exception e)
                             {
@@ -124,17 +127,13 @@ namespace LyncOnlineQueue
         {
             try
             {
-                var ms = new System.IO.MemoryStream();
-                do
-                {
-                    var bytesRead = _pipe.Read(_readBuffer, 0, ReadBufferSize);
-                    ms.Write(_readBuffer, 0, bytesRead);
-                } while (!_pipe.IsMessageComplete);
-                return IpcCommand.Parse(Encoding.UTF8.GetString(ms.GetBuffer(), 0, (int)ms.Length));
+                _reader = _reader ?? new JsonTextReader(new System.IO.StreamReader(_pipe, new UTF8Encoding(false))) { SupportMultipleContent = true, DateParseHandling = DateParseHandling.None };
+                return _reader.Read() ? IpcCommand.Parse(JToken.ReadFrom(_reader).ToString(Formatting.None)) : null;
             }
             catch (Exception e)
             {
                 Log.Error("Exception in " + e.TargetSite.Name, e);
+                _reader = null;
                 return null;
             }
             finally

@@ -131,7 +131,7 @@ namespace LyncOnlineQueue
             _client = pipeClient;
             IpcSender.SendMessage = pipeClient.SendMessage;
 
-            var chimeProc = Process.GetProcessesByName("Chime").FirstOrDefault();
+            var chimeProc = ChimeProcess.Find();
             if (chimeProc == null)
             {
                 Log.Fatal("Unable to find Chime.exe process");
