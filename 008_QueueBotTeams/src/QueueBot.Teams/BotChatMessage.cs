@@ -18,7 +18,8 @@ namespace QueueBot.Teams
             Text = activity.Text ?? string.Empty;
             From = new BotChatUser(activity.From);
             TimestampUtc = (activity.Timestamp ?? DateTimeOffset.UtcNow).UtcDateTime;
-            Attachments = (activity.Attachments ?? new List<Attachment>()).ToList();
+            activity.Attachments = activity.Attachments ?? new List<Attachment>();
+            Attachments = activity.Attachments.ToList();
         }
 
         public Activity Activity { get; }
