@@ -124,7 +124,7 @@ namespace ChimeSH.Modules
 
                 var filename = Path.GetFileName(path);
 
-                var response = new StreamResponse(() => file, MimeTypes.GetMimeType(filename));
+                var response = new StreamResponse(() => file, Nancy.MimeTypes.GetMimeType(filename));
 
                 response.Headers.Add("Content-Length", file.Length.ToString());
 

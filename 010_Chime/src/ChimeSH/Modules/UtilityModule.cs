@@ -472,7 +472,7 @@ namespace ChimeSH.Modules
                 FileStream file = new FileStream(filePath, FileMode.Open);
                 string fileName = UploadFileData.Instance.GetFileName(fileID);
 
-                return new StreamResponse(() => file, MimeTypes.GetMimeType(fileName)).AsAttachment(fileName);
+                return new StreamResponse(() => file, Nancy.MimeTypes.GetMimeType(fileName)).AsAttachment(fileName);
 
             });
         }

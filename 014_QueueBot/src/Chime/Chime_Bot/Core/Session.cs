@@ -1,4 +1,3 @@
-extern alias MediaTypeMap;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -23,7 +22,7 @@ using DataLayer.DTOs.Queue;
 using DataLayer.Eventing;
 using log4net;
 using Microsoft.Bot.Schema;
-using MediaTypeMap::MimeTypes;
+using MimeTypes;
 using Newtonsoft.Json;
 using QueueBot.Base;
 using QueueBot.Interfaces;
