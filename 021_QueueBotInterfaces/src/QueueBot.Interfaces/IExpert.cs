@@ -61,7 +61,7 @@ namespace QueueBot.Interfaces
         /// changes expert state
         /// </summary>
         /// <param name="presence"></param>
-        ExpertStatusChangedEventArgs ChangePresence(int queueId, PresenceAvailability presence);
+        ExpertStatusChangedEventArgs ChangePresence(int queueId = -1, PresenceAvailability presenceState = PresenceAvailability.None);
         /// <summary>
         /// updates the expert with the change - queue changes junk
         /// </summary>

@@ -19,7 +19,7 @@ namespace DataLayer
         EnabledLync = Enabled + Lync,
         EnabledOffice365 = Enabled + Office365,
         EnabledSignalR= Enabled + SignalR,
-        AllIds = All, Definitions = All
+        AllIds = All, Definitions = All, enabled = Enabled
     }
 
     public interface IQueueData

@@ -70,10 +70,10 @@ namespace QueueBot.Core
 
         public Dictionary<string, TeamsChannelAccount> TeamAccounts { get; } = new Dictionary<string, TeamsChannelAccount>();
 
-        public ExpertStatusChangedEventArgs ChangePresence(int queueId, PresenceAvailability presence)
+        public ExpertStatusChangedEventArgs ChangePresence(int queueId = -1, PresenceAvailability presenceState = PresenceAvailability.None)
         {
-            PresenceState = presence;
-            return new ExpertStatusChangedEventArgs(queueId, ID, Available, presence);
+            PresenceState = presenceState;
+            return new ExpertStatusChangedEventArgs(queueId, ID, Available, presenceState);
         }
 
         public void Update(IExpert newExpert)
