@@ -32,6 +32,7 @@ using QueueBot.Core;
 using QueueBot.Interfaces;
 using QueueBot.SessionStateMachine;
 using QueueBot.Teams;
+using Activity = Microsoft.Bot.Schema.Activity;
 
 namespace LyncOnlineQueue
 {
@@ -130,7 +131,7 @@ namespace LyncOnlineQueue
             _client = pipeClient;
             IpcSender.SendMessage = pipeClient.SendMessage;
 
-            var chimeProc = Process.GetProcessesByName("Chime").FirstOrDefault();
+            var chimeProc = ChimeProcess.Find();
             if (chimeProc == null)
             {
                 Log.Fatal("Unable to find Chime.exe process");

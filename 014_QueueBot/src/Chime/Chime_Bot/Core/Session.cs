@@ -28,7 +28,6 @@ using QueueBot.Base;
 using QueueBot.Interfaces;
 using QueueBot.SessionStateMachine;
 using QueueBot.Teams;
-using IMessageSink = QueueBot.Interfaces.IMessageSink;
 
 namespace QueueBot.Core
 {
@@ -292,6 +291,14 @@ namespace QueueBot.Core
             Log.Info($"Session {SessionID}: Queue {IMQueue.QueueName} is {(IMQueue.Online ? "online" : "offline")}");
 
             await SendActiveOutages();
+        }
+
+        public async Task Start()
+        {
+            Logger.LogSessionStart();
+            WaitTime = new SessionTimer(SessionID, () => ActualStartedRoutingAt, SessionLoggingData.Instance.LogWaitTime);
+            ConnectedTime = new SessionTimer(SessionID, () => ActualConnectedAt, SessionLoggingData.Instance.LogConnectedTime);
+            await ConnectSeeker(_inboundCall);
         }
 
         public Task KickOffSession()
