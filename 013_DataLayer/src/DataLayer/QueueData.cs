@@ -842,6 +842,10 @@ namespace DataLayer
 					{
 						query = query.Enabled();
 					}
+					if (filter.HasFlag(QueueFilter.Disabled))
+					{
+						query = query.Where(q => !q.IsEnabled);
+					}
 					if (filter.HasFlag(QueueFilter.Lync))
 					{
 						query = query.Lync();

@@ -19,6 +19,7 @@ namespace DataLayer
         EnabledLync = Enabled + Lync,
         EnabledOffice365 = Enabled + Office365,
         EnabledSignalR= Enabled + SignalR,
+        Disabled = 16,
         AllIds = All, Definitions = All, enabled = Enabled
     }
 
