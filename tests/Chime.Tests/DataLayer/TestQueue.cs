@@ -21,9 +21,20 @@ namespace Chime.Tests.DataLayer
         public string AgentUri { get; }
         public int AgentId { get; }
 
-        public TestQueue()
+        /// <param name="withBot">give the queue its own Teams bot (dispatcher) rather than the seeded placeholder</param>
+        public TestQueue(bool withBot = false)
         {
             var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            var dispatcherId = 1;
+            if (withBot)
+            {
+                var botId = Guid.NewGuid().ToString();
+                AdminData.Instance.CreateDispatcher(new CreateDispatcherModel { sip = botId, description = "Bot " + tag, accountType = 1, platformType = PlatformTypes.Teams, server = "", username = "bot" + tag, password = "bot-secret", domain = "", email = "" });
+                using (var db = DataExtensions.GetContext())
+                {
+                    dispatcherId = db.Channels.Single(c => c.URI == botId).ChannelID;
+                }
+            }
             CreatorUri = CreateExpert("manager" + tag, true);
             AgentUri = CreateExpert("agent" + tag, false);
             AgentId = AdminData.Instance.GetExpertID(AgentUri);
@@ -36,7 +47,7 @@ namespace Chime.Tests.DataLayer
                 licenseId = db.Licenses.Single(l => l.Key == key.Key).LicenseID;
             }
 
-            QueueId = QueueData.Instance.CreateQueue(new QueueBasicSettings { name = "Help desk " + tag, description = "IT help", queueMode = 1, language = 1, license = licenseId, dispatcherID = 1 }, CreatorUri);
+            QueueId = QueueData.Instance.CreateQueue(new QueueBasicSettings { name = "Help desk " + tag, description = "IT help", queueMode = 1, language = 1, license = licenseId, dispatcherID = dispatcherId }, CreatorUri);
             QueueData.Instance.AddExpertsToQueue(QueueId, new[]
             {
                 new global::DataLayer.DTOs.QueueExpert { id = AdminData.Instance.GetExpertID(CreatorUri), priority = 1, isManager = true },
