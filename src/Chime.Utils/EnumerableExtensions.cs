@@ -12,5 +12,14 @@ namespace Chime.Utils
         {
             return "[" + string.Join(", ", (items ?? Enumerable.Empty<T>()).Select(i => i?.ToString())) + "]";
         }
+
+        /// <summary>
+        /// The items with the first of each key, in order.
+        /// </summary>
+        public static IEnumerable<T> DistinctBy<T, TKey>(this IEnumerable<T> items, System.Func<T, TKey> key)
+        {
+            var seen = new HashSet<TKey>();
+            return items.Where(i => seen.Add(key(i)));
+        }
     }
 }

@@ -20,6 +20,7 @@ using System.Text;
 
 namespace ChimeSH.Model.Queues
 {
+    using QueueRecord = DataLayer.DTOs.QueueRecord;
 	public static class BotManifestGenerator
 	{
 		private static readonly ILog Log = LogManager.GetLogger( MethodBase.GetCurrentMethod().DeclaringType );

@@ -22,6 +22,7 @@ using DataLayer.DTOs.Alert;
 
 namespace ChimeSH.Modules.Queues
 {
+    using QueueRecord = DataLayer.DTOs.QueueRecord;
     public class AppPackageModule : NancyModule
     {
         private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
@@ -206,7 +207,7 @@ namespace ChimeSH.Modules.Queues
                     string manifestJson = File.ReadAllText(filename);
                     var def = JsonConvert.DeserializeObject<Manifest>(manifestJson);
 
-                    byte[] zip = BotManifestGenerator.CreateBotPackage(queueId, manifestJson, def.Id);
+                    var zip = BotManifestGenerator.CreateBotPackage(queueId, manifestJson, def.Id);
                     return NancyUtils.ZipResponse(zip, def.Name.Short + ".zip");
                 }
                 return this.FailureResponse("No bot package for bot " + packageId, null);

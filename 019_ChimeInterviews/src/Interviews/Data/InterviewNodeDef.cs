@@ -132,7 +132,9 @@ namespace Chime.Interviews.Data
         /// <summary>
         /// A special meta-type that redirects the chat to a URL, used for surveys and such
         /// </summary>
-        OpenUrl
+        OpenUrl,
+
+        GotoNode = GotoDialog, QueueRoute = RouteToQueue, TransferToBot = GotoBot, SubmitUrl = OpenUrl
     }
     
 

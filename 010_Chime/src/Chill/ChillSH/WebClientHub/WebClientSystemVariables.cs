@@ -23,6 +23,18 @@ namespace ChimeSH.WebClientHub
         internal static IDashboardData DashboardData = DataLayer.DashboardData.Instance;
         internal static Func<DateTime> UtcNow = () => DateTime.UtcNow;
 
+        public WebClientSystemVariables(string queueUri, string seekerUri, Dictionary<string, string> seekerData, DataLayer.DTOs.ScheduleRecord schedule)
+        {
+            QueueID = QueueData.GetQueueId(queueUri);
+            QueueName = EngineData.GetQueueNameByUri(queueUri);
+            SeekerUri = seekerUri;
+            Custom = seekerData;
+            Schedule = schedule == null ? null : Enum.GetValues(typeof(DayOfWeek)).Cast<DayOfWeek>().ToDictionary(d => d, d => schedule.ScheduleForDay(d));
+            QueueAvailable = schedule?.ScheduleFor(DateTimeOffset.Now)?.ContainsTime(UtcNow()) ?? true;
+            AvailableExpertsCount = AvailableAgentCountForQueue(QueueID);
+            TeamsClickToChatLink = "https://teams.microsoft.com/l/chat/0/0?users=28:" + queueUri;
+        }
+
         #region Agent requested, not available for AA
 
         public int AvailableExpertsCount { get; }

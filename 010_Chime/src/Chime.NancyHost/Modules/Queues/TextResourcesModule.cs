@@ -33,6 +33,7 @@ using System.Reflection;
 using Newtonsoft.Json;
 using Microsoft.Bot.Schema;
 using Chime.Utils;
+using TextResourceValue = DataLayer.DTOs.Queue.TextResourceValue;
 
 namespace ChimeSH.Modules.Queues
 {

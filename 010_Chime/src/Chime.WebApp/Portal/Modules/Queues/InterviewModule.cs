@@ -24,6 +24,7 @@ using Nancy;
 using Nancy.Security;
 using IInterviewResult = Chime.Interviews.Runtime.IInterviewResult;
 using InterviewNode = Chime.Interviews.Runtime.InterviewNode;
+using Interview = DataLayer.Data.Interview;
 
 namespace ChimeSH.Modules.Queues
 {

@@ -392,7 +392,7 @@ namespace ChimeSH
             SendCommand(queueId, new PickChatCommand { SessionGuid = sessionGuid, ExpertId = userId, OperationID = token, IsDecline = true });
         }
 
-        public PickChatResult PickSession(int queueId, string sessionGuid, int userId, bool webOnly)
+        public PickChatResult PickSession(int queueId, string sessionGuid, int userId, bool pickSession = true)
         {
             var token = Guid.NewGuid();
             if (!PipeQueues.TryGetValue(queueId, out _))
@@ -401,7 +401,7 @@ namespace ChimeSH
                 return new PickChatResult { ExpertId = userId, SessionGuid = sessionGuid, OperationID = token, Result = PickChatResultCode.NotConnected };
             }
 
-            SendCommand(queueId, new PickChatCommand { SessionGuid = sessionGuid, ExpertId = userId, OperationID = token, IsWeb = webOnly });
+            SendCommand(queueId, new PickChatCommand { SessionGuid = sessionGuid, ExpertId = userId, OperationID = token, IsWeb = pickSession });
             _pickChatBuffer.AddItem(token);
             if (_pickChatBuffer.WaitForResult(token, ChimeSettings.Engine.PickChatTimeoutSeconds, out var pickChatResult))
             {
