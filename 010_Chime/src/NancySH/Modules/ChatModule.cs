@@ -31,6 +31,7 @@ using Newtonsoft.Json;
 using Queue = DataLayer.Data.Queue;
 using Chime.Utils;
 using QueueBot.Base;
+using QueueBot.Teams;
 using System.Net.Mail;
 using ChimeSH.WebClientHub;
 using HttpStatusCode = Nancy.HttpStatusCode;

@@ -65,7 +65,7 @@ namespace DataLayer
             return adaptiveCard.ToJson();
         }
 
-        public static string RenderDisplayText(TextResourceValue resource)
+        public static string RenderDisplayText(this TextResourceValue resource)
         {
             var d = resource.Text;
             var codeBlock = FindCodeBlock(d);

@@ -7,6 +7,7 @@ namespace DataLayer.DTOs
     {
         None = 0,
         QueueLandingPage = 1,
-        GuestLandingPage = 2
+        GuestLandingPage = 2,
+        SeekerLandingPage = QueueLandingPage, ExpertGuestDashboard = GuestLandingPage
     }
 }

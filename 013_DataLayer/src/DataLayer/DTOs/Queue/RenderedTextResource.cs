@@ -20,7 +20,7 @@ namespace DataLayer.DTOs.Queue
         public string Text { get; }
         public Attachment[] Attachments { get; }
 
-        public RenderedTextResource(TextResourceValue resource, int sessionID)
+        public RenderedTextResource(TextResourceValue resource, int sessionID = -1)
         {
             switch (resource.ContentType)
             {

@@ -1,0 +1,7 @@
+namespace ChimeSH.Model.Admin
+{
+    public class LongPollIntervalModel
+    {
+        public int longPollInterval { get; set; }
+    }
+}
