@@ -336,7 +336,7 @@ namespace ChimeSH.Model.Admin
         {
             try
             { 
-                return UserPrincipal.Current.GetAuthorizationGroups().Any(principle =>  principle.Sid.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid));
+                return UserPrincipal.Current.GetAuthorizationGroups().Any(IsAdministratorsGroup); // a method group: a lambda would make every lambda of this class need AccountManagement
             }
             catch (InvalidCastException)
             {
@@ -348,6 +348,8 @@ namespace ChimeSH.Model.Admin
                 return false;
             }
         }
+
+        private static bool IsAdministratorsGroup(Principal principle) => principle.Sid.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid);
 
         private static bool IsServiceAccountEnabled()
         {
