@@ -336,7 +336,9 @@ namespace ChimeSH.Model.Admin
         {
             try
             { 
-                return UserPrincipal.Current.GetAuthorizationGroups().Any(IsAdministratorsGroup); // a method group: a lambda would make every lambda of this class need AccountManagement
+                foreach (var principle in UserPrincipal.Current.GetAuthorizationGroups()) // no delegate: one would make every lambda of this class need AccountManagement, which Mono lacks
+                    if (principle.Sid.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid)) return true;
+                return false;
             }
             catch (InvalidCastException)
             {
@@ -348,8 +350,6 @@ namespace ChimeSH.Model.Admin
                 return false;
             }
         }
-
-        private static bool IsAdministratorsGroup(Principal principle) => principle.Sid.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid);
 
         private static bool IsServiceAccountEnabled()
         {
