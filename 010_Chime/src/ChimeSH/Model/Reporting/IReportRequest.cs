@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace ChimeSH.Model.Reporting
+{
+    public interface IReportRequest
+    {
+        Task Task { get; }
+    }
+}
