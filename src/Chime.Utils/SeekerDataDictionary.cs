@@ -97,6 +97,26 @@ namespace Chime.Utils
         }
 
         /// <summary>
+        /// A copy of this data with the other data's values added for keys this data has no value for.
+        /// </summary>
+        public SeekerDataDictionary MergeWith(IReadOnlyDictionary<string, string> other)
+        {
+            var merged = new SeekerDataDictionary(this);
+            if (other != null)
+            {
+                foreach (var kv in other)
+                {
+                    if (string.IsNullOrEmpty(merged.Get(kv.Key)))
+                    {
+                        merged[kv.Key] = kv.Value;
+                    }
+                }
+            }
+
+            return merged;
+        }
+
+        /// <summary>
         /// A copy as a plain dictionary.
         /// </summary>
         public Dictionary<string, string> ToDictionary()
