@@ -32,7 +32,7 @@ namespace Chime.Reports.Bot
 
         public ReportCategory Category
         {
-            get { return ReportCategory.Bots; }
+            get { return ReportCategory.Bot; }
         }
 
 		public ChartBase Queue(ReportParams p)

@@ -31,7 +31,7 @@ namespace Chime.Reports.Basic
 
         public ReportCategory Category
         {
-            get { return ReportCategory.CustomerContact; }
+            get { return ReportCategory.Basic; }
         }
 
         public ChartBase Queue(ReportParams p)

@@ -30,7 +30,7 @@ namespace Chime.Reports.Basic
 
       public ReportCategory Category
       {
-         get { return ReportCategory.CustomerContact; }
+         get { return ReportCategory.Basic; }
       }
 
       public ChartBase Global(ReportParams p)

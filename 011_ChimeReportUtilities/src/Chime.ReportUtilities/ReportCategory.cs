@@ -9,16 +9,6 @@ namespace Chime.ReportUtilities
         Alert,
         Global,
         Sentiment,
-        Bot,
-
-        // other names the reports use for the same categories
-        BasicReport = Basic,
-        CustomerContact = Basic,
-        Activity = Agent,
-        Dashboard = Performance,
-        ChatAnalytics = Analytics,
-        Qualitative = Analytics,
-        TextAnalytics = Sentiment,
-        Bots = Bot
+        Bot
     }
 }

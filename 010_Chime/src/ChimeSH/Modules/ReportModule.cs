@@ -45,7 +45,7 @@ namespace ChimeSH.Modules
 
             Get["/Report/GetQueuePerformanceReports"] = _ => NancyUtils.JsonResponse(GetReportsByCategory(ReportCategory.Performance));
 
-            Get["/Report/GetQueueTextAnalyticsReports"] = _ => NancyUtils.JsonResponse(GetReportsByCategory(ReportCategory.TextAnalytics));
+            Get["/Report/GetQueueTextAnalyticsReports"] = _ => NancyUtils.JsonResponse(GetReportsByCategory(ReportCategory.Sentiment));
 
             Get["/Report/GetQueueBotReports"] = _ => NancyUtils.JsonResponse(GetReportsByCategory(ReportCategory.Bot));
             

@@ -21,7 +21,7 @@ namespace Chime.Reports.Performance
 
         public ReportCategory Category
         {
-            get { return ReportCategory.Dashboard; }
+            get { return ReportCategory.Performance; }
         }
 
         public ChartBase Global(ReportParams p)

@@ -33,7 +33,7 @@ namespace Chime.Reports.Analytics
 
         public ReportCategory Category
         {
-            get { return ReportCategory.ChatAnalytics; }
+            get { return ReportCategory.Analytics; }
         }
 
         public ChartBase Global(ReportParams p)

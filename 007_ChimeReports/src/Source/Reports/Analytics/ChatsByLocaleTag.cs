@@ -28,7 +28,7 @@ namespace Chime.Reports.Analytics
 
         public ReportCategory Category
         {
-            get { return ReportCategory.Qualitative; }
+            get { return ReportCategory.Analytics; }
         }
 
         public ChartBase Global(ReportParams p)
