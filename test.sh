@@ -11,12 +11,10 @@ runuser -u postgres -- dropdb --if-exists chime_test
 start_sqlserver 14331 chime_test
 dotnet build Chime.sln -v q -clp:NoSummary
 # The configuration wizard's test opens its Windows Forms dialog: give it a display
-if [ -z "${DISPLAY:-}" ]; then
-    [ -e /tmp/.X11-unix/X99 ] || { Xvfb :99 -screen 0 1024x768x24 >/dev/null 2>&1 & sleep 1; }
-    export DISPLAY=:99
-fi
+display=()
+[ -n "${DISPLAY:-}" ] || display=(xvfb-run -a -s "-screen 0 1024x768x24")
 set +e
-dotnet test tests/Chime.Tests/Chime.Tests.csproj --no-build 2>&1 | tee /tmp/chime-test.log
+"${display[@]}" dotnet test tests/Chime.Tests/Chime.Tests.csproj --no-build 2>&1 | tee /tmp/chime-test.log
 status=${PIPESTATUS[0]}
 set -e
 # The plain closing line: N passed, N failed
