@@ -144,6 +144,7 @@ namespace ChimeHealthMonitor
                     }
                     else
                     {
+                        SetLastError(healthMonitorString);
                         Log.Debug("Duplicate error, not sending alert email");
                     }
                 }
@@ -171,6 +172,7 @@ namespace ChimeHealthMonitor
             }
             else
             {
+                SetLastError(ex.Message);
                 Log.Debug("Duplicate error, not sending alert email");
             }
         }

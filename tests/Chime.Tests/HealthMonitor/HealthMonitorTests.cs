@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Threading;
+using Chime.Settings;
+using Chime.Tests.DataLayer;
+using DataLayer;
+using Microsoft.Owin.Hosting;
+using QueueBot.Base;
+using Xunit;
+
+namespace Chime.Tests.HealthMonitor
+{
+    [Collection("Settings")]
+    public class HealthMonitorTests
+    {
+        /// <summary>
+        /// The health monitor asks Chime's health API; an enabled queue whose host is not running is a problem, mailed
+        /// when it is seen again, and not again while the same problem repeats.
+        /// </summary>
+        [Fact]
+        public void AProblemChimeReportsIsMailedOnce()
+        {
+            var test = new TestQueue();
+            QueueData.Instance.SetEnabled(test.QueueId, true);
+            var sink = new SmtpSink();
+            ChimeSettings.Smtp.SmtpServer = "127.0.0.1";
+            ChimeSettings.Smtp.SmtpPort = sink.Port;
+            ChimeSettings.Smtp.SmtpSenderAddress = "chime@chime.test";
+            ChimeSettings.Smtp.SmtpAdditionalRecipients = new List<string> { "ops@chime.test" };
+            var monitor = Assembly.Load("ChimeHealthMonitor").GetType("ChimeHealthMonitor.ChimeHealthMonitor");
+            var url = "http://127.0.0.1:18081/";
+            var options = new StartOptions();
+            options.Urls.Add(url + "Chime/");
+            try
+            {
+                using (WebApp.Start<ChimeSH.Startup.Startup>(options))
+                {
+                    monitor.GetField("_chimeUrl", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Uri(url));
+                    monitor.GetField("_httpClient", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new HttpClient { BaseAddress = new Uri(url) });
+                    var healthCheck = monitor.GetMethod("HealthCheck", BindingFlags.NonPublic | BindingFlags.Static);
+                    for (var check = 0; check < 3; check++)
+                    {
+                        healthCheck.Invoke(null, new object[] { null });
+                    }
+                    SmtpErrorNotifier.WaitForCompletion();
+                }
+
+                for (var i = 0; i < 50 && sink.Messages.IsEmpty; i++)
+                {
+                    Thread.Sleep(100);
+                }
+                var mail = Assert.Single(sink.Messages);
+                Assert.Contains("Chime Health Monitor: Problem Detected", mail);
+                Assert.Contains("ops@chime.test", mail);
+            }
+            finally
+            {
+                QueueData.Instance.SetEnabled(test.QueueId, false);
+                DatabaseFixture.PointAtTestDatabase();
+            }
+        }
+    }
+}
