@@ -4,24 +4,21 @@ using System.IO.Pipes;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Chime.IPC;
 using Chime.IPC.Commands;
 using Chime.IPC.Messages;
 using Chime.Settings;
 using log4net;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace LyncOnlineQueue
 {
     public class ClientPipeQueue: IDisposable
     {
-        private const int ReadBufferSize = 10 * 1024;
         private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private readonly NamedPipeClientStream _pipe;
         private readonly BlockingCollection<IpcMessage> _messages = new BlockingCollection<IpcMessage>();
         private readonly Thread _thread;
-        private readonly byte[] _readBuffer = new byte[ReadBufferSize];
-        private JsonTextReader _reader;
+        private readonly IpcPipeReader _reader;
         private bool _isSending;
         private static readonly object SendLock = new object();
         public bool IsConnected => _pipe.IsConnected;
@@ -35,6 +32,7 @@ namespace LyncOnlineQueue
         public ClientPipeQueue(string pipeName)
         {
             _pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+            _reader = new IpcPipeReader(_pipe);
             _thread = new Thread(SendMessages) { Name = "IPC Sender Thread" };
             _thread.Start();
         }
@@ -127,18 +125,12 @@ namespace LyncOnlineQueue
         {
             try
             {
-                _reader = _reader ?? new JsonTextReader(new System.IO.StreamReader(_pipe, new UTF8Encoding(false))) { SupportMultipleContent = true, DateParseHandling = DateParseHandling.None };
-                return _reader.Read() ? IpcCommand.Parse(JToken.ReadFrom(_reader).ToString(Formatting.None)) : null;
+                return _reader.Read(IpcCommand.Parse);
             }
             catch (Exception e)
             {
                 Log.Error("Exception in " + e.TargetSite.Name, e);
-                _reader = null;
                 return null;
-            }
-            finally
-            {
-                Array.Clear(_readBuffer, 0, _readBuffer.Length);
             }
         }
     }

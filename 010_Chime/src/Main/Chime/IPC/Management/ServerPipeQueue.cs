@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Concurrent;
-using System.IO;
 using System.IO.Pipes;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Chime.IPC;
@@ -11,8 +9,6 @@ using Chime.IPC.Commands;
 using Chime.IPC.Messages;
 using Chime.Settings;
 using log4net;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace ChimeSH
 {
@@ -26,14 +22,14 @@ namespace ChimeSH
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private readonly NamedPipeServerStream _pipe;
         private readonly BlockingCollection<IpcCommand> _commands = new BlockingCollection<IpcCommand>();
-        private JsonTextReader _reader;
+        private readonly IpcPipeReader _reader;
 
         public ServerPipeQueue(string pipeName, int queueId)
         {
             QueueId = queueId;
             var mode = Environment.OSVersion.Platform == PlatformID.Win32NT ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte;
             _pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, mode, PipeOptions.Asynchronous);
-            _reader = NewReader();
+            _reader = new IpcPipeReader(_pipe);
             new Thread(SendCommands) { Name = "IPC Sender Thread " + queueId, IsBackground = true }.Start();
         }
 
@@ -50,22 +46,14 @@ namespace ChimeSH
         {
             try
             {
-                return _reader.Read() ? IpcMessage.Parse(JToken.ReadFrom(_reader).ToString(Formatting.None)) : null;
+                return _reader.Read(IpcMessage.Parse);
             }
             catch (Exception e)
             {
                 Log.Error($"Exception reading from the pipe of queue {QueueId}: {e.Message}", e);
-                _reader = NewReader();
                 return null;
             }
         }
-
-        private JsonTextReader NewReader() => new JsonTextReader(new StreamReader(_pipe, new UTF8Encoding(false)))
-        {
-            SupportMultipleContent = true,
-            DateParseHandling = DateParseHandling.None,
-            FloatParseHandling = FloatParseHandling.Decimal
-        };
 
         private void SendCommands()
         {
