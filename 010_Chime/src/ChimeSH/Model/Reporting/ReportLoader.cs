@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Chime.ReportUtilities;
+using Chime.Utils;
 using log4net;
 
 namespace ChimeSH.Model.Reporting
@@ -15,7 +16,7 @@ namespace ChimeSH.Model.Reporting
         public IDictionary<string, IReport> LoadReports()
         {
             var reports = new Dictionary<string, IReport>(StringComparer.OrdinalIgnoreCase);
-            foreach (var type in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(GetTypes))
+            foreach (var type in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a => a.GetLoadableTypes()))
             {
                 if (!type.IsClass || type.IsAbstract || type.ContainsGenericParameters || !typeof(IReport).IsAssignableFrom(type)
                     || type.GetConstructor(Type.EmptyTypes) == null)
@@ -38,18 +39,6 @@ namespace ChimeSH.Model.Reporting
             }
             Log.Info("Loaded " + reports.Count + " reports");
             return reports;
-        }
-
-        private static IEnumerable<Type> GetTypes(Assembly assembly)
-        {
-            try
-            {
-                return assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException e)
-            {
-                return e.Types.Where(t => t != null);
-            }
         }
     }
 }
