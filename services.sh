@@ -1,7 +1,10 @@
 # Shared by test.sh and start.sh: installs missing system packages and starts the local services
-# (PostgreSQL, and stubs/SqlServer, the SQL Server stand-in that keeps Chime's data in it).
+# (PostgreSQL, and stubs/SqlServer, the SQL Server stand-in that keeps Chime's data in it; stubs/MicrosoftCloud,
+# the stand-in for Microsoft's cloud, over HTTPS with a certificate for 127.0.0.1 that this machine trusts).
 SQLSERVER_PORT=${SQLSERVER_PORT:-14330}
 SQLSERVER_DB=${SQLSERVER_DB:-chime}
+CLOUD_PORT=${CLOUD_PORT:-44300}
+CERT_DIR=${CERT_DIR:-$HOME/.local/share/chime-certificate}
 
 install_missing() {
     local missing=()
@@ -34,6 +37,38 @@ start_sqlserver() {
     fi
 }
 
+# A self-signed certificate for 127.0.0.1, trusted by the machine and by Mono (update-ca-certificates runs
+# Mono's cert-sync), and given to Mono's HttpListener for each HTTPS port in $@.
+make_certificate() {
+    if [ ! -f "$CERT_DIR/cert.pem" ]; then
+        mkdir -p "$CERT_DIR"
+        openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 -keyout "$CERT_DIR/key.pem" \
+            -out "$CERT_DIR/cert.pem" -addext "subjectAltName=IP:127.0.0.1,DNS:127.0.0.1,DNS:localhost" 2>/dev/null
+        cp "$CERT_DIR/cert.pem" /usr/local/share/ca-certificates/chime-local.crt
+        update-ca-certificates >/dev/null 2>&1
+    fi
+    mkdir -p "$HOME/.config/.mono/httplistener"
+    for port in "$@"; do
+        openssl x509 -in "$CERT_DIR/cert.pem" -outform DER -out "$HOME/.config/.mono/httplistener/$port.cer"
+        openssl rsa -in "$CERT_DIR/key.pem" -outform PVK -pvk-none -out "$HOME/.config/.mono/httplistener/$port.pvk" 2>/dev/null
+    done
+}
+
+# (Re)starts the Microsoft cloud stand-in of this checkout on $CLOUD_PORT.
+start_cloud() {
+    dotnet build stubs/MicrosoftCloud -c Release -v q -clp:NoSummary
+    pkill -f "MicrosoftCloud.dll --port $CLOUD_PORT" || true
+    nohup dotnet stubs/MicrosoftCloud/bin/Release/net10.0/MicrosoftCloud.dll --port "$CLOUD_PORT" \
+        --cert "$CERT_DIR/cert.pem" --key "$CERT_DIR/key.pem" --data stubs/MicrosoftCloud/directory.json \
+        > "/tmp/chime-cloud-$CLOUD_PORT.log" 2>&1 &
+    for _ in $(seq 1 120); do
+        (exec 3<>/dev/tcp/127.0.0.1/"$CLOUD_PORT") 2>/dev/null && return 0
+        sleep 0.5
+    done
+    echo "Microsoft cloud stand-in did not start, see /tmp/chime-cloud-$CLOUD_PORT.log" >&2
+    return 1
+}
+
 start_services() {
     local cluster
     cluster=$(pg_lsclusters -h | awk 'NR==1{print $1" "$2}')
@@ -42,4 +77,6 @@ start_services() {
         || runuser -u postgres -- psql -qc "CREATE ROLE chime LOGIN CREATEDB PASSWORD 'chime'"
     dotnet build stubs/SqlServer -c Release -v q -clp:NoSummary
     start_sqlserver "$SQLSERVER_PORT" "$SQLSERVER_DB"
+    make_certificate 8443 18443
+    start_cloud
 }
