@@ -1,4 +1,5 @@
-// Stand-in for Microsoft's cloud: its data, read from directory.json (the tenant, app registrations, users; other
+// Stand-in for Microsoft's cloud: its data, read from directory.json (the tenant, app registrations: Chime's Azure AD
+// app and the bots, users; other
 // parts read their own sections with Section<T>).
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -57,6 +58,9 @@ namespace MicrosoftCloud
         public string ClientId { get; set; }
 
         public string Secret { get; set; }
+
+        /// <summary>A bot's messaging endpoint (Chime's /bot/api/messages), where its channels post activities.</summary>
+        public string MessagingEndpoint { get; set; }
     }
 
     public class User
