@@ -27,7 +27,7 @@ namespace Chime.IPC
         {
             try
             {
-                _reader = _reader ?? new JsonTextReader(new StreamReader(_pipe, new UTF8Encoding(false)))
+                _reader = _reader ?? new JsonTextReader(new CharByCharReader(new StreamReader(_pipe, new UTF8Encoding(false))))
                 {
                     SupportMultipleContent = true,
                     DateParseHandling = DateParseHandling.None,
