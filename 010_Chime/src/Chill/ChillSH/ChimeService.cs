@@ -299,8 +299,7 @@ namespace ChimeSH
             {
                 // Kill any running instances - when the WinSvc is starting, any previous instances
                 // are killed. Same should apply if windows service is restartet.
-                var healthMonitorProc = Path.GetFileNameWithoutExtension(ChimeHealthMonitor);
-                var processToKill = Process.GetProcesses().Where(p => healthMonitorProc == p.ProcessName);
+                var processToKill = ChimeProcess.Find(ChimeHealthMonitor);
                 foreach (var processIterator in processToKill)
                 {
                     if (!processIterator.HasExited)
