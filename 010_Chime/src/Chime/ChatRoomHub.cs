@@ -113,7 +113,7 @@ namespace ChimeSH.QueueChatRooms
             // Notice this has to be before we add them to the chat room list
             // Because if we add them first, then they will be included in the count, which they shouldn't be as they aren't "joining"
             var expert = ExpertPool.Instance.GetByLoginName(expertName);
-            if (expert != null)
+            if (expert != null && connectionMap[queueId].All(qe => qe.LoginName != expertName))
             {
                 var expertDN = expert.ExpertDN;
                 var expertId = expert.ID;
@@ -254,7 +254,7 @@ namespace ChimeSH.QueueChatRooms
                 }
             
                 var baseUrl = Chime.Settings.ChimeSettings.WebServer.GetFQDN();
-                var chatLocation = $"{Context.Request.Url.Scheme}://{baseUrl}/chime/home/{(managerRoom ? "managerroom": "ChatRoom")}/{queueId}";
+                var chatLocation = $"{Context.Request.Url.Scheme}://{baseUrl}/Chime/home/{(managerRoom ? "managerroom": "ChatRoom")}/{queueId}";
                 var memo = $"{DataLayer.ExpertData.Instance.GetExpertDisplayName(senderID)} is requesting a Chime Huddle in the chat room {chatLocation}\n{message}";
             
                 // Get recipient User First, attempt to find a queue manager
