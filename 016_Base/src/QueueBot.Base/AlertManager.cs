@@ -31,7 +31,7 @@ namespace QueueBot.Base
 
         protected override Task<Dictionary<SipUri, PresenceAvailability>> GetPresences(IReadOnlyCollection<SipUri> sipUris)
         {
-            return Task.FromResult(sipUris.Distinct().ToDictionary(uri => uri, uri => ExpertPool.Instance.Get(uri.ToString())?.PresenceState ?? PresenceAvailability.Unknown));
+            return Task.FromResult(sipUris.Distinct().ToDictionary(uri => uri, uri => ExpertPool.Instance.Get(uri.ToString())?.PresenceState ?? PresenceAvailability.Online));
         }
     }
 }
