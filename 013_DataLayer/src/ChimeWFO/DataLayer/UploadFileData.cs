@@ -144,7 +144,7 @@ namespace DataLayer
                     string guid = file.Session.SessionsGUID;
                     if (filename != null)
                     {
-                        string actualFilename = filename.Replace(guid + "-", "");
+                        string actualFilename = filename.Replace(SessionGuidUtilities.MakeFileSessionGuid(guid) + "-", "");
                         return actualFilename;
                     }
 
