@@ -32,7 +32,7 @@ namespace Microsoft.Bot.Schema
         public string Locale { get; set; }
         public string Text { get; set; }
         public string AttachmentLayout { get; set; }
-        public IList<Attachment> Attachments { get; set; }
+        public IList<Attachment> Attachments { get; set; } = new List<Attachment>();
         public IList<Entity> Entities { get; set; }
         public object ChannelData { get; set; }
         public object Value { get; set; }
