@@ -736,7 +736,7 @@ namespace QueueBot.Teams
                     reply.Recipient = this.ChannelAccount;
                     reply.Conversation = new ConversationAccount { Id = this.ConversationId };
                     reply.ServiceUrl = this.Listener.Queue.Routing.DefaultServiceUrl;
-                    reply.ChannelId = this.Listener.Queue.Routing.WebUIOnly ? "ChimeHTTP" : "msteams";
+                    reply.ChannelId = this.Listener.Queue.Routing.WebUIOnly ? "ChimeHttp" : "msteams";
                     reply.ChannelData = new ChimeContextData(this.Session, this.SipUri);
 
                     var inviteResource = this.Listener.Queue.QueueTextResourceTemplater.GenerateTextResource(TextResourceTypes.WebInviteToChatText, new SystemVariables2(this.Session, this.Inviter.Agent));

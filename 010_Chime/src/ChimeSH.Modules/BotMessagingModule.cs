@@ -81,7 +81,7 @@ namespace ChimeSH.Modules
                     return HttpStatusCode.BadRequest;
                 }
 
-                if (activity.ChannelId != "ChimeHTTP")
+                if (activity.ChannelId != "ChimeHttp")
                 {
                     if (ChimeBotAuthentication.IsValidRequest(Request.Headers.Authorization, activity).Result == false)
                     {
