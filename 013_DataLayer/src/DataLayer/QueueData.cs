@@ -736,7 +736,7 @@ namespace DataLayer
 			/// </summary>
 			public void SetScheduleForQueue(int queueId, bool isScheduled, QueueScheduleData schedule, bool alwaysOn)
 			{
-				if (schedule == null) throw new ArgumentNullException(nameof(schedule));
+				if (isScheduled && schedule == null) throw new ArgumentNullException(nameof(schedule));
 				using (QMLyncDataContext dataContext = DataExtensions.GetContext())
 				{
 					Queue queue = dataContext.GetQueue(queueId);
