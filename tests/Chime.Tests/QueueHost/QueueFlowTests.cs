@@ -1,12 +1,16 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Chime.Enums;
 using Chime.IPC;
+using Chime.IPC.Commands;
 using Chime.Tests.DataLayer;
 using Chime.Utils;
+using ChimeSH;
 using DataLayer;
+using LyncOnlineQueue;
 using Microsoft.Bot.Schema;
 using QueueBot.Core;
 using QueueBot.Interfaces;
@@ -24,6 +28,47 @@ namespace Chime.Tests.QueueHost
             for (var i = 0; i < 100 && !condition(); i++)
             {
                 await Task.Delay(100);
+            }
+        }
+
+        /// <summary>
+        /// Chime.exe's end of a queue's pipe (IpcPipes) and the queue host's (ClientPipeQueue): a command, small or large,
+        /// reaches the queue host without waiting for the next one, and a pick of a session the queue doesn't have is
+        /// answered at once.
+        /// </summary>
+        [Fact]
+        public async Task CommandsCrossTheQueuePipeAtOnce()
+        {
+            var test = new TestQueue(withBot: true);
+            var queue = QueueFactory.Create(test.QueueId);
+            var started = IpcPipes.Instance.StartPipe(test.QueueId);
+            using (var host = new ClientPipeQueue("Chime.Queue-" + test.QueueId))
+            {
+                await host.Connect();
+                await started;
+                IpcSender.SendMessage = host.EnqueueMessage;
+                var commands = new BlockingCollection<IpcCommand>();
+                _ = Task.Run(() => { for (IpcCommand c; (c = host.ReadCommandFromPipe()) != null;) commands.Add(c); });
+                try
+                {
+                    foreach (var text in new[] { "Please restart it", new string('x', 8000) })
+                    {
+                        IpcPipes.Instance.SendCustomStandardReply(test.QueueId, "a session", text, 0);
+                        Assert.True(commands.TryTake(out var command, 5000));
+                        Assert.Equal(text, ((SendCustomStandardReplyCommand)command).Text);
+                    }
+
+                    var pick = Task.Run(() => IpcPipes.Instance.PickSession(test.QueueId, "no such session", test.AgentId));
+                    Assert.True(commands.TryTake(out var pickCommand, 5000));
+                    await queue.Router.PickChat(((PickChatCommand)pickCommand).Convert());
+                    Assert.True(pick.Wait(5000));
+                    Assert.Equal(PickChatResultCode.NotAlive, pick.Result.Result);
+                }
+                finally
+                {
+                    IpcPipes.Instance.StopPipe(test.QueueId);
+                    IpcSender.SendMessage = m => { };
+                }
             }
         }
 
