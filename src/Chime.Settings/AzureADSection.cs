@@ -26,6 +26,9 @@ namespace Chime.Settings
         /// <summary>Thumbprint of that certificate.</summary>
         public string CertificateThumbprint { get; set; } = string.Empty;
 
+        /// <summary>Address of Microsoft Graph's v1.0 API.</summary>
+        public string GraphApiEndpoint { get; set; } = "https://graph.microsoft.com/v1.0";
+
         /// <summary>Address of Microsoft Graph's beta API.</summary>
         public string GraphBetaApiEndpoint { get; set; } = "https://graph.microsoft.com/beta";
 

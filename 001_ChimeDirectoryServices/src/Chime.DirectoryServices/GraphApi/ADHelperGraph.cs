@@ -61,7 +61,7 @@ namespace Chime.DirectoryServices.GraphApi
 			  return new GraphServiceClient(new DelegateAuthenticationProvider(async (request) => {
   					var result = await publicClientApp.AcquireTokenForClient(new[] { "https://graph.microsoft.com/.default" }).ExecuteAsync();
   					request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", result.AccessToken);
-				}));
+				})) { BaseUrl = ChimeSettings.Directory.AzureAD.GraphApiEndpoint };
 		}
 
 		private static GraphServiceClient GetClient(string azureADTenantID, string azureADClientID, string azureADSecret)
@@ -75,7 +75,7 @@ namespace Chime.DirectoryServices.GraphApi
 			return new GraphServiceClient(new DelegateAuthenticationProvider(async (request) => {
 				var result = await publicClientApp.AcquireTokenForClient(new[] { "https://graph.microsoft.com/.default" }).ExecuteAsync();
 				request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", result.AccessToken);
-			}));
+			})) { BaseUrl = ChimeSettings.Directory.AzureAD.GraphApiEndpoint };
 		}
 
 		public static GraphServiceClient GetClient(string accessToken)
@@ -84,7 +84,7 @@ namespace Chime.DirectoryServices.GraphApi
 			{
 				await Task.FromResult(0);
 				request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
-			}));
+			})) { BaseUrl = ChimeSettings.Directory.AzureAD.GraphApiEndpoint };
 		}
 
 		public static async Task<string> GetUserId(string userUpn)
@@ -763,7 +763,7 @@ namespace Chime.DirectoryServices.GraphApi
 							Roles = new List<string>(),
 							AdditionalData = new Dictionary<string, object>()
 							{
-								{"user@odata.bind", $"https://graph.microsoft.com/v1.0/users('{user.Id}')"}
+								{"user@odata.bind", $"{ChimeSettings.Directory.AzureAD.GraphApiEndpoint}/users('{user.Id}')"}
 							}
 						};
 

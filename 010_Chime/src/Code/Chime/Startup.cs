@@ -176,7 +176,7 @@ Default Http server rate limits:
                     httpClient.DefaultRequestHeaders.Authorization =
                         new AuthenticationHeaderValue("Bearer", result.AccessToken);
                     var jsonResult =
-                        httpClient.GetAsync("https://graph.microsoft.com/v1.0/me/")
+                        httpClient.GetAsync(ChimeSettings.Directory.AzureAD.GraphApiEndpoint + "/me/")
                             .Result.EnsureSuccessStatusCode();
                 }
             }

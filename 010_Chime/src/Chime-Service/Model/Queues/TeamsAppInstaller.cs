@@ -8,6 +8,7 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using Chime.DirectoryServices;
 using Chime.DirectoryServices.GraphApi;
+using Chime.Settings;
 using ChimeSH.Modules;
 using DataLayer;
 using log4net;
@@ -455,7 +456,7 @@ namespace ChimeSH.Model.Queues
                 await Task.FromResult(0);
                 request.Headers.Authorization =
                     new AuthenticationHeaderValue("Bearer", accessTokenResult.AccessToken);
-            }), null);
+            }), null) { BaseUrl = ChimeSettings.Directory.AzureAD.GraphApiEndpoint };
 
             var uri = client.AppCatalogs.TeamsApps[installedId].Request().RequestUrl;
             Log.Info(uri);
@@ -488,7 +489,7 @@ namespace ChimeSH.Model.Queues
                 await Task.FromResult(0);
                 request.Headers.Authorization =
                     new AuthenticationHeaderValue("Bearer", accessTokenResult.AccessToken);
-            }), null);
+            }), null) { BaseUrl = ChimeSettings.Directory.AzureAD.GraphApiEndpoint };
 
             var uri = client.AppCatalogs.TeamsApps.Request().RequestUrl;
             Log.Info(uri);
@@ -541,7 +542,7 @@ namespace ChimeSH.Model.Queues
                 AdditionalData = new Dictionary<string, object>() {
                     {
                         "teamsApp@odata.bind",
-                        "https://graph.microsoft.com/v1.0/appCatalogs/teamsApps/" + installedBot.Id
+                        ChimeSettings.Directory.AzureAD.GraphApiEndpoint + "/appCatalogs/teamsApps/" + installedBot.Id
                     }
                },
                 TeamsApp = installedBot
