@@ -1,10 +1,23 @@
 // Stand-in for Microsoft's cloud: Azure AD sign-in (OpenID Connect metadata, authorization, token and end-session
-// endpoints) for the tenant and app registrations in directory.json.
+// endpoints) for the tenant and app registrations in directory.json; users sign in with their password from it.
+using System.Collections.Concurrent;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.IdentityModel.Tokens;
+
 namespace MicrosoftCloud
 {
     public static class SignIn
     {
         private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(1);
+        private static readonly TimeSpan RefreshLifetime = TimeSpan.FromDays(90);
+        private static readonly string[] OpenIdScopes = { "openid", "profile", "email", "offline_access" };
+
+        /// <summary>Authorization codes not yet redeemed.</summary>
+        private static readonly ConcurrentDictionary<string, Grant> Codes = new ConcurrentDictionary<string, Grant>();
+
+        private record Grant(string ClientId, string RedirectUri, string Challenge, string ChallengeMethod, string Nonce, string UserId, string Resource, string Scope);
 
         public static void Map(WebApplication app, CloudDirectory directory)
         {
@@ -14,6 +27,10 @@ namespace MicrosoftCloud
             app.MapGet("/{tenant}/discovery/v2.0/keys", () => Results.Json(Tokens.KeySet()));
             app.MapPost("/{tenant}/oauth2/token", (string tenant, HttpRequest request) => Token(directory, tenant, false, request));
             app.MapPost("/{tenant}/oauth2/v2.0/token", (string tenant, HttpRequest request) => Token(directory, tenant, true, request));
+            app.MapGet("/{tenant}/oauth2/authorize", (string tenant, HttpRequest request) => Authorize(directory, tenant, false, request));
+            app.MapPost("/{tenant}/oauth2/authorize", (string tenant, HttpRequest request) => Authorize(directory, tenant, false, request));
+            app.MapGet("/{tenant}/oauth2/v2.0/authorize", (string tenant, HttpRequest request) => Authorize(directory, tenant, true, request));
+            app.MapPost("/{tenant}/oauth2/v2.0/authorize", (string tenant, HttpRequest request) => Authorize(directory, tenant, true, request));
         }
 
         /// <summary>The tenant id a path's tenant segment names (its id, its name, common, organizations), or null.</summary>
@@ -57,7 +74,7 @@ namespace MicrosoftCloud
                 return resource.TrimEnd('/');
             }
             var first = (scope ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                .FirstOrDefault(s => !new[] { "openid", "profile", "email", "offline_access" }.Contains(s));
+                .FirstOrDefault(s => !OpenIdScopes.Contains(s));
             if (first == null || !first.Contains("://"))
             {
                 return "https://graph.microsoft.com";
@@ -107,9 +124,152 @@ namespace MicrosoftCloud
                         ext_expires_in = (int)TokenLifetime.TotalSeconds,
                         access_token = Tokens.Issue(issuer, audience, claims, TokenLifetime),
                     });
+                case "authorization_code":
+                    if (!Codes.TryRemove((string)form["code"] ?? string.Empty, out var grant) || grant.ClientId != app.ClientId)
+                    {
+                        return Error("invalid_grant", "AADSTS70008: The provided authorization code is invalid or has expired.");
+                    }
+                    if (!string.IsNullOrEmpty(form["redirect_uri"]) && form["redirect_uri"] != grant.RedirectUri)
+                    {
+                        return Error("invalid_grant", "AADSTS50148: The redirect_uri does not match the one of the authorization request.");
+                    }
+                    if (grant.Challenge != null && Challenge(form["code_verifier"], grant.ChallengeMethod) != grant.Challenge)
+                    {
+                        return Error("invalid_grant", "AADSTS501481: The Code_Verifier does not match the code_challenge supplied in the authorization request.");
+                    }
+                    return UserTokens(directory, tenantId, v2, app, directory.User(grant.UserId), grant.Nonce, grant.Resource ?? form["resource"], grant.Scope ?? form["scope"]);
+                case "refresh_token":
+                    var refresh = Tokens.Validate(form["refresh_token"]);
+                    if (refresh?.FindFirst("typ")?.Value != "refresh" || refresh.FindFirst("aud")?.Value != app.ClientId)
+                    {
+                        return Error("invalid_grant", "AADSTS9002313: Invalid request. The refresh token is malformed or not valid.");
+                    }
+                    return UserTokens(directory, tenantId, v2, app, directory.User(refresh.FindFirst("oid").Value), null,
+                        form["resource"].Count > 0 ? form["resource"] : refresh.FindFirst("resource")?.Value, form["scope"].Count > 0 ? form["scope"] : refresh.FindFirst("scp")?.Value);
                 default:
                     return Error("unsupported_grant_type", "AADSTS70003: The grant type '" + form["grant_type"] + "' is not supported.");
             }
         }
+    
+        /// <summary>The PKCE code challenge of a verifier (S256, or the verifier itself for "plain").</summary>
+        private static string Challenge(string verifier, string method) =>
+            method == "plain" ? verifier : Base64UrlEncoder.Encode(SHA256.HashData(Encoding.ASCII.GetBytes(verifier ?? string.Empty)));
+
+        /// <summary>The claims naming a user in the id and access tokens.</summary>
+        private static Dictionary<string, object> UserClaims(User user, string tenantId, bool v2) => new Dictionary<string, object>
+        {
+            ["tid"] = tenantId,
+            ["oid"] = user.Id,
+            ["sub"] = user.Id,
+            ["upn"] = user.UserPrincipalName,
+            ["unique_name"] = user.UserPrincipalName,
+            ["preferred_username"] = user.UserPrincipalName,
+            ["name"] = user.DisplayName,
+            ["given_name"] = user.GivenName,
+            ["family_name"] = user.Surname,
+            ["email"] = user.Mail,
+            ["ver"] = v2 ? "2.0" : "1.0",
+        };
+
+        private static string IdToken(CloudDirectory directory, string tenantId, bool v2, AppRegistration app, User user, string nonce)
+        {
+            var claims = UserClaims(user, tenantId, v2);
+            if (nonce != null)
+            {
+                claims["nonce"] = nonce;
+            }
+            return Tokens.Issue(Issuer(directory, tenantId, v2), app.ClientId, claims, TokenLifetime);
+        }
+
+        private static string AccessToken(CloudDirectory directory, string tenantId, bool v2, AppRegistration app, User user, string audience, string scope)
+        {
+            var claims = UserClaims(user, tenantId, v2);
+            claims["appid"] = claims["azp"] = app.ClientId;
+            claims["scp"] = string.Join(' ', (scope ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries).Where(s => !OpenIdScopes.Contains(s)));
+            return Tokens.Issue(Issuer(directory, tenantId, v2), audience, claims, TokenLifetime);
+        }
+
+        /// <summary>The token response of a signed-in user: id, access and refresh tokens.</summary>
+        private static IResult UserTokens(CloudDirectory directory, string tenantId, bool v2, AppRegistration app, User user, string nonce, string resource, string scope)
+        {
+            var audience = Audience(resource, scope);
+            var refresh = new Dictionary<string, object> { ["typ"] = "refresh", ["oid"] = user.Id, ["resource"] = resource ?? string.Empty, ["scp"] = scope ?? string.Empty };
+            return Results.Json(new Dictionary<string, object>
+            {
+                ["token_type"] = "Bearer",
+                ["scope"] = scope ?? string.Empty,
+                ["resource"] = audience,
+                ["expires_in"] = (int)TokenLifetime.TotalSeconds,
+                ["ext_expires_in"] = (int)TokenLifetime.TotalSeconds,
+                ["expires_on"] = DateTimeOffset.UtcNow.Add(TokenLifetime).ToUnixTimeSeconds(),
+                ["access_token"] = AccessToken(directory, tenantId, v2, app, user, audience, scope),
+                ["refresh_token"] = Tokens.Issue(Issuer(directory, tenantId, v2), app.ClientId, refresh, RefreshLifetime),
+                ["id_token"] = IdToken(directory, tenantId, v2, app, user, nonce),
+            });
+        }
+
+        /// <summary>
+        /// The authorization endpoint: a sign-in form (GET); its answer (POST) checks the password and returns the browser
+        /// to redirect_uri with a code (redeemed at the token endpoint) and/or an id token (implicit), and the state.
+        /// </summary>
+        private static async Task<IResult> Authorize(CloudDirectory directory, string tenant, bool v2, HttpRequest request)
+        {
+            var values = (request.HasFormContentType ? (IEnumerable<KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>>)await request.ReadFormAsync() : request.Query)
+                .ToDictionary(p => p.Key, p => (string)p.Value);
+            string Value(string name) => values.TryGetValue(name, out var value) && !string.IsNullOrEmpty(value) ? value : null;
+            var tenantId = TenantId(directory, tenant);
+            var app = directory.App(Value("client_id"));
+            var responseType = (Value("response_type") ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (tenantId == null || app == null || Value("redirect_uri") == null || responseType.Length == 0 || responseType.Except(new[] { "code", "id_token", "token" }).Any())
+            {
+                return Page("Sign-in request not valid", "<p>AADSTS900144: unknown tenant or client_id, or no redirect_uri or valid response_type.</p>", 400);
+            }
+            var user = directory.User(Value("username") ?? string.Empty);
+            if (request.Method != "POST" || user == null || user.Password != Value("password"))
+            {
+                var fields = string.Concat(values.Where(p => p.Key != "username" && p.Key != "password")
+                    .Select(p => $"<input type=\"hidden\" name=\"{WebUtility.HtmlEncode(p.Key)}\" value=\"{WebUtility.HtmlEncode(p.Value)}\">"));
+                var error = request.Method == "POST" ? "<p class=\"error\">Your account or password is incorrect.</p>" : string.Empty;
+                return Page("Sign in", $@"<p>Sign in to {WebUtility.HtmlEncode(app.Name)} ({WebUtility.HtmlEncode(directory.Tenant.Name)})</p>{error}
+<form method=""post"">{fields}
+<p><label>User name <input name=""username"" value=""{WebUtility.HtmlEncode(Value("username") ?? Value("login_hint") ?? string.Empty)}""></label></p>
+<p><label>Password <input name=""password"" type=""password""></label></p>
+<p><button type=""submit"">Sign in</button></p>
+</form>", 200);
+            }
+            var answer = new Dictionary<string, string>();
+            if (responseType.Contains("code"))
+            {
+                answer["code"] = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
+                Codes[answer["code"]] = new Grant(app.ClientId, Value("redirect_uri"), Value("code_challenge"), Value("code_challenge_method"), Value("nonce"), user.Id, Value("resource"), Value("scope"));
+            }
+            if (responseType.Contains("id_token"))
+            {
+                answer["id_token"] = IdToken(directory, tenantId, v2, app, user, Value("nonce"));
+            }
+            if (responseType.Contains("token"))
+            {
+                answer["token_type"] = "Bearer";
+                answer["expires_in"] = ((int)TokenLifetime.TotalSeconds).ToString();
+                answer["access_token"] = AccessToken(directory, tenantId, v2, app, user, Audience(Value("resource"), Value("scope")), Value("scope"));
+            }
+            if (Value("state") != null)
+            {
+                answer["state"] = Value("state");
+            }
+            answer["session_state"] = Guid.NewGuid().ToString();
+            var mode = Value("response_mode") ?? (responseType.SequenceEqual(new[] { "code" }) ? "query" : "fragment");
+            if (mode == "form_post")
+            {
+                var fields = string.Concat(answer.Select(p => $"<input type=\"hidden\" name=\"{p.Key}\" value=\"{WebUtility.HtmlEncode(p.Value)}\">"));
+                return Page("Working...", $@"<form method=""post"" action=""{WebUtility.HtmlEncode(Value("redirect_uri"))}"">{fields}<noscript><button type=""submit"">Continue</button></noscript></form>
+<script>document.forms[0].submit();</script>", 200);
+            }
+            var query = string.Join("&", answer.Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value)));
+            return Results.Redirect(Value("redirect_uri") + (mode == "fragment" ? "#" : Value("redirect_uri").Contains('?') ? "&" : "?") + query);
+        }
+
+        private static IResult Page(string title, string body, int status) => Results.Content(
+            $"<!DOCTYPE html>\n<html><head><meta charset=\"utf-8\"><title>{title}</title></head><body><h1>{title}</h1>\n{body}\n</body></html>", "text/html; charset=utf-8", Encoding.UTF8, status);
     }
 }
