@@ -31,6 +31,11 @@ namespace MicrosoftCloud
             app.MapPost("/{tenant}/oauth2/authorize", (string tenant, HttpRequest request) => Authorize(directory, tenant, false, request));
             app.MapGet("/{tenant}/oauth2/v2.0/authorize", (string tenant, HttpRequest request) => Authorize(directory, tenant, true, request));
             app.MapPost("/{tenant}/oauth2/v2.0/authorize", (string tenant, HttpRequest request) => Authorize(directory, tenant, true, request));
+            app.MapGet("/{tenant}/oauth2/logout", (string post_logout_redirect_uri) => SignOut(post_logout_redirect_uri));
+            app.MapGet("/{tenant}/oauth2/v2.0/logout", (string post_logout_redirect_uri) => SignOut(post_logout_redirect_uri));
+            app.MapGet("/{tenant}/adminconsent", (string client_id, string redirect_uri, string state) => directory.App(client_id) == null
+                ? Page("Consent request not valid", "<p>AADSTS700016: unknown client_id.</p>", 400)
+                : Results.Redirect(redirect_uri + (redirect_uri.Contains('?') ? "&" : "?") + "admin_consent=True&tenant=" + directory.Tenant.Id + (state == null ? string.Empty : "&state=" + Uri.EscapeDataString(state))));
         }
 
         /// <summary>The tenant id a path's tenant segment names (its id, its name, common, organizations), or null.</summary>
@@ -268,6 +273,11 @@ namespace MicrosoftCloud
             var query = string.Join("&", answer.Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value)));
             return Results.Redirect(Value("redirect_uri") + (mode == "fragment" ? "#" : Value("redirect_uri").Contains('?') ? "&" : "?") + query);
         }
+
+        /// <summary>The end-session endpoint: the stand-in keeps no session of its own, so it only returns the browser.</summary>
+        private static IResult SignOut(string postLogoutRedirectUri) => postLogoutRedirectUri == null
+            ? Page("Signed out", "<p>You signed out of your account.</p>", 200)
+            : Results.Redirect(postLogoutRedirectUri);
 
         private static IResult Page(string title, string body, int status) => Results.Content(
             $"<!DOCTYPE html>\n<html><head><meta charset=\"utf-8\"><title>{title}</title></head><body><h1>{title}</h1>\n{body}\n</body></html>", "text/html; charset=utf-8", Encoding.UTF8, status);
