@@ -1,7 +1,7 @@
 // Stand-in for Microsoft Graph (v1.0 and beta), which can't be reached here: the calls Chime makes, answered from
 // directory.json (users with their photo file and presence, groups with their members, teams with their channels);
 // what Chime posts (team members, the Teams app catalog, apps installed in teams, online meetings) is kept in memory.
-// Every Graph call needs a bearer token this stand-in issued (401 otherwise). Its own call acts as a Teams user:
+// Every Graph call needs a bearer token this stand-in issued for Graph (401 otherwise). Its own call acts as a Teams user:
 // POST /stand-in/presence/{user} {"availability": "Busy"} sets that user's presence (user: id, upn or mail).
 using System.IO.Compression;
 using System.Text.Json.Nodes;
@@ -37,9 +37,10 @@ namespace MicrosoftCloud
                 var graph = app.MapGroup(version);
                 graph.AddEndpointFilter(async (context, next) =>
                 {
-                    if (Tokens.FromRequest(context.HttpContext.Request) == null)
+                    var claims = Tokens.FromRequest(context.HttpContext.Request);
+                    if (claims == null || claims.FindFirst("aud")?.Value != "https://graph.microsoft.com")
                     {
-                        return Error(401, "InvalidAuthenticationToken", "Access token validation failure.");
+                        return Error(401, "InvalidAuthenticationToken", claims == null ? "Access token validation failure." : "Invalid audience.");
                     }
 
                     await Gate.WaitAsync();
