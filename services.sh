@@ -1,6 +1,8 @@
 # Shared by test.sh and start.sh: installs missing system packages and starts the local services
 # (PostgreSQL, and stubs/SqlServer, the SQL Server stand-in that keeps Chime's data in it; stubs/MicrosoftCloud,
 # the stand-in for Microsoft's cloud, over HTTPS with a certificate for 127.0.0.1 that this machine trusts).
+# Services start without descriptor 3, which holds the tests' lock under `flock /tmp/chime-test.lock`, so the lock
+# ends with the run that took it.
 SQLSERVER_PORT=${SQLSERVER_PORT:-14330}
 SQLSERVER_DB=${SQLSERVER_DB:-chime}
 CLOUD_PORT=${CLOUD_PORT:-44300}
@@ -27,7 +29,7 @@ start_sqlserver() {
     if ! (exec 3<>/dev/tcp/127.0.0.1/"$port") 2>/dev/null; then
         nohup dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll --port "$port" \
             --pg "Host=127.0.0.1;Port=5432;Username=chime;Password=chime;Database=$db" \
-            --init-script ConfigurationWizard/create.sql > "/tmp/chime-sqlserver-$port.log" 2>&1 &
+            --init-script ConfigurationWizard/create.sql > "/tmp/chime-sqlserver-$port.log" 2>&1 3>&- &
         for _ in $(seq 1 120); do
             (exec 3<>/dev/tcp/127.0.0.1/"$port") 2>/dev/null && return 0
             sleep 0.5
@@ -60,7 +62,7 @@ start_cloud() {
     pkill -f "MicrosoftCloud.dll --port $CLOUD_PORT" || true
     nohup dotnet stubs/MicrosoftCloud/bin/Release/net10.0/MicrosoftCloud.dll --port "$CLOUD_PORT" \
         --cert "$CERT_DIR/cert.pem" --key "$CERT_DIR/key.pem" --data stubs/MicrosoftCloud/directory.json \
-        > "/tmp/chime-cloud-$CLOUD_PORT.log" 2>&1 &
+        > "/tmp/chime-cloud-$CLOUD_PORT.log" 2>&1 3>&- &
     for _ in $(seq 1 120); do
         (exec 3<>/dev/tcp/127.0.0.1/"$CLOUD_PORT") 2>/dev/null && return 0
         sleep 0.5
