@@ -11,11 +11,11 @@ namespace MicrosoftCloud
     public static class SignIn
     {
         private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(1);
-        private static readonly TimeSpan RefreshLifetime = TimeSpan.FromDays(90);
         private static readonly string[] OpenIdScopes = { "openid", "profile", "email", "offline_access" };
 
-        /// <summary>Authorization codes not yet redeemed.</summary>
+        /// <summary>Authorization codes not yet redeemed, and the refresh tokens issued (opaque, as Azure AD's).</summary>
         private static readonly ConcurrentDictionary<string, Grant> Codes = new ConcurrentDictionary<string, Grant>();
+        private static readonly ConcurrentDictionary<string, Grant> RefreshTokens = new ConcurrentDictionary<string, Grant>();
 
         private record Grant(string ClientId, string RedirectUri, string Challenge, string ChallengeMethod, string Nonce, string UserId, string Resource, string Scope);
 
@@ -144,13 +144,12 @@ namespace MicrosoftCloud
                     }
                     return UserTokens(directory, tenantId, v2, app, directory.User(grant.UserId), grant.Nonce, grant.Resource ?? form["resource"], grant.Scope ?? form["scope"]);
                 case "refresh_token":
-                    var refresh = Tokens.Validate(form["refresh_token"]);
-                    if (refresh?.FindFirst("typ")?.Value != "refresh" || refresh.FindFirst("aud")?.Value != app.ClientId)
+                    if (!RefreshTokens.TryGetValue((string)form["refresh_token"] ?? string.Empty, out var refresh) || refresh.ClientId != app.ClientId)
                     {
                         return Error("invalid_grant", "AADSTS9002313: Invalid request. The refresh token is malformed or not valid.");
                     }
-                    return UserTokens(directory, tenantId, v2, app, directory.User(refresh.FindFirst("oid").Value), null,
-                        form["resource"].Count > 0 ? form["resource"] : refresh.FindFirst("resource")?.Value, form["scope"].Count > 0 ? form["scope"] : refresh.FindFirst("scp")?.Value);
+                    return UserTokens(directory, tenantId, v2, app, directory.User(refresh.UserId), null,
+                        form["resource"].Count > 0 ? form["resource"] : refresh.Resource, form["scope"].Count > 0 ? form["scope"] : refresh.Scope);
                 default:
                     return Error("unsupported_grant_type", "AADSTS70003: The grant type '" + form["grant_type"] + "' is not supported.");
             }
@@ -160,21 +159,30 @@ namespace MicrosoftCloud
         private static string Challenge(string verifier, string method) =>
             method == "plain" ? verifier : Base64UrlEncoder.Encode(SHA256.HashData(Encoding.ASCII.GetBytes(verifier ?? string.Empty)));
 
-        /// <summary>The claims naming a user in the id and access tokens.</summary>
-        private static Dictionary<string, object> UserClaims(User user, string tenantId, bool v2) => new Dictionary<string, object>
+        /// <summary>The claims naming a user in the id and access tokens (v1: given and family name; v2: preferred_username).</summary>
+        private static Dictionary<string, object> UserClaims(User user, string tenantId, bool v2)
         {
-            ["tid"] = tenantId,
-            ["oid"] = user.Id,
-            ["sub"] = user.Id,
-            ["upn"] = user.UserPrincipalName,
-            ["unique_name"] = user.UserPrincipalName,
-            ["preferred_username"] = user.UserPrincipalName,
-            ["name"] = user.DisplayName,
-            ["given_name"] = user.GivenName,
-            ["family_name"] = user.Surname,
-            ["email"] = user.Mail,
-            ["ver"] = v2 ? "2.0" : "1.0",
-        };
+            var claims = new Dictionary<string, object>
+            {
+                ["tid"] = tenantId,
+                ["oid"] = user.Id,
+                ["sub"] = user.Id,
+                ["upn"] = user.UserPrincipalName,
+                ["unique_name"] = user.UserPrincipalName,
+                ["name"] = user.DisplayName,
+                ["ver"] = v2 ? "2.0" : "1.0",
+            };
+            if (v2)
+            {
+                claims["preferred_username"] = user.UserPrincipalName;
+            }
+            else
+            {
+                claims["given_name"] = user.GivenName;
+                claims["family_name"] = user.Surname;
+            }
+            return claims;
+        }
 
         private static string IdToken(CloudDirectory directory, string tenantId, bool v2, AppRegistration app, User user, string nonce)
         {
@@ -198,7 +206,8 @@ namespace MicrosoftCloud
         private static IResult UserTokens(CloudDirectory directory, string tenantId, bool v2, AppRegistration app, User user, string nonce, string resource, string scope)
         {
             var audience = Audience(resource, scope);
-            var refresh = new Dictionary<string, object> { ["typ"] = "refresh", ["oid"] = user.Id, ["resource"] = resource ?? string.Empty, ["scp"] = scope ?? string.Empty };
+            var refresh = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
+            RefreshTokens[refresh] = new Grant(app.ClientId, null, null, null, null, user.Id, resource, scope);
             return Results.Json(new Dictionary<string, object>
             {
                 ["token_type"] = "Bearer",
@@ -208,7 +217,7 @@ namespace MicrosoftCloud
                 ["ext_expires_in"] = (int)TokenLifetime.TotalSeconds,
                 ["expires_on"] = DateTimeOffset.UtcNow.Add(TokenLifetime).ToUnixTimeSeconds(),
                 ["access_token"] = AccessToken(directory, tenantId, v2, app, user, audience, scope),
-                ["refresh_token"] = Tokens.Issue(Issuer(directory, tenantId, v2), app.ClientId, refresh, RefreshLifetime),
+                ["refresh_token"] = refresh,
                 ["id_token"] = IdToken(directory, tenantId, v2, app, user, nonce),
             });
         }
