@@ -6,4 +6,6 @@ source ./services.sh
 install_missing
 start_services
 dotnet build Chime.sln -v q -clp:NoSummary
-cd out && exec mono Chime.exe "$@"
+cd out
+sed -n 's:.*<\(BaseHttps\?Url\)>\(.*\)</.*:Chime serves \2 (\1):p' settings.xml
+exec mono Chime.exe "$@"

@@ -5,6 +5,9 @@ namespace Chime.Settings
     /// </summary>
     public class AzureADSection
     {
+        /// <summary>Address of the Azure AD sign-in service (authority host), without the tenant.</summary>
+        public string AuthorityHost { get; set; } = "https://login.microsoftonline.com";
+
         /// <summary>Application (client) ID.</summary>
         public string AzureADClientID { get; set; } = string.Empty;
 

@@ -55,7 +55,7 @@ namespace Chime.DirectoryServices.GraphApi
 			var publicClientApp = ConfidentialClientApplicationBuilder
 				.Create(azureADClientID)
 				.WithCertificate(cert)
-				.WithAuthority($"https://login.microsoftonline.com/{azureADTenantID}", true)
+				.WithAuthority($"{ChimeSettings.Directory.AzureAD.AuthorityHost}/{azureADTenantID}", false)
 				.Build();
 			
 			  return new GraphServiceClient(new DelegateAuthenticationProvider(async (request) => {
@@ -68,7 +68,7 @@ namespace Chime.DirectoryServices.GraphApi
 		{
 			var publicClientApp = ConfidentialClientApplicationBuilder
 				.Create(azureADClientID)
-				.WithAuthority($"https://login.microsoftonline.com/{azureADTenantID}", true)
+				.WithAuthority($"{ChimeSettings.Directory.AzureAD.AuthorityHost}/{azureADTenantID}", false)
 				.WithClientSecret(azureADSecret)
 				.Build();
 

@@ -25,8 +25,8 @@ namespace ChimeSH.Startup
         public static string GetAuthority()
         {
             return ChimeSettings.Directory.AzureAD.IsAzureADMultiTenant
-                ? "https://login.microsoftonline.com/common"
-                : "https://login.microsoftonline.com/" + ChimeSettings.Directory.AzureAD.AzureADTenantID;
+                ? ChimeSettings.Directory.AzureAD.AuthorityHost + "/common"
+                : ChimeSettings.Directory.AzureAD.AuthorityHost + "/" + ChimeSettings.Directory.AzureAD.AzureADTenantID;
         }
 
         /// <summary>

@@ -186,8 +186,8 @@ Default Http server rate limits:
         public static string GetAuthority()
         {
             return ChimeSettings.Directory.AzureAD.IsAzureADMultiTenant
-                ? "https://login.microsoftonline.com/common"
-            : "https://login.microsoftonline.com/" + ChimeSettings.Directory.AzureAD.AzureADTenantID;
+                ? ChimeSettings.Directory.AzureAD.AuthorityHost + "/common"
+            : ChimeSettings.Directory.AzureAD.AuthorityHost + "/" + ChimeSettings.Directory.AzureAD.AzureADTenantID;
         }
 
         private static void SetupHttpsRedirect(IAppBuilder app)
