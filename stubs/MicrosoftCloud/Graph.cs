@@ -3,6 +3,7 @@
 // what Chime posts (team members, the Teams app catalog, apps installed in teams, online meetings) is kept in memory.
 // Every Graph call needs a bearer token this stand-in issued for Graph (401 otherwise). Its own call acts as a Teams user:
 // POST /stand-in/presence/{user} {"availability": "Busy"} sets that user's presence (user: id, upn or mail).
+using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -20,7 +21,7 @@ namespace MicrosoftCloud
         private static readonly List<JsonObject> CatalogApps = new List<JsonObject>();
         private static readonly Dictionary<string, List<JsonObject>> InstalledApps = new Dictionary<string, List<JsonObject>>();
         private static readonly Dictionary<string, JsonObject> Meetings = new Dictionary<string, JsonObject>();
-        private static readonly Dictionary<string, string> Activities = new Dictionary<string, string>();
+        private static readonly ConcurrentDictionary<string, string> Activities = new ConcurrentDictionary<string, string>();
         private static CloudDirectory _directory;
         private static List<GraphGroup> _groups;
         private static List<GraphTeam> _teams;
