@@ -44,7 +44,14 @@ namespace Chime.Tests.DirectoryServices
         {
             const string upn = "ada.admin@chimelocal.onmicrosoft.com";
             var queue = new TestQueue();
-            AdminData.Instance.CreateExpert(new CreateExpertModel { sip = "sip:" + upn, firstName = "Ada", lastName = "Admin", email = upn, loginName = upn, maxConcur = 2, maxDay = 20, organizationName = "Default" }, null);
+            using (var db = DataExtensions.GetContext())
+            {
+                if (!db.Experts.Any(e => e.URI == "sip:" + upn))
+                {
+                    AdminData.Instance.CreateExpert(new CreateExpertModel { sip = "sip:" + upn, firstName = "Ada", lastName = "Admin", email = upn, loginName = upn, maxConcur = 2, maxDay = 20, organizationName = "Default" }, null);
+                }
+            }
+
             ExpertPool.Instance.UpdatePool();
             var engine = (ChimeSettings.Engine.UseApplicationPresencePolling, ChimeSettings.Engine.PresencePollInterval);
             ChimeSettings.Engine.UseApplicationPresencePolling = true;
