@@ -66,8 +66,8 @@ namespace MicrosoftCloud
                 ["subject_types_supported"] = new[] { "pairwise" },
                 ["id_token_signing_alg_values_supported"] = new[] { "RS256" },
                 ["token_endpoint_auth_methods_supported"] = new[] { "client_secret_post", "client_secret_basic" },
-                ["scopes_supported"] = new[] { "openid", "profile", "email", "offline_access" },
-                ["claims_supported"] = new[] { "sub", "iss", "aud", "exp", "iat", "nbf", "nonce", "name", "preferred_username", "upn", "unique_name", "oid", "tid", "email" },
+                ["scopes_supported"] = OpenIdScopes,
+                ["claims_supported"] = new[] { "sub", "iss", "aud", "exp", "iat", "nbf", "nonce", "name", "preferred_username", "upn", "unique_name", "oid", "tid" },
             });
         }
 
@@ -103,7 +103,7 @@ namespace MicrosoftCloud
             var basic = request.Headers.Authorization.ToString();
             if (basic.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
             {
-                var pair = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(basic.Substring(6).Trim())).Split(':', 2);
+                var pair = Encoding.UTF8.GetString(Convert.FromBase64String(basic.Substring(6).Trim())).Split(':', 2);
                 clientId = Uri.UnescapeDataString(pair[0]);
                 secret = Uri.UnescapeDataString(pair[1]);
             }
@@ -154,7 +154,7 @@ namespace MicrosoftCloud
                     return Error("unsupported_grant_type", "AADSTS70003: The grant type '" + form["grant_type"] + "' is not supported.");
             }
         }
-    
+
         /// <summary>The PKCE code challenge of a verifier (S256, or the verifier itself for "plain").</summary>
         private static string Challenge(string verifier, string method) =>
             method == "plain" ? verifier : Base64UrlEncoder.Encode(SHA256.HashData(Encoding.ASCII.GetBytes(verifier ?? string.Empty)));
