@@ -42,13 +42,13 @@ namespace Chime.Tests.DirectoryServices
         [Fact]
         public async Task PresencePollingRecordsAnAgentsChangedPresence()
         {
-            const string upn = "ada.admin@chimelocal.onmicrosoft.com";
+            const string upn = "nora.night@chimelocal.onmicrosoft.com";
             var queue = new TestQueue();
             using (var db = DataExtensions.GetContext())
             {
                 if (!db.Experts.Any(e => e.URI == "sip:" + upn))
                 {
-                    AdminData.Instance.CreateExpert(new CreateExpertModel { sip = "sip:" + upn, firstName = "Ada", lastName = "Admin", email = upn, loginName = upn, maxConcur = 2, maxDay = 20, organizationName = "Default" }, null);
+                    AdminData.Instance.CreateExpert(new CreateExpertModel { sip = "sip:" + upn, firstName = "Nora", lastName = "Night", email = upn, loginName = upn, maxConcur = 2, maxDay = 20, organizationName = "Default" }, null);
                 }
             }
 
