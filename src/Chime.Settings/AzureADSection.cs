@@ -5,6 +5,9 @@ namespace Chime.Settings
     /// </summary>
     public class AzureADSection
     {
+        /// <summary>Address of the Azure AD sign-in service (authority host), without the tenant.</summary>
+        public string AuthorityHost { get; set; } = "https://login.microsoftonline.com";
+
         /// <summary>Application (client) ID.</summary>
         public string AzureADClientID { get; set; } = string.Empty;
 
@@ -25,6 +28,9 @@ namespace Chime.Settings
 
         /// <summary>Thumbprint of that certificate.</summary>
         public string CertificateThumbprint { get; set; } = string.Empty;
+
+        /// <summary>Address of Microsoft Graph's v1.0 API.</summary>
+        public string GraphApiEndpoint { get; set; } = "https://graph.microsoft.com/v1.0";
 
         /// <summary>Address of Microsoft Graph's beta API.</summary>
         public string GraphBetaApiEndpoint { get; set; } = "https://graph.microsoft.com/beta";

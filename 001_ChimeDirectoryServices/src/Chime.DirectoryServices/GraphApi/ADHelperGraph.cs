@@ -55,27 +55,27 @@ namespace Chime.DirectoryServices.GraphApi
 			var publicClientApp = ConfidentialClientApplicationBuilder
 				.Create(azureADClientID)
 				.WithCertificate(cert)
-				.WithAuthority($"https://login.microsoftonline.com/{azureADTenantID}", true)
+				.WithAuthority($"{ChimeSettings.Directory.AzureAD.AuthorityHost}/{azureADTenantID}", false)
 				.Build();
 			
 			  return new GraphServiceClient(new DelegateAuthenticationProvider(async (request) => {
   					var result = await publicClientApp.AcquireTokenForClient(new[] { "https://graph.microsoft.com/.default" }).ExecuteAsync();
   					request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", result.AccessToken);
-				}));
+				})) { BaseUrl = ChimeSettings.Directory.AzureAD.GraphApiEndpoint };
 		}
 
 		private static GraphServiceClient GetClient(string azureADTenantID, string azureADClientID, string azureADSecret)
 		{
 			var publicClientApp = ConfidentialClientApplicationBuilder
 				.Create(azureADClientID)
-				.WithAuthority($"https://login.microsoftonline.com/{azureADTenantID}", true)
+				.WithAuthority($"{ChimeSettings.Directory.AzureAD.AuthorityHost}/{azureADTenantID}", false)
 				.WithClientSecret(azureADSecret)
 				.Build();
 
 			return new GraphServiceClient(new DelegateAuthenticationProvider(async (request) => {
 				var result = await publicClientApp.AcquireTokenForClient(new[] { "https://graph.microsoft.com/.default" }).ExecuteAsync();
 				request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", result.AccessToken);
-			}));
+			})) { BaseUrl = ChimeSettings.Directory.AzureAD.GraphApiEndpoint };
 		}
 
 		public static GraphServiceClient GetClient(string accessToken)
@@ -84,7 +84,7 @@ namespace Chime.DirectoryServices.GraphApi
 			{
 				await Task.FromResult(0);
 				request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
-			}));
+			})) { BaseUrl = ChimeSettings.Directory.AzureAD.GraphApiEndpoint };
 		}
 
 		public static async Task<string> GetUserId(string userUpn)
@@ -763,7 +763,7 @@ namespace Chime.DirectoryServices.GraphApi
 							Roles = new List<string>(),
 							AdditionalData = new Dictionary<string, object>()
 							{
-								{"user@odata.bind", $"https://graph.microsoft.com/v1.0/users('{user.Id}')"}
+								{"user@odata.bind", $"{ChimeSettings.Directory.AzureAD.GraphApiEndpoint}/users('{user.Id}')"}
 							}
 						};
 
