@@ -45,6 +45,24 @@ namespace Chime.Settings
         /// <summary>Key sent to <see cref="BotValidationUrl"/>.</summary>
         public string BotValidationKey { get; set; } = string.Empty;
 
+        /// <summary>Bot Framework OpenID metadata, whose keys sign the activities channels post to the bot endpoint.</summary>
+        public string BotOpenIdMetadataUrl { get; set; } = "https://login.botframework.com/v1/.well-known/openidconfiguration";
+
+        /// <summary>Token endpoint where the bots exchange their id and password for a Bot Connector token.</summary>
+        public string BotTokenEndpoint { get; set; } = "https://login.microsoftonline.com/botframework.com/oauth2/v2.0/token";
+
+        /// <summary>Address of the Bot Framework Direct Line API (web chat and outside bots).</summary>
+        public string DirectLineUrl { get; set; } = "https://directline.botframework.com/";
+
+        /// <summary>
+        /// Hands the bot token endpoint and the Direct Line address to the Bot Framework clients.
+        /// </summary>
+        public void ApplyBotFrameworkAddresses()
+        {
+            Microsoft.Bot.Connector.Authentication.MicrosoftAppCredentials.OAuthEndpoint = BotTokenEndpoint;
+            Microsoft.Bot.Connector.DirectLine.DirectLineClient.DefaultBaseUri = new Uri(DirectLineUrl);
+        }
+
         /// <summary>
         /// "https://" when an HTTPS address is set, else "http://"; the scheme of the links Chime makes to itself.
         /// </summary>

@@ -86,7 +86,7 @@ namespace ChimeSH.Modules
 				string secret = AlertData.Instance.GetLoginCredentialsForQueue(queueId).WebChatDirectLineToken;
 
 				var directLineTokenRequest = new HttpRequestMessage(HttpMethod.Post,
-					"https://directline.botframework.com/v3/directline/tokens/generate");
+					new Uri(Microsoft.Bot.Connector.DirectLine.DirectLineClient.DefaultBaseUri, "v3/directline/tokens/generate"));
 				directLineTokenRequest.Headers.Authorization =
 					new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", secret);
 

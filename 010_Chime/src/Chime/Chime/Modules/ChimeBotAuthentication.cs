@@ -18,7 +18,7 @@ namespace ChimeSH.Modules
     internal static class ChimeBotAuthentication
     {
         private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        private const string BotConnectorMetaDataUrl = "https://login.botframework.com/v1/.well-known/openidconfiguration";
+        private static readonly string BotConnectorMetaDataUrl = Chime.Settings.ChimeSettings.WebServer.BotOpenIdMetadataUrl;
 
         private static readonly ConfigurationManager<OpenIdConnectConfiguration> ConfigurationManager = new ConfigurationManager<OpenIdConnectConfiguration>(BotConnectorMetaDataUrl, new OpenIdConnectConfigurationRetriever());
 
