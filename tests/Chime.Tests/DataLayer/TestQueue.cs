@@ -22,16 +22,18 @@ namespace Chime.Tests.DataLayer
         public int AgentId { get; }
 
         /// <param name="withBot">give the queue its own Teams bot (dispatcher) rather than the seeded placeholder</param>
-        public TestQueue(bool withBot = false)
+        /// <param name="botId">the bot's app id (a new one when null) and <paramref name="botSecret"/> its password</param>
+        public TestQueue(bool withBot = false, string botId = null, string botSecret = "bot-secret")
         {
             var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
             var dispatcherId = 1;
             if (withBot)
             {
-                var botId = Guid.NewGuid().ToString();
-                AdminData.Instance.CreateDispatcher(new CreateDispatcherModel { sip = botId, description = "Bot " + tag, accountType = 1, platformType = PlatformTypes.Teams, server = "", username = "bot" + tag, password = "bot-secret", domain = "", email = "" });
+                botId = botId ?? Guid.NewGuid().ToString();
                 using (var db = DataExtensions.GetContext())
                 {
+                    if (!db.Channels.Any(c => c.URI == botId))
+                        AdminData.Instance.CreateDispatcher(new CreateDispatcherModel { sip = botId, description = "Bot " + tag, accountType = 1, platformType = PlatformTypes.Teams, server = "", username = "bot" + tag, password = botSecret, domain = "", email = "" });
                     dispatcherId = db.Channels.Single(c => c.URI == botId).ChannelID;
                 }
             }

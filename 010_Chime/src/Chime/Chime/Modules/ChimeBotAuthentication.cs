@@ -85,7 +85,7 @@ namespace ChimeSH.Modules
                 JsonWebKey key = botConnectorMetaDataConfiguration.JsonWebKeySet.Keys.FirstOrDefault(k => k.KeyId == keyId);
                 if (key != null && key.AdditionalData != null && key.AdditionalData.ContainsKey("endorsements"))
                 {
-                    List<string> endorsements = (key.AdditionalData["endorsements"] as JArray)?.ToObject<List<string>>();
+                    List<string> endorsements = (key.AdditionalData["endorsements"] as System.Collections.IEnumerable)?.Cast<object>().Select(e => e.ToString()).ToList();
                     if (endorsements == null || !endorsements.Contains(activity.ChannelId))
                     {
                         Log.Error($"Could not find endorsement for activity's channelId ({activity.ChannelId}) in endorsements for key {keyId}\r\n\tendorsements: [{endorsements?.Aggregate(string.Empty, (s, s1) => s + s1 + ", ")}]");
