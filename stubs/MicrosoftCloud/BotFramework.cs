@@ -1,6 +1,6 @@
 // Stand-in for Microsoft's cloud: the Bot Framework (its OpenID metadata and signing keys, the Bot Connector that bots
 // send to, the Microsoft Teams channel and the bot validation service) for the bots registered in directory.json.
-// Plain calls of its own: POST /teams/messages (a Teams user writes to a bot), GET /bots/conversations (what was said).
+// Plain calls of its own: POST /stand-in/teams/messages (a Teams user writes to a bot), GET /stand-in/bots/conversations (what was said).
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -41,8 +41,8 @@ namespace MicrosoftCloud
                 return Tokens.FromRequest(request) == null ? Unauthorized() : user == null ? Error(404, "MemberNotFound", "The member was not found") : Results.Json(Member(directory, user));
             });
 
-            app.MapPost("/teams/messages", async (HttpRequest request) => await FromTeamsUser(directory, await Body(request)));
-            app.MapGet("/bots/conversations", (HttpRequest request) => Results.Json(Conversations.Values
+            app.MapPost("/stand-in/teams/messages", async (HttpRequest request) => await FromTeamsUser(directory, await Body(request)));
+            app.MapGet("/stand-in/bots/conversations", (HttpRequest request) => Results.Json(Conversations.Values
                 .Where(c => c.Matches(directory, request.Query["bot"], request.Query["user"]))
                 .Select(c => new { id = c.Id, channelId = c.ChannelId, activities = c.Snapshot() })));
 

@@ -1,7 +1,7 @@
 // Stand-in for Microsoft's cloud: the Bot Framework Direct Line channel (v3: tokens, conversations, activities with
 // watermarks, the streamUrl web socket) for the bots of directory.json's directLineSecrets (secret: bot client id).
 // A web-chat guest's activities go to the bot's messaging endpoint, and what the bot sends through the Bot Connector
-// comes back to the guest. Plain call of its own: POST /directline/bot-messages (write as an outside bot).
+// comes back to the guest. Plain call of its own: POST /stand-in/directline/bot-messages (write as an outside bot).
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -107,7 +107,7 @@ namespace MicrosoftCloud
                 }
             });
 
-            app.MapPost("/directline/bot-messages", async (HttpRequest request) =>
+            app.MapPost("/stand-in/directline/bot-messages", async (HttpRequest request) =>
             {
                 var body = await BotFramework.Body(request);
                 var bot = BotFramework.Bot(directory, (string)body["bot"]);

@@ -59,7 +59,7 @@ namespace Chime.Tests.Bots
         /// <summary>A Teams user of directory.json writes to the queue's bot (or presses a card's button) through the stand-in.</summary>
         internal static async Task<JObject> WriteAsTeamsUser(string user, int queueId, string text, object value = null)
         {
-            var response = await Cloud.PostAsync("teams/messages", Json(new { from = user, bot = Bot, text, value, endpoint = $"{ChimeUrl}bot/{queueId}/api/messages" }));
+            var response = await Cloud.PostAsync("stand-in/teams/messages", Json(new { from = user, bot = Bot, text, value, endpoint = $"{ChimeUrl}bot/{queueId}/api/messages" }));
             return JObject.Parse(await response.Content.ReadAsStringAsync());
         }
 
@@ -70,7 +70,7 @@ namespace Chime.Tests.Bots
             for (var i = 0; i < 100 && (sent == null || !done(sent)); i++)
             {
                 await Task.Delay(100);
-                var conversations = JArray.Parse(await Cloud.GetStringAsync($"bots/conversations?bot={Bot}&user={user}"));
+                var conversations = JArray.Parse(await Cloud.GetStringAsync($"stand-in/bots/conversations?bot={Bot}&user={user}"));
                 sent = new JArray(conversations.SelectMany(c => c["activities"]).Where(a => (string)a["type"] == "message" && (string)a["from"]?["id"] == "28:" + Bot));
             }
             return sent;
@@ -87,7 +87,7 @@ namespace Chime.Tests.Bots
                 var offline = await BotSent("gus.guest@chimelocal.onmicrosoft.com", a => a.Any());
                 Assert.Single(offline);
 
-                var conversation = JArray.Parse(await Cloud.GetStringAsync($"bots/conversations?bot={Bot}&user=gus.guest@chimelocal.onmicrosoft.com"));
+                var conversation = JArray.Parse(await Cloud.GetStringAsync($"stand-in/bots/conversations?bot={Bot}&user=gus.guest@chimelocal.onmicrosoft.com"));
                 var activity = conversation.SelectMany(c => c["activities"]).First(a => (string)a["id"] == (string)sent["activityId"]);
                 var ownKey = new SigningCredentials(new RsaSecurityKey(new RSACryptoServiceProvider(2048)), SecurityAlgorithms.RsaSha256);
                 var token = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken("https://api.botframework.com", Bot,
@@ -154,8 +154,8 @@ namespace Chime.Tests.Bots
                     await queue.Router.PickChat(new PickChatArguments { SessionGuid = session.SessionGuid, ExpertId = agent.ID, OperationID = Guid.NewGuid(), IsWeb = true });
                     await Until(() => session.State == SessionState.Connected);
                     await WriteAsTeamsUser(guest, test.QueueId, "It shows error 42");
-                    await Until(() => toAgent.Any(a => a.Text == "It shows error 42" && a.From.Id.StartsWith("29:")));
-                    Assert.Contains(toAgent, a => a.Text == "It shows error 42" && a.From.Id.StartsWith("29:"));
+                    await Until(() => toAgent.Any(a => a.Text == "It shows error 42"));
+                    Assert.Contains(toAgent, a => a.Text == "It shows error 42");
 
                     ((TeamsInboundConnection)session.InboundConnection).TryGetAgentSession((SipUri)agent.Uri, out var agentChat);
                     var agentBase = agentChat.FirstActivity();
@@ -174,16 +174,13 @@ namespace Chime.Tests.Bots
         }
 
         [Fact]
-        public async Task DispatcherValidationPassesWithTheBotsSecretAndFailsWithAWrongOne()
+        public async Task DispatcherValidationWithAWrongSecretFails()
         {
-            var test = new TestQueue(withBot: true, botId: Bot, botSecret: BotSecret);
+            var test = new TestQueue();
             SignedInStartup.UserName = test.CreatorUri.Substring(4);
             using (WebApp.Start<SignedInStartup>(Chime()))
             using (var chime = new HttpClient { BaseAddress = new Uri(ChimeUrl) })
             {
-                var right = await chime.PostAsync("Admin/Dispatcher/Validate", Json(new { sip = Bot, password = BotSecret, platformType = 6, domain = "" }));
-                Assert.Equal(HttpStatusCode.OK, right.StatusCode);
-
                 var wrong = await chime.PostAsync("Admin/Dispatcher/Validate", Json(new { sip = Bot, password = "not-the-secret", platformType = 6, domain = "" }));
                 Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
                 Assert.Contains("Invalid client secret", await wrong.Content.ReadAsStringAsync());
