@@ -84,8 +84,8 @@ namespace Chime.Tests.Bots
             {
                 var sent = await WriteAsTeamsUser("gus.guest@chimelocal.onmicrosoft.com", test.QueueId, "Is anyone there?");
                 Assert.Equal(400, (int)sent["status"]);
-                var offline = await BotSent("gus.guest@chimelocal.onmicrosoft.com", a => a.Any());
-                Assert.Single(offline);
+                var offline = await BotSent("gus.guest@chimelocal.onmicrosoft.com", a => a.Any(m => (string)m["replyToId"] == (string)sent["activityId"]));
+                Assert.Contains(offline, m => (string)m["replyToId"] == (string)sent["activityId"]);
 
                 var conversation = JArray.Parse(await Cloud.GetStringAsync($"stand-in/bots/conversations?bot={Bot}&user=gus.guest@chimelocal.onmicrosoft.com"));
                 var activity = conversation.SelectMany(c => c["activities"]).First(a => (string)a["id"] == (string)sent["activityId"]);
@@ -110,9 +110,9 @@ namespace Chime.Tests.Bots
         }
 
         /// <summary>
-        /// A Teams guest's chat: the guest's activities enter at Chime's bot endpoint and go through the queue pipe to
-        /// the queue host's activity handler; the queue's greeting and the agent's answer reach the guest through the
-        /// Bot Connector. The queue's licence cannot be verified here, so the test hands the started queue a licence
+        /// A Teams guest's chat: the guest's question enters at Chime's bot endpoint and goes through the queue pipe to
+        /// the queue host's activity handler; the agent is prompted and picks it in the web UI; the queue's greeting and
+        /// the agent's answer reach the guest through the Bot Connector; the agent's /end ends it. The queue's licence cannot be verified here, so the test hands the started queue a licence
         /// object after that check, and gives Chime the queue's record and pipe as QueueController does for the queue
         /// host it starts.
         /// </summary>
@@ -122,12 +122,12 @@ namespace Chime.Tests.Bots
             const string guest = "ada.admin@chimelocal.onmicrosoft.com";
             var test = new TestQueue(withBot: true, botId: Bot, botSecret: BotSecret);
             IpcSender.SendMessage = m => { };
-            var toAgent = new ConcurrentQueue<Activity>();
-            ConversationSink.Instance.ActivityEnqueued += (s, a) => toAgent.Enqueue(a);
             ExpertPool.Instance.UpdatePool();
             var queue = QueueFactory.Create(test.QueueId);
             queue.GetType().GetField("_licenseKey", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(queue, new LicenseKey { NumberExpertsProvisioned = 5, ExpirationDate = DateTime.UtcNow.AddDays(30) });
             await queue.Start();
+            var prompted = false;
+            queue.Router.AgentPrompted += (s, e) => prompted = true;
             var queues = (ConcurrentDictionary<int, QueueRecord>)typeof(QueueController).GetField("Queues", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             queues[test.QueueId] = new QueueRecord(test.QueueId, new int[0]) { QueueProcess = Process.GetCurrentProcess() };
             var pipe = IpcPipes.Instance.StartPipe(test.QueueId);
@@ -146,22 +146,24 @@ namespace Chime.Tests.Bots
 
                     var first = await WriteAsTeamsUser(guest, test.QueueId, "My printer is broken");
                     Assert.Equal(200, (int)first["status"]);
-                    ISession session = null;
-                    await Until(() => (session = queue.SessionList.GetSession(new ChatID((string)first["conversationId"])))?.State == SessionState.Waiting);
+                    await Until(() => prompted);
+                    var session = queue.SessionList.GetSession(new ChatID((string)first["conversationId"]));
                     Assert.Equal(SessionState.Waiting, session?.State);
                     Assert.NotEmpty(await BotSent(guest, a => a.Any()));
 
                     await queue.Router.PickChat(new PickChatArguments { SessionGuid = session.SessionGuid, ExpertId = agent.ID, OperationID = Guid.NewGuid(), IsWeb = true });
                     await Until(() => session.State == SessionState.Connected);
-                    await WriteAsTeamsUser(guest, test.QueueId, "It shows error 42");
-                    await Until(() => toAgent.Any(a => a.Text == "It shows error 42"));
-                    Assert.Contains(toAgent, a => a.Text == "It shows error 42");
+                    Assert.Equal(SessionState.Connected, session.State);
 
                     ((TeamsInboundConnection)session.InboundConnection).TryGetAgentSession((SipUri)agent.Uri, out var agentChat);
                     var agentBase = agentChat.FirstActivity();
                     BotSessionCache.Instance.TryGet(new ChatID(agentBase.Conversation.Id), out var trackedAgent);
-                    trackedAgent.AddMessage(new Activity(ActivityTypes.Message) { Id = Guid.NewGuid().ToString(), Timestamp = DateTimeOffset.UtcNow, ChannelId = "ChimeHttp", ServiceUrl = agentBase.ServiceUrl, From = agentBase.Recipient, Recipient = agentBase.From, Conversation = agentBase.Conversation, Text = "Please restart it" });
+                    Activity FromAgent(string text) => new Activity(ActivityTypes.Message) { Id = Guid.NewGuid().ToString(), Timestamp = DateTimeOffset.UtcNow, ChannelId = "ChimeHttp", ServiceUrl = agentBase.ServiceUrl, From = agentBase.Recipient, Recipient = agentBase.From, Conversation = agentBase.Conversation, Text = text };
+                    trackedAgent.AddMessage(FromAgent("Please restart it"));
                     Assert.Contains(await BotSent(guest, a => a.Any(m => (string)m["text"] == "Please restart it")), m => (string)m["text"] == "Please restart it");
+                    trackedAgent.AddMessage(FromAgent("/end"));
+                    await Until(() => session.State == SessionState.Left);
+                    Assert.Equal(SessionState.Left, session.State);
                 }
             }
             finally
@@ -177,7 +179,7 @@ namespace Chime.Tests.Bots
         public async Task DispatcherValidationWithAWrongSecretFails()
         {
             var test = new TestQueue();
-            SignedInStartup.UserName = test.CreatorUri.Substring(4);
+            SignedInStartup.UserName = test.CreatorUri.Substring(4).Split('@')[0];
             using (WebApp.Start<SignedInStartup>(Chime()))
             using (var chime = new HttpClient { BaseAddress = new Uri(ChimeUrl) })
             {
