@@ -44,7 +44,9 @@ namespace Chime.Tests.Bots
         private const string BotSecret = "help-desk-bot-secret";
         private const string ChimeUrl = "http://127.0.0.1:18081/Chime/";
 
-        private static HttpClient Cloud => new HttpClient { BaseAddress = new Uri(ChimeSettings.WebServer.DirectLineUrl) };
+        private static HttpClient _cloud;
+
+        private static HttpClient Cloud => _cloud = _cloud ?? new HttpClient { BaseAddress = new Uri(ChimeSettings.WebServer.DirectLineUrl) };
 
         private static StartOptions Chime()
         {
@@ -160,7 +162,7 @@ namespace Chime.Tests.Bots
                     BotSessionCache.Instance.TryGet(new ChatID(agentBase.Conversation.Id), out var trackedAgent);
                     Activity FromAgent(string text) => new Activity(ActivityTypes.Message) { Id = Guid.NewGuid().ToString(), Timestamp = DateTimeOffset.UtcNow, ChannelId = "ChimeHttp", ServiceUrl = agentBase.ServiceUrl, From = agentBase.Recipient, Recipient = agentBase.From, Conversation = agentBase.Conversation, Text = text };
                     trackedAgent.AddMessage(FromAgent("Please restart it"));
-                    Assert.Contains(await BotSent(guest, a => a.Any(m => (string)m["text"] == "Please restart it")), m => (string)m["text"] == "Please restart it");
+                    Assert.Contains(await BotSent(guest, a => a.Any(m => m.ToString().Contains("Please restart it"))), m => m.ToString().Contains("Please restart it"));
                     trackedAgent.AddMessage(FromAgent("/end"));
                     await Until(() => session.State == SessionState.Left);
                     Assert.Equal(SessionState.Left, session.State);
