@@ -178,13 +178,16 @@ namespace Chime.Tests.Bots
         }
 
         [Fact]
-        public async Task DispatcherValidationWithAWrongSecretFails()
+        public async Task DispatcherValidationPassesWithTheBotsSecretAndFailsWithAWrongOne()
         {
             var test = new TestQueue();
             SignedInStartup.UserName = test.CreatorUri.Substring(4).Split('@')[0];
             using (WebApp.Start<SignedInStartup>(Chime()))
             using (var chime = new HttpClient { BaseAddress = new Uri(ChimeUrl) })
             {
+                var right = await chime.PostAsync("Admin/Dispatcher/Validate", Json(new { sip = Bot, password = BotSecret, platformType = 6, domain = "" }));
+                Assert.Equal(HttpStatusCode.OK, right.StatusCode);
+
                 var wrong = await chime.PostAsync("Admin/Dispatcher/Validate", Json(new { sip = Bot, password = "not-the-secret", platformType = 6, domain = "" }));
                 Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
                 Assert.Contains("Invalid client secret", await wrong.Content.ReadAsStringAsync());
