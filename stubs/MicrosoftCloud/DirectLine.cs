@@ -38,7 +38,8 @@ namespace MicrosoftCloud
             {
                 var conversation = Authorized(directory, request, id);
                 int.TryParse(request.Query["watermark"], out var watermark);
-                return conversation == null ? BotFramework.Error(403, "BadArgument", "Not allowed") : Results.Json(ActivitySet(conversation.Snapshot(watermark), watermark + conversation.Snapshot(watermark).Count));
+                var activities = conversation?.Snapshot(watermark);
+                return conversation == null ? BotFramework.Error(403, "BadArgument", "Not allowed") : Results.Json(ActivitySet(activities, watermark + activities.Count));
             });
             app.MapPost("/v3/directline/conversations/{id}/activities", async (string id, HttpRequest request) =>
             {
