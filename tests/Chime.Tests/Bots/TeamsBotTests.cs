@@ -42,7 +42,7 @@ namespace Chime.Tests.Bots
         /// <summary>The Help Desk bot of stubs/MicrosoftCloud/directory.json.</summary>
         private const string Bot = "5d6e7f80-1a2b-4c3d-8e9f-0a1b2c3d4e5f";
         private const string BotSecret = "help-desk-bot-secret";
-        private const string ChimeUrl = "http://127.0.0.1:18081/Chime/";
+        private const string ChimeUrl = "http://127.0.0.1:18170/Chime/";
 
         private static HttpClient _cloud;
 
