@@ -25,4 +25,5 @@ var app = builder.Build();
 var directory = CloudDirectory.Load(options["--data"], (options.ContainsKey("--cert") ? "https" : "http") + "://127.0.0.1:" + port);
 SignIn.Map(app, directory);
 Graph.Map(app, directory);
+BotFramework.Map(app, directory);
 app.Run();

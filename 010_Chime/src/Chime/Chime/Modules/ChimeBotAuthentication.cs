@@ -18,7 +18,7 @@ namespace ChimeSH.Modules
     internal static class ChimeBotAuthentication
     {
         private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        private const string BotConnectorMetaDataUrl = "https://login.botframework.com/v1/.well-known/openidconfiguration";
+        private static readonly string BotConnectorMetaDataUrl = Chime.Settings.ChimeSettings.WebServer.BotOpenIdMetadataUrl;
 
         private static readonly ConfigurationManager<OpenIdConnectConfiguration> ConfigurationManager = new ConfigurationManager<OpenIdConnectConfiguration>(BotConnectorMetaDataUrl, new OpenIdConnectConfigurationRetriever());
 
@@ -85,7 +85,7 @@ namespace ChimeSH.Modules
                 JsonWebKey key = botConnectorMetaDataConfiguration.JsonWebKeySet.Keys.FirstOrDefault(k => k.KeyId == keyId);
                 if (key != null && key.AdditionalData != null && key.AdditionalData.ContainsKey("endorsements"))
                 {
-                    List<string> endorsements = (key.AdditionalData["endorsements"] as JArray)?.ToObject<List<string>>();
+                    List<string> endorsements = (key.AdditionalData["endorsements"] as System.Collections.IEnumerable)?.Cast<object>().Select(e => e.ToString()).ToList();
                     if (endorsements == null || !endorsements.Contains(activity.ChannelId))
                     {
                         Log.Error($"Could not find endorsement for activity's channelId ({activity.ChannelId}) in endorsements for key {keyId}\r\n\tendorsements: [{endorsements?.Aggregate(string.Empty, (s, s1) => s + s1 + ", ")}]");
