@@ -111,7 +111,8 @@ namespace Chime.Utils
         /// Divides the time between start and end into consecutive intervals (start, end) in UTC. The first interval
         /// begins at the start rounded down to the time frame's boundary in the given time zone (null: the
         /// server's): 5 or 15 minutes, the full hour, local midnight; except <see cref="TimeFrames.OneHour"/>,
-        /// which begins exactly at the start. Each interval ends where the next begins; the last one ends at the end.
+        /// which begins exactly at the start. Each interval ends one step of SQL Server's datetime (3 ms) before the next
+        /// begins, as the reports and their queries count times from start to end inclusive; the last one ends at the end.
         /// </summary>
         public static List<Tuple<DateTime, DateTime>> GetIntervals(TimeFrames timeFrame, DateTime startTime, DateTime endTime, TimeZoneInfo offset = null)
         {
@@ -129,7 +130,7 @@ namespace Chime.Utils
                     break;
                 }
 
-                intervals.Add(new Tuple<DateTime, DateTime>(current, next < end ? next : end));
+                intervals.Add(new Tuple<DateTime, DateTime>(current, next < end ? next.AddMilliseconds(-3) : end));
                 current = next;
             }
 

@@ -43,7 +43,7 @@ namespace Chime.Reports.Agent
             var presences = _data.PresenceHistoryForAgents(p.QueueId, agents, p.StartTime, endTime);
 
             var allSessions = DashboardData.Instance.GetQueueSessionDetails(p.QueueIds, p.StartTime, endTime,
-                SessionStateFilter.Connected);
+                SessionStateFilter.All);
 
             var data = new Dictionary<DataLayer.DTOs.Dashboard.Agent, Temp>();
             foreach (var id in agents.Keys)
@@ -78,7 +78,7 @@ namespace Chime.Reports.Agent
                             TimeSpan.FromSeconds(agentSessions.Sum(s => s.ConnectedTime.TotalSeconds)),
                     AvailableTime =
                             TimeSpan.FromSeconds(
-                                temp.Where(a => a.State == "Online").Sum(a => a.Duration.TotalSeconds))
+                                temp.Where(a => a.State == "Available").Sum(a => a.Duration.TotalSeconds))
                 };
             }
 

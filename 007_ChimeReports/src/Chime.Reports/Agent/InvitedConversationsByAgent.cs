@@ -43,7 +43,7 @@ namespace Chime.Reports.Agent
             if (p.IsCsv)
             {
                 chart.CsvHeadings.Add("Agent");
-                chart.CsvHeadings.Add("Chat Sessions");
+                chart.CsvHeadings.AddRange(dictionary.Keys);
             }
 
             return chart;

@@ -36,7 +36,7 @@ namespace Chime.Reports.Performance
 
         public ChartBase Global(ReportParams p)
         {
-            var rows = DataLayer.DashboardData.Instance.GetQueueSessionDetailsWithTags(p.QueueIds, p.StartTime, p.EndTime, SessionStateFilter.Closed, s => s.SessionExperts.Any(se => se.DeclineReason == (int)ExpertDeclineReason.ExpertKill)
+            var rows = DataLayer.DashboardData.Instance.GetQueueSessionDetailsWithTags(p.QueueIds, p.StartTime, p.EndTime, SessionStateFilter.Disconnected, s => s.SessionExperts.Any(se => se.DeclineReason == (int)ExpertDeclineReason.ExpertKill)
 );
             rows = rows.OrderBy(r => r.id).ToList();
             if(p.IsCsv)
@@ -50,7 +50,7 @@ namespace Chime.Reports.Performance
 
         public ChartBase Queue(ReportParams p)
         {
-            var rows = DataLayer.DashboardData.Instance.GetQueueSessionDetailsWithTags(p.QueueIds, p.StartTime, p.EndTime, SessionStateFilter.Closed, s => s.SessionExperts.Any(se => se.DeclineReason == (int)ExpertDeclineReason.ExpertKill || se.DeclineReason == (int)ExpertDeclineReason.Kill));
+            var rows = DataLayer.DashboardData.Instance.GetQueueSessionDetailsWithTags(p.QueueIds, p.StartTime, p.EndTime, SessionStateFilter.Disconnected, s => s.SessionExperts.Any(se => se.DeclineReason == (int)ExpertDeclineReason.ExpertKill || se.DeclineReason == (int)ExpertDeclineReason.Kill));
             if (p.IsCsv)
             {
                 rows.ForEach(r => r.seekerName = r.seekerName.Replace("\n", " "));

@@ -100,7 +100,7 @@ namespace Chime.Reports.Performance
 				List<int> available = (from a in agentsInQueue.Keys
 				where agentsInInterval.Contains(a) && (from h in presenceHistory[a]
 					where h.Timestamp < interval.Item1
-					select h).FirstOrDefault<ExpertQueueAvailabilityRecord>().PresenceValue() == "Online"
+					select h).FirstOrDefault<ExpertQueueAvailabilityRecord>().PresenceValue() == "Available"
 				select a).ToList<int>();
 				dradazoReportData.AvailableAgentCount = available.Count;
 				dradazoReportData.AvailableAgents = (from a in agentsInQueue

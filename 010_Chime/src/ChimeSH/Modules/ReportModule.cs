@@ -45,7 +45,7 @@ namespace ChimeSH.Modules
 
             Get["/Report/GetQueuePerformanceReports"] = _ => NancyUtils.JsonResponse(GetReportsByCategory(ReportCategory.Performance));
 
-            Get["/Report/GetQueueTextAnalyticsReports"] = _ => NancyUtils.JsonResponse(GetReportsByCategory(ReportCategory.Sentiment));
+            Get["/Report/GetQueueTextAnalyticsReports"] = _ => NancyUtils.JsonResponse(GetReportsByCategory(ReportCategory.Analytics, ReportCategory.Sentiment));
 
             Get["/Report/GetQueueBotReports"] = _ => NancyUtils.JsonResponse(GetReportsByCategory(ReportCategory.Bot));
             
@@ -265,7 +265,7 @@ namespace ChimeSH.Modules
                     {
                         var result = d.ResultTask.Result;
                         result.SanitizeDrillDownGridForCSV();
-                        return NancyUtils.CsvResponse(((ChartBase)result).ToCsv(), "Drilldown-" + d.Params + ".csv");
+                        return NancyUtils.CsvResponse(((ChartBase)result).ToCsv(), "Drilldown-" + d.Params.Replace("\n", " ") + ".csv");
                     }
                     else
                     {
@@ -343,10 +343,10 @@ namespace ChimeSH.Modules
             }
         }
 
-        private static IOrderedEnumerable<ChartController> GetReportsByCategory(ReportCategory category)
+        private static IOrderedEnumerable<ChartController> GetReportsByCategory(params ReportCategory[] categories)
         {
             return Reports.Select(r => r.Value as IQueueReport)
-                .Where(r => r != null && r.Category == category)
+                .Where(r => r != null && categories.Contains(r.Category))
                 .Select(r => r.QueueChart())
                 .OrderBy(r => r.Title);
         }

@@ -433,6 +433,7 @@ namespace DataLayer
                                 AgentFullName = agent.FullName,
                                 Count = queueSessions.Sum(qs => qs.SessionExperts.Count(se => se.ExpertID == agent.ExpertID && !se.Participated &&
                                                                                               ((se.DeclineReason == (int?)DeclineReason.SeekerDroppedQueue) ||
+                                                                                               (se.DeclineReason == (int?)DTOs.ExpertResponse.Decline) ||
                                                                                                (se.DeclineReason == (int?)DeclineReason.Rejected) ||
                                                                                                !se.DeclineReason.HasValue))),
                             })

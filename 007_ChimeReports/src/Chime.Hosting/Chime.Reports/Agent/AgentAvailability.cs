@@ -82,7 +82,7 @@ namespace Chime.Reports.Agent
 
 		private Tuple<string, string> MakeDataTuple(int queueId, Tuple<DateTime, int> d)
 		{
-			return new Tuple<string, string>(d.Item2.ToString(), this.DrilldownLink(queueId.ToString(), d.Item1, d.Item1));
+			return new Tuple<string, string>(d.Item2.ToString(), this.DrilldownLink(queueId.ToString(), d.Item1, d.Item1.AddMinutes(15)));
 		}
 
 		private static string MakeTitle(DateTime startTime, TimeZoneInfo offset)
@@ -113,7 +113,7 @@ namespace Chime.Reports.Agent
 				var agentsInQueueAtTime = _data.AgentsInQueueAt(queueId, localStartTime);
 
 				var count = agentsInQueue.Keys.Where(agentsInQueueAtTime.Contains)
-					.Count(agent => presenceHistory[agent].FirstOrDefault(p => p.Timestamp < localStartTime).PresenceValue() == "Online");
+					.Count(agent => presenceHistory[agent].FirstOrDefault(p => p.Timestamp < localStartTime).PresenceValue() == "Available");
 				results.Add(new Tuple<DateTime, int>(localStartTime, count));
 			}
 

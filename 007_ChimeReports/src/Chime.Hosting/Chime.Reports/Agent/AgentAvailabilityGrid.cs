@@ -65,7 +65,7 @@ namespace Chime.Reports.Agent
 					Start = interval.Item1,
 					StartDate = start,
 					Presences = presences,
-					TotalOnline = presences.Count(p => p.Value == "Online")
+					TotalOnline = presences.Count(p => p.Value == "Available")
 				});
 			}
 

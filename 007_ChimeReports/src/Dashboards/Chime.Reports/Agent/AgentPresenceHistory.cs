@@ -90,7 +90,7 @@ namespace Chime.Reports.Agent
                                         d.State,
                                         StartTime = d.StartTime.FormatDateTimeWithOffset(p.Offset, "MM/dd/yyyy h:mm tt"),
                                         EndTime = d.EndTime.FormatDateTimeWithOffset(p.Offset, "MM/dd/yyyy h:mm tt"),
-                                        Duration = d.Duration.ToString(@"hh\:mm\:ss")
+                                        Duration = ((int)d.Duration.TotalHours).ToString("00") + d.Duration.ToString(@"\:mm\:ss")
                                     }).ToList(), labels.ToArray());
         }
 

@@ -27,7 +27,8 @@ namespace ChimeSH.Model.Reporting
 
         public Guid QueueDrilldownRequest(string parameters, Func<string, GridResult> action)
         {
-            return Add(new DrilldownRequest { Params = parameters, ResultTask = Task.Run(() => action(parameters)) });
+            var drillDown = parameters.EndsWith(";csv") ? parameters.Substring(0, parameters.Length - ";csv".Length) : parameters;
+            return Add(new DrilldownRequest { Params = parameters, ResultTask = Task.Run(() => action(drillDown)) });
         }
 
         public bool CheckForCompletion(Guid operationId)
