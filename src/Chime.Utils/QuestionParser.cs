@@ -17,23 +17,10 @@ namespace Chime.Utils
 
         private static readonly Regex WordPattern = new Regex(@"[\p{L}\p{N}][\p{L}\p{N}'_-]*", RegexOptions.Compiled);
 
-        /// <summary>
-        /// Words that are not keywords, used until an exclude list is loaded.
-        /// </summary>
-        private static readonly string[] DefaultExcludeWords =
-        {
-            "the", "and", "for", "are", "but", "not", "you", "your", "all", "any", "can", "had", "has", "have", "her",
-            "his", "him", "was", "one", "our", "out", "get", "how", "its", "may", "who", "why", "what", "when", "where",
-            "which", "this", "that", "with", "from", "they", "them", "then", "there", "their", "would", "could",
-            "should", "about", "into", "does", "did", "been", "will", "just", "some", "also", "need", "want", "please",
-            "thanks", "thank", "hello", "i'm", "it's", "don't", "can't"
-        };
-
-        private static HashSet<string> _excludeWords = new HashSet<string>(DefaultExcludeWords, StringComparer.OrdinalIgnoreCase);
+        private static HashSet<string> _excludeWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Loads the words to leave out of the keywords, one or more per line, from a file. When the file cannot be
-        /// read, a short built-in list of common English words is used.
+        /// Loads the words to leave out of the keywords, one or more per line, from a file (Content/excludelist.txt).
         /// </summary>
         public static void InitExcludeWords(string path)
         {
@@ -47,8 +34,7 @@ namespace Chime.Utils
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is NotSupportedException)
             {
-                Log.Warn($"Unable to read the question keyword exclude list {path} ({ex.Message}), using the built-in list");
-                _excludeWords = new HashSet<string>(DefaultExcludeWords, StringComparer.OrdinalIgnoreCase);
+                Log.Warn($"Unable to read the question keyword exclude list {path} ({ex.Message})");
             }
         }
 

@@ -16,6 +16,8 @@ namespace ChimeSH.Startup
             yield return "Chime.Settings";
             yield return "Chime.Utils";
             yield return "QueueBot.Interfaces";
+            yield return "Microsoft.MarkedNet";
+            yield return "Microsoft.Bot.Connector.DirectLine";
         }
 
         public IEnumerable<string> GetDefaultNamespaces()

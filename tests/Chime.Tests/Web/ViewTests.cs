@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Chime.Tests.DataLayer;
+using DataLayer;
+using DataLayer.Data;
+using DataLayer.DTOs.Alert;
+using DataLayer.DTOs.Outage;
+using Microsoft.Owin.Hosting;
+using Xunit;
+
+namespace Chime.Tests.Web
+{
+    /// <summary>
+    /// The pages Chime renders (views under out/Views, the transcript template in Content/), through Chime's own
+    /// Startup with a queue's manager signed in.
+    /// </summary>
+    [Collection("Settings")]
+    public class ViewTests
+    {
+        private const string Url = "http://127.0.0.1:18081/Chime/";
+
+        private static IDisposable Start(TestQueue queue)
+        {
+            SignedInStartup.UserName = queue.CreatorUri.Substring(4, queue.CreatorUri.IndexOf('@') - 4);
+            var options = new StartOptions();
+            options.Urls.Add(Url);
+            return WebApp.Start<SignedInStartup>(options);
+        }
+
+        [Fact]
+        public async Task EachPageAnswersWithItsModel()
+        {
+            var queue = new TestQueue(withBot: true);
+            var queueName = QueueData.Instance.GetQueueName(queue.QueueId);
+            var queueUri = QueueData.Instance.GetQueues().Single(q => q.id == queue.QueueId).dispatcherUri;
+            OutageData.Instance.CreateOutage(new CreateOutageModel { queueID = queue.QueueId, title = "Mail is down", body = "We are on it" }, queue.CreatorUri);
+            var outageId = OutageData.Instance.GetActiveOutagesInQueue(queue.QueueId).Single().OutageID;
+            var sessionId = DashboardData.Instance.GetSessionDetails(queue.LogAnsweredSession("My printer jams", "Try tray 2")).SessionID;
+            var cardDesigner = new FormUrlEncodedContent(new Dictionary<string, string> { { "textResource", "Welcome to @Model.QueueName" }, { "type", "2" }, { "ContentType", "text/plain" } });
+            var pages = new (string Path, string Expected)[]
+            {
+                ("", SignedInStartup.UserName),
+                ("Home/NotAuthorized", SignedInStartup.UserName),
+                ($"webclient?id={queue.QueueId}", queueName),
+                ("webclient?id=-5", "No queue with id -5"),
+                ("webclient/Status", queueName),
+                ("Admin/PreviewWebClient/1", "Preview of the web client"),
+                ("Admin/CustomFormBuilder", SignedInStartup.UserName),
+                ($"Home/ChatRoom/{queue.QueueId}", queueName),
+                ($"Home/ManagerRoom/{queue.QueueId}", queueName),
+                ($"Session/QueueSession/{queueUri}", queueName),
+                ($"Session/SessionDetails/{sessionId}/html", "My printer jams"),
+                ($"Session/SessionDetails/{sessionId}/pdf", "window.print()"),
+                ($"Outages/QueueOutageView/{queue.QueueId}", "Mail is down"),
+                ($"Outages/ViewOutage/{outageId}", "We are on it"),
+                ("Queues/SystemVariablesHelp", "@Model.QueueName"),
+                ($"Tabs/Queue/{queue.QueueId}", $"#!/queue/{queue.QueueId}"),
+                ("Tabs/AuthPopup", "/Chime/Tabs/Login"),
+                ("Tabs/Login", "/oauth2/v2.0/authorize"),
+                ("Tabs/LoginEnd", "/Chime/SignInWithToken"),
+            };
+            using (Start(queue))
+            using (var client = new HttpClient { BaseAddress = new Uri(Url) })
+            {
+                var answers = pages.Select(p => (p.Path, p.Expected, Response: client.GetAsync(p.Path).Result)).ToList();
+                answers.Add(("Utility/CardDesigner", "Welcome to @Model.QueueName", await client.PostAsync("Utility/CardDesigner", cardDesigner)));
+                foreach (var (path, expected, response) in answers)
+                {
+                    var body = await response.Content.ReadAsStringAsync();
+                    Assert.True(response.StatusCode == HttpStatusCode.OK && body.Contains(expected), $"{path}: {(int)response.StatusCode} {body}");
+                }
+            }
+        }
+
+        [Fact]
+        public async Task AnAlertIsAcknowledgedFromItsPage()
+        {
+            var queue = new TestQueue();
+            AlertData.Instance.PostAlert(new EnhancedAlertModel
+            {
+                QueueId = queue.QueueId,
+                Contents = new List<AlertContentModel> { new AlertContentModel("Fire drill", "Leave by the **east** stairs") },
+                Recipients = new List<AlertRecips> { new AlertRecips { Value = queue.AgentUri } },
+                ExpirationDate = DateTime.UtcNow.AddHours(1),
+                Settings = new EnhancedAlertSettings { alertStyle = "Acknowledge", TitleColor = "#005a9e" }
+            }, queue.CreatorUri);
+            var alertId = AlertData.Instance.GetAlerts(queue.QueueId, 0, 10).Item2.Single().AlertID;
+            int deliveryId;
+            using (var db = DataExtensions.GetContext())
+            {
+                deliveryId = db.GetTable<AlertDelivery>().Single(d => d.AlertID == alertId).AlertDeliveryID;
+            }
+
+            using (Start(queue))
+            using (var client = new HttpClient { BaseAddress = new Uri(Url) })
+            {
+                var page = await client.GetStringAsync($"Alert/{alertId}/{deliveryId}");
+                Assert.Contains("Leave by the <strong>east</strong> stairs", page);
+                var form = Assert.Single(Regex.Matches(page, "<form method=\"post\" action=\"([^\"]+)\"").Cast<Match>());
+                var response = await client.PostAsync(form.Groups[1].Value, null);
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            }
+
+            var delivery = AlertData.Instance.GetAlertDeliveryStats(alertId).DeliveryRecords.Single();
+            Assert.Equal((int)AlertResponseOptions.Acknowledged, delivery.OptionSelected);
+            Assert.NotNull(delivery.ViewedAt);
+        }
+    }
+}
