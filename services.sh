@@ -11,6 +11,7 @@ install_missing() {
     [ -d /usr/lib/postgresql ] || missing+=(postgresql)
     command -v fc-match >/dev/null || missing+=(fontconfig)
     [ -d /usr/share/fonts/truetype/dejavu ] || missing+=(fonts-dejavu-core)
+    command -v npm >/dev/null || missing+=(npm)
     if [ ${#missing[@]} -gt 0 ]; then
         apt-get update -qq
         DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
