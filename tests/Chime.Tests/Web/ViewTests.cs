@@ -37,36 +37,40 @@ namespace Chime.Tests.Web
         {
             var queue = new TestQueue(withBot: true);
             var queueName = QueueData.Instance.GetQueueName(queue.QueueId);
-            var queueUri = QueueData.Instance.GetQueues().Single(q => q.id == queue.QueueId).dispatcherUri;
+            string queueUri;
+            using (var db = DataExtensions.GetContext())
+            {
+                queueUri = db.Queues.Single(q => q.QueueID == queue.QueueId).Channel.URI;
+            }
             OutageData.Instance.CreateOutage(new CreateOutageModel { queueID = queue.QueueId, title = "Mail is down", body = "We are on it" }, queue.CreatorUri);
             var outageId = OutageData.Instance.GetActiveOutagesInQueue(queue.QueueId).Single().OutageID;
             var sessionId = DashboardData.Instance.GetSessionDetails(queue.LogAnsweredSession("My printer jams", "Try tray 2")).SessionID;
             var cardDesigner = new FormUrlEncodedContent(new Dictionary<string, string> { { "textResource", "Welcome to @Model.QueueName" }, { "type", "2" }, { "ContentType", "text/plain" } });
-            var pages = new (string Path, string Expected)[]
-            {
-                ("", SignedInStartup.UserName),
-                ("Home/NotAuthorized", SignedInStartup.UserName),
-                ($"webclient?id={queue.QueueId}", queueName),
-                ("webclient?id=-5", "No queue with id -5"),
-                ("webclient/Status", queueName),
-                ("Admin/PreviewWebClient/1", "Preview of the web client"),
-                ("Admin/CustomFormBuilder", SignedInStartup.UserName),
-                ($"Home/ChatRoom/{queue.QueueId}", queueName),
-                ($"Home/ManagerRoom/{queue.QueueId}", queueName),
-                ($"Session/QueueSession/{queueUri}", queueName),
-                ($"Session/SessionDetails/{sessionId}/html", "My printer jams"),
-                ($"Session/SessionDetails/{sessionId}/pdf", "window.print()"),
-                ($"Outages/QueueOutageView/{queue.QueueId}", "Mail is down"),
-                ($"Outages/ViewOutage/{outageId}", "We are on it"),
-                ("Queues/SystemVariablesHelp", "@Model.QueueName"),
-                ($"Tabs/Queue/{queue.QueueId}", $"#!/queue/{queue.QueueId}"),
-                ("Tabs/AuthPopup", "/Chime/Tabs/Login"),
-                ("Tabs/Login", "/oauth2/v2.0/authorize"),
-                ("Tabs/LoginEnd", "/Chime/SignInWithToken"),
-            };
             using (Start(queue))
             using (var client = new HttpClient { BaseAddress = new Uri(Url) })
             {
+                var pages = new (string Path, string Expected)[]
+                {
+                    ("", SignedInStartup.UserName),
+                    ("Home/NotAuthorized", SignedInStartup.UserName),
+                    ($"webclient?id={queue.QueueId}", queueName),
+                    ("webclient?id=-5", "No queue with id -5"),
+                    ("webclient/Status", queueName),
+                    ("Admin/PreviewWebClient/1", "Preview of the web client"),
+                    ("Admin/CustomFormBuilder", SignedInStartup.UserName),
+                    ($"Home/ChatRoom/{queue.QueueId}", queueName),
+                    ($"Home/ManagerRoom/{queue.QueueId}", queueName),
+                    ($"Session/QueueSession/{queueUri}", queueName),
+                    ($"Session/SessionDetails/{sessionId}/html", "My printer jams"),
+                    ($"Session/SessionDetails/{sessionId}/pdf", "window.print()"),
+                    ($"Outages/QueueOutageView/{queue.QueueId}", "Mail is down"),
+                    ($"Outages/ViewOutage/{outageId}", "We are on it"),
+                    ("Queues/SystemVariablesHelp", "@Model.QueueName"),
+                    ($"Tabs/Queue/{queue.QueueId}", $"#!/queue/{queue.QueueId}"),
+                    ("Tabs/AuthPopup", "/Chime/Tabs/Login"),
+                    ("Tabs/Login", "/oauth2/v2.0/authorize"),
+                    ("Tabs/LoginEnd", "/Chime/SignInWithToken"),
+                };
                 var answers = pages.Select(p => (p.Path, p.Expected, Response: client.GetAsync(p.Path).Result)).ToList();
                 answers.Add(("Utility/CardDesigner", "Welcome to @Model.QueueName", await client.PostAsync("Utility/CardDesigner", cardDesigner)));
                 foreach (var (path, expected, response) in answers)
