@@ -22,7 +22,7 @@ namespace Chime.Tests.Web
     [Collection("Settings")]
     public class ViewTests
     {
-        private const string Url = "http://127.0.0.1:18081/Chime/";
+        private const string Url = "http://127.0.0.1:18084/Chime/";
 
         private static IDisposable Start(TestQueue queue)
         {
