@@ -11,9 +11,9 @@ using Newtonsoft.Json;
 namespace Nancy.ModelBinding
 {
     /// <summary>
-    /// Binds a model from a JSON body (Newtonsoft.Json, names matched case-insensitively), then fills the members still at
-    /// their default from the form fields, the query and the route parameters, in that order. A found IModelBinder that
-    /// can bind the type is used instead.
+    /// Binds a model from a JSON body (Newtonsoft.Json, names matched case-insensitively, each property set through its
+    /// setter as Nancy does), then fills the members still at their default from the form fields, the query and the route
+    /// parameters, in that order. A found IModelBinder that can bind the type is used instead.
     /// </summary>
     internal static class DefaultBinder
     {
@@ -30,7 +30,7 @@ namespace Nancy.ModelBinding
             object model = null;
             if (request.Headers.ContentType.IndexOf("json", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                model = JsonConvert.DeserializeObject(request.Body.AsString(), modelType);
+                model = JsonConvert.DeserializeObject(request.Body.AsString(), modelType, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
             }
             model = model ?? Activator.CreateInstance(modelType);
             if (model is IEnumerable)

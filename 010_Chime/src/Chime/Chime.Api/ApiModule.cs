@@ -302,7 +302,7 @@ namespace ChimeSH.Modules.API
         {
             try
             {
-                var queueId = NancyUtils.GetQueryParam(Request, "queueID", -1);
+                var queueId = NancyUtils.GetQueryParam((DynamicDictionary)parameters, "QueueID", -1);
                 return NancyUtils.JsonResponse(DataLayer.BestMatchData.Instance.GetQueueRoutingTags(queueId));
             }
             catch (Exception ex)

@@ -12,6 +12,6 @@ namespace DataLayer.DTOs
         Microsoft = 7,
         Slack = 8,
         Viber = 9,
-        CUSTOM = 10
+        CUSTOM = Teams
     }
 }

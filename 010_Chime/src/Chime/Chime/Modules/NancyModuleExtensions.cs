@@ -57,7 +57,7 @@ namespace ChimeSH.Modules
 			}
 			catch (Exception e)
 			{
-				Log.Error($"Exception in {e.TargetSite.Name}{UrlData(module)}", e);
+				Log.Error($"Exception in {e.TargetSite?.Name}{UrlData(module)}", e);
 
 				var errorModel = new ErrorModel(e, module.Context);
 
@@ -73,7 +73,7 @@ namespace ChimeSH.Modules
 			}
 			catch (Exception e)
 			{
-				Log.Error($"Exception in {e.TargetSite.Name}{UrlData(module)}", e);
+				Log.Error($"Exception in {e.TargetSite?.Name}{UrlData(module)}", e);
 
 				return NancyUtils.JsonResponse(new { error = e.Message }).WithStatusCode(HttpStatusCode.InternalServerError);
 			}
@@ -89,7 +89,7 @@ namespace ChimeSH.Modules
 			}
 			catch (Exception e)
 			{
-				Log.Error($"Exception in {e.TargetSite.Name}{UrlData(module)}", e);
+				Log.Error($"Exception in {e.TargetSite?.Name}{UrlData(module)}", e);
 
 				if (e is AggregateException ae)
 				{

@@ -207,7 +207,7 @@ namespace DataLayer.DTOs.Queue
                 QueueModesID = queueMode,
                 LanguageID = language,
                 IsEnabled = false, // set to false when we create it
-                LicenseID = license,
+                LicenseID = license >= 0 ? license : (int?) null,
                 Channel = dispatcher,
                 AllowAgentDisable = false,
                 NotificationID = 1,

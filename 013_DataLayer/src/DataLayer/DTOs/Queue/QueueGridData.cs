@@ -33,9 +33,10 @@ namespace DataLayer.DTOs.Queue
             agentCount = q.ExpertCount;
             managerCount = q.ManagerCount;
             creator = q.Creator;
+            PubliclyPublished = q.PublishedPublicly;
         }
 
-        public QueueGridData(Data.Queue q)
+        public QueueGridData(Data.Queue q) : this(new QueueGridTemp(q))
         {
             id = q.QueueID;
             name = q.Name;

@@ -22,6 +22,7 @@ namespace DataLayer.DTOs.Queue
 
             this.key = key;
             this.id = id;
+            if (parsed == null) { expired = true; return; }
 
             maxLicensedUsers = parsed.NumberExpertsProvisioned;
             alertingEnabled = parsed.AlertingEnabled;

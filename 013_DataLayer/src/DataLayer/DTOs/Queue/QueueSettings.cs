@@ -387,6 +387,7 @@ namespace DataLayer.DTOs.Queue
         {
             QueueID = q.QueueID;
             IsEnabled = q.IsEnabled;
+            PublishedPublicly = q.PublishedPublicly;
             Name = q.Name;
             Description = q.Description;
             Creator = q.Expert.FirstName + " " + q.Expert.LastName;
@@ -404,6 +405,7 @@ namespace DataLayer.DTOs.Queue
         }
         public int QueueID { get; set; }
         public bool IsEnabled { get; set; }
+        public bool PublishedPublicly { get; set; }
         public string Name { get; set; }
         public string Description { get; set; }
         public string Creator { get; set; }

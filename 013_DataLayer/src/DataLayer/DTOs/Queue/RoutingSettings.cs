@@ -97,7 +97,7 @@ namespace DataLayer.DTOs.Queue {
 				queue.QueueTeamChannels = new QueueTeamChannel();
 			}
 			queue.QueueTeamChannels.ChannelName = TeamsChannel.ChannelName ?? string.Empty;
-			queue.QueueTeamChannels.TeamsChannelId = TeamsChannel.ChannelId;
+			queue.QueueTeamChannels.TeamsChannelId = TeamsChannel.ChannelId ?? string.Empty;
 			queue.QueueTeamChannels.TeamId = TeamsChannel.TeamId;
 			queue.DefaultServiceUrl = DefaultServiceUrl;
 			queue.AutoDeflectionMode = AutoDeflectionMode;

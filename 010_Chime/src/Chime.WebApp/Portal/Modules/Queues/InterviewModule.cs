@@ -358,7 +358,7 @@ namespace ChimeSH.Modules.Queues
                     queues = queues.Select(q => new { Key = q.name, Value = q.id.ToString() }).ToList(),
                     bots = bots.Select(b => new { Key = b.BotName, Value = b.BotId }).ToList(),
                     skills = tags.Select(t => new { Key = t.Text, Value = t.BestMatchID }),
-                    timeoutActions = Enum.GetValues(typeof(InterviewTimeoutAction)).Cast<InterviewTimeoutAction>()
+                    timeoutActions = Enum.GetValues(typeof(InterviewTimeoutAction)).Cast<InterviewTimeoutAction>().Distinct()
                         .Select(s => new
                         {
                             Key = Regex.Replace(s.ToString(), "([A-Z])", " $1").Trim(), Value = (int)s

@@ -85,7 +85,7 @@ namespace ChimeSH.Modules.Dashboard
         {
             int id = args.Id;
             var startDate = args.StartDate.ToShortDateString().Trim();
-            var cacheKey = "m" + id + startDate;
+            var cacheKey = "m" + id + startDate + args.Filter;
             var cachedSessions = DashboardCacheHelper.Instance.TryRead<List<QueueSessionDetails>>(cacheKey);
             if (cachedSessions != null)
             {
@@ -122,7 +122,7 @@ namespace ChimeSH.Modules.Dashboard
 
                 QueueDetailsParams args = new QueueDetailsParams(Request, true);
                 // Load Cache
-                var cacheKey = "m-" + user + args.StartDate.ToShortDateString().Trim();
+                var cacheKey = "m-" + user + args.StartDate.ToShortDateString().Trim() + args.Filter;
                 var cachedSessions = DashboardCacheHelper.Instance.TryRead<List<QueueSessionDetails>>(cacheKey);
                 if (cachedSessions != null)
                 {
