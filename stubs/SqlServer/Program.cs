@@ -11,7 +11,8 @@
 //   --init-script   the same, but only when schema dbo has no table yet (a new database).
 //   --trace         logs every PostgreSQL statement with its parameters (to stderr).
 // Clients connect with "Data Source=127.0.0.1,14330;Initial Catalog=Chime;User ID=chime;Password=..."
-// (any login is accepted; every catalog name maps to the one PostgreSQL database).
+// (any login is accepted; every catalog of sys.databases maps to the one PostgreSQL database, another is refused
+// with error 4060 as SQL Server refuses it).
 using Npgsql;
 
 namespace SqlServerStandIn;

@@ -75,6 +75,12 @@ sealed class TdsSession
         string Field(int at) { int offset = BitConverter.ToUInt16(payload, at), length = BitConverter.ToUInt16(payload, at + 2); r.Position = offset; return r.Unicode(length); }
         string database = Field(68);
         if (string.IsNullOrEmpty(database)) database = "master";
+        if (!DatabaseExists(database))
+        {
+            w.Error(4060, $"Cannot open database \"{database}\" requested by the login. The login failed.", 1, 11);
+            w.Done(TdsWriter.DoneToken, TdsWriter.DoneError, 0, 0);
+            return;
+        }
         if (packetSize < 512 || packetSize > 32767) packetSize = 4096;
         w.EnvChange(1, database, "master");
         w.EnvChangeBytes(7, ResultColumn.Collation, Array.Empty<byte>());
@@ -83,6 +89,15 @@ sealed class TdsSession
         w.LoginAck("Microsoft SQL Server", 10, 50, 1600);
         w.Done(TdsWriter.DoneToken, 0, 0, 0);
         newPacketSize = packetSize;
+    }
+
+    /// <summary>The catalogs a login may open: those of sys.databases (the PostgreSQL databases by name, and master, tempdb, model, msdb).</summary>
+    bool DatabaseExists(string name)
+    {
+        using var command = new NpgsqlCommand("SELECT 1 FROM sys.databases WHERE name = $1::citext", executor.Connection());
+        command.Parameters.Add(new NpgsqlParameter { Value = name });
+        try { return command.ExecuteScalar() != null; }
+        finally { executor.Release(); }
     }
 
     void Batch(byte[] payload, TdsWriter w)

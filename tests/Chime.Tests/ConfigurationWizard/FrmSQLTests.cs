@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Chime.Settings;
@@ -26,6 +27,24 @@ namespace Chime.Tests.ConfigurationWizard
             return (T)typeof(FrmSQL).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         }
 
+        /// <summary>The text of the message box the action shows, closing it as a user would.</summary>
+        private static string MessageShownBy(Action action)
+        {
+            string shown = null;
+            using (var timer = new Timer { Interval = 100, Enabled = true })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var box = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+                    if (box == null) return;
+                    shown = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+                    box.Close();
+                };
+                action();
+            }
+            return shown;
+        }
+
         [Fact]
         public void TheDialogChecksTheDatabaseRunsAScriptAndSavesTheConnection()
         {
@@ -39,6 +58,9 @@ namespace Chime.Tests.ConfigurationWizard
                     Assert.Equal("127.0.0.1,14330", Field<TextBox>(form, "txtServer").Text);
                     Field<TextBox>(form, "txtServer").Text = "127.0.0.1,14331";
                     Field<TextBox>(form, "txtChimeSQLPass").Text = "wizard pass";
+                    Field<TextBox>(form, "txtInitalCat").Text = "ChimeWiz";
+                    Assert.Contains("Cannot open database \"ChimeWiz\" requested by the login. The login failed.", MessageShownBy(() => Call(form, "btnValidate_Click", form, EventArgs.Empty)));
+                    Field<TextBox>(form, "txtInitalCat").Text = "Chime";
                     var connection = (SqlConnectionStringBuilder)Call(form, "BuildConnString", "Chime");
 
                     Assert.True((bool)Call(form, "CheckDatabaseExists", connection));
