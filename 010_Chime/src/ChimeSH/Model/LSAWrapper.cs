@@ -44,6 +44,11 @@ namespace ChimeSH.Model.Admin
 
         public static List<string> GetRights(string accountName)
         {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                // Unix has no such policy: any account may run a service
+                return new List<string> { "SeServiceLogonRight" };
+            }
             var sid = (SecurityIdentifier)new NTAccount(accountName).Translate(typeof(SecurityIdentifier));
             var sidBytes = new byte[sid.BinaryLength];
             sid.GetBinaryForm(sidBytes, 0);
