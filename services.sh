@@ -1,10 +1,12 @@
 # Shared by test.sh and start.sh: installs missing system packages and starts the local services
 # (PostgreSQL, and stubs/SqlServer, the SQL Server stand-in that keeps Chime's data in it; stubs/MicrosoftCloud,
-# the stand-in for Microsoft's cloud, over HTTPS with a certificate for 127.0.0.1 that this machine trusts).
+# the stand-in for Microsoft's cloud, over HTTPS with a certificate for 127.0.0.1 that this machine trusts; a mail sink).
 SQLSERVER_PORT=${SQLSERVER_PORT:-14330}
 SQLSERVER_DB=${SQLSERVER_DB:-chime}
 CLOUD_PORT=${CLOUD_PORT:-44300}
 CERT_DIR=${CERT_DIR:-$HOME/.local/share/chime-certificate}
+MAIL_PORT=${MAIL_PORT:-2525}
+MAIL_DIR=${MAIL_DIR:-/tmp/chime-mail}
 
 install_missing() {
     local missing=()
@@ -14,10 +16,21 @@ install_missing() {
     [ -d /usr/lib/postgresql ] || missing+=(postgresql)
     command -v fc-match >/dev/null || missing+=(fontconfig)
     [ -d /usr/share/fonts/truetype/dejavu ] || missing+=(fonts-dejavu-core)
+    [ -d /usr/lib/python3/dist-packages/aiosmtpd ] || missing+=(python3-aiosmtpd)
     if [ ${#missing[@]} -gt 0 ]; then
         apt-get update -qq
         DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
     fi
+}
+
+# Waits up to a minute for a server on port $1; says $2 when none comes.
+wait_for_port() {
+    for _ in $(seq 1 120); do
+        (exec 3<>/dev/tcp/127.0.0.1/"$1") 2>/dev/null && return 0
+        sleep 0.5
+    done
+    echo "$2" >&2
+    return 1
 }
 
 # Starts PostgreSQL with the chime role, then a SQL Server stand-in on port $1 over PostgreSQL database $2,
@@ -28,12 +41,7 @@ start_sqlserver() {
         nohup dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll --port "$port" \
             --pg "Host=127.0.0.1;Port=5432;Username=chime;Password=chime;Database=$db" \
             --init-script ConfigurationWizard/create.sql > "/tmp/chime-sqlserver-$port.log" 2>&1 &
-        for _ in $(seq 1 120); do
-            (exec 3<>/dev/tcp/127.0.0.1/"$port") 2>/dev/null && return 0
-            sleep 0.5
-        done
-        echo "SQL Server stand-in did not start, see /tmp/chime-sqlserver-$port.log" >&2
-        return 1
+        wait_for_port "$port" "SQL Server stand-in did not start, see /tmp/chime-sqlserver-$port.log"
     fi
 }
 
@@ -61,12 +69,17 @@ start_cloud() {
     nohup dotnet stubs/MicrosoftCloud/bin/Release/net10.0/MicrosoftCloud.dll --port "$CLOUD_PORT" \
         --cert "$CERT_DIR/cert.pem" --key "$CERT_DIR/key.pem" --data stubs/MicrosoftCloud/directory.json \
         > "/tmp/chime-cloud-$CLOUD_PORT.log" 2>&1 &
-    for _ in $(seq 1 120); do
-        (exec 3<>/dev/tcp/127.0.0.1/"$CLOUD_PORT") 2>/dev/null && return 0
-        sleep 0.5
-    done
-    echo "Microsoft cloud stand-in did not start, see /tmp/chime-cloud-$CLOUD_PORT.log" >&2
-    return 1
+    wait_for_port "$CLOUD_PORT" "Microsoft cloud stand-in did not start, see /tmp/chime-cloud-$CLOUD_PORT.log"
+}
+
+# A mail sink on $MAIL_PORT (settings.xml's Smtp section) accepting any account: each message it receives is kept
+# as a file in $MAIL_DIR/new (a Maildir).
+start_mail() {
+    if ! (exec 3<>/dev/tcp/127.0.0.1/"$MAIL_PORT") 2>/dev/null; then
+        nohup /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$MAIL_PORT" -c aiosmtpd.handlers.Mailbox "$MAIL_DIR" \
+            > "/tmp/chime-mail-$MAIL_PORT.log" 2>&1 &
+        wait_for_port "$MAIL_PORT" "Mail sink did not start, see /tmp/chime-mail-$MAIL_PORT.log"
+    fi
 }
 
 start_services() {
@@ -79,4 +92,5 @@ start_services() {
     start_sqlserver "$SQLSERVER_PORT" "$SQLSERVER_DB"
     make_certificate 8443 18443
     start_cloud
+    start_mail
 }

@@ -24,4 +24,5 @@ builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, p
 var app = builder.Build();
 var directory = CloudDirectory.Load(options["--data"], (options.ContainsKey("--cert") ? "https" : "http") + "://127.0.0.1:" + port);
 SignIn.Map(app, directory);
+Cognitive.Map(app, directory);
 app.Run();
