@@ -21,6 +21,13 @@ namespace MicrosoftCloud
             "failed", "fails", "wrong", "unhappy", "worse", "worst", "annoying", "poor", "disappointed",
         };
 
+        /// <summary>Words too common to count as shared between a question and a knowledge base's questions.</summary>
+        private static readonly HashSet<string> Common = new HashSet<string>
+        {
+            "a", "an", "and", "are", "can", "do", "does", "for", "how", "i", "in", "is", "it", "me", "my", "of", "on", "or",
+            "the", "to", "what", "when", "where", "why", "with", "you", "your",
+        };
+
         private const string AccessDenied = "Access denied due to invalid subscription key or wrong API endpoint. Make sure to provide a valid key for an active subscription and use a correct regional API endpoint for your resource.";
 
         public static void Map(WebApplication app, CloudDirectory directory)
@@ -86,11 +93,11 @@ namespace MicrosoftCloud
             return (positive + 1) / (positive + negative + 2);
         }
 
-        /// <summary>The words two texts share as a share of all their words (0 to 100).</summary>
+        /// <summary>The words two texts share as a share of all their words, common words left out (0 to 100).</summary>
         private static double Shared(HashSet<string> a, HashSet<string> b)
         {
-            var all = a.Union(b).Count();
-            return all == 0 ? 0 : Math.Round(100.0 * a.Intersect(b).Count() / all, 2);
+            var all = a.Union(b).Except(Common).Count();
+            return all == 0 ? 0 : Math.Round(100.0 * a.Intersect(b).Except(Common).Count() / all, 2);
         }
 
         private static HashSet<string> Words(string text) =>

@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Chime.Settings;
+using Chime.Tests.DataLayer;
+using Chime.Tests.HealthMonitor;
+using DataLayer;
+using DataLayer.DTOs;
+using Microsoft.Owin.Hosting;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Chime.Tests.Web
+{
+    /// <summary>
+    /// The admin's checks of the outside services, with the Microsoft cloud stand-in running (Text Analytics and
+    /// QnA Maker at the addresses of settings.xml and directory.json) and a mail sink.
+    /// </summary>
+    [Collection("Settings")]
+    public class CognitiveServicesTests
+    {
+        [Fact]
+        public async Task TextAnalyticsKeyIsCheckedQnAAnswersBestFirstAndTestMailArrives()
+        {
+            var queue = new TestQueue();
+            SignedInStartup.UserName = queue.CreatorUri.Substring(4, queue.CreatorUri.IndexOf('@') - 4);
+            var name = "FAQ " + Guid.NewGuid().ToString("N");
+            AdminData.Instance.CreateKnowledgeBase(new global::DataLayer.Data.QnAKnowledgeBase { KnowledgeBaseName = name, KnowledgeBaseId = "3f8a2c1d-6b4e-4d9a-8e7f-1a2b3c4d5e6f", HostUrl = "https://127.0.0.1:44300/qnamaker", EndpointKey = "e1d2c3b4-a596-4877-8695-a4b3c2d1e0f9", DisplayName = name });
+            var knowledgeBaseId = AdminData.Instance.GetQnAKnowledgeBases().Single(kb => kb.KnowledgeBaseName == name).Id;
+            AdminData.Instance.CreateQueueKnowledgeBaseJoin(new QueueKnowledgebaseJoinsInfo { QueueId = queue.QueueId, KnowledgeBaseId = knowledgeBaseId });
+            var sink = new SmtpSink();
+            var url = "http://127.0.0.1:18086/Chime/";
+            var options = new StartOptions();
+            options.Urls.Add(url);
+            using (WebApp.Start<SignedInStartup>(options))
+            using (var client = new HttpClient { BaseAddress = new Uri(url) })
+            {
+                Func<string, object, Task<string>> post = async (path, body) => await (await client.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync();
+                var endpoint = ChimeSettings.TextAnalytics.TextAnalyticsEndpoint;
+                Assert.Contains("\"success\":true", await post("Admin/Settings/TextAnalytics/Validate", new { EndpointUrl = endpoint, SubscriptionKey = ChimeSettings.TextAnalytics.TextAnalyticsSubscriptionKey }));
+                Assert.Contains("\"success\":false", await post("Admin/Settings/TextAnalytics/Validate", new { EndpointUrl = endpoint, SubscriptionKey = "wrong-key" }));
+
+                var answers = JArray.Parse(await post($"Queue/{queue.QueueId}/QnAResponse", new { Question = "I forgot my VPN password", NumResults = 3 }));
+                Assert.Equal(2, answers.Count);
+                Assert.StartsWith("Open https://passwordreset", (string)answers[0]["Answer"]);
+
+                Assert.Contains("\"success\":true", await post("Admin/TestEmail", new { recp = "ada.admin@chimelocal.onmicrosoft.com", host = "127.0.0.1", port = sink.Port, username = "chime", pw = "chime", Sender = "chime@chimelocal.onmicrosoft.com" }));
+            }
+            Assert.Contains("Subject: Chime Test Email", Assert.Single(sink.Messages));
+        }
+    }
+}
