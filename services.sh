@@ -23,6 +23,18 @@ install_missing() {
     fi
 }
 
+# Runs a server in the background with only stdin, stdout and stderr of the caller's open files, so that it does not
+# keep the lock test.sh runs under (flock /tmp/chime-test.lock ./test.sh).
+detach() {
+    (
+        for fd in /proc/$BASHPID/fd/*; do
+            fd=${fd##*/}
+            [ "$fd" -gt 2 ] && eval "exec $fd>&-"
+        done
+        exec nohup "$@"
+    ) &
+}
+
 # Waits up to a minute for a server on port $1; says $2 when none comes.
 wait_for_port() {
     for _ in $(seq 1 120); do
@@ -38,7 +50,7 @@ wait_for_port() {
 start_sqlserver() {
     local port=$1 db=$2
     if ! (exec 3<>/dev/tcp/127.0.0.1/"$port") 2>/dev/null; then
-        nohup dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll --port "$port" \
+        detach dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll --port "$port" \
             --pg "Host=127.0.0.1;Port=5432;Username=chime;Password=chime;Database=$db" \
             --init-script ConfigurationWizard/create.sql > "/tmp/chime-sqlserver-$port.log" 2>&1 &
         wait_for_port "$port" "SQL Server stand-in did not start, see /tmp/chime-sqlserver-$port.log"
@@ -66,7 +78,7 @@ make_certificate() {
 start_cloud() {
     dotnet build stubs/MicrosoftCloud -c Release -v q -clp:NoSummary
     pkill -f "MicrosoftCloud.dll --port $CLOUD_PORT" || true
-    nohup dotnet stubs/MicrosoftCloud/bin/Release/net10.0/MicrosoftCloud.dll --port "$CLOUD_PORT" \
+    detach dotnet stubs/MicrosoftCloud/bin/Release/net10.0/MicrosoftCloud.dll --port "$CLOUD_PORT" \
         --cert "$CERT_DIR/cert.pem" --key "$CERT_DIR/key.pem" --data stubs/MicrosoftCloud/directory.json \
         > "/tmp/chime-cloud-$CLOUD_PORT.log" 2>&1 &
     wait_for_port "$CLOUD_PORT" "Microsoft cloud stand-in did not start, see /tmp/chime-cloud-$CLOUD_PORT.log"
@@ -76,7 +88,7 @@ start_cloud() {
 # as a file in $MAIL_DIR/new (a Maildir).
 start_mail() {
     if ! (exec 3<>/dev/tcp/127.0.0.1/"$MAIL_PORT") 2>/dev/null; then
-        nohup /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$MAIL_PORT" -c aiosmtpd.handlers.Mailbox "$MAIL_DIR" \
+        detach /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$MAIL_PORT" -c aiosmtpd.handlers.Mailbox "$MAIL_DIR" \
             > "/tmp/chime-mail-$MAIL_PORT.log" 2>&1 &
         wait_for_port "$MAIL_PORT" "Mail sink did not start, see /tmp/chime-mail-$MAIL_PORT.log"
     fi
