@@ -1,6 +1,8 @@
 # Shared by test.sh and start.sh: installs missing system packages and starts the local services
 # (PostgreSQL, and stubs/SqlServer, the SQL Server stand-in that keeps Chime's data in it; stubs/MicrosoftCloud,
 # the stand-in for Microsoft's cloud, over HTTPS with a certificate for 127.0.0.1 that this machine trusts; a mail sink).
+# Services start without descriptor 3, which holds the tests' lock under `flock /tmp/chime-test.lock`, so the lock
+# ends with the run that took it.
 SQLSERVER_PORT=${SQLSERVER_PORT:-14330}
 SQLSERVER_DB=${SQLSERVER_DB:-chime}
 CLOUD_PORT=${CLOUD_PORT:-44300}
@@ -23,18 +25,6 @@ install_missing() {
     fi
 }
 
-# Runs a server in the background with only stdin, stdout and stderr of the caller's open files, so that it does not
-# keep the lock test.sh runs under (flock /tmp/chime-test.lock ./test.sh).
-detach() {
-    (
-        for fd in /proc/$BASHPID/fd/*; do
-            fd=${fd##*/}
-            [ "$fd" -gt 2 ] && eval "exec $fd>&-"
-        done
-        exec nohup "$@"
-    ) &
-}
-
 # Waits up to a minute for a server on port $1; says $2 when none comes.
 wait_for_port() {
     for _ in $(seq 1 120); do
@@ -50,9 +40,9 @@ wait_for_port() {
 start_sqlserver() {
     local port=$1 db=$2
     if ! (exec 3<>/dev/tcp/127.0.0.1/"$port") 2>/dev/null; then
-        detach dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll --port "$port" \
+        nohup dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll --port "$port" \
             --pg "Host=127.0.0.1;Port=5432;Username=chime;Password=chime;Database=$db" \
-            --init-script ConfigurationWizard/create.sql > "/tmp/chime-sqlserver-$port.log" 2>&1 &
+            --init-script ConfigurationWizard/create.sql > "/tmp/chime-sqlserver-$port.log" 2>&1 3>&- &
         wait_for_port "$port" "SQL Server stand-in did not start, see /tmp/chime-sqlserver-$port.log"
     fi
 }
@@ -78,9 +68,9 @@ make_certificate() {
 start_cloud() {
     dotnet build stubs/MicrosoftCloud -c Release -v q -clp:NoSummary
     pkill -f "MicrosoftCloud.dll --port $CLOUD_PORT" || true
-    detach dotnet stubs/MicrosoftCloud/bin/Release/net10.0/MicrosoftCloud.dll --port "$CLOUD_PORT" \
+    nohup dotnet stubs/MicrosoftCloud/bin/Release/net10.0/MicrosoftCloud.dll --port "$CLOUD_PORT" \
         --cert "$CERT_DIR/cert.pem" --key "$CERT_DIR/key.pem" --data stubs/MicrosoftCloud/directory.json \
-        > "/tmp/chime-cloud-$CLOUD_PORT.log" 2>&1 &
+        > "/tmp/chime-cloud-$CLOUD_PORT.log" 2>&1 3>&- &
     wait_for_port "$CLOUD_PORT" "Microsoft cloud stand-in did not start, see /tmp/chime-cloud-$CLOUD_PORT.log"
 }
 
@@ -88,8 +78,8 @@ start_cloud() {
 # as a file in $MAIL_DIR/new (a Maildir).
 start_mail() {
     if ! (exec 3<>/dev/tcp/127.0.0.1/"$MAIL_PORT") 2>/dev/null; then
-        detach /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$MAIL_PORT" -c aiosmtpd.handlers.Mailbox "$MAIL_DIR" \
-            > "/tmp/chime-mail-$MAIL_PORT.log" 2>&1 &
+        nohup /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$MAIL_PORT" -c aiosmtpd.handlers.Mailbox "$MAIL_DIR" \
+            > "/tmp/chime-mail-$MAIL_PORT.log" 2>&1 3>&- &
         wait_for_port "$MAIL_PORT" "Mail sink did not start, see /tmp/chime-mail-$MAIL_PORT.log"
     fi
 }
