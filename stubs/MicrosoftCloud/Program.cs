@@ -26,4 +26,5 @@ var directory = CloudDirectory.Load(options["--data"], (options.ContainsKey("--c
 SignIn.Map(app, directory);
 Graph.Map(app, directory);
 BotFramework.Map(app, directory);
+Cognitive.Map(app, directory);
 app.Run();
