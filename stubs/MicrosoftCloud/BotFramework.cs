@@ -115,7 +115,8 @@ namespace MicrosoftCloud
         }
 
         /// <summary>
-        /// A Teams user (directory.json) writes to a bot, or presses a card's button (value): the activity is signed as
+        /// A Teams user (directory.json) writes to a bot, or presses a card's button (value), in their chat with the bot or
+        /// in a channel post of the bot (conversation): the activity is signed as
         /// Bot Framework signs it and posted to the bot's messaging endpoint (or the endpoint given).
         /// </summary>
         private static async Task<IResult> FromTeamsUser(CloudDirectory directory, JsonObject body)
@@ -128,7 +129,7 @@ namespace MicrosoftCloud
                 return Error(404, "NotFound", "Unknown user, or bot without a messaging endpoint");
             }
 
-            var conversation = PersonalChat(bot, user);
+            var conversation = body["conversation"] != null && Conversations.TryGetValue((string)body["conversation"], out var post) ? post : PersonalChat(bot, user);
             var now = DateTimeOffset.Now;
             var activity = new JsonObject
             {
@@ -138,7 +139,7 @@ namespace MicrosoftCloud
                 ["serviceUrl"] = directory.BaseUrl + "/",
                 ["channelId"] = "msteams",
                 ["from"] = new JsonObject { ["id"] = "29:" + user.Id, ["name"] = user.DisplayName, ["aadObjectId"] = user.Id },
-                ["conversation"] = new JsonObject { ["id"] = conversation.Id, ["conversationType"] = "personal", ["tenantId"] = directory.Tenant.Id },
+                ["conversation"] = new JsonObject { ["id"] = conversation.Id, ["conversationType"] = conversation.IsGroup ? "channel" : "personal", ["isGroup"] = conversation.IsGroup, ["tenantId"] = directory.Tenant.Id },
                 ["recipient"] = new JsonObject { ["id"] = "28:" + bot.ClientId, ["name"] = bot.Name },
                 ["text"] = (string)body["text"],
                 ["value"] = body["value"]?.DeepClone(),

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using Process = System.Diagnostics.Process;
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Net;
 using System.Net.Http;
 using System.Security.Claims;
@@ -12,22 +14,22 @@ using System.Text;
 using System.Threading.Tasks;
 using Chime.Enums;
 using Chime.IPC;
+using Chime.IPC.Commands;
 using Chime.Settings;
 using Chime.Tests.DataLayer;
 using Chime.Tests.Web;
 using Chime.Utils;
 using ChimeSH;
+using ChimeSH.PresencePolling;
 using DataLayer;
+using DataLayer.Data;
 using LyncOnlineQueue;
-using Microsoft.Bot.Schema;
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.Owin.Hosting;
 using Newtonsoft.Json.Linq;
 using QueueBot.Core;
 using QueueBot.Interfaces;
-using QueueBot.Teams;
 using Xunit;
-using Activity = Microsoft.Bot.Schema.Activity;
 using SessionState = Chime.Enums.SessionState;
 
 namespace Chime.Tests.Bots
@@ -113,63 +115,92 @@ namespace Chime.Tests.Bots
 
         /// <summary>
         /// A Teams guest's chat: the guest's question enters at Chime's bot endpoint and goes through the queue pipe to
-        /// the queue host's activity handler; the agent is prompted and picks it in the web UI; the queue's greeting and
-        /// the agent's answer reach the guest through the Bot Connector; the agent's /end ends it. The queue's licence cannot be verified here, so the test hands the started queue a licence
+        /// the queue host's activity handler; the agent, a Teams user whose presence Chime reads from Graph and sends
+        /// through the pipe, is prompted in the queue's Teams channel and presses the card's button; the bot opens the
+        /// agent's Teams chat, relays the guest's and the agent's messages through the Bot Connector, and the agent's
+        /// /end ends it. The queue's licence cannot be verified here, so the test hands the started queue a licence
         /// object after that check, and gives Chime the queue's record and pipe as QueueController does for the queue
         /// host it starts.
         /// </summary>
         [Fact]
         public async Task ATeamsGuestsChatRunsThroughChimesBotEndpointAndTheBotConnector()
         {
-            const string guest = "ada.admin@chimelocal.onmicrosoft.com";
+            const string guest = "ada.admin@chimelocal.onmicrosoft.com", agentUpn = "alex.agent@chimelocal.onmicrosoft.com";
             var test = new TestQueue(withBot: true, botId: Bot, botSecret: BotSecret);
+            using (var db = DataExtensions.GetContext())
+            {
+                if (!db.Experts.Any(e => e.URI == "sip:" + agentUpn))
+                {
+                    AdminData.Instance.CreateExpert(new global::DataLayer.DTOs.CreateExpertModel { sip = "sip:" + agentUpn, firstName = "Alex", lastName = "Agent", email = agentUpn, loginName = agentUpn, maxConcur = 2, maxDay = 20, organizationName = "Default" }, null);
+                }
+            }
+
+            QueueData.Instance.AddExpertsToQueue(test.QueueId, new[] { new global::DataLayer.DTOs.QueueExpert { id = AdminData.Instance.GetExpertID("sip:" + agentUpn), priority = 1 } }, null);
+            var routing = QueueData.Instance.GetRoutingSettingsForQueue(test.QueueId);
+            (routing.RoutingMethod, routing.DefaultServiceUrl) = ((int)RouteMethods.TeamsChannel, ChimeSettings.WebServer.DirectLineUrl);
+            routing.TeamsChannel = new global::DataLayer.DTOs.TeamsChannel { ChannelId = "19:general-helpdesk@thread.tacv2" };
+            QueueData.Instance.UpdateRoutingSettingsForQueue(test.QueueId, routing);
             IpcSender.SendMessage = m => { };
             ExpertPool.Instance.UpdatePool();
             var queue = QueueFactory.Create(test.QueueId);
             queue.GetType().GetField("_licenseKey", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(queue, new LicenseKey { NumberExpertsProvisioned = 5, ExpirationDate = DateTime.UtcNow.AddDays(30) });
             await queue.Start();
-            var prompted = false;
-            queue.Router.AgentPrompted += (s, e) => prompted = true;
             var queues = (ConcurrentDictionary<int, QueueRecord>)typeof(QueueController).GetField("Queues", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             queues[test.QueueId] = new QueueRecord(test.QueueId, new int[0]) { QueueProcess = Process.GetCurrentProcess() };
             var pipe = IpcPipes.Instance.StartPipe(test.QueueId);
             var host = new PipeIpcClient(test.QueueId);
             await host.Start();
             await pipe;
-            var handler = Activator.CreateInstance(typeof(PipeIpcClient).Assembly.GetType("LyncOnlineQueue.ActivityHandler"), queue);
-            host.ActivityRecieved += (s, a) => handler.GetType().GetMethod("EnqueueActivity").Invoke(handler, new object[] { a });
+            var program = FormatterServices.GetUninitializedObject(typeof(LyncOnlineQueue.LyncOnlineQueue));
+            void Field(string name, object value) => program.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, value);
+            Field("_queue", queue);
+            Field("_activityHandler", Activator.CreateInstance(typeof(PipeIpcClient).Assembly.GetType("LyncOnlineQueue.ActivityHandler"), queue));
+            void Run(string method, object argument) => program.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(program, new[] { argument });
+            host.ActivityRecieved += (s, a) => Run("DispatchActivity", a);
+            host.PresencesRecieved += (s, c) => Run("HandlePresences", c);
+            var polling = ChimeSettings.Engine.UseApplicationPresencePolling;
+            ChimeSettings.Engine.UseApplicationPresencePolling = true;
             try
             {
                 using (WebApp.Start<ChimeSH.Startup.Startup>(Chime()))
                 {
-                    var agent = queue.ExpertList.AllExperts.First(e => e.Uri == test.AgentUri);
-                    SessionLoggingData.Instance.LogAvailabilityEventsInQueue(new[] { agent.ChangePresence(test.QueueId, PresenceAvailability.Available) });
-                    queue.UpdateQueueAvailability();
+                    async Task<List<AgentPresenceCommand>> PresenceInTeams(string availability)
+                    {
+                        await Cloud.PostAsync(new Uri(new Uri(ChimeSettings.Directory.AzureAD.GraphApiEndpoint), "/stand-in/presence/" + agentUpn), Json(new { availability }));
+                        return await PresencePoller.GetPresenceForAgents(ExpertPool.Instance.ToList().Where(e => e.LoginName == agentUpn).ToList());
+                    }
+
+                    await PresenceInTeams("Away");
+                    IpcPipes.Instance.SetPresenceForAgents(await PresenceInTeams("Available"));
+                    var agent = queue.ExpertList["sip:" + agentUpn];
+                    await Until(() => agent.Available);
 
                     var first = await WriteAsTeamsUser(guest, test.QueueId, "My printer is broken");
                     Assert.Equal(200, (int)first["status"]);
-                    await Until(() => prompted);
+                    JToken card = null;
+                    await Until(() => (card = JArray.Parse(Cloud.GetStringAsync($"stand-in/bots/conversations?bot={Bot}").Result)
+                        .FirstOrDefault(c => ((string)c["id"]).StartsWith(routing.TeamsChannel.ChannelId + ";"))) != null);
+                    Assert.Contains("Waiting Chat Sessions", card.ToString());
                     var session = queue.SessionList.GetSession(new ChatID((string)first["conversationId"]));
-                    Assert.Equal(SessionState.Waiting, session?.State);
-                    Assert.NotEmpty(await BotSent(guest, a => a.Any()));
+                    Assert.Equal(SessionState.Waiting, session.State);
 
-                    await queue.Router.PickChat(new PickChatArguments { SessionGuid = session.SessionGuid, ExpertId = agent.ID, OperationID = Guid.NewGuid(), IsWeb = true });
+                    await Cloud.PostAsync("stand-in/teams/messages", Json(new { from = agentUpn, bot = Bot, conversation = (string)card["id"], value = new { SessionId = session.SessionID.ToString() }, endpoint = $"{ChimeUrl}bot/{test.QueueId}/api/messages" }));
                     await Until(() => session.State == SessionState.Connected);
                     Assert.Equal(SessionState.Connected, session.State);
+                    Assert.NotEmpty(await BotSent(agentUpn, a => a.Any()));
 
-                    ((TeamsInboundConnection)session.InboundConnection).TryGetAgentSession((SipUri)agent.Uri, out var agentChat);
-                    var agentBase = agentChat.FirstActivity();
-                    BotSessionCache.Instance.TryGet(new ChatID(agentBase.Conversation.Id), out var trackedAgent);
-                    Activity FromAgent(string text) => new Activity(ActivityTypes.Message) { Id = Guid.NewGuid().ToString(), Timestamp = DateTimeOffset.UtcNow, ChannelId = "ChimeHttp", ServiceUrl = agentBase.ServiceUrl, From = agentBase.Recipient, Recipient = agentBase.From, Conversation = agentBase.Conversation, Text = text };
-                    trackedAgent.AddMessage(FromAgent("Please restart it"));
+                    await WriteAsTeamsUser(guest, test.QueueId, "It shows error E42");
+                    Assert.Contains(await BotSent(agentUpn, a => a.Any(m => m.ToString().Contains("E42"))), m => m.ToString().Contains("E42"));
+                    await WriteAsTeamsUser(agentUpn, test.QueueId, "Please restart it");
                     Assert.Contains(await BotSent(guest, a => a.Any(m => m.ToString().Contains("Please restart it"))), m => m.ToString().Contains("Please restart it"));
-                    trackedAgent.AddMessage(FromAgent("/end"));
+                    await WriteAsTeamsUser(agentUpn, test.QueueId, "/end");
                     await Until(() => session.State == SessionState.Left);
                     Assert.Equal(SessionState.Left, session.State);
                 }
             }
             finally
             {
+                ChimeSettings.Engine.UseApplicationPresencePolling = polling;
                 queues.TryRemove(test.QueueId, out _);
                 IpcPipes.Instance.StopPipe(test.QueueId);
                 host.Dispose();
