@@ -15,6 +15,20 @@ namespace MicrosoftCloud
         public static void Map(WebApplication app, CloudDirectory directory)
         {
             app.UseWebSockets();
+            app.Use(async (context, next) =>
+            {
+                // Direct Line answers browsers of any origin (the web chat page calls it from Chime's own address)
+                if (context.Request.Path.StartsWithSegments("/v3/directline"))
+                {
+                    context.Response.Headers.AccessControlAllowOrigin = "*";
+                    context.Response.Headers.AccessControlAllowHeaders = "Authorization, Content-Type";
+                    if (HttpMethods.IsOptions(context.Request.Method))
+                    {
+                        return;
+                    }
+                }
+                await next();
+            });
             app.MapPost("/v3/directline/tokens/generate", (HttpRequest request) =>
             {
                 var bot = Secret(directory, request);
