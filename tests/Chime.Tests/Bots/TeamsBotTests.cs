@@ -120,7 +120,8 @@ namespace Chime.Tests.Bots
         /// agent's Teams chat, relays the guest's and the agent's messages through the Bot Connector, and the agent's
         /// /end ends it. The queue's licence cannot be verified here, so the test hands the started queue a licence
         /// object after that check, and gives Chime the queue's record and pipe as QueueController does for the queue
-        /// host it starts.
+        /// host it starts. The queue's texts are the default template (TextResourcePopulator's Default.json), whose
+        /// channel card carries the button the agent presses.
         /// </summary>
         [Fact]
         public async Task ATeamsGuestsChatRunsThroughChimesBotEndpointAndTheBotConnector()
@@ -140,6 +141,11 @@ namespace Chime.Tests.Bots
             (routing.RoutingMethod, routing.DefaultServiceUrl) = ((int)RouteMethods.TeamsChannel, ChimeSettings.WebServer.DirectLineUrl);
             routing.TeamsChannel = new global::DataLayer.DTOs.TeamsChannel { ChannelId = "19:general-helpdesk@thread.tacv2" };
             QueueData.Instance.UpdateRoutingSettingsForQueue(test.QueueId, routing);
+            var populator = Assembly.Load("TextResourcePopulator");
+            using (var texts = new System.IO.StreamReader(populator.GetManifestResourceStream(populator.GetManifestResourceNames().Single(n => n.EndsWith("Default.json")))))
+            {
+                QueueData.Instance.SetTextResourceForQueue(test.QueueId, new global::DataLayer.DTOs.Queue.QueueTextResource { Resources = Newtonsoft.Json.JsonConvert.DeserializeObject<global::DataLayer.DTOs.TextResourceDetails>(texts.ReadToEnd()).Resources });
+            }
             IpcSender.SendMessage = m => { };
             ExpertPool.Instance.UpdatePool();
             var queue = QueueFactory.Create(test.QueueId);
@@ -184,7 +190,7 @@ namespace Chime.Tests.Bots
                     var session = queue.SessionList.GetSession(new ChatID((string)first["conversationId"]));
                     Assert.Equal(SessionState.Waiting, session.State);
 
-                    await Cloud.PostAsync("stand-in/teams/messages", Json(new { from = agentUpn, bot = Bot, conversation = (string)card["id"], value = new { SessionId = session.SessionID.ToString() }, endpoint = $"{ChimeUrl}bot/{test.QueueId}/api/messages" }));
+                    await Cloud.PostAsync("stand-in/teams/messages", Json(new { from = agentUpn, bot = Bot, conversation = (string)card["id"], value = card.SelectTokens("$..actions[?(@.type == 'Action.Submit')].data").First(), endpoint = $"{ChimeUrl}bot/{test.QueueId}/api/messages" }));
                     await Until(() => session.State == SessionState.Connected);
                     Assert.Equal(SessionState.Connected, session.State);
                     Assert.NotEmpty(await BotSent(agentUpn, a => a.Any()));
