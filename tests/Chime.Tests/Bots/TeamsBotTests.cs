@@ -17,6 +17,7 @@ using Chime.IPC;
 using Chime.IPC.Commands;
 using Chime.Settings;
 using Chime.Tests.DataLayer;
+using Chime.Tests.QueueHost;
 using Chime.Tests.Web;
 using Chime.Utils;
 using ChimeSH;
@@ -105,14 +106,6 @@ namespace Chime.Tests.Bots
             }
         }
 
-        private static async Task Until(Func<bool> condition)
-        {
-            for (var i = 0; i < 100 && !condition(); i++)
-            {
-                await Task.Delay(100);
-            }
-        }
-
         /// <summary>
         /// A Teams guest's chat: the guest's question enters at Chime's bot endpoint and goes through the queue pipe to
         /// the queue host's activity handler; the agent, a Teams user whose presence Chime reads from Graph and sends
@@ -179,19 +172,19 @@ namespace Chime.Tests.Bots
                     await PresenceInTeams("Away");
                     IpcPipes.Instance.SetPresenceForAgents(await PresenceInTeams("Available"));
                     var agent = queue.ExpertList["sip:" + agentUpn];
-                    await Until(() => agent.Available);
+                    await QueueFlowTests.Until(() => agent.Available);
 
                     var first = await WriteAsTeamsUser(guest, test.QueueId, "My printer is broken");
                     Assert.Equal(200, (int)first["status"]);
                     JToken card = null;
-                    await Until(() => (card = JArray.Parse(Cloud.GetStringAsync($"stand-in/bots/conversations?bot={Bot}").Result)
+                    await QueueFlowTests.Until(() => (card = JArray.Parse(Cloud.GetStringAsync($"stand-in/bots/conversations?bot={Bot}").Result)
                         .FirstOrDefault(c => ((string)c["id"]).StartsWith(routing.TeamsChannel.ChannelId + ";"))) != null);
                     Assert.Contains("Waiting Chat Sessions", card.ToString());
                     var session = queue.SessionList.GetSession(new ChatID((string)first["conversationId"]));
                     Assert.Equal(SessionState.Waiting, session.State);
 
                     await Cloud.PostAsync("stand-in/teams/messages", Json(new { from = agentUpn, bot = Bot, conversation = (string)card["id"], value = card.SelectTokens("$..actions[?(@.type == 'Action.Submit')].data").First(), endpoint = $"{ChimeUrl}bot/{test.QueueId}/api/messages" }));
-                    await Until(() => session.State == SessionState.Connected);
+                    await QueueFlowTests.Until(() => session.State == SessionState.Connected);
                     Assert.Equal(SessionState.Connected, session.State);
                     Assert.NotEmpty(await BotSent(agentUpn, a => a.Any()));
 
@@ -200,7 +193,7 @@ namespace Chime.Tests.Bots
                     await WriteAsTeamsUser(agentUpn, test.QueueId, "Please restart it");
                     Assert.Contains(await BotSent(guest, a => a.Any(m => m.ToString().Contains("Please restart it"))), m => m.ToString().Contains("Please restart it"));
                     await WriteAsTeamsUser(agentUpn, test.QueueId, "/end");
-                    await Until(() => session.State == SessionState.Left);
+                    await QueueFlowTests.Until(() => session.State == SessionState.Left);
                     Assert.Equal(SessionState.Left, session.State);
                 }
             }

@@ -98,10 +98,7 @@ namespace Chime.Tests.DirectoryServices
         /// <summary>Chime's web server with the queue's administrator signed in.</summary>
         private static HttpClient SignIn(TestQueue queue, out IDisposable server)
         {
-            SignedInStartup.UserName = queue.CreatorUri.Substring(4).Split('@')[0];
-            var options = new StartOptions();
-            options.Urls.Add(Url);
-            server = WebApp.Start<SignedInStartup>(options);
+            server = SignedInStartup.Start(Url, queue);
             return new HttpClient { BaseAddress = new Uri(Url) };
         }
 

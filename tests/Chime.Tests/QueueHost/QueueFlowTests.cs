@@ -23,7 +23,8 @@ namespace Chime.Tests.QueueHost
     [Collection("Settings")]
     public class QueueFlowTests
     {
-        private static async Task Until(Func<bool> condition)
+        /// <summary>Waits up to 10 s for the condition.</summary>
+        internal static async Task Until(Func<bool> condition)
         {
             for (var i = 0; i < 100 && !condition(); i++)
             {

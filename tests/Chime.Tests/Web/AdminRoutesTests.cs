@@ -19,11 +19,8 @@ namespace Chime.Tests.Web
     {
         private static async Task AsAdministratorOf(TestQueue queue, Func<HttpClient, Task> use)
         {
-            SignedInStartup.UserName = queue.CreatorUri.Substring(4).Split('@')[0];
             var url = "http://127.0.0.1:18120/Chime/";
-            var options = new StartOptions();
-            options.Urls.Add(url);
-            using (WebApp.Start<SignedInStartup>(options))
+            using (SignedInStartup.Start(url, queue))
             using (var client = new HttpClient { BaseAddress = new Uri(url) })
             {
                 await use(client);

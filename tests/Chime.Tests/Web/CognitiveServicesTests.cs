@@ -26,16 +26,13 @@ namespace Chime.Tests.Web
         public async Task TextAnalyticsKeyIsCheckedQnAAnswersBestFirstAndTestMailArrives()
         {
             var queue = new TestQueue();
-            SignedInStartup.UserName = queue.CreatorUri.Substring(4, queue.CreatorUri.IndexOf('@') - 4);
             var name = "FAQ " + Guid.NewGuid().ToString("N");
             AdminData.Instance.CreateKnowledgeBase(new global::DataLayer.Data.QnAKnowledgeBase { KnowledgeBaseName = name, KnowledgeBaseId = "3f8a2c1d-6b4e-4d9a-8e7f-1a2b3c4d5e6f", HostUrl = ChimeSettings.TextAnalytics.TextAnalyticsEndpoint + "qnamaker", EndpointKey = "e1d2c3b4-a596-4877-8695-a4b3c2d1e0f9", DisplayName = name });
             var knowledgeBaseId = AdminData.Instance.GetQnAKnowledgeBases().Single(kb => kb.KnowledgeBaseName == name).Id;
             AdminData.Instance.CreateQueueKnowledgeBaseJoin(new QueueKnowledgebaseJoinsInfo { QueueId = queue.QueueId, KnowledgeBaseId = knowledgeBaseId });
             var sink = new SmtpSink();
             var url = "http://127.0.0.1:18086/Chime/";
-            var options = new StartOptions();
-            options.Urls.Add(url);
-            using (WebApp.Start<SignedInStartup>(options))
+            using (SignedInStartup.Start(url, queue))
             using (var client = new HttpClient { BaseAddress = new Uri(url) })
             {
                 Func<string, object, Task<string>> post = async (path, body) => await (await client.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync();

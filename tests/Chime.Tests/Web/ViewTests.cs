@@ -26,10 +26,7 @@ namespace Chime.Tests.Web
 
         private static IDisposable Start(TestQueue queue)
         {
-            SignedInStartup.UserName = queue.CreatorUri.Substring(4, queue.CreatorUri.IndexOf('@') - 4);
-            var options = new StartOptions();
-            options.Urls.Add(Url);
-            return WebApp.Start<SignedInStartup>(options);
+            return SignedInStartup.Start(Url, queue);
         }
 
         [Fact]
