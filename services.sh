@@ -26,10 +26,15 @@ install_missing() {
     fi
 }
 
+# Whether a server answers on port $1 of 127.0.0.1.
+port_open() {
+    (exec 3<>/dev/tcp/127.0.0.1/"$1") 2>/dev/null
+}
+
 # Waits up to a minute for a server on port $1; says $2 when none comes.
 wait_for_port() {
     for _ in $(seq 1 120); do
-        (exec 3<>/dev/tcp/127.0.0.1/"$1") 2>/dev/null && return 0
+        port_open "$1" && return 0
         sleep 0.5
     done
     echo "$2" >&2
@@ -40,7 +45,7 @@ wait_for_port() {
 # creating the tables from create.sql when the database is new.
 start_sqlserver() {
     local port=$1 db=$2
-    if ! (exec 3<>/dev/tcp/127.0.0.1/"$port") 2>/dev/null; then
+    if ! port_open "$port"; then
         nohup dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll --port "$port" \
             --pg "Host=127.0.0.1;Port=5432;Username=chime;Password=chime;Database=$db" \
             --init-script ConfigurationWizard/create.sql > "/tmp/chime-sqlserver-$port.log" 2>&1 3>&- &
@@ -78,7 +83,7 @@ start_cloud() {
 # A mail sink on $MAIL_PORT (settings.xml's Smtp section) accepting any account: each message it receives is kept
 # as a file in $MAIL_DIR/new (a Maildir).
 start_mail() {
-    if ! (exec 3<>/dev/tcp/127.0.0.1/"$MAIL_PORT") 2>/dev/null; then
+    if ! port_open "$MAIL_PORT"; then
         nohup /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$MAIL_PORT" -c aiosmtpd.handlers.Mailbox "$MAIL_DIR" \
             > "/tmp/chime-mail-$MAIL_PORT.log" 2>&1 3>&- &
         wait_for_port "$MAIL_PORT" "Mail sink did not start, see /tmp/chime-mail-$MAIL_PORT.log"
