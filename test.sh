@@ -14,7 +14,7 @@ dotnet build Chime.sln -v q -clp:NoSummary
 display=()
 [ -n "${DISPLAY:-}" ] || display=(xvfb-run -a -s "-screen 0 1024x768x24")
 set +e
-"${display[@]}" dotnet test tests/Chime.Tests/Chime.Tests.csproj --no-build 2>&1 | tee /tmp/chime-test.log
+"${display[@]}" dotnet test tests/Chime.Tests/Chime.Tests.csproj --no-build "$@" 2>&1 | tee /tmp/chime-test.log
 status=${PIPESTATUS[0]}
 set -e
 # The plain closing line: N passed, N failed
