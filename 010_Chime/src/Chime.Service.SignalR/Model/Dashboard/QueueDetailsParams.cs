@@ -31,7 +31,7 @@ namespace ChimeSH.Model.Dashboard
         internal QueueDetailsParams(int queueId)
         {
             this.Id = queueId;
-            Filter = SessionStateFilter.WaitingConnected;
+            Filter = SessionStateFilter.waiting_connected;
             StartDate = DateTime.UtcNow.AddDays(-1);
         }
 
@@ -45,29 +45,29 @@ namespace ChimeSH.Model.Dashboard
             switch (stateFilter)
             {
                 case "waiting":
-                    return SessionStateFilter.Waiting;
+                    return SessionStateFilter.waiting;
                 case "dropped":
-                    return SessionStateFilter.Dropped;
+                    return SessionStateFilter.dropped;
                 case "connected":
-                    return SessionStateFilter.Connected;
+                    return SessionStateFilter.connected;
                 case "disconnected":
-                    return SessionStateFilter.Disconnected;
+                    return SessionStateFilter.disconnected;
                 case "completed":
-                    return SessionStateFilter.Completed;
+                    return SessionStateFilter.completed;
                 case "rolledOver":
-                    return SessionStateFilter.RolledOver;
+                    return SessionStateFilter.rolledOver;
                 case "timedout":
-                    return SessionStateFilter.TimedOut;
+                    return SessionStateFilter.timedout;
                 case "waiting_connected":
-                    return SessionStateFilter.WaitingConnected;
+                    return SessionStateFilter.waiting_connected;
                 case "queueUnavailable":
-                    return SessionStateFilter.QueueUnavailable;
+                    return SessionStateFilter.queueUnavailable;
                 case "deflected":
-                    return SessionStateFilter.Deflected;
+                    return SessionStateFilter.deflected;
                 case "prechat":
-                    return SessionStateFilter.PreChatVirtualAgent;
+                    return SessionStateFilter.prechat;
                 default:
-                    return SessionStateFilter.All;
+                    return SessionStateFilter.all;
             }
         }
 

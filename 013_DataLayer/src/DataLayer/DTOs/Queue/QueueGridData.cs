@@ -38,6 +38,11 @@ namespace DataLayer.DTOs.Queue
 
         public QueueGridData(Data.Queue q) : this(new QueueGridTemp(q))
         {
+            id = q.QueueID;
+            name = q.Name;
+            description = q.Description;
+
+            PubliclyPublished = q.PublishedPublicly;
         }
 
         public int id { get; set; }

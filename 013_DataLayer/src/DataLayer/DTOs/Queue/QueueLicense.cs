@@ -22,7 +22,11 @@ namespace DataLayer.DTOs.Queue
 
             this.key = key;
             this.id = id;
-            if (parsed == null) { expired = true; return; }
+            if (parsed == null)
+            {
+                expired = true;
+                return;
+            }
 
             maxLicensedUsers = parsed.NumberExpertsProvisioned;
             alertingEnabled = parsed.AlertingEnabled;
