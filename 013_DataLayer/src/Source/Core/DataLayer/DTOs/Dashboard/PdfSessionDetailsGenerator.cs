@@ -15,7 +15,6 @@ namespace DataLayer.DTOs.Dashboard
     {
         private readonly SessionDetails _details;
         private Section _section;
-        static PdfSessionDetailsGenerator() => PdfSharpCore.Fonts.GlobalFontSettings.FontResolver = new FontConfigFontResolver();
 
         public PdfSessionDetailsGenerator(SessionDetails details)
         {
