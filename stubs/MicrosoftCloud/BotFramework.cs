@@ -34,10 +34,10 @@ namespace MicrosoftCloud
                 : !Conversations.TryGetValue(id, out var conversation) ? Error(404, "ConversationNotFound", "Conversation not found")
                 : Results.Json(new { id = conversation.Add(await Body(request)) }));
             app.MapGet("/v3/conversations/{id}/members", (string id, HttpRequest request) =>
-                Tokens.FromRequest(request) == null ? Unauthorized() : Results.Json(Members(directory, id).Select(u => Member(directory, u))));
+                Tokens.FromRequest(request) == null ? Unauthorized() : Results.Json(Members(id).Select(u => Member(directory, u))));
             app.MapGet("/v3/conversations/{id}/members/{memberId}", (string id, string memberId, HttpRequest request) =>
             {
-                var user = Members(directory, id).FirstOrDefault(u => "29:" + u.Id == memberId || directory.User(memberId) == u);
+                var user = Members(id).FirstOrDefault(u => "29:" + u.Id == memberId || directory.User(memberId) == u);
                 return Tokens.FromRequest(request) == null ? Unauthorized() : user == null ? Error(404, "MemberNotFound", "The member was not found") : Results.Json(Member(directory, user));
             });
 
@@ -74,9 +74,9 @@ namespace MicrosoftCloud
             return directory.Apps.FirstOrDefault(a => string.Equals(a.ClientId, idOrName, StringComparison.OrdinalIgnoreCase) || string.Equals(a.Name, idOrName, StringComparison.OrdinalIgnoreCase));
         }
 
-        /// <summary>A conversation's members; a team channel's conversation (not started here) has the tenant's users.</summary>
-        private static List<User> Members(CloudDirectory directory, string conversationId) =>
-            Conversations.TryGetValue(conversationId, out var conversation) && conversation.Members.Count > 0 ? conversation.Members : directory.Users;
+        /// <summary>A conversation's members; a team channel's conversation (a channel, or a post in it) has the members of the team owning the channel.</summary>
+        private static List<User> Members(string conversationId) =>
+            Conversations.TryGetValue(conversationId, out var conversation) && conversation.Members.Count > 0 ? conversation.Members : Graph.ChannelMembers(conversationId.Split(';')[0]);
 
         private static object Member(CloudDirectory directory, User user) => new
         {
@@ -143,8 +143,8 @@ namespace MicrosoftCloud
                 ["recipient"] = new JsonObject { ["id"] = "28:" + bot.ClientId, ["name"] = bot.Name },
                 ["text"] = (string)body["text"],
                 ["value"] = body["value"]?.DeepClone(),
-                ["locale"] = "en-US",
-                ["entities"] = new JsonArray(new JsonObject { ["type"] = "clientInfo", ["locale"] = "en-US", ["country"] = "US", ["platform"] = "Web" }),
+                ["locale"] = user.Locale,
+                ["entities"] = new JsonArray(new JsonObject { ["type"] = "clientInfo", ["locale"] = user.Locale, ["country"] = user.Locale?.Split('-').ElementAtOrDefault(1) }),
                 ["channelData"] = new JsonObject { ["tenant"] = new JsonObject { ["id"] = directory.Tenant.Id } },
             };
             var activityId = conversation.Add(activity);

@@ -82,6 +82,9 @@ namespace MicrosoftCloud
         /// <summary>Teams presence (availability), e.g. Available, Busy, Away, Offline; changed by a call of the stand-in.</summary>
         public string Presence { get; set; }
 
+        /// <summary>The user's Teams locale, e.g. en-US (its region is the client's country).</summary>
+        public string Locale { get; set; }
+
         /// <summary>A photo file beside directory.json, or null.</summary>
         public string Photo { get; set; }
 

@@ -3,7 +3,6 @@
 // what Chime posts (team members, the Teams app catalog, apps installed in teams, online meetings) is kept in memory.
 // Every Graph call needs a bearer token this stand-in issued for Graph (401 otherwise). Its own call acts as a Teams user:
 // POST /stand-in/presence/{user} {"availability": "Busy"} sets that user's presence (user: id, upn or mail).
-using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -21,7 +20,6 @@ namespace MicrosoftCloud
         private static readonly List<JsonObject> CatalogApps = new List<JsonObject>();
         private static readonly Dictionary<string, List<JsonObject>> InstalledApps = new Dictionary<string, List<JsonObject>>();
         private static readonly Dictionary<string, JsonObject> Meetings = new Dictionary<string, JsonObject>();
-        private static readonly ConcurrentDictionary<string, string> Activities = new ConcurrentDictionary<string, string>();
         private static CloudDirectory _directory;
         private static List<GraphGroup> _groups;
         private static List<GraphTeam> _teams;
@@ -97,7 +95,6 @@ namespace MicrosoftCloud
             }
 
             found.Presence = availability;
-            Activities[found.Id] = (string)body["activity"] ?? availability;
             return Results.Json(PresenceJson(found));
         }
 
@@ -420,6 +417,11 @@ namespace MicrosoftCloud
 
         private static GraphTeam FindTeam(string id) => _teams.FirstOrDefault(t => t.Id == id);
 
+        /// <summary>The users among the members of the team owning a channel (none for another channel).</summary>
+        public static List<User> ChannelMembers(string channelId) => _teams.FirstOrDefault(t => t.Channels.Any(c => c.Id == channelId)) is GraphTeam team
+            ? FindGroup(team.Id, false).Members.Select(_directory.User).Where(u => u != null).ToList()
+            : new List<User>();
+
         private static GraphGroup FindGroup(string idOrName, bool byName) => _groups.FirstOrDefault(g => string.Equals(g.Id, idOrName, StringComparison.OrdinalIgnoreCase)
             || (byName && string.Equals(g.DisplayName, idOrName, StringComparison.OrdinalIgnoreCase)));
 
@@ -471,7 +473,6 @@ namespace MicrosoftCloud
         {
             ["id"] = user.Id,
             ["availability"] = user.Presence ?? "PresenceUnknown",
-            ["activity"] = Activities.TryGetValue(user.Id, out var activity) ? activity : user.Presence ?? "PresenceUnknown",
         };
 
         private static IResult GroupNotFound(string id) =>

@@ -38,9 +38,9 @@ namespace MicrosoftCloud
                 : Results.Redirect(redirect_uri + (redirect_uri.Contains('?') ? "&" : "?") + "admin_consent=True&tenant=" + directory.Tenant.Id + (state == null ? string.Empty : "&state=" + Uri.EscapeDataString(state))));
         }
 
-        /// <summary>The tenant id a path's tenant segment names (its id, its name, common, organizations), or null.</summary>
+        /// <summary>The tenant id a path's tenant segment names (its id, its name, common), or null.</summary>
         private static string TenantId(CloudDirectory directory, string tenant) =>
-            new[] { directory.Tenant.Id, directory.Tenant.Name, "common", "organizations", "botframework.com" }.Contains(tenant, StringComparer.OrdinalIgnoreCase)
+            new[] { directory.Tenant.Id, directory.Tenant.Name, "common", "botframework.com" }.Contains(tenant, StringComparer.OrdinalIgnoreCase)
                 ? (tenant == "botframework.com" ? tenant : directory.Tenant.Id)
                 : null;
 
@@ -61,11 +61,11 @@ namespace MicrosoftCloud
                 ["token_endpoint"] = endpoints + "token",
                 ["end_session_endpoint"] = endpoints + "logout",
                 ["jwks_uri"] = directory.BaseUrl + "/" + tenant + "/discovery/" + (v2 ? "v2.0/" : string.Empty) + "keys",
-                ["response_types_supported"] = new[] { "code", "id_token", "code id_token", "id_token token" },
+                ["response_types_supported"] = new[] { "code", "id_token", "code id_token" },
                 ["response_modes_supported"] = new[] { "query", "fragment", "form_post" },
                 ["subject_types_supported"] = new[] { "pairwise" },
                 ["id_token_signing_alg_values_supported"] = new[] { "RS256" },
-                ["token_endpoint_auth_methods_supported"] = new[] { "client_secret_post", "client_secret_basic" },
+                ["token_endpoint_auth_methods_supported"] = new[] { "client_secret_post" },
                 ["scopes_supported"] = OpenIdScopes,
                 ["claims_supported"] = new[] { "sub", "iss", "aud", "exp", "iat", "nbf", "nonce", "name", "preferred_username", "upn", "unique_name", "oid", "tid" },
             });
@@ -100,13 +100,6 @@ namespace MicrosoftCloud
             }
             var form = await request.ReadFormAsync();
             string clientId = form["client_id"], secret = form["client_secret"];
-            var basic = request.Headers.Authorization.ToString();
-            if (basic.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
-            {
-                var pair = Encoding.UTF8.GetString(Convert.FromBase64String(basic.Substring(6).Trim())).Split(':', 2);
-                clientId = Uri.UnescapeDataString(pair[0]);
-                secret = Uri.UnescapeDataString(pair[1]);
-            }
             var app = directory.App(clientId);
             if (app == null)
             {
@@ -234,7 +227,7 @@ namespace MicrosoftCloud
             var tenantId = TenantId(directory, tenant);
             var app = directory.App(Value("client_id"));
             var responseType = (Value("response_type") ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (tenantId == null || app == null || Value("redirect_uri") == null || responseType.Length == 0 || responseType.Except(new[] { "code", "id_token", "token" }).Any())
+            if (tenantId == null || app == null || Value("redirect_uri") == null || responseType.Length == 0 || responseType.Except(new[] { "code", "id_token" }).Any())
             {
                 return Page("Sign-in request not valid", "<p>AADSTS900144: unknown tenant or client_id, or no redirect_uri or valid response_type.</p>", 400);
             }
@@ -260,12 +253,6 @@ namespace MicrosoftCloud
             if (responseType.Contains("id_token"))
             {
                 answer["id_token"] = IdToken(directory, tenantId, v2, app, user, Value("nonce"));
-            }
-            if (responseType.Contains("token"))
-            {
-                answer["token_type"] = "Bearer";
-                answer["expires_in"] = ((int)TokenLifetime.TotalSeconds).ToString();
-                answer["access_token"] = AccessToken(directory, tenantId, v2, app, user, Audience(Value("resource"), Value("scope")), Value("scope"));
             }
             if (Value("state") != null)
             {
