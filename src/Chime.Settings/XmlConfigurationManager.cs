@@ -78,6 +78,8 @@ namespace Chime.Settings
                 {
                     Log.Warn($"Settings file {ConfigFile} not found, using the default settings");
                 }
+
+                ChimeSettings.WebServer.ApplyBotFrameworkAddresses();
             }
 
             ChimeSettings.OnSettingsChanged();

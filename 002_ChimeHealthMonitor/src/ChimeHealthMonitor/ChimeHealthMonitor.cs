@@ -38,7 +38,6 @@ namespace ChimeHealthMonitor
             GlobalContext.Properties["ChimeBuildNumber"] = $"Chime for Lync build number {typeof(ChimeHealthMonitor).Assembly.GetName().Version}{Environment.NewLine}";
             log4net.Config.XmlConfigurator.Configure();
             Chime.Settings.XmlConfigurationManager.Initialize("./settings.xml");
-            ChimeSettings.WebServer.ApplyBotFrameworkAddresses();
             AppDomain.CurrentDomain.UnhandledException += CurrentDomainOnUnhandledException;
             _chimeUrl = new Uri(ChimeSettings.WebServer.GetChimeUrl());
             _httpClient = new HttpClient {

@@ -87,7 +87,6 @@ namespace ChimeSH
             Log.Info("\r\nSystem Information\r\n" + SystemInformation.AsTable(GetType()).ToMinimalString());
 
             XmlConfigurationManager.Initialize("./settings.xml");
-            ChimeSettings.WebServer.ApplyBotFrameworkAddresses();
             
             CheckAndWriteVersion(currentAppVersion);
 

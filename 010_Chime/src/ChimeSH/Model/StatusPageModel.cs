@@ -336,9 +336,7 @@ namespace ChimeSH.Model.Admin
         {
             try
             { 
-                foreach (var principle in UserPrincipal.Current.GetAuthorizationGroups()) // no delegate: one would make every lambda of this class need AccountManagement, which Mono lacks
-                    if (principle.Sid.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid)) return true;
-                return false;
+                return UserPrincipal.Current.GetAuthorizationGroups().Any(principle =>  principle.Sid.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid));
             }
             catch (InvalidCastException)
             {

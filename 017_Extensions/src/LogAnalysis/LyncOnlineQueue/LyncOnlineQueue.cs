@@ -102,7 +102,6 @@ namespace LyncOnlineQueue
             _configFileName = configFileName;
             ErrorNotifier.BindHandler(SmtpErrorNotifier.SendErrorMessage);
             XmlConfigurationManager.Initialize(_configFileName);
-            ChimeSettings.WebServer.ApplyBotFrameworkAddresses();
 
             log4net.GlobalContext.Properties["ChimeBuildNumber"] = GetType().Assembly.GetName().Version;
             log4net.GlobalContext.Properties["ServerTimeZone"] = TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow);
