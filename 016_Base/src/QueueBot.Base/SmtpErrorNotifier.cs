@@ -59,7 +59,14 @@ namespace QueueBot.Base
                 var recipients = new List<string>(smtp.SmtpAdditionalRecipients ?? new List<string>());
                 if (smtp.SmtpSendErrorsToAdmins)
                 {
-                    recipients.AddRange(EngineData.Instance.GetActiveAdministratorEmailAddresses());
+                    try
+                    {
+                        recipients.AddRange(EngineData.Instance.GetActiveAdministratorEmailAddresses());
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error($"Unable to read the administrators' addresses, the error report \"{subject}\" goes to the other recipients", ex);
+                    }
                 }
 
                 recipients = recipients.Where(SmtpHelper.IsValidEmail).Distinct(StringComparer.OrdinalIgnoreCase).ToList();

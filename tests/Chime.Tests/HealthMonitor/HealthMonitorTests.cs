@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading;
 using Chime.Settings;
 using Chime.Tests.DataLayer;
-using DataLayer;
 using Microsoft.Owin.Hosting;
 using QueueBot.Base;
 using Xunit;
@@ -17,14 +17,12 @@ namespace Chime.Tests.HealthMonitor
     public class HealthMonitorTests
     {
         /// <summary>
-        /// The health monitor asks Chime's health API; an enabled queue whose host is not running is a problem, mailed
-        /// when it is seen again, and not again while the same problem repeats.
+        /// The health monitor asks Chime's health API; the database unreachable is a problem, mailed to the settings'
+        /// recipients (the administrators' addresses can't be read) when it is seen again, and not again while it repeats.
         /// </summary>
         [Fact]
         public void AProblemChimeReportsIsMailedOnce()
         {
-            var test = new TestQueue();
-            QueueData.Instance.SetEnabled(test.QueueId, true);
             var sink = new SmtpSink();
             ChimeSettings.Smtp.SmtpServer = "127.0.0.1";
             ChimeSettings.Smtp.SmtpPort = sink.Port;
@@ -38,6 +36,7 @@ namespace Chime.Tests.HealthMonitor
             {
                 using (WebApp.Start<ChimeSH.Startup.Startup>(options))
                 {
+                    ChimeSettings.DB.ConnectionString = new SqlConnectionStringBuilder(ChimeSettings.DB.ConnectionString) { DataSource = "127.0.0.1,1" }.ToString();
                     monitor.GetField("_chimeUrl", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Uri(url));
                     monitor.GetField("_httpClient", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new HttpClient { BaseAddress = new Uri(url) });
                     var healthCheck = monitor.GetMethod("HealthCheck", BindingFlags.NonPublic | BindingFlags.Static);
@@ -55,10 +54,10 @@ namespace Chime.Tests.HealthMonitor
                 var mail = Assert.Single(sink.Messages);
                 Assert.Contains("Chime Health Monitor: Problem Detected", mail);
                 Assert.Contains("ops@chime.test", mail);
+                Assert.Contains("SQL", mail);
             }
             finally
             {
-                QueueData.Instance.SetEnabled(test.QueueId, false);
                 DatabaseFixture.PointAtTestDatabase();
             }
         }

@@ -142,7 +142,7 @@ namespace ChimeSH.Model.Admin
 
         internal void TestHealthMonitorApp()
         {
-            HealthMonitorAppAlive = Process.GetProcesses().Any(p => "ChimeHealthMonitor.exe".Contains(p.ProcessName));
+            HealthMonitorAppAlive = Chime.Utils.ChimeProcess.Find("ChimeHealthMonitor.exe").Any();
         }
 
         internal bool TestSmtp()
@@ -271,6 +271,7 @@ namespace ChimeSH.Model.Admin
                 writeStream.Flush();
 
                 var recv = readStream.ReadLine();
+                var greeting = recv;
                 Log.Info(recv);
 
                 while (readStream.Peek() > 0)
@@ -279,7 +280,7 @@ namespace ChimeSH.Model.Admin
                     Log.Info(recv);
                 }
 
-                if (recv?.StartsWith("220") == false)
+                if (greeting?.StartsWith("220") == false)
                 {
                     return false;
                 }
