@@ -1,7 +1,10 @@
 using System;
+using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Chime.Settings;
 using Chime.Tests.DataLayer;
 using Chime.Utils;
 using DataLayer;
@@ -60,13 +63,64 @@ namespace Chime.Tests.Web
             await AsAdministratorOf(queue, async client =>
             {
                 var data = JObject.Parse(await client.GetStringAsync($"Dashboard/GetDashboardData?queueId={queue.QueueId}&start={DateTime.UtcNow.AddHours(-1):o}&stop={DateTime.UtcNow.AddMinutes(1):o}"));
-                Assert.NotNull(data["SessionsArray"]["data"]);
+                Assert.Equal(1, (int)Assert.Single(data["SessionsArray"]["data"])["value"]);
 
                 async Task<int> Total(string filter) => (int)JObject.Parse(await client.GetStringAsync($"Dashboard/GetMonitoringDetails?id={queue.QueueId}&stateFilter={filter}"))["total"];
                 Assert.Equal(1, await Total("completed"));
                 Assert.Equal(0, await Total("dropped"));
                 Assert.Equal(1, await Total("all"));
             });
+        }
+
+        [Fact]
+        public async Task ALicenceKeyUploadedIsRefusedWhenItCannotBeVerified()
+        {
+            await AsAdministratorOf(new TestQueue(), async client =>
+            {
+                var added = await client.PostAsync("Admin/AddLicenses", Json(new JObject { ["superKey"] = "AAAA-BBBB-CCCC-" + Guid.NewGuid() }));
+                Assert.Equal(HttpStatusCode.NotAcceptable, added.StatusCode);
+            });
+        }
+
+        [Fact]
+        public async Task TheStatusPageReportsTheDatabaseDirectoryServiceAccountAndSmtpChecksPassing()
+        {
+            await AsAdministratorOf(new TestQueue(), async client =>
+            {
+                var status = JObject.Parse(await client.GetStringAsync("Admin/Health"));
+                Assert.True((bool)status["SQLConnectionHealthy"], (string)status["DBError"]);
+                Assert.True((bool)status["DirectoryConnected"], (string)status["DirectoryError"]);
+                Assert.True((bool)status["ServiceAccountHealthy"], (string)status["ServiceAccountError"]);
+                Assert.True((bool)status["SmtpValid"]);
+            });
+        }
+
+        [Fact]
+        public async Task SmtpSettingsSavedThroughTheAdminAreReadBackFromSettingsXml()
+        {
+            var file = Path.GetTempFileName();
+            File.Copy("settings.xml", file, true);
+            var database = ChimeSettings.DB.ConnectionString;
+            XmlConfigurationManager.Initialize(file);
+            ChimeSettings.DB.ConnectionString = database;
+            try
+            {
+                await AsAdministratorOf(new TestQueue(), async client =>
+                {
+                    var saved = new JObject { ["host"] = "mail.chime.test", ["port"] = 587, ["username"] = "mailer", ["Sender"] = "desk@chime.test", ["pw"] = "s3cret pass", ["useSSL"] = true, ["AdditionalRecipients"] = new JArray("ops@chime.test") };
+                    Assert.True((await client.PostAsync("Admin/SaveSmtpSettings", Json(saved))).IsSuccessStatusCode);
+                    XmlConfigurationManager.Initialize(file);
+                    var read = JObject.Parse(await client.GetStringAsync("Admin/GetSmtpSettings"));
+                    Assert.Equal(new object[] { "mail.chime.test", 587, "mailer", "desk@chime.test", true, "ops@chime.test" }, new object[] { (string)read["SmtpServer"], (int)read["SmtpPort"], (string)read["SmtpUsername"], (string)read["SmtpSenderAddress"], (bool)read["SmtpUseSSL"], (string)read["SmtpAdditionalRecipients"][0] });
+                    Assert.DoesNotContain("s3cret pass", File.ReadAllText(file));
+                    Assert.Equal("s3cret pass", ChimeSettings.Smtp.SmtpPasswordClear);
+                });
+            }
+            finally
+            {
+                File.Delete(file);
+                DatabaseFixture.PointAtTestDatabase();
+            }
         }
     }
 }
