@@ -36,7 +36,7 @@ namespace Chime.Tests.HealthMonitor
             {
                 using (WebApp.Start<ChimeSH.Startup.Startup>(options))
                 {
-                    ChimeSettings.DB.ConnectionString = new SqlConnectionStringBuilder(ChimeSettings.DB.ConnectionString) { DataSource = "127.0.0.1,1" }.ToString();
+                    ChimeSettings.DB.ConnectionString = new SqlConnectionStringBuilder(ChimeSettings.DB.ConnectionString) { DataSource = "127.0.0.1,1", ConnectTimeout = 1 }.ToString();
                     monitor.GetField("_chimeUrl", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Uri(url));
                     monitor.GetField("_httpClient", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new HttpClient { BaseAddress = new Uri(url) });
                     var healthCheck = monitor.GetMethod("HealthCheck", BindingFlags.NonPublic | BindingFlags.Static);
