@@ -142,7 +142,7 @@ namespace ChimeSH.Model.Admin
 
         internal void TestHealthMonitorApp()
         {
-            HealthMonitorAppAlive = Process.GetProcesses().Any(p => "ChimeHealthMonitor.exe".Contains(p.ProcessName));
+            HealthMonitorAppAlive = Chime.Utils.ChimeProcess.Find("ChimeHealthMonitor.exe").Any();
         }
 
         internal bool TestSmtp()
@@ -271,6 +271,7 @@ namespace ChimeSH.Model.Admin
                 writeStream.Flush();
 
                 var recv = readStream.ReadLine();
+                var greeting = recv;
                 Log.Info(recv);
 
                 while (readStream.Peek() > 0)
@@ -279,7 +280,7 @@ namespace ChimeSH.Model.Admin
                     Log.Info(recv);
                 }
 
-                if (recv?.StartsWith("220") == false)
+                if (greeting?.StartsWith("220") == false)
                 {
                     return false;
                 }
@@ -336,9 +337,7 @@ namespace ChimeSH.Model.Admin
         {
             try
             { 
-                foreach (var principle in UserPrincipal.Current.GetAuthorizationGroups()) // no delegate: one would make every lambda of this class need AccountManagement, which Mono lacks
-                    if (principle.Sid.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid)) return true;
-                return false;
+                return UserPrincipal.Current.GetAuthorizationGroups().Any(principle =>  principle.Sid.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid));
             }
             catch (InvalidCastException)
             {
