@@ -90,7 +90,9 @@ public enum VirtualAgentType
     Conversational = 1, // Mode is used for Intelligent Queus on Chime that are up and transfer the session to an expert...
     PostConversation = 2, // Mode is used to deal with session after initial disconnect..
     AgentConnected = 3,
-    AudioEntry, Experience, Queue, Secondary, Sequence, TextAndHearFeedback, TextAndSeeFeedback, TextEntry, VirtualSeekerFacing, WhisperAgent
+    AudioEntry, Experience, Queue, Secondary, Sequence, TextAndHearFeedback, TextAndSeeFeedback, TextEntry,
+    VirtualSeekerFacing = Conversational, // faces the seeker while an agent is connected
+    WhisperAgent = AgentConnected // faces the agents who join the seeker
 }
 
 public enum PreviousSessionState

@@ -13,6 +13,7 @@ namespace DataLayer
         VirtualAgentProps GetVirtualAgent(int vaId);
         void UpdateVirtualAgent(int vaId, VirtualAgentProps vaProps, StringBuilder sb);
         void SetVirtualAgentStatus(int virtualAgentID, bool status);
+        QueueVirtualAgents GetEnabledVirtualAgentsForQueue(int queueId);
         List<ChimeVirtualAgent> GetVirtualAgentList();
         List<ChimeVirtualAgentTable> GetVirtualAgentTable();
         int GetVirtualAgentTimeout(int vaId);

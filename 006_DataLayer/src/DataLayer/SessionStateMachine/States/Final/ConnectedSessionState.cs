@@ -26,6 +26,8 @@ namespace QueueBot.SessionStateMachine.States
         {
         }
 
+        protected override VirtualAgentType? VirtualAgent => VirtualAgentType.VirtualSeekerFacing;
+
         /// <summary>
         /// Records the connection and the expert's chat count and hands the seeker
         /// to seeker facing virtual agents, if any.
@@ -93,6 +95,7 @@ namespace QueueBot.SessionStateMachine.States
                     await Session.SendTextResourceToAgent(TextResourceTypes.SeekerHangUp, new SystemVariables2(Session));
                 }
 
+                await Queue.ExtensionManager.SeekerDisconnected(Session.SessionID, VirtualAgentType.VirtualSeekerFacing);
                 await NextState();
             }
             catch (Exception ex)
