@@ -68,7 +68,7 @@ namespace QueueBot.Teams
 			await _aliasManager.Update();
 		}
 
-		private async Task<bool> HandleSurveyPostback(BotChatSession session, object formData)
+		internal async Task<bool> HandleSurveyPostback(BotChatSession session, object formData)
 		{
 			var raw = JsonConvert.DeserializeObject<Dictionary<string, object>>(JsonConvert.SerializeObject(formData));
 			var data = new Dictionary<string, object>(raw, StringComparer.OrdinalIgnoreCase);

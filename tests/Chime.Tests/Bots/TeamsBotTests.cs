@@ -17,6 +17,7 @@ using Chime.IPC;
 using Chime.IPC.Commands;
 using Chime.Settings;
 using Chime.Tests.DataLayer;
+using Chime.Tests.HealthMonitor;
 using Chime.Tests.QueueHost;
 using Chime.Tests.Web;
 using Chime.Utils;
@@ -134,6 +135,11 @@ namespace Chime.Tests.Bots
             (routing.RoutingMethod, routing.DefaultServiceUrl) = ((int)RouteMethods.TeamsChannel, ChimeSettings.WebServer.DirectLineUrl);
             routing.TeamsChannel = new global::DataLayer.DTOs.TeamsChannel { ChannelId = "19:general-helpdesk@thread.tacv2" };
             QueueData.Instance.UpdateRoutingSettingsForQueue(test.QueueId, routing);
+            var basic = QueueData.Instance.GetBasicQueueSettings(test.QueueId);
+            basic.enableChatTranscript = true;
+            QueueData.Instance.SetBasicSettingsForQueue(test.QueueId, basic);
+            var mails = new SmtpSink();
+            (ChimeSettings.Smtp.SmtpServer, ChimeSettings.Smtp.SmtpPort) = ("127.0.0.1", mails.Port);
             var populator = Assembly.Load("TextResourcePopulator");
             using (var texts = new System.IO.StreamReader(populator.GetManifestResourceStream(populator.GetManifestResourceNames().Single(n => n.EndsWith("Default.json")))))
             {
@@ -187,19 +193,36 @@ namespace Chime.Tests.Bots
                     await QueueFlowTests.Until(() => session.State == SessionState.Connected);
                     Assert.Equal(SessionState.Connected, session.State);
                     Assert.NotEmpty(await BotSent(agentUpn, a => a.Any()));
+                    Assert.Contains("Alex Agent has joined the chat.", (await BotSent(guest, a => a.ToString().Contains("has joined"))).ToString());
 
                     await WriteAsTeamsUser(guest, test.QueueId, "It shows error E42");
                     Assert.Contains(await BotSent(agentUpn, a => a.Any(m => m.ToString().Contains("E42"))), m => m.ToString().Contains("E42"));
                     await WriteAsTeamsUser(agentUpn, test.QueueId, "Please restart it");
                     Assert.Contains(await BotSent(guest, a => a.Any(m => m.ToString().Contains("Please restart it"))), m => m.ToString().Contains("Please restart it"));
                     await WriteAsTeamsUser(agentUpn, test.QueueId, "/end");
+                    var survey = (JObject)(await BotSent(guest, a => a.ToString().Contains("seekerRating"))).Last().SelectToken("$..actions[?(@.type == 'Action.Submit')].data");
+                    (survey["seekerRating"], survey["seekerComment"], survey["IsResolved"]) = ("4", "Quick help", "true");
+                    await WriteAsTeamsUser(guest, test.QueueId, null, survey);
                     await QueueFlowTests.Until(() => session.State == SessionState.Left);
                     Assert.Equal(SessionState.Left, session.State);
+
+                    var details = DashboardData.Instance.GetSessionDetails(session.SessionID);
+                    Assert.Equal((test.QueueId, SessionState.Completed, (int?)4, "Quick help", true, "Ada Admin"), (details.QueueID, details.SessionState, details.SeekerRating, details.SeekerComment, details.Resolved, details.SeekerDN));
+                    Assert.True(details.WaitTime > TimeSpan.Zero && details.SessionEndTime > details.SessionStartTime);
+                    Assert.StartsWith("Alex", details.ExpertFullName);
+                    Assert.Contains(details.ChatMessages, m => m.Message == "It shows error E42" && m.SentBySeeker);
+                    Assert.Contains(details.ChatMessages, m => m.Message == "Please restart it" && !m.SentBySeeker);
+                    await QueueFlowTests.Until(() => !mails.Messages.IsEmpty);
+                    var transcript = Assert.Single(mails.Messages);
+                    Assert.Contains("- Ada Admin: It shows error E42", transcript);
+                    Assert.Contains("- Alex Agent: Please restart it", transcript);
+                    Assert.Contains($"- {queue.QueueName}: Alex Agent has joined the chat.", transcript);
                 }
             }
             finally
             {
                 ChimeSettings.Engine.UseApplicationPresencePolling = polling;
+                DatabaseFixture.PointAtTestDatabase();
                 queues.TryRemove(test.QueueId, out _);
                 IpcPipes.Instance.StopPipe(test.QueueId);
                 host.Dispose();

@@ -152,7 +152,7 @@ namespace QueueBot.Core
                         sender = expert.ExpertDN;
                     }
                 }
-                else if (!string.IsNullOrEmpty(msg.SenderURI) && (msg.SenderURI.Contains("@") || msg.SenderURI.StartsWith("29:")))
+                else if (!string.IsNullOrEmpty(msg.SenderURI) && !msg.SentBySeeker)
                 {
                     sender = QueueName;
                     isSeeker = false;

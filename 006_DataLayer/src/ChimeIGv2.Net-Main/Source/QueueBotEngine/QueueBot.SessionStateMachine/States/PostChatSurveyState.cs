@@ -8,6 +8,7 @@ using DataLayer.Eventing;
 using log4net;
 using QueueBot.Base;
 using QueueBot.Interfaces;
+using QueueBot.Teams;
 
 namespace QueueBot.SessionStateMachine.States
 {
@@ -105,6 +106,8 @@ namespace QueueBot.SessionStateMachine.States
             if (e.HasFormData)
             {
                 UpdateSeekerDataFromFormData(e);
+                BotSessionCache.Instance.TryGet(Session.ChatID, out var chat);
+                await ((TeamsQueueListener)Queue.QueueListener).HandleSurveyPostback(chat, e.FormData);
                 await SendPostChatAcknowledgement();
                 DisposeTimer();
                 await NextState();
