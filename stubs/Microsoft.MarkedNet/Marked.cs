@@ -12,7 +12,7 @@ namespace Microsoft.MarkedNet
 
         public Marked(Options options = null)
         {
-            var builder = new MarkdownPipelineBuilder();
+            var builder = new MarkdownPipelineBuilder().UseAutoLinks();
             if (options?.Sanitize == true)
             {
                 builder.DisableHtml();

@@ -3,13 +3,12 @@ using System.Linq;
 using System.Threading.Tasks;
 using Chime.Enums;
 using DataLayer.DTOs.Alert;
-using QueueBot.Core;
 using QueueBot.Interfaces;
 
 namespace QueueBot.Base
 {
     /// <summary>
-    /// Delivers a queue's alerts through Chime's alert hub. Recipients known as agents are alerted while their presence
+    /// Delivers a queue's alerts through Chime's alert hub. Recipients who are agents of the queue are alerted while their presence
     /// is not offline; the presence of other recipients is unknown, so they are alerted at once.
     /// </summary>
     public class AlertManager : AlertManagerBase
@@ -31,7 +30,7 @@ namespace QueueBot.Base
 
         protected override Task<Dictionary<SipUri, PresenceAvailability>> GetPresences(IReadOnlyCollection<SipUri> sipUris)
         {
-            return Task.FromResult(sipUris.Distinct().ToDictionary(uri => uri, uri => ExpertPool.Instance.Get(uri.ToString())?.PresenceState ?? PresenceAvailability.Online));
+            return Task.FromResult(sipUris.Distinct().ToDictionary(uri => uri, uri => Queue.ExpertList[uri.ToString()]?.PresenceState ?? PresenceAvailability.Online));
         }
     }
 }

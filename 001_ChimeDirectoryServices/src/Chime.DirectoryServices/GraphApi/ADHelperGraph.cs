@@ -763,7 +763,7 @@ namespace Chime.DirectoryServices.GraphApi
 							Roles = new List<string>(),
 							AdditionalData = new Dictionary<string, object>()
 							{
-								{"user@odata.bind", $"{ChimeSettings.Directory.AzureAD.GraphApiEndpoint}/users('{user.Id}')"}
+								{"user@odata.bind", $"https://graph.microsoft.com/v1.0/users('{user.Id}')"}
 							}
 						};
 

@@ -542,7 +542,7 @@ namespace ChimeSH.Model.Queues
                 AdditionalData = new Dictionary<string, object>() {
                     {
                         "teamsApp@odata.bind",
-                        ChimeSettings.Directory.AzureAD.GraphApiEndpoint + "/appCatalogs/teamsApps/" + installedBot.Id
+                        "https://graph.microsoft.com/v1.0/appCatalogs/teamsApps/" + installedBot.Id
                     }
                },
                 TeamsApp = installedBot

@@ -282,7 +282,7 @@ namespace ChimeSH.Modules.Queues
                         }
                         catch (Exception ex)
                         {
-                            Log.Error("Exception in " + ex.TargetSite.Name, ex);
+                            Log.Error("Exception in " + ex.TargetSite?.Name, ex);
                             return MakeParseErrorResponse(ex.Message, model);
                         }
                         break;
@@ -315,7 +315,7 @@ namespace ChimeSH.Modules.Queues
                         catch (Exception ex)
                         {
                             Log.Error("Error parsing adaptive card for preview\r\n" + rslt);
-                            Log.Error("Exception in " + ex.TargetSite.Name, ex);
+                            Log.Error("Exception in " + ex.TargetSite?.Name, ex);
                             return MakeParseErrorResponse(ex.Message, model);
                         }
                     }
