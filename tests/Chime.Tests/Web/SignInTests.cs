@@ -19,7 +19,7 @@ namespace Chime.Tests.Web
     public class SignInTests
     {
         private const string Url = "https://127.0.0.1:18443/Chime/";
-        private const string Admin = "ada.admin@chimelocal.onmicrosoft.com";
+        internal const string Admin = "ada.admin@chimelocal.onmicrosoft.com";
 
         public SignInTests()
         {
@@ -66,7 +66,7 @@ namespace Chime.Tests.Web
             }
         }
 
-        private static IDisposable StartChime()
+        internal static IDisposable StartChime()
         {
             ChimeSettings.WebServer.BaseHttpsUrl = Url;
             var options = new StartOptions();
@@ -75,11 +75,11 @@ namespace Chime.Tests.Web
         }
 
         /// <summary>A client that keeps cookies and does not follow redirects, as the tests follow them step by step.</summary>
-        private static HttpClient NewBrowser() =>
+        internal static HttpClient NewBrowser() =>
             new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(Url) };
 
         /// <summary>Posts the stand-in's sign-in form: the authorization request's fields, the user name and password.</summary>
-        private static Task<HttpResponseMessage> SignInForm(HttpClient browser, Uri authorize, string user, string password)
+        internal static Task<HttpResponseMessage> SignInForm(HttpClient browser, Uri authorize, string user, string password)
         {
             var fields = new List<KeyValuePair<string, string>>();
             foreach (var pair in authorize.Query.TrimStart('?').Split('&'))
