@@ -29,26 +29,33 @@ namespace Chime.Tests.Bots
             var routing = QueueData.Instance.GetRoutingSettingsForQueue(test.QueueId);
             routing.TeamsChannel = new global::DataLayer.DTOs.TeamsChannel { TeamId = Team, ChannelId = "19:general-helpdesk@thread.tacv2" };
             QueueData.Instance.UpdateRoutingSettingsForQueue(test.QueueId, routing);
-            using (SignInTests.StartChime())
-            using (var admin = SignInTests.NewBrowser())
+            try
             {
-                var login = await admin.GetAsync("Login");
-                await admin.GetAsync((await SignInTests.SignInForm(admin, login.Headers.Location, SignInTests.Admin, "Ada-pass-1")).Headers.Location);
-
-                var queueName = QueueData.Instance.GetQueueName(test.QueueId);
-                using (var packages = new ZipArchive(await admin.GetStreamAsync($"Queues/{test.QueueId}/TeamsPackage")))
-                using (var package = new ZipArchive(packages.GetEntry(queueName + ".zip").Open()))
+                using (SignInTests.StartChime())
+                using (var admin = SignInTests.NewBrowser())
                 {
-                    var manifest = JObject.Parse(new System.IO.StreamReader(package.GetEntry("manifest.json").Open()).ReadToEnd());
-                    Assert.Equal((bot, queueName), ((string)manifest["bots"][0]["botId"], (string)manifest["name"]["short"]));
-                    Assert.All(new[] { "color", "outline" }, icon => Assert.NotNull(package.GetEntry((string)manifest["icons"][icon])));
-                }
+                    var login = await admin.GetAsync("Login");
+                    await admin.GetAsync((await SignInTests.SignInForm(admin, login.Headers.Location, SignInTests.Admin, "Ada-pass-1")).Headers.Location);
 
-                var operation = JObject.Parse(await (await admin.PostAsync($"Queues/{test.QueueId}/InstallTeamsPackages", null)).Content.ReadAsStringAsync());
-                JObject progress = null;
-                await QueueFlowTests.Until(() => (bool?)(progress = JObject.Parse(admin.GetStringAsync($"Queues/TeamsInstallProgress/{operation["operationId"]}").Result))["IsComplete"] == true);
-                Assert.False((bool)progress["IsError"], progress.ToString());
-                Assert.Contains(await ADHelperGraph.GetAppsForTeam(Team), app => app.TeamsAppDefinition?.DisplayName == queueName || app.TeamsApp?.DisplayName == queueName);
+                    var queueName = QueueData.Instance.GetQueueName(test.QueueId);
+                    using (var packages = new ZipArchive(await admin.GetStreamAsync($"Queues/{test.QueueId}/TeamsPackage")))
+                    using (var package = new ZipArchive(packages.GetEntry(queueName + ".zip").Open()))
+                    {
+                        var manifest = JObject.Parse(new System.IO.StreamReader(package.GetEntry("manifest.json").Open()).ReadToEnd());
+                        Assert.Equal((bot, queueName), ((string)manifest["bots"][0]["botId"], (string)manifest["name"]["short"]));
+                        Assert.All(new[] { "color", "outline" }, icon => Assert.NotNull(package.GetEntry((string)manifest["icons"][icon])));
+                    }
+
+                    var operation = JObject.Parse(await (await admin.PostAsync($"Queues/{test.QueueId}/InstallTeamsPackages", null)).Content.ReadAsStringAsync());
+                    JObject progress = null;
+                    await QueueFlowTests.Until(() => (bool?)(progress = JObject.Parse(admin.GetStringAsync($"Queues/TeamsInstallProgress/{operation["operationId"]}").Result))["IsComplete"] == true);
+                    Assert.False((bool)progress["IsError"], progress.ToString());
+                    Assert.Contains(await ADHelperGraph.GetAppsForTeam(Team), app => app.TeamsAppDefinition?.DisplayName == queueName || app.TeamsApp?.DisplayName == queueName);
+                }
+            }
+            finally
+            {
+                DatabaseFixture.PointAtTestDatabase();
             }
         }
     }
