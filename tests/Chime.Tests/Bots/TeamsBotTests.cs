@@ -111,8 +111,9 @@ namespace Chime.Tests.Bots
         /// A Teams guest's chat: the guest's question enters at Chime's bot endpoint and goes through the queue pipe to
         /// the queue host's activity handler; the agent, a Teams user whose presence Chime reads from Graph and sends
         /// through the pipe, is prompted in the queue's Teams channel and presses the card's button; the bot opens the
-        /// agent's Teams chat, relays the guest's and the agent's messages through the Bot Connector, and the agent's
-        /// /end ends it. The queue's licence cannot be verified here, so the test hands the started queue a licence
+        /// agent's Teams chat, tells the guest that the agent joined, relays the guest's and the agent's messages
+        /// through the Bot Connector, and the agent's /end ends it; the guest's survey answer is stored, the session is
+        /// logged and its transcript mailed with each line under its speaker's name. The queue's licence cannot be verified here, so the test hands the started queue a licence
         /// object after that check, and gives Chime the queue's record and pipe as QueueController does for the queue
         /// host it starts. The queue's texts are the default template (TextResourcePopulator's Default.json), whose
         /// channel card carries the button the agent presses.
