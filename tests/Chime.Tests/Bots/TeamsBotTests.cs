@@ -54,7 +54,6 @@ namespace Chime.Tests.Bots
 
         private static StartOptions Chime()
         {
-            ChimeSettings.WebServer.ApplyBotFrameworkAddresses();
             var options = new StartOptions();
             options.Urls.Add(ChimeUrl);
             return options;
