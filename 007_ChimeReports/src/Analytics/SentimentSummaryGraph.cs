@@ -61,21 +61,21 @@ namespace Chime.Reports.Analytics
             var GuestScoreChartData = formatAndIntervals.Intervals.Select(i =>
             {   
                 var label = p.ConvertDate(i.Item1, "O");
-                var score = sessionInfo.Where(s => s.SessionStartTime > i.Item1 && s.SessionStartTime < i.Item2 && s.GuestAggregateSentimentScore.HasValue).Average(s => s.GuestAggregateSentimentScore) * 100;
+                var score = sessionInfo.Where(s => s.SessionStartTime >= i.Item1 && s.SessionStartTime <= i.Item2 && s.GuestAggregateSentimentScore.HasValue).Average(s => s.GuestAggregateSentimentScore) * 100;
                 return new { label = label, score = score ?? default(double), link = this.DrilldownLink(queueIdStr, i.Item1, i.Item2, "guestScore") }; 
             });
 
             var AgentScoreChartData = formatAndIntervals.Intervals.Select(i =>
             {
                 var label = p.ConvertDate(i.Item1, "O");
-                var score = sessionInfo.Where(s => s.SessionStartTime > i.Item1 && s.SessionStartTime < i.Item2 && s.AgentAggregateSentimentScore.HasValue).Average(s => s.AgentAggregateSentimentScore) * 100;
+                var score = sessionInfo.Where(s => s.SessionStartTime >= i.Item1 && s.SessionStartTime <= i.Item2 && s.AgentAggregateSentimentScore.HasValue).Average(s => s.AgentAggregateSentimentScore) * 100;
                 return new { label = label, score = score ?? default(double), link = this.DrilldownLink(queueIdStr, i.Item1, i.Item2, "agentScore") };
             });
 
             var CommentScoreChartData = formatAndIntervals.Intervals.Select(i =>
             {
                 var label = p.ConvertDate(i.Item1, "O");
-                var score= sessionInfo.Where(s => s.SessionStartTime > i.Item1 && s.SessionStartTime < i.Item2 && s.GuestCommentSentimentScore.HasValue).Average(s => s.GuestCommentSentimentScore) * 100;
+                var score= sessionInfo.Where(s => s.SessionStartTime >= i.Item1 && s.SessionStartTime <= i.Item2 && s.GuestCommentSentimentScore.HasValue).Average(s => s.GuestCommentSentimentScore) * 100;
                 return new { label = label, score = score ?? default(double), link = this.DrilldownLink(queueIdStr, i.Item1, i.Item2, "commentScore") };
             });
             var data = new Dictionary<string, List<Tuple<string, string>>>

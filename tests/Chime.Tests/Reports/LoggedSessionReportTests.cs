@@ -7,15 +7,18 @@ using SessionState = Chime.Enums.SessionState;
 using Chime.FusionCharts;
 using Chime.ReportUtilities;
 using Chime.Reports.Agent;
+using Chime.Reports.Analytics;
 using Chime.Reports.Basic;
+using Chime.Reports.Bot;
+using Chime.Reports.Global;
 using Chime.Reports.Performance;
 using Chime.Seeker;
 using Chime.Tests.DataLayer;
+using Chime.Tests.Web;
 using ChimeSH.Model.Reporting;
 using DataLayer;
 using DataLayer.Data;
 using DataLayer.DTOs;
-using Microsoft.Owin.Hosting;
 using Xunit;
 
 namespace Chime.Tests.Reports
@@ -24,64 +27,123 @@ namespace Chime.Tests.Reports
     public class LoggedSessionReportTests
     {
         /// <summary>
-        /// Logs an agent's presence and four sessions as the queue host does (answered on a bucket boundary,
-        /// declined, ignored, killed by a manager), then reads the figures of the reports over them.
+        /// Logs an agent's presence and sessions as the queue host does (answered on a bucket boundary with an invited
+        /// manager, declined, ignored, killed and completed by a manager, deflected at the end of an hour; one in a
+        /// second queue), then reads the figures of the reports over them.
         /// </summary>
         [Fact]
         public async Task ReportFiguresMatchTheLoggedSessions()
         {
             var queue = new TestQueue();
+            var other = new TestQueue();
             var log = SessionLoggingData.Instance;
-            var now = DateTime.UtcNow.AddHours(-2);
+            var now = DateTime.UtcNow.AddHours(-3);
             var hour = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc);
             var managerId = AdminData.Instance.GetExpertID(queue.CreatorUri);
 
             log.LogAvailabilityEventsInQueue(new[] { new ExpertStatusChangedEventArgs(queue.QueueId, queue.AgentId, true, PresenceAvailability.Available) });
             log.LogAvailabilityEventsInQueue(new[] { new ExpertStatusChangedEventArgs(queue.QueueId, queue.AgentId, false, PresenceAvailability.Offline) });
-            var answered = LogSession(queue, s => { log.LogExpertAccept(s, queue.AgentUri, TimeSpan.FromSeconds(20)); log.LogConnectedTime(s, TimeSpan.FromMinutes(3)); }, SessionState.Completed);
-            var declined = LogSession(queue, s => log.LogExpertDecline(s, queue.AgentUri, ExpertResponse.Decline), SessionState.Dropped);
+            log.LogAvailabilityEventsInQueue(new[] { new ExpertStatusChangedEventArgs(queue.QueueId, queue.AgentId, false, PresenceAvailability.Offline) });
+            var answered = LogSession(queue, s =>
+            {
+                log.LogExpertAccept(s, queue.AgentUri, TimeSpan.FromSeconds(20));
+                log.LogExpertAccept(s, queue.CreatorUri, null, ExpertResponse.WebInviteAccepted);
+                log.LogConnectedTime(s, TimeSpan.FromMinutes(3));
+                SentimentData.Instance.AddGuestAggregateSentimentScore(s, 0.6);
+                SentimentData.Instance.AddGuestCommentSentimentScore(s, 2.0 / 3);
+            }, SessionState.Completed);
+            var declined = LogSession(queue, s => { log.LogExpertDecline(s, queue.AgentUri, ExpertResponse.Decline); log.LogWaitTime(s, TimeSpan.FromSeconds(40)); }, SessionState.Dropped);
             var ignored = LogSession(queue, s => log.LogExpertDecline(s, queue.AgentUri, ExpertResponse.Ignore), SessionState.TimedOut);
             var killed = LogSession(queue, s => { log.LogExpertAccept(s, queue.AgentUri, TimeSpan.FromSeconds(20)); log.LogConnectedTime(s, TimeSpan.FromMinutes(2)); }, SessionState.Disconnected);
             log.LogSessionKilledBy(killed, managerId);
+            var completed = LogSession(queue, s => { log.LogExpertAccept(s, queue.AgentUri, TimeSpan.FromSeconds(20)); log.LogConnectedTime(s, TimeSpan.FromMinutes(1)); }, SessionState.Completed);
+            var deflected = LogSession(queue, s => { }, SessionState.Deflected);
+            var abroad = LogSession(other, s => { }, SessionState.Dropped, "fr-FR");
             using (var db = DataExtensions.GetContext())
             {
                 var presences = db.QueueAgentAvailabilities.Where(a => a.QueueID == queue.QueueId).OrderBy(a => a.ID).ToList();
                 presences[0].Timestamp = hour.AddMinutes(10);
                 presences[1].Timestamp = hour.AddMinutes(40);
-                var guids = new[] { answered, declined, ignored, killed };
+                presences[2].Timestamp = hour.AddHours(-27);
+                var guids = new[] { answered, declined, ignored, killed, completed, deflected, abroad };
                 for (var i = 0; i < guids.Length; i++)
                 {
                     db.Sessions.Single(s => s.SessionsGUID == guids[i]).SessionStartTime = hour.AddMinutes(15 + 5 * i).AddSeconds(i == 0 ? 0 : 7);
                 }
+                db.Sessions.Single(s => s.SessionsGUID == deflected).SessionStartTime = hour.AddHours(1).AddMilliseconds(-3);
+                var bot = new BotRegistry { BotName = "Faq bot", BotId = answered, BotSecret = "", Description = "", CreatedUtc = hour };
+                db.BotRegistries.InsertOnSubmit(bot);
+                db.SubmitChanges();
+                var session = db.Sessions.Single(s => s.SessionsGUID == answered);
+                db.BotSessionDeflections.InsertOnSubmit(new BotSessionDeflection { SessionId = session.SessionID, QueueId = queue.QueueId, DeflectedByBotId = bot.ID, StartedTimestampUtc = hour.AddMinutes(15), TimestampUtc = hour.AddMinutes(15).AddSeconds(30) });
                 db.SubmitChanges();
             }
 
-            var p = ReportParams.Create(queue.QueueId, hour, hour.AddHours(1));
+            var p = ReportParams.Create(queue.QueueId, hour, hour.AddHours(2));
+            var both = new ReportParams(new System.Collections.Generic.Dictionary<string, object> { ["start"] = hour, ["stop"] = hour.AddHours(2) }, "ChatsByLocaleTag_Global");
+            both.QueueIds.AddRange(new[] { queue.QueueId, other.QueueId });
+            var dayBefore = ReportParams.Create(queue.QueueId, hour.AddHours(-26), hour.AddHours(-2));
             var agentName = queue.AgentUri.Substring(4).Split('@')[0] + " Tester";
+            var managerName = queue.CreatorUri.Substring(4).Split('@')[0] + " Tester";
             var availability = Series(new AvailableVsChatDuration().Queue(p), agentName);
             var declines = Series(new AbandonedByAgent().Queue(p), agentName);
-            var accepted = Series(new AbandonedVsAcceptedByAgent().Queue(p), agentName)[0].Link;
-            var operation = ReportDownloadManager.Instance.QueueDrilldownRequest(accepted.Split(new[] { "drillDown-" }, StringSplitOptions.None)[1] + ";csv", new AbandonedVsAcceptedByAgent().DrillDown);
+            var accepted = Series(new AbandonedVsAcceptedByAgent().Queue(p), agentName);
+            var operation = ReportDownloadManager.Instance.QueueDrilldownRequest(DrillDown(accepted[0]) + ";csv", new AbandonedVsAcceptedByAgent().DrillDown);
             var csv = ((DrilldownRequest)ReportDownloadManager.Instance.GetReport(operation)).ResultTask.Result.ToCsv();
+            var performance = (GridResult)new ChatPerformanceByInterval().Queue(p);
+            var overTarget = (MultiSeriesChart)new ChatsOverTargetASA().Queue(p);
+            var invited = Series(new InvitedConversationsByAgent().Queue(p), managerName);
+            var locales = (MultiSeriesChart)new ChatsByLocaleTag().Global(both);
+            var french = locales.Datasets.Single(d => d.SeriesName == "fr").Data;
             string analytics;
-            var url = "http://127.0.0.1:18110/Chime/";
-            var options = new StartOptions();
-            options.Urls.Add(url);
-            using (WebApp.Start<ChimeSH.Startup.Startup>(options))
-            using (var client = new HttpClient { BaseAddress = new Uri(url) })
+            using (SignedInStartup.Start("http://127.0.0.1:18110/Chime/", queue))
+            using (var client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:18110/Chime/") })
             {
                 analytics = await client.GetStringAsync("Report/GetQueueTextAnalyticsReports");
+                (await client.PostAsync("Dashboard/CompleteSession", new StringContent("{\"guid\": \"" + completed + "\"}", System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
             }
 
-            // available and in-chat seconds, declines, killed chats, inbound chats, CSV drill-down rows, Analytics listed
-            Assert.Equal("1800 300 2 1 4 2 True True", string.Join(" ", new object[]
+            // available and in-chat seconds, declines, killed chats, inbound chats (none the day before), accepted chats
+            // and their CSV drill-down rows, Analytics listed; the items of issue 19 in turn:
+            // 1 incoming chats of the first hour (one at its last 3 ms); 2 agent-answered bot chat seconds at 0:15;
+            // 3 the guest score shown; 4 answered within ASA; 5 the drill-down of the dropped chat's (empty) under-target
+            // point; 6 connected chats by queue; 7 invited chats of the manager and the manager's accepted drill-down;
+            // 8 chats completed by a manager; 9 the day-long offline span; 10 the French chats under each queue, linked
+            var figures = string.Join(" ", new object[]
             {
                 availability[0].Value, availability[1].Value, declines[0].Value,
                 ((GridResult)new KilledByManager().Queue(p)).data.Count(),
                 ((MultiSeriesChart)new NumInboundChats().Queue(p)).Datasets[0].Data.Sum(d => int.Parse(d.Value)),
-                csv.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Length - 1,
-                analytics.Contains("/Report/MostCommonQuestions\""), analytics.Contains("/Report/GuestSentimentScoresBySession\"")
-            }));
+                ((MultiSeriesChart)new NumInboundChats().Queue(dayBefore)).Datasets[0].Data.Sum(d => int.Parse(d.Value)),
+                accepted[0].Value, csv.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Length - 1,
+                analytics.Contains("/Report/MostCommonQuestions\""), analytics.Contains("/Report/GuestSentimentScoresBySession\""),
+                Row(performance, 0).IncomingChats,
+                ((MultiSeriesChart)new AverageBotDurationOverTime().Queue(p)).Datasets.Single(d => d.SeriesName == "Answered by Agent").Data[3].Value,
+                Field(((GridResult)new SentimentSummaryDetails().Queue(p)).data.Single(r => Field(r, "CommentScore") != null), "SeekerScore"),
+                Row(performance, 0).WithinAsaChats,
+                new ChatsOverTargetASA().DrillDown(DrillDown(overTarget.Datasets[0].Data[4])).data.Count(),
+                ((MultiSeriesChart)new ConnectedVsUnconnectedByQueue().Global(both)).Datasets[0].Data[0].Value,
+                invited[1].Value, new ConversationsByAgent().DrillDown(DrillDown(invited[2])).data.Count(),
+                ((GridResult)new CompletedByManager().Queue(p)).data.Count(),
+                Field(new AvailableVsChatDuration().DrillDown(DrillDown(Series(new AvailableVsChatDuration().Queue(dayBefore), agentName)[0])).data.Single(), "Duration"),
+                string.Join(",", french.Select(d => d.Value)), french.Last().Link.Contains(";" + other.QueueId + ";")
+            });
+            Assert.Equal("1800 360 2 1 6 0 3 3 True True 6 30.0 60.00 % 3 0 3 1 0 2 24:00:00 0,1 True", figures);
+        }
+
+        private static DradazoReportData Row(GridResult grid, int index)
+        {
+            return (DradazoReportData)grid.data.ElementAt(index);
+        }
+
+        private static object Field(object row, string name)
+        {
+            return row.GetType().GetProperty(name).GetValue(row);
+        }
+
+        private static string DrillDown(ChartDataSetValue point)
+        {
+            return point.Link.Split(new[] { "drillDown-" }, StringSplitOptions.None)[1];
         }
 
         private static ChartDataSetValue[] Series(ChartBase chart, string agent)
@@ -91,12 +153,12 @@ namespace Chime.Tests.Reports
             return multi.Datasets.Select(d => d.Data[index]).ToArray();
         }
 
-        private static string LogSession(TestQueue queue, Action<int> routing, SessionState end)
+        private static string LogSession(TestQueue queue, Action<int> routing, SessionState end, string locale = "en-US")
         {
             var guid = Guid.NewGuid().ToString();
             var seeker = SeekerFactory.CreateSeeker("guest@web.chime.test", new System.Collections.Generic.Dictionary<string, string>
             {
-                { "webVisitor", "true" }, { "firstName", "Grace" }, { "lastName", "Guest" }, { "email", "grace@example.com" }, { "question", "Printer jam" }
+                { "webVisitor", "true" }, { "firstName", "Grace" }, { "lastName", "Guest" }, { "email", "grace@example.com" }, { "question", "Printer jam" }, { "locale", locale }
             });
             var log = SessionLoggingData.Instance;
             seeker.SetSeekerId(log.LogCreateOrUpdateSeeker(seeker));

@@ -99,7 +99,7 @@ namespace Chime.Reports.Agent
 
 			if (DidAgentAccept(args.FilterParam))
 			{
-				return DrillDownHelpers.ByAgentSessions(parameters.TrimEnd('!'), null);
+				return DrillDownHelpers.ByAgentSessions(parameters.TrimEnd('!'), AgentAcceptanceFilter.Accepted);
 			}
 
 			var declinedConvos = DashboardData.Instance.GetQueueSessionDetailsDeclined(queueIds, args.StartTime, args.EndTime);

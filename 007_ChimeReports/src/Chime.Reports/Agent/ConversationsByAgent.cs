@@ -44,7 +44,7 @@ namespace Chime.Reports.Agent
 
         public GridResult DrillDown(string parameters)
         {
-            return DrillDownHelpers.ByAgentSessions(parameters);
+            return DrillDownHelpers.ByAgentSessions(parameters, AgentAcceptanceFilter.Accepted);
         }
     }
 }

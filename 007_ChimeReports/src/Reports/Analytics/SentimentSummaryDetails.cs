@@ -62,7 +62,7 @@ namespace Chime.Reports.Analytics
                     string question = info.Question;
                     
                     string commentscore = info.GuestCommentSentimentScore?.ToString("P", System.Globalization.CultureInfo.InvariantCulture);
-                    string seekerscore = info.GuestCommentSentimentScore?.ToString("P", System.Globalization.CultureInfo.InvariantCulture);
+                    string seekerscore = info.GuestAggregateSentimentScore?.ToString("P", System.Globalization.CultureInfo.InvariantCulture);
                     string agentscore = info.AgentAggregateSentimentScore?.ToString("P", System.Globalization.CultureInfo.InvariantCulture);
                     string seekerName = info.SeekerName;
 

@@ -73,7 +73,7 @@ namespace Chime.Reports.Bot
 
                 foreach (var interval in fai.Intervals)
                 {
-                    var deflected = Results.Where(s => s.SessionStartTime > interval.Item1 && s.SessionStartTime < interval.Item2 && s.WasDeflected).Select(s =>
+                    var deflected = Results.Where(s => s.SessionStartTime >= interval.Item1 && s.SessionStartTime <= interval.Item2 && s.WasDeflected).Select(s =>
                     {
                         if (s.StartedTimestampUtc.HasValue)
                         {
@@ -82,7 +82,7 @@ namespace Chime.Reports.Bot
                         return ((s.TimestampUtc - s.SessionStartTime).TotalSeconds);
                     }).ToList();
 
-                    var notDeflected = Results.Where(s => s.SessionStartTime > interval.Item1 && s.SessionStartTime < interval.Item2 && !s.WasDeflected).Select(s =>
+                    var notDeflected = Results.Where(s => s.SessionStartTime >= interval.Item1 && s.SessionStartTime <= interval.Item2 && !s.WasDeflected).Select(s =>
                     {
                         if (s.StartedTimestampUtc.HasValue)
                         {

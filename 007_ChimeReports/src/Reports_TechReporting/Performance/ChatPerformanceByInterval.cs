@@ -83,18 +83,18 @@ namespace Chime.Reports.Performance
 			List<DradazoReportData> list3 = new List<DradazoReportData>();
 			foreach (Tuple<DateTime, DateTime> interval in list) {
 				List<QueueSessionDetails> sessions = (from s in allChats
-					where s.SessionStartTime >= interval.Item1 && s.SessionStartTime < interval.Item2
+					where s.SessionStartTime >= interval.Item1 && s.SessionStartTime <= interval.Item2
 					select s).ToList();
 				DradazoReportData dradazoReportData = new DradazoReportData();
 				dradazoReportData.IntervalStart = interval.Item1;
 				dradazoReportData.Interval = ReportTimeUtilities.FormatDateTimeWithOffset(interval.Item1, p.Offset, "h:mm tt");
 				dradazoReportData.IncomingChats = sessions.Count();
 				dradazoReportData.OngoingChats = allChats.Count((QueueSessionDetails s) => s.SessionStartTime < interval.Item1 && s.SessionEndTime > interval.Item2);
-				dradazoReportData.CompletedChats = allChats.Count((QueueSessionDetails s) => s.SessionEndTime > interval.Item1 && s.SessionEndTime < interval.Item2 && s.SessionState == SessionState.Completed);
-				dradazoReportData.DisconnectedChats = allChats.Count((QueueSessionDetails s) => s.SessionEndTime > interval.Item1 && s.SessionEndTime < interval.Item2 && s.SessionState == SessionState.Quit);
-				dradazoReportData.DroppedChats = allChats.Count((QueueSessionDetails s) => s.SessionEndTime > interval.Item1 && s.SessionEndTime < interval.Item2 && s.SessionState == SessionState.Dropped);
-				dradazoReportData.RolledOverChats = allChats.Count((QueueSessionDetails s) => s.SessionEndTime > interval.Item1 && s.SessionEndTime < interval.Item2 && s.SessionState == SessionState.RolledOver);
-				dradazoReportData.WithinAsaChats = sessions.Count((QueueSessionDetails s) => s.WaitTime <= TimeSpan.FromSeconds(value));
+				dradazoReportData.CompletedChats = allChats.Count((QueueSessionDetails s) => s.SessionEndTime >= interval.Item1 && s.SessionEndTime <= interval.Item2 && s.SessionState == SessionState.Completed);
+				dradazoReportData.DisconnectedChats = allChats.Count((QueueSessionDetails s) => s.SessionEndTime >= interval.Item1 && s.SessionEndTime <= interval.Item2 && s.SessionState == SessionState.Quit);
+				dradazoReportData.DroppedChats = allChats.Count((QueueSessionDetails s) => s.SessionEndTime >= interval.Item1 && s.SessionEndTime <= interval.Item2 && s.SessionState == SessionState.Dropped);
+				dradazoReportData.RolledOverChats = allChats.Count((QueueSessionDetails s) => s.SessionEndTime >= interval.Item1 && s.SessionEndTime <= interval.Item2 && s.SessionState == SessionState.RolledOver);
+				dradazoReportData.WithinAsaChats = sessions.Count((QueueSessionDetails s) => s.SessionAcceptedTime.HasValue && s.WaitTime <= TimeSpan.FromSeconds(value));
 				dradazoReportData.AsaPercentage = ((sessions.Count() > 0) ? ((double)dradazoReportData.WithinAsaChats / (double)sessions.Count() * 100.0).ToString("f1") : "n/a");
 				List<int> agentsInInterval = ((IAgentAvailabilityData)DataLayer.DashboardData.Instance).AgentsInQueueAt(p.QueueId, interval.Item1);
 				List<int> available = (from a in agentsInQueue.Keys
@@ -149,7 +149,7 @@ namespace Chime.Reports.Performance
 				dradazoReportData.AgentConcurrencyPctIntervalDay = agentData.Aggregate(string.Empty, (string s, ConcurrentChatData chatData) => s + string.Format("{0}: {1:f1}%\r\n", chatData.Label, (chatData.TotalChats > 0) ? ((double)chatData.ConcurrentChats / (double)chatData.TotalChats * 100.0) : 0.0));
 				dradazoReportData.AgentCumulativeChatCounts = agentData.Aggregate(string.Empty, (string s, ConcurrentChatData chatData) => s + $"{chatData.Label}: {chatData.TotalChats}\r\n");
 				dradazoReportData.AsaForInterval = FormatTimespan((sessions.Count() > 0 ? TimeSpan.FromSeconds(sessions.Average((QueueSessionDetails s) => s.WaitTime.TotalSeconds)) : TimeSpan.Zero));
-				List<QueueSessionDetails> sessionsForDay = allChats.Where((QueueSessionDetails s) => s.SessionStartTime < interval.Item2).ToList();
+				List<QueueSessionDetails> sessionsForDay = allChats.Where((QueueSessionDetails s) => s.SessionStartTime <= interval.Item2).ToList();
 				dradazoReportData.AsaCumulativeDay = FormatTimespan((sessionsForDay.Count > 0 ? TimeSpan.FromSeconds(sessionsForDay.Average((QueueSessionDetails s) => s.WaitTime.TotalSeconds)) : TimeSpan.Zero));
 				Dictionary<string, TimeSpan> avgs = new Dictionary<string, TimeSpan>();
 				foreach (int num3 in agentsInInterval) {

@@ -96,9 +96,9 @@ namespace ChimeSH.Hubs
                     return false;
                 }
                 Log.Warn($"Manager {agent} {(kill ? "killing" : "completing")} session: {sessionGuid}");
+                var expertId = ExpertData.Instance.GetExpertIdLoginName(agent);
                 if (kill)
                 {
-                    var expertId = ExpertData.Instance.GetExpertIdLoginName(agent);
                     if (expertId >= 0)
                     {
                         SessionLoggingData.Instance.LogSessionKilledBy(sessionGuid, expertId);
@@ -107,6 +107,10 @@ namespace ChimeSH.Hubs
                 }
                 else
                 {
+                    if (expertId >= 0)
+                    {
+                        SessionLoggingData.Instance.LogSessionCompletedBy(sessionGuid, expertId);
+                    }
                     IpcPipes.Instance.CompleteSession(sessionGuid);
                 }
                 return true;

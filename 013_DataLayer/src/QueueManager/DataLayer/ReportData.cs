@@ -462,7 +462,7 @@ namespace DataLayer
                         {
                             QueueId = q.QueueID,
                             QueueName = q.Name,
-                            Count = db.Sessions.InQueue(q.QueueID).Between(startTime, endTime).WithState(4/*Inactive*/).WasAnswered().Count()
+                            Count = db.Sessions.InQueue(q.QueueID).Between(startTime, endTime).WithState(4/*Inactive*/, 5/*Disconnected*/).WasAnswered().Count()
                         }).ToList();
 
                         var inactiveQueued = queueTuples.Select(q => new QueueConversationCount

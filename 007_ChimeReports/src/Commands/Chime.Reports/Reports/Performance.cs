@@ -101,7 +101,7 @@ namespace Chime.Reports.Performance
         {
             var args = new DrillDownArgs2(parameters);
 
-            var data = DashboardData.Instance.GetQueueSessionDetailsWithTags(args.Ids, args.StartTime, args.EndTime, SessionStateFilter.Completed | SessionStateFilter.Disconnected);
+            var data = DashboardData.Instance.GetQueueSessionDetailsWithTags(args.Ids, args.StartTime, args.EndTime, SessionStateFilter.ConnectedCompleted);
 
             var targetASA = ReportData.Instance.GetTargetASA(Convert.ToInt32(args.QueueIds.FirstOrDefault())) ?? int.MaxValue;
             if (args.FilterParam == "Under")

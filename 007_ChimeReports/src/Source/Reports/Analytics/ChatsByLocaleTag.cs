@@ -52,7 +52,7 @@ namespace Chime.Reports.Analytics
                         .ToList()
                         .Select(s => new SeekerDataDictionary(s)));
 
-                    BuildChartData(p, localeCounts, data);
+                    BuildChartData(p, queueId, categories.Count - 1, localeCounts, data);
                 }
             }
 
@@ -83,7 +83,7 @@ namespace Chime.Reports.Analytics
                     .ToList()
                     .Select(s => new SeekerDataDictionary(s)));
 
-                BuildChartData(p, localeCounts, data);
+                BuildChartData(p, p.QueueId, 0, localeCounts, data);
             }
 
             var queueName = DataLayer.QueueData.Instance.GetQueueName(p.QueueId);
@@ -100,7 +100,9 @@ namespace Chime.Reports.Analytics
             return chart;
         }
 
-        void BuildChartData(ReportParams p, Dictionary<string, int> locales,
+        /// <param name="index">the queue's place among the chart's queues: a locale first seen here gets a 0 for
+        /// each queue before it, and a locale this queue lacks a 0 for it</param>
+        void BuildChartData(ReportParams p, int queueId, int index, Dictionary<string, int> locales,
             Dictionary<string, List<Tuple<string, string>>> data)
         {
             foreach (var localeCount in locales.OrderBy(l => l.Key))
@@ -109,12 +111,17 @@ namespace Chime.Reports.Analytics
 
                 if (!data.ContainsKey(localegroup))
                 {
-                    data[localegroup] = new List<Tuple<string, string>>();
+                    data[localegroup] = Enumerable.Repeat(new Tuple<string, string>("0", null), index).ToList();
                 }
 
                 data[localegroup]
                     .Add(new Tuple<string, string>(localeCount.Value.ToString(),
-                        this.DrilldownLink(p.QueueId.ToString(), p.StartTime, p.EndTime, localeCount.Key)));
+                        this.DrilldownLink(queueId.ToString(), p.StartTime, p.EndTime, localeCount.Key)));
+            }
+
+            foreach (var series in data.Values.Where(s => s.Count == index))
+            {
+                series.Add(new Tuple<string, string>("0", null));
             }
         }
 

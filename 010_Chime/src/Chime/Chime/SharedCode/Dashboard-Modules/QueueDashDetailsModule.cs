@@ -184,6 +184,12 @@ namespace ChimeSH.Modules.Dashboard
             {
                 var session = this.Bind<KillSessionPostModel>();
                 Log.Warn($"Completing session: {session.Guid}");
+                int expertID = ExpertData.Instance.GetExpertIdLoginName(NancyUtils.GetUsername(Context));
+                if (expertID >= 0)
+                {
+                    SessionLoggingData.Instance.LogSessionCompletedBy(session.Guid, expertID);
+                }
+
                 IpcPipes.Instance.CompleteSession(session.Guid);
                 return NancyUtils.JsonResponse("Success");
             }));

@@ -23,7 +23,7 @@ namespace DataLayer.DTOs.Report
 
             this.InvitedCount = queueSessions.Count(qs =>
             {
-                SessionExpert invitedSessionExpert = qs.SessionExperts.FirstOrDefault(se => (se.Participated && se.DeclineReason == (int)ExpertDeclineReason.Transferred && se.ExpertID == agent.ExpertID));
+                SessionExpert invitedSessionExpert = qs.SessionExperts.FirstOrDefault(se => (se.Participated && se.DeclineReason == (int)ExpertResponse.WebInviteAccepted && se.ExpertID == agent.ExpertID));
 
                     return  invitedSessionExpert != null;
 
