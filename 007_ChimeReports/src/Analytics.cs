@@ -63,7 +63,7 @@ namespace Chime.Reports.Analytics
 
         public ReportCategory Category
         {
-            get { return ReportCategory.Analytics; }
+            get { return ReportCategory.ChatAnalytics; }
         }
 
         public ChartBase Queue(ReportParams p)
@@ -186,7 +186,7 @@ namespace Chime.Reports.Analytics
 
         public ReportCategory Category
         {
-            get { return ReportCategory.Analytics; }
+            get { return ReportCategory.ChatAnalytics; }
         }
 
         public ChartBase Queue(ReportParams p)
@@ -298,7 +298,7 @@ namespace Chime.Reports.Analytics
 
         public ReportCategory Category
         {
-            get { return ReportCategory.Analytics; }
+            get { return ReportCategory.ChatAnalytics; }
         }
 
         public ChartBase Queue(ReportParams p)

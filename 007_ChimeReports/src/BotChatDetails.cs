@@ -32,7 +32,7 @@ namespace Chime.Reports.Bot
 
         public ReportCategory Category
         {
-            get { return ReportCategory.Bot; }
+            get { return ReportCategory.Bots; }
         }
 
 		public ChartBase Queue(ReportParams p)

@@ -31,7 +31,7 @@ namespace Chime.Reports.Basic
 
         public ReportCategory Category
         {
-            get { return ReportCategory.Basic; }
+            get { return ReportCategory.CustomerContact; }
         }
 
         public ChartBase Queue(ReportParams p)

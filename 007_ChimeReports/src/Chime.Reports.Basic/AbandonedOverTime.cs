@@ -30,7 +30,7 @@ namespace Chime.Reports.Basic
 
       public ReportCategory Category
       {
-         get { return ReportCategory.Basic; }
+         get { return ReportCategory.CustomerContact; }
       }
 
       public ChartBase Global(ReportParams p)

@@ -18,7 +18,7 @@ namespace Chime.Reports.Agent
         public string Title => "Available Time vs In-Chat Time by Agent";
         public string ChartType => "mscolumn2d";
         public bool StartOnly => true;
-        public ReportUtilities.ReportCategory Category => ReportUtilities.ReportCategory.Agent;
+        public ReportUtilities.ReportCategory Category => ReportUtilities.ReportCategory.Activity;
 
         public AvailableVsChatDuration()
             : this(null)

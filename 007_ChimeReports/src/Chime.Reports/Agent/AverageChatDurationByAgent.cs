@@ -15,7 +15,7 @@ namespace Chime.Reports.Agent
         public bool StartOnly => false;
         public string Title => "Average Chat Duration by Agent";
         public string ChartType => "scrollcolumn2d";
-        public ReportUtilities.ReportCategory Category => ReportUtilities.ReportCategory.Agent;
+        public ReportUtilities.ReportCategory Category => ReportUtilities.ReportCategory.Activity;
 
         public ChartBase Global(ReportParams p)
         {

@@ -12,7 +12,7 @@ namespace Chime.Reports.Agent
         public bool StartOnly => false;
         public string Title => "Conversations by Agent";
         public string ChartType => "column3d";
-        public ReportUtilities.ReportCategory Category => ReportUtilities.ReportCategory.Agent;
+        public ReportUtilities.ReportCategory Category => ReportUtilities.ReportCategory.Activity;
 
         public ChartBase Global(ReportParams p)
         {

@@ -21,7 +21,7 @@ namespace Chime.Reports.Performance
 
         public ReportCategory Category
         {
-            get { return ReportCategory.Performance; }
+            get { return ReportCategory.Dashboard; }
         }
 
         public ChartBase Global(ReportParams p)

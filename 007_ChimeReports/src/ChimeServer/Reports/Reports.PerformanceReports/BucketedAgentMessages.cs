@@ -20,7 +20,7 @@ namespace Chime.Reports.Performance
         public string Title { get { return " Chats by Messages From Agent"; } }
         public string ChartType { get { return "scrollcolumn2d"; } }
         public bool StartOnly { get { return false; } }
-        public ReportCategory Category { get { return ReportCategory.Performance; } }
+        public ReportCategory Category { get { return ReportCategory.Dashboard; } }
 
         public ChartBase Global(ReportParams p)
         {

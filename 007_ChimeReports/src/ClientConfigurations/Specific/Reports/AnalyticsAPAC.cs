@@ -33,7 +33,7 @@ namespace Chime.Reports.Analytics
 
         public ReportCategory Category
         {
-            get { return ReportCategory.Analytics; }
+            get { return ReportCategory.ChatAnalytics; }
         }
 
         public ChartBase Global(ReportParams p)

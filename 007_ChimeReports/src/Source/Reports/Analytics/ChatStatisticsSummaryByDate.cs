@@ -17,7 +17,7 @@ namespace Chime.Reports.Analytics
 
         public string ChartType { get { return "extjsgrid"; } }
 
-        public ReportCategory Category { get { return ReportCategory.Analytics; } }
+        public ReportCategory Category { get { return ReportCategory.Qualitative; } }
 
         public ChartBase Queue(ReportParams p)
         {

@@ -18,7 +18,7 @@ namespace Chime.Reports.Analytics
 
         public bool StartOnly { get { return true; } }
 
-        public ReportCategory Category { get { return ReportCategory.Analytics; } }
+        public ReportCategory Category { get { return ReportCategory.Qualitative; } }
 
         public ChartBase Queue(ReportParams p)
         {

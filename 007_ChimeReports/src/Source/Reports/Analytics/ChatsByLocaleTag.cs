@@ -28,7 +28,7 @@ namespace Chime.Reports.Analytics
 
         public ReportCategory Category
         {
-            get { return ReportCategory.Analytics; }
+            get { return ReportCategory.Qualitative; }
         }
 
         public ChartBase Global(ReportParams p)

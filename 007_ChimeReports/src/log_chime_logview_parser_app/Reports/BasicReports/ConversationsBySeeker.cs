@@ -15,7 +15,7 @@ namespace Chime.Reports.Basic
         public bool StartOnly => false;
         public string Title => "Conversations by Guest";
         public string ChartType => "scrollcolumn2d";
-        public ReportCategory Category => ReportCategory.Basic;
+        public ReportCategory Category => ReportCategory.BasicReport;
 
         public ChartBase Global(ReportParams p)
         {

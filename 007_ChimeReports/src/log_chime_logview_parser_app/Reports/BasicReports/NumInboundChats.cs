@@ -14,7 +14,7 @@ namespace Chime.Reports.Basic
         public bool StartOnly => false;
         public string Title => "Number of Inbound Chats";
         public string ChartType => "scrollline2d";
-        public ReportCategory Category => ReportCategory.Basic;
+        public ReportCategory Category => ReportCategory.BasicReport;
 
         public ChartBase Global(ReportParams p)
         {
