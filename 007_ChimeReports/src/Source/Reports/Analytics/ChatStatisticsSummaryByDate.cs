@@ -17,7 +17,7 @@ namespace Chime.Reports.Analytics
 
         public string ChartType { get { return "extjsgrid"; } }
 
-        public ReportCategory Category { get { return ReportCategory.Analytics; } }
+        public ReportCategory Category { get { return ReportCategory.Qualitative; } }
 
         public ChartBase Queue(ReportParams p)
         {
@@ -36,7 +36,7 @@ namespace Chime.Reports.Analytics
             foreach (var interval in intervals)
             {
                 var sessionsInTimeFrame = queueSessions.Where(s => s.SessionStartTime >= interval.Item1
-                                                                 && s.SessionStartTime < interval.Item2).ToList();
+                                                                 && s.SessionStartTime <= interval.Item2).ToList();
 
                 var summaryData = new ChatStatisticSummaryData(sessionsInTimeFrame, asaTarget) { StartDate = p.ConvertDate(interval.Item1, "yyyy-MMM-dd") };
 

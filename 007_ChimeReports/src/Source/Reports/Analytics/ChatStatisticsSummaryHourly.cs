@@ -18,7 +18,7 @@ namespace Chime.Reports.Analytics
 
         public bool StartOnly { get { return true; } }
 
-        public ReportCategory Category { get { return ReportCategory.Analytics; } }
+        public ReportCategory Category { get { return ReportCategory.Qualitative; } }
 
         public ChartBase Queue(ReportParams p)
         {
@@ -40,7 +40,7 @@ namespace Chime.Reports.Analytics
             foreach (var interval in intervals)
             {
                 var sessionsInTimeFrame = queueSessions.Where(s => s.SessionStartTime >= interval.Item1
-                                                                 && s.SessionStartTime < interval.Item2).ToList();
+                                                                 && s.SessionStartTime <= interval.Item2).ToList();
 
                 var summaryData = new ChatStatisticSummaryData(sessionsInTimeFrame, asaTarget)
                 {
