@@ -141,7 +141,7 @@ namespace ChimeSH.Model
                     formatInterval.Intervals = formatInterval.Intervals.Where(i => i.Item2 <= DateTime.UtcNow).ToList();
 
                 foreach (var interval in formatInterval.Intervals)
-                    valuesByInterval[interval.Item1] = chatsAnsweredList.Count(s => s >= interval.Item1 && s < interval.Item2);
+                    valuesByInterval[interval.Item1] = chatsAnsweredList.Count(s => s >= interval.Item1 && s <= interval.Item2);
 
 
                 var valuesByCategory = valuesByInterval.Select(sels => new KeyValuePair<string, string>(sels.Key.ToString("O"), sels.Value.ToString(CultureInfo.InvariantCulture))).ToList();
