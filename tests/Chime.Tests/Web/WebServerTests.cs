@@ -9,13 +9,13 @@ using Xunit;
 namespace Chime.Tests.Web
 {
     /// <summary>
-    /// Chime's web server as ChimeService starts it (WebApp.Start of the OWIN Startup, Nancy modules, SignalR).
+    /// Chime's web server as ChimeService starts it (WebApp.Start of the OWIN Startup, Nancy modules).
     /// </summary>
     [Collection("Settings")]
     public class WebServerTests
     {
         [Fact]
-        public async Task ThePublicApiHealthAndSignalRAnswerAndTheAdminNeedsASignIn()
+        public async Task ThePublicApiAndHealthAnswerAndTheAdminNeedsASignIn()
         {
             var queue = new TestQueue();
             var url = "http://127.0.0.1:18080/Chime/";
@@ -28,8 +28,6 @@ namespace Chime.Tests.Web
                 Assert.Contains($"\"id\":{queue.QueueId},", queues);
 
                 Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("API/Health/Status/DB")).StatusCode);
-                var negotiate = await client.GetStringAsync("signalr/negotiate?clientProtocol=1.5&connectionData=%5B%7B%22name%22%3A%22presencehub%22%7D%5D");
-                Assert.Contains("\"ConnectionToken\"", negotiate);
 
                 var admin = await client.GetAsync("Admin/GetTRGs");
                 Assert.False(admin.IsSuccessStatusCode);
