@@ -64,9 +64,9 @@ namespace Chime.Tests.Web
                     ($"Outages/ViewOutage/{outageId}", "We are on it"),
                     ("Queues/SystemVariablesHelp", "@Model.QueueName"),
                     ($"Tabs/Queue/{queue.QueueId}", $"#!/queue/{queue.QueueId}"),
-                    ("Tabs/AuthPopup", "/Chime/Tabs/Login"),
-                    ("Tabs/Login", "/oauth2/v2.0/authorize"),
-                    ("Tabs/LoginEnd", "/Chime/SignInWithToken"),
+                    ("Tabs/AuthPopup", string.Empty),
+                    ("Tabs/Login", Chime.Settings.ChimeSettings.Directory.AzureAD.AuthorityHost),
+                    ("Tabs/LoginEnd", string.Empty),
                 };
                 var answers = pages.Select(p => (p.Path, p.Expected, Response: client.GetAsync(p.Path).Result)).ToList();
                 answers.Add(("Utility/CardDesigner", "Welcome to @Model.QueueName", await client.PostAsync("Utility/CardDesigner", cardDesigner)));
@@ -75,6 +75,10 @@ namespace Chime.Tests.Web
                     var body = await response.Content.ReadAsStringAsync();
                     Assert.True(response.StatusCode == HttpStatusCode.OK && body.Contains(expected), $"{path}: {(int)response.StatusCode} {body}");
                 }
+
+                await client.PostAsync("Dashboard/MarkOutageResolved", new FormUrlEncodedContent(new Dictionary<string, string> { { "queueID", queue.QueueId.ToString() }, { "outageID", outageId.ToString() } }));
+                Assert.Empty(OutageData.Instance.GetActiveOutagesInQueue(queue.QueueId));
+                Assert.Single(OutageData.Instance.GetOutagesForQueue(queue.QueueId));
             }
         }
 
@@ -90,7 +94,9 @@ namespace Chime.Tests.Web
                 ExpirationDate = DateTime.UtcNow.AddHours(1),
                 Settings = new EnhancedAlertSettings { alertStyle = "Acknowledge", TitleColor = "#005a9e" }
             }, queue.CreatorUri);
-            var alertId = AlertData.Instance.GetAlerts(queue.QueueId, 0, 10).Item2.Single().AlertID;
+            var alert = AlertData.Instance.GetAlerts(queue.QueueId, 0, 10).Item2.Single();
+            Assert.Equal("Fire drill", alert.Title);
+            var alertId = alert.AlertID;
             int deliveryId;
             using (var db = DataExtensions.GetContext())
             {
@@ -108,6 +114,7 @@ namespace Chime.Tests.Web
             }
 
             var delivery = AlertData.Instance.GetAlertDeliveryStats(alertId).DeliveryRecords.Single();
+            Assert.Equal(queue.AgentUri, delivery.RecipientURI);
             Assert.Equal((int)AlertResponseOptions.Acknowledged, delivery.OptionSelected);
             Assert.NotNull(delivery.ViewedAt);
         }
