@@ -65,7 +65,6 @@ namespace Chime.Tests.Web
             texts[nameof(TextResourceTypes.SearchingForExpert)] = TextResourceValue.PlainText(TextResourceTypes.SearchingForExpert, "We are finding an expert for you");
             QueueData.Instance.SetTextResourceForQueue(test.QueueId, new QueueTextResource { Resources = texts });
             typeof(ChatModule).GetMethod("SetupSMTP", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-            ChimeSettings.WebServer.ApplyBotFrameworkAddresses();
             var options = new StartOptions();
             options.Urls.Add(ChimeUrl);
             using (WebApp.Start<ChimeSH.Startup.Startup>(options))
