@@ -78,7 +78,7 @@ namespace Chime.Interviews.Data
         RadioButtons,
         Combobox,
         Buttons,
-        Radio = RadioButtons, Combo = Combobox, Dropdown = Combobox
+        Radio = RadioButtons, Combo = Combobox, Dropdown = RadioButtons
     }
 
 
