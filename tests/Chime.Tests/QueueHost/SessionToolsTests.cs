@@ -61,8 +61,9 @@ namespace Chime.Tests.QueueHost
                 }
 
                 await live.Post("Session/EndSession", new JObject { ["sessionId"] = session.SessionID, ["guid"] = session.SessionGuid });
+                await QueueFlowTests.Until(() => session.State == SessionState.Left);
+                Assert.Equal(SessionState.Left, session.State);
                 await QueueFlowTests.Until(() => !sink.Messages.IsEmpty);
-                Assert.NotEqual(SessionState.Connected, session.State);
                 Assert.Contains(sink.Messages, m => m.Contains("To: " + guest) && m.Contains(text));
             }
             finally
