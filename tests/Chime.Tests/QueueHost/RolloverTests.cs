@@ -18,7 +18,8 @@ namespace Chime.Tests.QueueHost
     {
         /// <summary>
         /// A Teams guest whom no agent answers in time is rolled over to its rollover queue, which its host reports
-        /// available; the guest's next message reaches the rollover queue's host and opens no new session in the first queue.
+        /// available; the guest's next message reaches the rollover queue's host and opens no new session in the first queue, and
+        /// the rollover queue keeps the seeker data that links the chat to the first session.
         /// </summary>
         [Fact]
         public async Task AfterARolloverTheGuestsNextMessageReachesTheRolloverQueue()
@@ -30,12 +31,14 @@ namespace Chime.Tests.QueueHost
             (routing.RolloverQueueId, routing.SeekerTimeoutSeconds) = (rollover.QueueId, 1);
             QueueData.Instance.UpdateRoutingSettingsForQueue(live.Test.QueueId, routing);
             var received = new ConcurrentQueue<Activity>();
+            var seekerData = new ConcurrentQueue<System.Collections.Generic.Dictionary<string, string>>();
             LyncOnlineQueue.PipeIpcClient host = null;
             try
             {
                 await live.Start(agentAvailable: false);
                 host = await LiveQueue.Join(rollover.QueueId);
                 host.ActivityRecieved += (s, a) => received.Enqueue(a);
+                host.SeekerDataRecieved += (s, e) => seekerData.Enqueue(e.SeekerData);
                 host.SignalQueueAvailability(rollover.QueueId, true);
                 await QueueFlowTests.Until(() => Chime.IPC.QueueAvailabilityMap.GetAvailability(rollover.QueueId));
 
@@ -49,6 +52,7 @@ namespace Chime.Tests.QueueHost
                 await TeamsBotTests.WriteAsTeamsUser(guest, live.Test.QueueId, "It is urgent " + rollover.QueueId);
                 await QueueFlowTests.Until(() => received.Any(a => a.Text == "It is urgent " + rollover.QueueId));
                 Assert.Contains(received, a => a.Text == "It is urgent " + rollover.QueueId);
+                Assert.Equal(first.SessionGuid, seekerData.Last()?["rolloverFromSession"]);
                 using (var db = DataExtensions.GetContext())
                 {
                     Assert.Equal(1, db.Sessions.Count(s => s.QueueID == live.Test.QueueId));
