@@ -91,6 +91,8 @@ namespace Chime.Tests.Web
                 program.GetType().GetField("_queue", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, queue);
                 program.GetType().GetField("_activityHandler", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, Activator.CreateInstance(typeof(PipeIpcClient).Assembly.GetType("LyncOnlineQueue.ActivityHandler"), queue));
                 host.ActivityRecieved += (s, a) => program.GetType().GetMethod("DispatchActivity", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(program, new object[] { a });
+                // Chime keeps the queues' bot credentials for 15 s: as in a Chime started after the queue was made, none of an earlier test's
+                ((System.Runtime.Caching.MemoryCache)typeof(DashboardCacheHelper).GetField("_memoryCache", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(DashboardCacheHelper.Instance)).Remove("queueLogins");
                 try
                 {
                     var token = JObject.Parse(await (await chime.PostAsync($"webclient/{test.QueueId}/GetToken", null)).Content.ReadAsStringAsync());
