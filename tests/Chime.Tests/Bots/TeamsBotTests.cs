@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using Process = System.Diagnostics.Process;
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Reflection;
@@ -150,12 +148,7 @@ namespace Chime.Tests.Bots
             var queue = QueueFactory.Create(test.QueueId);
             queue.GetType().GetField("_licenseKey", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(queue, new LicenseKey { NumberExpertsProvisioned = 5, ExpirationDate = DateTime.UtcNow.AddDays(30) });
             await queue.Start();
-            var queues = (ConcurrentDictionary<int, QueueRecord>)typeof(QueueController).GetField("Queues", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            queues[test.QueueId] = new QueueRecord(test.QueueId, new int[0]) { QueueProcess = Process.GetCurrentProcess() };
-            var pipe = IpcPipes.Instance.StartPipe(test.QueueId);
-            var host = new PipeIpcClient(test.QueueId);
-            await host.Start();
-            await pipe;
+            var host = await LiveQueue.Join(test.QueueId);
             var program = FormatterServices.GetUninitializedObject(typeof(LyncOnlineQueue.LyncOnlineQueue));
             void Field(string name, object value) => program.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, value);
             Field("_queue", queue);
@@ -223,8 +216,7 @@ namespace Chime.Tests.Bots
             {
                 ChimeSettings.Engine.UseApplicationPresencePolling = polling;
                 DatabaseFixture.PointAtTestDatabase();
-                queues.TryRemove(test.QueueId, out _);
-                IpcPipes.Instance.StopPipe(test.QueueId);
+                LiveQueue.Leave(test.QueueId);
                 host.Dispose();
                 await queue.Stop();
             }

@@ -66,10 +66,7 @@ public class EchoAgent : IVirtualAgent
             var queue = QueueFactory.Create(test.QueueId);
             queue.GetType().GetField("_licenseKey", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(queue, new LicenseKey { NumberExpertsProvisioned = 5, ExpirationDate = DateTime.UtcNow.AddDays(30) });
             await queue.Start();
-            var pipe = IpcPipes.Instance.StartPipe(test.QueueId);
-            var host = new PipeIpcClient(test.QueueId);
-            await host.Start();
-            await pipe;
+            var host = await LiveQueue.Join(test.QueueId);
             var program = FormatterServices.GetUninitializedObject(typeof(LyncOnlineQueue.LyncOnlineQueue));
             program.GetType().GetField("_queue", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, queue);
             program.GetType().GetField("_queueId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, test.QueueId);
@@ -123,7 +120,7 @@ public class EchoAgent : IVirtualAgent
             finally
             {
                 File.Delete("Plugins/EchoAgent.cs");
-                IpcPipes.Instance.StopPipe(test.QueueId);
+                LiveQueue.Leave(test.QueueId);
                 host.Dispose();
                 await queue.Stop();
             }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -81,12 +80,7 @@ namespace Chime.Tests.Web
                 var queue = QueueFactory.Create(test.QueueId);
                 queue.GetType().GetField("_licenseKey", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(queue, new LicenseKey { NumberExpertsProvisioned = 5, ExpirationDate = DateTime.UtcNow.AddDays(30) });
                 await queue.Start();
-                var queues = (ConcurrentDictionary<int, QueueRecord>)typeof(QueueController).GetField("Queues", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                queues[test.QueueId] = new QueueRecord(test.QueueId, new int[0]) { QueueProcess = System.Diagnostics.Process.GetCurrentProcess() };
-                var pipe = IpcPipes.Instance.StartPipe(test.QueueId);
-                var host = new PipeIpcClient(test.QueueId);
-                await host.Start();
-                await pipe;
+                var host = await LiveQueue.Join(test.QueueId);
                 var program = FormatterServices.GetUninitializedObject(typeof(LyncOnlineQueue.LyncOnlineQueue));
                 program.GetType().GetField("_queue", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, queue);
                 program.GetType().GetField("_activityHandler", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, Activator.CreateInstance(typeof(PipeIpcClient).Assembly.GetType("LyncOnlineQueue.ActivityHandler"), queue));
@@ -108,8 +102,7 @@ namespace Chime.Tests.Web
                 }
                 finally
                 {
-                    queues.TryRemove(test.QueueId, out _);
-                    IpcPipes.Instance.StopPipe(test.QueueId);
+                    LiveQueue.Leave(test.QueueId);
                     host.Dispose();
                     await queue.Stop();
                 }
