@@ -145,9 +145,7 @@ namespace Chime.Tests.Bots
             }
             IpcSender.SendMessage = m => { };
             ExpertPool.Instance.UpdatePool();
-            var queue = QueueFactory.Create(test.QueueId);
-            queue.GetType().GetField("_licenseKey", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(queue, new LicenseKey { NumberExpertsProvisioned = 5, ExpirationDate = DateTime.UtcNow.AddDays(30) });
-            await queue.Start();
+            var queue = await LiveQueue.Licensed(test.QueueId);
             var host = await LiveQueue.Join(test.QueueId);
             var program = FormatterServices.GetUninitializedObject(typeof(LyncOnlineQueue.LyncOnlineQueue));
             void Field(string name, object value) => program.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, value);

@@ -63,9 +63,7 @@ public class EchoAgent : IVirtualAgent
             var toGuest = new ConcurrentQueue<Activity>();
             ConversationSink.Instance.ActivityEnqueued += (s, a) => toGuest.Enqueue(a);
             ExpertPool.Instance.UpdatePool();
-            var queue = QueueFactory.Create(test.QueueId);
-            queue.GetType().GetField("_licenseKey", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(queue, new LicenseKey { NumberExpertsProvisioned = 5, ExpirationDate = DateTime.UtcNow.AddDays(30) });
-            await queue.Start();
+            var queue = await LiveQueue.Licensed(test.QueueId);
             var host = await LiveQueue.Join(test.QueueId);
             var program = FormatterServices.GetUninitializedObject(typeof(LyncOnlineQueue.LyncOnlineQueue));
             program.GetType().GetField("_queue", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, queue);

@@ -77,9 +77,7 @@ namespace Chime.Tests.Web
                 Assert.Contains(sink.GetFiles().Select(f => File.ReadAllText(f.FullName)), m => m.Contains(question) && m.Contains("helpdesk@chime.test"));
 
                 IpcSender.SendMessage = m => { };
-                var queue = QueueFactory.Create(test.QueueId);
-                queue.GetType().GetField("_licenseKey", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(queue, new LicenseKey { NumberExpertsProvisioned = 5, ExpirationDate = DateTime.UtcNow.AddDays(30) });
-                await queue.Start();
+                var queue = await LiveQueue.Licensed(test.QueueId);
                 var host = await LiveQueue.Join(test.QueueId);
                 var program = FormatterServices.GetUninitializedObject(typeof(LyncOnlineQueue.LyncOnlineQueue));
                 program.GetType().GetField("_queue", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, queue);
