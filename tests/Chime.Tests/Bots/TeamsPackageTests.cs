@@ -47,8 +47,8 @@ namespace Chime.Tests.Bots
                     }
 
                     var operation = JObject.Parse(await (await admin.PostAsync($"Queues/{test.QueueId}/InstallTeamsPackages", null)).Content.ReadAsStringAsync());
-                    JObject progress = null;
-                    await QueueFlowTests.Until(() => (bool?)(progress = JObject.Parse(admin.GetStringAsync($"Queues/TeamsInstallProgress/{operation["operationId"]}").Result))["IsComplete"] == true);
+                    JToken progress = null; // null until the installation's first message
+                    await QueueFlowTests.Until(() => (bool?)(progress = JToken.Parse(admin.GetStringAsync($"Queues/TeamsInstallProgress/{operation["operationId"]}").Result)).SelectToken("IsComplete") == true);
                     Assert.False((bool)progress["IsError"], progress.ToString());
                     Assert.Contains(await ADHelperGraph.GetAppsForTeam(Team), app => app.TeamsAppDefinition?.DisplayName == queueName || app.TeamsApp?.DisplayName == queueName);
                 }

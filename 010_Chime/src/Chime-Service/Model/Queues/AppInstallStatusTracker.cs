@@ -15,11 +15,19 @@ namespace ChimeSH.Model.Queues
 
         public static void Success(Guid operationId, string message) => Add(operationId, message, true, false);
 
-        /// <summary>The operation's status, or null for an unknown operation.</summary>
+        /// <summary>A copy of the operation's status, taken while no message is being added, or null for an unknown operation.</summary>
         public static AppInstallStatus GetAppInstallStatus(Guid operationId)
         {
-            Operations.TryGetValue(operationId, out var status);
-            return status;
+            if (!Operations.TryGetValue(operationId, out var status))
+            {
+                return null;
+            }
+            lock (status)
+            {
+                var copy = new AppInstallStatus { IsComplete = status.IsComplete, IsError = status.IsError, LastUpdateUTC = status.LastUpdateUTC };
+                copy.Messages.AddRange(status.Messages);
+                return copy;
+            }
         }
 
         private static void Add(Guid operationId, string message, bool complete, bool error)
