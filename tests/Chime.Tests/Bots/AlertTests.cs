@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Chime.Enums;
@@ -64,7 +63,7 @@ namespace Chime.Tests.Bots
                 using (SignedInStartup.Start(Url, test))
                 using (var chime = new HttpClient { BaseAddress = new Uri(Url) })
                 {
-                    var refused = await chime.PostAsync("Alerts/SendAlert", new StringContent(JObject.FromObject(Alert("Fire drill", test.AgentUri, DateTime.UtcNow.AddHours(1))).ToString(), Encoding.UTF8, "application/json"));
+                    var refused = await chime.PostAsync("Alerts/SendAlert", TeamsBotTests.Json(Alert("Fire drill", test.AgentUri, DateTime.UtcNow.AddHours(1))));
                     Assert.Contains("licence does not allow alerts", await refused.Content.ReadAsStringAsync());
 
                     AlertData.Instance.PostAlert(Alert("Fire drill", test.AgentUri, DateTime.UtcNow.AddHours(1)), test.CreatorUri);

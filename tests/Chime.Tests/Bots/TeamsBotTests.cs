@@ -57,7 +57,7 @@ namespace Chime.Tests.Bots
             return options;
         }
 
-        private static StringContent Json(object body) => new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+        internal static StringContent Json(object body) => new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
 
         /// <summary>A Teams user of directory.json writes to the queue's bot (or presses a card's button) through the stand-in.</summary>
         internal static async Task<JObject> WriteAsTeamsUser(string user, int queueId, string text, object value = null)

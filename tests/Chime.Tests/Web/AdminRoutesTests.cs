@@ -2,9 +2,9 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using Chime.Settings;
+using Chime.Tests.Bots;
 using Chime.Tests.DataLayer;
 using Chime.Utils;
 using DataLayer;
@@ -30,8 +30,6 @@ namespace Chime.Tests.Web
             }
         }
 
-        private static StringContent Json(JToken body) => new StringContent(body.ToString(), Encoding.UTF8, "application/json");
-
         [Fact]
         public async Task AQueueMadeWithoutALicenceKeepsItsTextsAndAnUnverifiedLicenceReadsExpired()
         {
@@ -39,13 +37,13 @@ namespace Chime.Tests.Web
             AdminData.Instance.AddLicenses(new[] { new LicenseKey { Key = "free-licence-" + Guid.NewGuid() } });
             await AsAdministratorOf(licensed, async client =>
             {
-                var created = await client.PostAsync("Queue", Json(new JObject { ["name"] = "Walk-in desk " + licensed.QueueId, ["description"] = "", ["queueMode"] = 1, ["language"] = 1, ["license"] = -1, ["dispatcherID"] = 1 }));
+                var created = await client.PostAsync("Queue", TeamsBotTests.Json(new JObject { ["name"] = "Walk-in desk " + licensed.QueueId, ["description"] = "", ["queueMode"] = 1, ["language"] = 1, ["license"] = -1, ["dispatcherID"] = 1 }));
                 var id = (int)JObject.Parse(await created.Content.ReadAsStringAsync())["queueId"];
 
                 var texts = JObject.Parse(await client.GetStringAsync($"Queue/{id}/textresources"));
                 texts["Resources"]["WelcomeMessage"]["Text"] = "Welcome to the walk-in desk";
                 texts["Resources"]["SeekerLeft"]["Text"] = "The guest has left";
-                Assert.True((await client.PostAsync($"Queue/{id}/textresource", Json(texts))).IsSuccessStatusCode);
+                Assert.True((await client.PostAsync($"Queue/{id}/textresource", TeamsBotTests.Json(texts))).IsSuccessStatusCode);
                 var saved = JObject.Parse(await client.GetStringAsync($"Queue/{id}/textresources"))["Resources"];
                 Assert.Equal("Welcome to the walk-in desk", (string)saved["WelcomeMessage"]["Text"]);
                 Assert.Equal("The guest has left", (string)saved["SeekerLeft"]["Text"]);
@@ -77,7 +75,7 @@ namespace Chime.Tests.Web
         {
             await AsAdministratorOf(new TestQueue(), async client =>
             {
-                var added = await client.PostAsync("Admin/AddLicenses", Json(new JObject { ["superKey"] = "AAAA-BBBB-CCCC-" + Guid.NewGuid() }));
+                var added = await client.PostAsync("Admin/AddLicenses", TeamsBotTests.Json(new JObject { ["superKey"] = "AAAA-BBBB-CCCC-" + Guid.NewGuid() }));
                 Assert.Equal(HttpStatusCode.NotAcceptable, added.StatusCode);
             });
         }
@@ -108,7 +106,7 @@ namespace Chime.Tests.Web
                 await AsAdministratorOf(new TestQueue(), async client =>
                 {
                     var saved = new JObject { ["host"] = "mail.chime.test", ["port"] = 587, ["username"] = "mailer", ["Sender"] = "desk@chime.test", ["pw"] = "s3cret pass", ["useSSL"] = true, ["AdditionalRecipients"] = new JArray("ops@chime.test") };
-                    Assert.True((await client.PostAsync("Admin/SaveSmtpSettings", Json(saved))).IsSuccessStatusCode);
+                    Assert.True((await client.PostAsync("Admin/SaveSmtpSettings", TeamsBotTests.Json(saved))).IsSuccessStatusCode);
                     XmlConfigurationManager.Initialize(file);
                     var read = JObject.Parse(await client.GetStringAsync("Admin/GetSmtpSettings"));
                     Assert.Equal(new object[] { "mail.chime.test", 587, "mailer", "desk@chime.test", true, "ops@chime.test" }, new object[] { (string)read["SmtpServer"], (int)read["SmtpPort"], (string)read["SmtpUsername"], (string)read["SmtpSenderAddress"], (bool)read["SmtpUseSSL"], (string)read["SmtpAdditionalRecipients"][0] });

@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
+using Chime.Tests.Bots;
 using Chime.Tests.DataLayer;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -12,8 +12,6 @@ namespace Chime.Tests.Web
     [Collection("Settings")]
     public class SkillTagTests
     {
-        private static StringContent Json(JToken body) => new StringContent(body.ToString(), Encoding.UTF8, "application/json");
-
         /// <summary>
         /// An administrator makes skill tags and sets them for an agent (/BestMatch) and for the queue's routing; the
         /// public API reads back the agent's and the queue's tags.
@@ -26,18 +24,18 @@ namespace Chime.Tests.Web
             using (SignedInStartup.Start(url, queue))
             using (var client = new HttpClient { BaseAddress = new Uri(url) })
             {
-                async Task<JToken> Tag(string text) => JObject.Parse(await (await client.PostAsync("BestMatch/CreateTag", Json(new JObject { ["text"] = text, ["icon"] = "fa-print" }))).Content.ReadAsStringAsync())["data"];
+                async Task<JToken> Tag(string text) => JObject.Parse(await (await client.PostAsync("BestMatch/CreateTag", TeamsBotTests.Json(new JObject { ["text"] = text, ["icon"] = "fa-print" }))).Content.ReadAsStringAsync())["data"];
                 var printers = await Tag("Printers " + queue.QueueId);
                 var network = await Tag("Network " + queue.QueueId);
 
-                var set = JObject.Parse(await (await client.PostAsync($"BestMatch/SetTags/{queue.AgentId}", Json(new JObject { ["tagIDs"] = new JArray(printers["BestMatchID"], network["BestMatchID"]) }))).Content.ReadAsStringAsync());
+                var set = JObject.Parse(await (await client.PostAsync($"BestMatch/SetTags/{queue.AgentId}", TeamsBotTests.Json(new JObject { ["tagIDs"] = new JArray(printers["BestMatchID"], network["BestMatchID"]) }))).Content.ReadAsStringAsync());
                 Assert.Equal(2, (int)set["data"]["applied"]);
                 var agentTags = JArray.Parse(await client.GetStringAsync("Api/GetAgentSkillTags/" + Uri.EscapeDataString(queue.AgentUri)));
                 Assert.Equal(new[] { (string)printers["Text"], (string)network["Text"] }, agentTags.Select(t => (string)t["Text"]).OrderByDescending(t => t));
 
                 var routing = JObject.Parse(await client.GetStringAsync($"Queue/{queue.QueueId}/routing"));
                 routing["QueueRoutingTags"] = new JArray(network);
-                Assert.True((await client.PostAsync($"Queue/{queue.QueueId}/routing", Json(routing))).IsSuccessStatusCode);
+                Assert.True((await client.PostAsync($"Queue/{queue.QueueId}/routing", TeamsBotTests.Json(routing))).IsSuccessStatusCode);
                 var queueTags = JArray.Parse(await client.GetStringAsync($"Api/GetQueueSkillTags/{queue.QueueId}"));
                 Assert.Equal((string)network["Text"], (string)queueTags.Single()["Text"]);
             }

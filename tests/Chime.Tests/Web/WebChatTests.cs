@@ -5,11 +5,11 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Runtime.Serialization;
-using System.Text;
 using System.Threading.Tasks;
 using Chime.Enums;
 using Chime.IPC;
 using Chime.Settings;
+using Chime.Tests.Bots;
 using Chime.Tests.DataLayer;
 using Chime.Tests.QueueHost;
 using Chime.Utils;
@@ -38,8 +38,6 @@ namespace Chime.Tests.Web
     {
         private const string Bot = "5d6e7f80-1a2b-4c3d-8e9f-0a1b2c3d4e5f";
         private const string ChimeUrl = "https://127.0.0.1:8443/Chime/";
-
-        private static StringContent Json(object body) => new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json");
 
         /// <summary>
         /// The queue is started in this process behind its licence check (the test hands it a licence object after
@@ -91,7 +89,7 @@ namespace Chime.Tests.Web
                     directLine.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", (string)token["Token"]);
                     var conversation = JObject.Parse(await (await directLine.PostAsync("conversations", null)).Content.ReadAsStringAsync());
                     var activities = $"conversations/{conversation["conversationId"]}/activities";
-                    await directLine.PostAsync(activities, Json(new { type = "message", from = new { id = Guid.NewGuid().ToString(), name = "Grace" }, text = "My printer jams" }));
+                    await directLine.PostAsync(activities, TeamsBotTests.Json(new { type = "message", from = new { id = Guid.NewGuid().ToString(), name = "Grace" }, text = "My printer jams" }));
 
                     JArray read = null;
                     await QueueFlowTests.Until(() => (read = (JArray)JObject.Parse(directLine.GetStringAsync(activities).Result)["activities"]).Any(a => (string)a["type"] == "message" && (string)a["from"]["id"] == "28:" + Bot));
