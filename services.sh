@@ -54,7 +54,8 @@ start_sqlserver() {
 }
 
 # A self-signed certificate for 127.0.0.1, trusted by the machine and by Mono (update-ca-certificates runs
-# Mono's cert-sync), and given to Mono's HttpListener for each HTTPS port in $@.
+# Mono's cert-sync), and given to Mono's HttpListener for each HTTPS port in $@ (.cer and .pvk, and as .pfx for the
+# OWIN stand-in, where Mono can't take the .pvk key).
 make_certificate() {
     if [ ! -f "$CERT_DIR/cert.pem" ]; then
         mkdir -p "$CERT_DIR"
@@ -67,6 +68,8 @@ make_certificate() {
     for port in "$@"; do
         openssl x509 -in "$CERT_DIR/cert.pem" -outform DER -out "$HOME/.config/.mono/httplistener/$port.cer"
         openssl rsa -in "$CERT_DIR/key.pem" -outform PVK -pvk-none -out "$HOME/.config/.mono/httplistener/$port.pvk" 2>/dev/null
+        openssl pkcs12 -export -in "$CERT_DIR/cert.pem" -inkey "$CERT_DIR/key.pem" -passout pass: -certpbe PBE-SHA1-3DES \
+            -keypbe PBE-SHA1-3DES -macalg sha1 -out "$HOME/.config/.mono/httplistener/$port.pfx"
     done
 }
 

@@ -2,7 +2,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Owin.Logging;
@@ -17,7 +19,7 @@ namespace Microsoft.Owin.Host.HttpListener
     /// </summary>
     public sealed class OwinHttpListener : IDisposable
     {
-        private readonly System.Net.HttpListener _listener = new System.Net.HttpListener();
+        private System.Net.HttpListener _listener = new System.Net.HttpListener();
         private readonly CancellationTokenSource _stopping = new CancellationTokenSource();
         private int _maxAccepts = 5 * Environment.ProcessorCount;
         private int _maxRequests = int.MaxValue;
@@ -49,6 +51,7 @@ namespace Microsoft.Owin.Host.HttpListener
             _app = app;
             _builder = builder;
             _requests = new SemaphoreSlim(_maxRequests);
+            _listener = CreateListener(urls);
             foreach (var url in urls)
             {
                 _listener.Prefixes.Add(url.EndsWith("/") ? url : url + "/");
@@ -137,6 +140,22 @@ namespace Microsoft.Owin.Host.HttpListener
                     // the client has gone
                 }
             }
+        }
+
+        /// <summary>
+        /// Mono's HttpListener serves an HTTPS port with the certificate ~/.config/.mono/httplistener/{port}.cer and the key
+        /// in {port}.pvk, which Mono 6.8's BoringSSL can't take on arm64; a {port}.pfx beside them (services.sh makes it)
+        /// is handed to the listener instead, through Mono's own MonoTlsProviderFactory.CreateHttpListener.
+        /// </summary>
+        private static System.Net.HttpListener CreateListener(IEnumerable<string> urls)
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
+            var pfx = urls.Where(url => url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                .Select(url => Path.Combine(folder, new Uri(url).Port + ".pfx")).FirstOrDefault(File.Exists);
+            var factory = Type.GetType("Mono.Security.Interface.MonoTlsProviderFactory, Mono.Security");
+            return pfx == null || factory == null
+                ? new System.Net.HttpListener()
+                : (System.Net.HttpListener)factory.GetMethod("CreateHttpListener").Invoke(null, new object[] { new X509Certificate2(pfx, string.Empty), null, null });
         }
 
         public void Dispose()
