@@ -88,7 +88,7 @@ namespace ChimeSH.Modules.API
                 try
                 {
 					List<int> availableQueues = QueueController.GetQueueAvailabilities().Keys.ToList();
-                    var expectedQueueIds = QueueData.Instance.GetQueueIds(QueueFilter.All);
+                    var expectedQueueIds = QueueData.Instance.GetQueueIds(QueueFilter.enabled);
                     
 					if (expectedQueueIds.Any())
                     {

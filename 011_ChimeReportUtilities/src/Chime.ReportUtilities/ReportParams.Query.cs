@@ -25,9 +25,11 @@ namespace Chime.ReportUtilities
             values.TryGetValue("start", out var start);
             values.TryGetValue("stop", out var stop);
             StartTime = start is DateTime startDate ? ToUtc(startDate) : GetQueryParamUTC(values, "start");
-            EndTime = stop is DateTime stopDate ? ToUtc(stopDate) : GetQueryParamUTC(values, "stop");
+            StopTime = stop is DateTime stopDate ? ToUtc(stopDate) : GetQueryParamUTC(values, "stop");
+            // the stop starts the next period: the report's period ends one step of SQL Server's datetime (3 ms) before it
+            EndTime = StopTime.AddMilliseconds(-3);
             Start = start is DateTime ? StartTime.ToString("s") : start.ToString();
-            Stop = stop is DateTime ? EndTime.ToString("s") : stop.ToString();
+            Stop = stop is DateTime ? StopTime.ToString("s") : stop.ToString();
 
             QueueId = int.TryParse(GetQueryParam(values, "queueId", string.Empty), out var queueId) ? queueId : -1;
             SessionId = int.TryParse(GetQueryParam(values, "sessionId", string.Empty), out var sessionId) ? sessionId : -1;
@@ -37,8 +39,11 @@ namespace Chime.ReportUtilities
             }
 
             Offset = FindTimeZone(GetQueryParam(values, "zone", string.Empty));
-            FormatString = ReportTimeUtilities.GetFormatString(StartTime, EndTime);
+            FormatString = ReportTimeUtilities.GetFormatString(StartTime, StopTime);
         }
+
+        /// <summary>The stop as requested, which the titles print; the period ends 3 ms before it (<see cref="EndTime"/>).</summary>
+        private DateTime StopTime { get; }
 
         private static IDictionary<string, object> ToDictionary(Nancy.DynamicDictionary query)
         {

@@ -22,7 +22,7 @@ namespace Chime.ReportUtilities
         public string StartTimeFormatted => ReportTimeUtilities.FormatDateTimeWithOffset(StartTime, Offset, FormatString);
 
         public DateTime EndTime { get; }
-        public string EndTimeFormatted => ReportTimeUtilities.FormatDateTimeWithOffset(EndTime, Offset, FormatString);
+        public string EndTimeFormatted => ReportTimeUtilities.FormatDateTimeWithOffset(StopTime, Offset, FormatString);
 
         public string ChartAction { get; }
         public string BaseChartAction => IsCsvAction() ? GetBaseAction().Replace("_Global", "") : ChartAction.Replace("_Global", "");

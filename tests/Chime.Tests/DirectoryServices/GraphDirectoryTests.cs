@@ -89,7 +89,7 @@ namespace Chime.Tests.DirectoryServices
             using (var db = DataExtensions.GetContext())
             {
                 var experts = db.Experts.Select(e => e.URI).ToList();
-                Assert.Contains("sip:sam.agent@chimelocal.onmicrosoft.com", experts); // through the nested group Night Shift
+                Assert.Contains("sip:sam.agent@chimelocal.onmicrosoft.com", experts);
                 Assert.DoesNotContain("sip:gus.guest@chimelocal.onmicrosoft.com", experts);
             }
         }

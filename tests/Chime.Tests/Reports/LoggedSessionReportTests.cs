@@ -13,6 +13,7 @@ using Chime.Reports.Bot;
 using Chime.Reports.Global;
 using Chime.Reports.Performance;
 using Chime.Seeker;
+using Chime.Tests.Bots;
 using Chime.Tests.DataLayer;
 using Chime.Tests.Web;
 using ChimeSH.Model.Reporting;
@@ -71,6 +72,7 @@ namespace Chime.Tests.Reports
                     db.Sessions.Single(s => s.SessionsGUID == guids[i]).SessionStartTime = hour.AddMinutes(15 + 5 * i).AddSeconds(i == 0 ? 0 : 7);
                 }
                 db.Sessions.Single(s => s.SessionsGUID == deflected).SessionStartTime = hour.AddHours(1).AddMilliseconds(-3);
+                db.Sessions.Single(s => s.SessionsGUID == completed).SessionEndTime = null; // still open when the manager completes it
                 var bot = new BotRegistry { BotName = "Faq bot", BotId = answered, BotSecret = "", Description = "", CreatedUtc = hour };
                 db.BotRegistries.InsertOnSubmit(bot);
                 db.SubmitChanges();
@@ -100,7 +102,10 @@ namespace Chime.Tests.Reports
             using (var client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:18110/Chime/") })
             {
                 analytics = await client.GetStringAsync("Report/GetQueueTextAnalyticsReports");
-                (await client.PostAsync("Dashboard/CompleteSession", new StringContent("{\"guid\": \"" + completed + "\"}", System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                foreach (var guid in new[] { completed, declined })
+                {
+                    (await client.PostAsync("Dashboard/CompleteSession", TeamsBotTests.Json(new { guid }))).EnsureSuccessStatusCode();
+                }
             }
 
             // available and in-chat seconds, declines, killed chats, inbound chats (none the day before), accepted chats
@@ -108,7 +113,7 @@ namespace Chime.Tests.Reports
             // 1 incoming chats of the first hour (one at its last 3 ms); 2 agent-answered bot chat seconds at 0:15;
             // 3 the guest score shown; 4 answered within ASA; 5 the drill-down of the dropped chat's (empty) under-target
             // point; 6 connected chats by queue; 7 invited chats of the manager and the manager's accepted drill-down;
-            // 8 chats completed by a manager; 9 the day-long offline span; 10 the French chats under each queue, linked
+            // 8 chats killed or completed by a manager (not the declined one, which had ended); 9 the day-long offline span; 10 the French chats under each queue, linked
             var figures = string.Join(" ", new object[]
             {
                 availability[0].Value, availability[1].Value, declines[0].Value,

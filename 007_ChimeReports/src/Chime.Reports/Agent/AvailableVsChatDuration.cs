@@ -138,7 +138,7 @@ namespace Chime.Reports.Agent
                     {
                         temp[i].EndTime = temp[i + 1].StartTime;
                     }
-                    temp.Last().EndTime = args.EndTime;
+                    temp.Last().EndTime = args.EndTime.AddMinutes(offset);
                 }
                 var labels = new GridLabel[]
                 {
@@ -150,7 +150,7 @@ namespace Chime.Reports.Agent
                 };
                 return GridHelpers.CustomGrid(temp.Select(d => new { d.Agent, d.State, StartTime = d.StartTime.ToString("hh:mm:ss tt"), EndTime = d.EndTime.ToString("hh:mm:ss tt"), Duration = ((int)d.Duration.TotalHours).ToString("00") + d.Duration.ToString(@"\:mm\:ss") }).ToList(), labels.ToArray());
             }
-            return DrillDownHelpers.ByAgentSessions(parameters);
+            return DrillDownHelpers.ByAgentSessions(parameters, AgentAcceptanceFilter.Accepted);
         }
 
         private class TempPresence

@@ -65,9 +65,16 @@ namespace Chime.Reports.Performance
                         var label = (r.Key == "na") ? "Not Specified" :  Regex.Replace(r.Key, "[A-Z]", " $0").Trim();
                         if (!dict.ContainsKey(label))
                         {
-                            dict[label] = new List<Tuple<string, string>>();
+                            // a 0 for each queue before this one
+                            dict[label] = Enumerable.Repeat(new Tuple<string, string>("0", null), cols.Count - 1).ToList();
                         }
                         dict[label].Add(new Tuple<string, string>(r.Value.ToString(), this.DrilldownLink(queueId.ToString(), p.StartTime, p.EndTime, r.Key)));
+                    }
+
+                    // a 0 for this queue in each reason it lacks
+                    foreach (var series in dict.Values.Where(s => s.Count < cols.Count))
+                    {
+                        series.Add(new Tuple<string, string>("0", null));
                     }
                 }
             }

@@ -291,6 +291,9 @@ namespace ChimeSH
             {
                 Log.Error($"Exception in {ex.TargetSite.Name}", ex);
             }
+
+            // the error reports raised while stopping are mailed before Chime exits
+            SmtpErrorNotifier.WaitForCompletion();
         }
 
         private void StartHealthMonitorProc()

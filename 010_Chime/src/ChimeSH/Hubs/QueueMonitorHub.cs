@@ -107,7 +107,8 @@ namespace ChimeSH.Hubs
                 }
                 else
                 {
-                    if (expertId >= 0)
+                    // only a session that is still open (no end recorded) is completed by the manager
+                    if (expertId >= 0 && DashboardData.Instance.GetSessionDetails(sessionGuid).SessionEndTime == default(DateTime))
                     {
                         SessionLoggingData.Instance.LogSessionCompletedBy(sessionGuid, expertId);
                     }

@@ -67,7 +67,8 @@ namespace DataLayer.DTOs.Dashboard
         public List<ExpertAcceptDeclineRecord> RoutingHistory { get; set; }
 
         /// <summary>
-        /// Takes the guest's name, e-mail, referring site, authentication and skill tags from the guest data.
+        /// Takes the guest's name, e-mail, referring site, authentication and skill tags from the guest data, and names the
+        /// lines that no agent sent by the guest's name or, for the queue's own lines, the queue's name.
         /// </summary>
         public void FixUpWithMetaData()
         {
@@ -83,9 +84,9 @@ namespace DataLayer.DTOs.Dashboard
             ReferingSite = SeekerDataProps.GetReferrerUrl(SeekerData);
             DomainAuthenticated = SeekerData.Get<bool>(SeekerDataProps.DomainAuthenticated);
             ProblemTag = SeekerDataProps.GetSeekerSkillTags(SeekerData) ?? "Not Provided";
-            foreach (var message in ChatMessages.Where(m => m.SentBySeeker && string.IsNullOrEmpty(m.FirstName) && string.IsNullOrEmpty(m.LastName)))
+            foreach (var message in ChatMessages.Where(m => string.IsNullOrEmpty(m.FirstName) && string.IsNullOrEmpty(m.LastName)))
             {
-                message.FirstName = SeekerDN;
+                message.FirstName = message.SentBySeeker ? SeekerDN : QueueName;
             }
         }
 

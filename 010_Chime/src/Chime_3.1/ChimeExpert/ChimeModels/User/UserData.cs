@@ -1,4 +1,5 @@
 using Chime.Enums;
+using ChimeSH.Model.Utility;
 using QueueBot.Interfaces;
 
 namespace ChimeSH.Model.User
@@ -34,9 +35,19 @@ namespace ChimeSH.Model.User
             };
         }
 
+        /// <summary>A user who is not an expert, with the name and e-mail the directory has for him.</summary>
         public static UserData FromGuest(string username)
         {
-            return new UserData { LoginName = username, DisplayName = username };
+            var directory = new SeekerInformation(username);
+            var name = (directory.firstName + " " + directory.lastName).Trim();
+            return new UserData
+            {
+                LoginName = username,
+                DisplayName = string.IsNullOrEmpty(name) ? username : name,
+                Email = directory.email,
+                FirstName = directory.firstName,
+                LastName = directory.lastName
+            };
         }
     }
 }
