@@ -112,7 +112,8 @@ namespace Chime.Utils
         /// begins at the start rounded down to the time frame's boundary in the given time zone (null: the
         /// server's): 5 or 15 minutes, the full hour, local midnight; except <see cref="TimeFrames.OneHour"/>,
         /// which begins exactly at the start. Each interval ends one step of SQL Server's datetime (3 ms) before the next
-        /// begins, as the reports and their queries count times from start to end inclusive; the last one ends at the end.
+        /// begins, as the reports and their queries count times from start to end inclusive; the last one ends at the end,
+        /// or 3 ms before it where the end starts the next interval (a day report's end is the next day's start).
         /// </summary>
         public static List<Tuple<DateTime, DateTime>> GetIntervals(TimeFrames timeFrame, DateTime startTime, DateTime endTime, TimeZoneInfo offset = null)
         {
@@ -130,7 +131,7 @@ namespace Chime.Utils
                     break;
                 }
 
-                intervals.Add(new Tuple<DateTime, DateTime>(current, next < end ? next.AddMilliseconds(-3) : end));
+                intervals.Add(new Tuple<DateTime, DateTime>(current, next <= end ? next.AddMilliseconds(-3) : end));
                 current = next;
             }
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.Serialization;
 using System.Net;
 using System.Net.Http;
 using System.Security.Claims;
@@ -23,7 +21,6 @@ using ChimeSH;
 using ChimeSH.PresencePolling;
 using DataLayer;
 using DataLayer.Data;
-using LyncOnlineQueue;
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.Owin.Hosting;
 using Newtonsoft.Json.Linq;
@@ -41,10 +38,7 @@ namespace Chime.Tests.Bots
     [Collection("Settings")]
     public class TeamsBotTests
     {
-        /// <summary>The Help Desk bot of stubs/MicrosoftCloud/directory.json.</summary>
-        private const string Bot = "5d6e7f80-1a2b-4c3d-8e9f-0a1b2c3d4e5f";
-        private const string BotSecret = "help-desk-bot-secret";
-        private const string ChimeUrl = "http://127.0.0.1:18170/Chime/";
+        private const string Bot = LiveQueue.Bot, ChimeUrl = LiveQueue.Url;
 
         private static HttpClient _cloud;
 
@@ -82,7 +76,7 @@ namespace Chime.Tests.Bots
         [Fact]
         public async Task ATeamsUserWritingToAQueueThatIsDownGetsTheOfflineAnswerAndAnActivityTheCloudDidNotSignIsRefused()
         {
-            var test = new TestQueue(withBot: true, botId: Bot, botSecret: BotSecret);
+            var test = new TestQueue(withBot: true, botId: Bot, botSecret: LiveQueue.BotSecret);
             using (WebApp.Start<ChimeSH.Startup.Startup>(Chime()))
             {
                 var sent = await WriteAsTeamsUser("gus.guest@chimelocal.onmicrosoft.com", test.QueueId, "Is anyone there?");
@@ -106,20 +100,19 @@ namespace Chime.Tests.Bots
 
         /// <summary>
         /// A Teams guest's chat: the guest's question enters at Chime's bot endpoint and goes through the queue pipe to
-        /// the queue host's activity handler; the agent, a Teams user whose presence Chime reads from Graph and sends
-        /// through the pipe, is prompted in the queue's Teams channel and presses the card's button; the bot opens the
-        /// agent's Teams chat, tells the guest that the agent joined, relays the guest's and the agent's messages
+        /// the queue host (run as LiveQueue runs it); the agent, a Teams user whose presence Chime reads from Graph and
+        /// sends through the pipe, is prompted in the queue's Teams channel and presses the card's button; the bot opens
+        /// the agent's Teams chat, tells the guest that the agent joined, relays the guest's and the agent's messages
         /// through the Bot Connector, and the agent's /end ends it; the guest's survey answer is stored, the session is
-        /// logged and its transcript mailed with each line under its speaker's name. The queue's licence cannot be verified here, so the test hands the started queue a licence
-        /// object after that check, and gives Chime the queue's record and pipe as QueueController does for the queue
-        /// host it starts. The queue's texts are the default template (TextResourcePopulator's Default.json), whose
-        /// channel card carries the button the agent presses.
+        /// logged and its transcript mailed and exported with each line under its speaker's name. The queue's texts are
+        /// the default template, whose channel card carries the button the agent presses.
         /// </summary>
         [Fact]
         public async Task ATeamsGuestsChatRunsThroughChimesBotEndpointAndTheBotConnector()
         {
             const string guest = "ada.admin@chimelocal.onmicrosoft.com", agentUpn = "alex.agent@chimelocal.onmicrosoft.com";
-            var test = new TestQueue(withBot: true, botId: Bot, botSecret: BotSecret);
+            var live = new LiveQueue();
+            var queueId = live.Test.QueueId;
             using (var db = DataExtensions.GetContext())
             {
                 if (!db.Experts.Any(e => e.URI == "sip:" + agentUpn))
@@ -128,95 +121,78 @@ namespace Chime.Tests.Bots
                 }
             }
 
-            QueueData.Instance.AddExpertsToQueue(test.QueueId, new[] { new global::DataLayer.DTOs.QueueExpert { id = AdminData.Instance.GetExpertID("sip:" + agentUpn), priority = 1 } }, null);
-            var routing = QueueData.Instance.GetRoutingSettingsForQueue(test.QueueId);
+            QueueData.Instance.AddExpertsToQueue(queueId, new[] { new global::DataLayer.DTOs.QueueExpert { id = AdminData.Instance.GetExpertID("sip:" + agentUpn), priority = 1 } }, null);
+            var routing = QueueData.Instance.GetRoutingSettingsForQueue(queueId);
             (routing.RoutingMethod, routing.DefaultServiceUrl) = ((int)RouteMethods.TeamsChannel, ChimeSettings.WebServer.DirectLineUrl);
             routing.TeamsChannel = new global::DataLayer.DTOs.TeamsChannel { ChannelId = "19:general-helpdesk@thread.tacv2" };
-            QueueData.Instance.UpdateRoutingSettingsForQueue(test.QueueId, routing);
-            var basic = QueueData.Instance.GetBasicQueueSettings(test.QueueId);
+            QueueData.Instance.UpdateRoutingSettingsForQueue(queueId, routing);
+            var basic = QueueData.Instance.GetBasicQueueSettings(queueId);
             basic.enableChatTranscript = true;
-            QueueData.Instance.SetBasicSettingsForQueue(test.QueueId, basic);
+            QueueData.Instance.SetBasicSettingsForQueue(queueId, basic);
             var mails = new SmtpSink();
             (ChimeSettings.Smtp.SmtpServer, ChimeSettings.Smtp.SmtpPort) = ("127.0.0.1", mails.Port);
-            var populator = Assembly.Load("TextResourcePopulator");
-            using (var texts = new System.IO.StreamReader(populator.GetManifestResourceStream(populator.GetManifestResourceNames().Single(n => n.EndsWith("Default.json")))))
-            {
-                QueueData.Instance.SetTextResourceForQueue(test.QueueId, new global::DataLayer.DTOs.Queue.QueueTextResource { Resources = Newtonsoft.Json.JsonConvert.DeserializeObject<global::DataLayer.DTOs.TextResourceDetails>(texts.ReadToEnd()).Resources });
-            }
-            IpcSender.SendMessage = m => { };
-            ExpertPool.Instance.UpdatePool();
-            var queue = await LiveQueue.Licensed(test.QueueId);
-            var host = await LiveQueue.Join(test.QueueId);
-            var program = FormatterServices.GetUninitializedObject(typeof(LyncOnlineQueue.LyncOnlineQueue));
-            void Field(string name, object value) => program.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, value);
-            Field("_queue", queue);
-            Field("_activityHandler", Activator.CreateInstance(typeof(PipeIpcClient).Assembly.GetType("LyncOnlineQueue.ActivityHandler"), queue));
-            void Run(string method, object argument) => program.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(program, new[] { argument });
-            host.ActivityRecieved += (s, a) => Run("DispatchActivity", a);
-            host.PresencesRecieved += (s, c) => Run("HandlePresences", c);
+            live.UseDefaultTexts();
             var polling = ChimeSettings.Engine.UseApplicationPresencePolling;
             ChimeSettings.Engine.UseApplicationPresencePolling = true;
             try
             {
-                using (WebApp.Start<ChimeSH.Startup.Startup>(Chime()))
+                await live.Start(agentAvailable: false, webUIOnly: false);
+                async Task<List<AgentPresenceCommand>> PresenceInTeams(string availability)
                 {
-                    async Task<List<AgentPresenceCommand>> PresenceInTeams(string availability)
-                    {
-                        await Cloud.PostAsync(new Uri(new Uri(ChimeSettings.Directory.AzureAD.GraphApiEndpoint), "/stand-in/presence/" + agentUpn), Json(new { availability }));
-                        return await PresencePoller.GetPresenceForAgents(ExpertPool.Instance.ToList().Where(e => e.LoginName == agentUpn).ToList());
-                    }
-
-                    await PresenceInTeams("Away");
-                    IpcPipes.Instance.SetPresenceForAgents(await PresenceInTeams("Available"));
-                    var agent = queue.ExpertList["sip:" + agentUpn];
-                    await QueueFlowTests.Until(() => agent.Available);
-
-                    var first = await WriteAsTeamsUser(guest, test.QueueId, "My printer is broken");
-                    Assert.Equal(200, (int)first["status"]);
-                    JToken card = null;
-                    await QueueFlowTests.Until(() => (card = JArray.Parse(Cloud.GetStringAsync($"stand-in/bots/conversations?bot={Bot}").Result)
-                        .FirstOrDefault(c => ((string)c["id"]).StartsWith(routing.TeamsChannel.ChannelId + ";"))) != null);
-                    Assert.Contains("Waiting Chat Sessions", card.ToString());
-                    var session = queue.SessionList.GetSession(new ChatID((string)first["conversationId"]));
-                    Assert.Equal(SessionState.Waiting, session.State);
-
-                    await Cloud.PostAsync("stand-in/teams/messages", Json(new { from = agentUpn, bot = Bot, conversation = (string)card["id"], value = card.SelectTokens("$..actions[?(@.type == 'Action.Submit')].data").First(), endpoint = $"{ChimeUrl}bot/{test.QueueId}/api/messages" }));
-                    await QueueFlowTests.Until(() => session.State == SessionState.Connected);
-                    Assert.Equal(SessionState.Connected, session.State);
-                    Assert.NotEmpty(await BotSent(agentUpn, a => a.Any()));
-                    Assert.Contains("Alex Agent has joined the chat.", (await BotSent(guest, a => a.ToString().Contains("has joined"))).ToString());
-
-                    await WriteAsTeamsUser(guest, test.QueueId, "It shows error E42");
-                    Assert.Contains(await BotSent(agentUpn, a => a.Any(m => m.ToString().Contains("E42"))), m => m.ToString().Contains("E42"));
-                    await WriteAsTeamsUser(agentUpn, test.QueueId, "Please restart it");
-                    Assert.Contains(await BotSent(guest, a => a.Any(m => m.ToString().Contains("Please restart it"))), m => m.ToString().Contains("Please restart it"));
-                    await WriteAsTeamsUser(agentUpn, test.QueueId, "/end");
-                    var survey = (JObject)(await BotSent(guest, a => a.ToString().Contains("seekerRating"))).Last().SelectToken("$..actions[?(@.type == 'Action.Submit')].data");
-                    (survey["seekerRating"], survey["seekerComment"], survey["IsResolved"]) = ("4", "Quick help", "true");
-                    await WriteAsTeamsUser(guest, test.QueueId, null, survey);
-                    await QueueFlowTests.Until(() => session.State == SessionState.Left);
-                    Assert.Equal(SessionState.Left, session.State);
-
-                    var details = DashboardData.Instance.GetSessionDetails(session.SessionID);
-                    Assert.Equal((test.QueueId, SessionState.Completed, (int?)4, "Quick help", true, "Ada Admin"), (details.QueueID, details.SessionState, details.SeekerRating, details.SeekerComment, details.Resolved, details.SeekerDN));
-                    Assert.True(details.WaitTime > TimeSpan.Zero && details.SessionEndTime > details.SessionStartTime);
-                    Assert.StartsWith("Alex", details.ExpertFullName);
-                    Assert.Contains(details.ChatMessages, m => m.Message == "It shows error E42" && m.SentBySeeker);
-                    Assert.Contains(details.ChatMessages, m => m.Message == "Please restart it" && !m.SentBySeeker);
-                    await QueueFlowTests.Until(() => !mails.Messages.IsEmpty);
-                    var transcript = Assert.Single(mails.Messages);
-                    Assert.Contains("- Ada Admin: It shows error E42", transcript);
-                    Assert.Contains("- Alex Agent: Please restart it", transcript);
-                    Assert.Contains($"- {queue.QueueName}: Alex Agent has joined the chat.", transcript);
+                    await Cloud.PostAsync(new Uri(new Uri(ChimeSettings.Directory.AzureAD.GraphApiEndpoint), "/stand-in/presence/" + agentUpn), Json(new { availability }));
+                    return await PresencePoller.GetPresenceForAgents(ExpertPool.Instance.ToList().Where(e => e.LoginName == agentUpn).ToList());
                 }
+
+                await PresenceInTeams("Away");
+                IpcPipes.Instance.SetPresenceForAgents(await PresenceInTeams("Available"));
+                var agent = live.Queue.ExpertList["sip:" + agentUpn];
+                await QueueFlowTests.Until(() => agent.Available);
+
+                var first = await WriteAsTeamsUser(guest, queueId, "My printer is broken");
+                Assert.Equal(200, (int)first["status"]);
+                JToken card = null;
+                await QueueFlowTests.Until(() => (card = JArray.Parse(Cloud.GetStringAsync($"stand-in/bots/conversations?bot={Bot}").Result)
+                    .FirstOrDefault(c => ((string)c["id"]).StartsWith(routing.TeamsChannel.ChannelId + ";"))) != null);
+                Assert.Contains("Waiting Chat Sessions", card.ToString());
+                var session = live.Queue.SessionList.GetSession(new ChatID((string)first["conversationId"]));
+                Assert.Equal(SessionState.Waiting, session.State);
+
+                await Cloud.PostAsync("stand-in/teams/messages", Json(new { from = agentUpn, bot = Bot, conversation = (string)card["id"], value = card.SelectTokens("$..actions[?(@.type == 'Action.Submit')].data").First(), endpoint = $"{ChimeUrl}bot/{queueId}/api/messages" }));
+                await QueueFlowTests.Until(() => session.State == SessionState.Connected);
+                Assert.Equal(SessionState.Connected, session.State);
+                Assert.NotEmpty(await BotSent(agentUpn, a => a.Any()));
+                Assert.Contains("Alex Agent has joined the chat.", (await BotSent(guest, a => a.ToString().Contains("has joined"))).ToString());
+
+                await WriteAsTeamsUser(guest, queueId, "It shows error E42");
+                Assert.Contains(await BotSent(agentUpn, a => a.Any(m => m.ToString().Contains("E42"))), m => m.ToString().Contains("E42"));
+                await WriteAsTeamsUser(agentUpn, queueId, "Please restart it");
+                Assert.Contains(await BotSent(guest, a => a.Any(m => m.ToString().Contains("Please restart it"))), m => m.ToString().Contains("Please restart it"));
+                await WriteAsTeamsUser(agentUpn, queueId, "/end");
+                var afterEnd = await BotSent(guest, a => a.ToString().Contains("seekerRating"));
+                Assert.Contains("Alex Agent has left the chat.", afterEnd.ToString());
+                var survey = (JObject)afterEnd.Last().SelectToken("$..actions[?(@.type == 'Action.Submit')].data");
+                (survey["seekerRating"], survey["seekerComment"], survey["IsResolved"]) = ("4", "Quick help", "true");
+                await WriteAsTeamsUser(guest, queueId, null, survey);
+                await QueueFlowTests.Until(() => session.State == SessionState.Left && !mails.Messages.IsEmpty);
+                Assert.Equal(SessionState.Left, session.State);
+
+                var details = DashboardData.Instance.GetSessionDetails(session.SessionID);
+                Assert.Equal((queueId, SessionState.Completed, (int?)4, "Quick help", true, "Ada Admin"), (details.QueueID, details.SessionState, details.SeekerRating, details.SeekerComment, details.Resolved, details.SeekerDN));
+                Assert.True(details.WaitTime > TimeSpan.Zero && details.SessionEndTime > details.SessionStartTime);
+                Assert.StartsWith("Alex", details.ExpertFullName);
+                var transcript = Assert.Single(mails.Messages);
+                Assert.Contains("- Ada Admin: It shows error E42", transcript);
+                Assert.Contains("- Alex Agent: Please restart it", transcript);
+                Assert.Contains($"- {live.Queue.QueueName}: Alex Agent has joined the chat.", transcript);
+                var export = await live.Chime.GetStringAsync($"Session/SessionDetails/{session.SessionID}/txt");
+                Assert.Matches($"Ada Admin ?: .*\r\n\tIt shows error E42", export);
+                Assert.Matches($"{live.Queue.QueueName} ?: .*\r\n\tAlex Agent has joined the chat.", export);
             }
             finally
             {
                 ChimeSettings.Engine.UseApplicationPresencePolling = polling;
                 DatabaseFixture.PointAtTestDatabase();
-                LiveQueue.Leave(test.QueueId);
-                host.Dispose();
-                await queue.Stop();
+                await live.Stop();
             }
         }
 
@@ -228,7 +204,7 @@ namespace Chime.Tests.Bots
             using (WebApp.Start<SignedInStartup>(Chime()))
             using (var chime = new HttpClient { BaseAddress = new Uri(ChimeUrl) })
             {
-                var right = await chime.PostAsync("Admin/Dispatcher/Validate", Json(new { sip = Bot, password = BotSecret, platformType = 6, domain = "" }));
+                var right = await chime.PostAsync("Admin/Dispatcher/Validate", Json(new { sip = Bot, password = LiveQueue.BotSecret, platformType = 6, domain = "" }));
                 Assert.Equal(HttpStatusCode.OK, right.StatusCode);
 
                 var wrong = await chime.PostAsync("Admin/Dispatcher/Validate", Json(new { sip = Bot, password = "not-the-secret", platformType = 6, domain = "" }));

@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using Chime.Settings;
+using Chime.Tests.Bots;
 using Chime.Tests.DataLayer;
 using Chime.Tests.Web;
 using ChimeSH.PresencePolling;
@@ -81,8 +81,7 @@ namespace Chime.Tests.DirectoryServices
             using (var client = SignIn(new TestQueue(), out var server))
             using (server)
             {
-                var body = "{\"adGroupName\":\"Help Desk\",\"maxDay\":20,\"maxConcur\":2,\"organizationName\":\"Default\"}";
-                var response = await client.PostAsync("Admin/CreateExpertADGroup", new StringContent(body, Encoding.UTF8, "application/json"));
+                var response = await client.PostAsync("Admin/CreateExpertADGroup", TeamsBotTests.Json(new { adGroupName = "Help Desk", maxDay = 20, maxConcur = 2, organizationName = "Default" }));
                 Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
             }
 
@@ -105,7 +104,7 @@ namespace Chime.Tests.DirectoryServices
         private static async Task SetPresence(HttpClient client, string upn, string availability)
         {
             var url = new Uri(new Uri(ChimeSettings.Directory.AzureAD.GraphApiEndpoint), "/stand-in/presence/" + upn);
-            var response = await client.PostAsync(url, new StringContent("{\"availability\":\"" + availability + "\"}", Encoding.UTF8, "application/json"));
+            var response = await client.PostAsync(url, TeamsBotTests.Json(new { availability }));
             response.EnsureSuccessStatusCode();
         }
 

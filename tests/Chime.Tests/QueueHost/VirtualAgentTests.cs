@@ -1,25 +1,11 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Reflection;
-using System.Runtime.Serialization;
-using System.Text;
 using System.Threading.Tasks;
 using Chime.Enums;
-using Chime.IPC;
-using Chime.Tests.DataLayer;
-using Chime.Tests.Web;
-using Chime.Utils;
-using ChimeSH;
+using Chime.Tests.Bots;
 using DataLayer;
-using LyncOnlineQueue;
-using Microsoft.Bot.Schema;
-using Newtonsoft.Json;
-using QueueBot.Core;
 using QueueBot.Interfaces;
-using QueueBot.Teams;
 using Xunit;
 using SessionState = Chime.Enums.SessionState;
 
@@ -48,79 +34,54 @@ public class EchoAgent : IVirtualAgent
 }";
 
         /// <summary>
-        /// A .cs virtual agent in Plugins, loaded by the admin's ReloadVAs and enabled (SetVAStatus) in the queue's
-        /// pre-conversation slot, reaches the queue host through the queue pipe; the host offers it a guest before
-        /// routing (SeekerStatus -2), the guest's messages go to it and its answers to the guest, until it hands the
-        /// chat on to wait for an agent. The queue's licence is handed in after the check, as in QueueFlowTests.
+        /// A .cs virtual agent in Plugins, loaded by the admin's ReloadVAs into the queue's pre-conversation slot, is not
+        /// offered a guest while it is disabled; enabled (SetVAStatus), it reaches the queue host (run as LiveQueue runs
+        /// it) through the queue pipe, the host offers it the next Teams guest before routing (SeekerStatus -2), the
+        /// guest's messages go to it and its answers to the guest, until it hands the chat on to wait for an agent.
         /// </summary>
         [Fact]
         public async Task APreConversationVirtualAgentAnswersTheGuestThenHandsTheChatToTheQueue()
         {
+            const string guest = "gus.guest@chimelocal.onmicrosoft.com";
             Directory.CreateDirectory("Plugins");
             File.WriteAllText("Plugins/EchoAgent.cs", EchoAgent);
-            var test = new TestQueue(withBot: true);
-            IpcSender.SendMessage = m => { };
-            var toGuest = new ConcurrentQueue<Activity>();
-            ConversationSink.Instance.ActivityEnqueued += (s, a) => toGuest.Enqueue(a);
-            ExpertPool.Instance.UpdatePool();
-            var queue = await LiveQueue.Licensed(test.QueueId);
-            var host = await LiveQueue.Join(test.QueueId);
-            var program = FormatterServices.GetUninitializedObject(typeof(LyncOnlineQueue.LyncOnlineQueue));
-            program.GetType().GetField("_queue", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, queue);
-            program.GetType().GetField("_queueId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, test.QueueId);
-            void Run(string method) => program.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(program, null);
-            host.TurnOnVirtualAgentsForQueue += (s, e) => Run("TurnOnVirtualAgentsForQueue");
-            host.UpdateVirtualAgentsForQueue += (s, e) => Run("UpdateVirtualAgentsForQueue");
+            var live = new LiveQueue();
             try
             {
-                using (SignedInStartup.Start("http://127.0.0.1:18190/Chime/", test))
-                using (var chime = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:18190/Chime/") })
+                await live.Start();
+                Assert.Contains("true", await (await live.Chime.PostAsync("Admin/ReloadVAs", null)).Content.ReadAsStringAsync());
+                var vaId = VirtualAgentData.Instance.GetVirtualAgentList().Single(v => v.Name == "Echo agent").ID;
+                var slots = QueueData.Instance.GetQueueVirtualAgents(live.Test.QueueId);
+                slots.preConversation = vaId;
+                QueueData.Instance.SetQueueVirtualAgent(live.Test.QueueId, slots);
+                async Task SetStatus(bool enabled)
                 {
-                    Assert.Contains("true", await (await chime.PostAsync("Admin/ReloadVAs", null)).Content.ReadAsStringAsync());
-                    var vaId = VirtualAgentData.Instance.GetVirtualAgentList().Single(v => v.Name == "Echo agent").ID;
-                    var slots = QueueData.Instance.GetQueueVirtualAgents(test.QueueId);
-                    slots.preConversation = vaId;
-                    QueueData.Instance.SetQueueVirtualAgent(test.QueueId, slots);
-                    var enabled = await chime.PostAsync("Admin/SetVAStatus", new StringContent($"{{\"vaid\": {vaId}, \"setStatus\": true}}", Encoding.UTF8, "application/json"));
-                    Assert.Contains("true", await enabled.Content.ReadAsStringAsync());
-                }
-                await QueueFlowTests.Until(() => queue.ExtensionManager.HasVirtualAgentType(VirtualAgentType.PreConversation));
-
-                var agent = queue.ExpertList.AllExperts.First(e => e.Uri == test.AgentUri);
-                SessionLoggingData.Instance.LogAvailabilityEventsInQueue(new[] { agent.ChangePresence(test.QueueId, PresenceAvailability.Available) });
-                queue.UpdateQueueAvailability();
-                var listener = (TeamsQueueListener)queue.QueueListener;
-                var credentials = listener.GetBotCredentials();
-                var conversation = Guid.NewGuid().ToString();
-                Activity FromGuest(string text) => new Activity(ActivityTypes.Message) { Id = Guid.NewGuid().ToString(), Timestamp = DateTimeOffset.UtcNow, ChannelId = "ChimeHttp", ServiceUrl = "http://127.0.0.1:9/", From = new ChannelAccount("guest-" + conversation, "Grace Guest"), Recipient = new ChannelAccount("28:" + credentials.MicrosoftAppId, "Help desk"), Conversation = new ConversationAccount(id: conversation), Text = text };
-                bool Read(string text) => toGuest.Any(a => a.Recipient?.Id == "guest-" + conversation && JsonConvert.SerializeObject(a).Contains(text));
-                async Task<bool> GuestReads(string text)
-                {
-                    await QueueFlowTests.Until(() => Read(text));
-                    return Read(text);
+                    Assert.Contains("true", await (await live.Post("Admin/SetVAStatus", new { vaid = vaId, setStatus = enabled })).Content.ReadAsStringAsync());
+                    await QueueFlowTests.Until(() => live.Queue.ExtensionManager.HasVirtualAgentType(VirtualAgentType.PreConversation) == enabled);
                 }
 
-                var first = FromGuest("My printer is broken");
-                var chat = BotChatSession.CreateFromIncomingActivity(first, credentials, true, out _);
-                chat.AddMessage(first);
-                await listener.OnCallReceived(chat);
-                Assert.True(await GuestReads("Echo agent here: My printer is broken"));
-                var session = queue.SessionList.GetSession(chat.ChatId);
+                await SetStatus(false);
+                var unoffered = await live.Waiting("nora.night@chimelocal.onmicrosoft.com", "My screen is dark " + live.Test.QueueId);
+                Assert.Equal(SessionState.Waiting, unoffered.State);
+
+                await SetStatus(true);
+                var tag = " " + live.Test.QueueId;
+                async Task<bool> GuestReads(string text) => (await TeamsBotTests.BotSent(guest, a => a.ToString().Contains(text))).ToString().Contains(text);
+                var sent = await TeamsBotTests.WriteAsTeamsUser(guest, live.Test.QueueId, "My printer is broken" + tag);
+                Assert.True(await GuestReads("Echo agent here: My printer is broken" + tag));
+                var session = live.Queue.SessionList.GetSession(new ChatID((string)sent["conversationId"]));
                 Assert.Equal(SessionState.VirtualAgentWaiting, session.State);
 
-                BotSessionCache.Instance.TryGet(new ChatID(conversation), out var guestChat);
-                guestChat.AddMessage(FromGuest("It shows error 42"));
-                Assert.True(await GuestReads("You said: It shows error 42"));
-                guestChat.AddMessage(FromGuest("agent"));
+                await TeamsBotTests.WriteAsTeamsUser(guest, live.Test.QueueId, "It shows error 42" + tag);
+                Assert.True(await GuestReads("You said: It shows error 42" + tag));
+                await TeamsBotTests.WriteAsTeamsUser(guest, live.Test.QueueId, "agent");
                 await QueueFlowTests.Until(() => session.State == SessionState.Waiting);
                 Assert.Equal(SessionState.Waiting, session.State);
             }
             finally
             {
                 File.Delete("Plugins/EchoAgent.cs");
-                LiveQueue.Leave(test.QueueId);
-                host.Dispose();
-                await queue.Stop();
+                await live.Stop();
             }
         }
     }

@@ -20,6 +20,7 @@ using ChimeSH.Model.Reporting;
 using DataLayer;
 using DataLayer.Data;
 using DataLayer.DTOs;
+using DataLayer.DTOs.Report;
 using Xunit;
 
 namespace Chime.Tests.Reports
@@ -60,18 +61,21 @@ namespace Chime.Tests.Reports
             var completed = LogSession(queue, s => { log.LogExpertAccept(s, queue.AgentUri, TimeSpan.FromSeconds(20)); log.LogConnectedTime(s, TimeSpan.FromMinutes(1)); }, SessionState.Completed);
             var deflected = LogSession(queue, s => { }, SessionState.Deflected);
             var abroad = LogSession(other, s => { }, SessionState.Dropped, "fr-FR");
+            var deflectedThere = LogSession(other, s => { }, SessionState.Deflected, deflectionReason: "NoAgents");
+            var atStop = LogSession(queue, s => { }, SessionState.Dropped);
             using (var db = DataExtensions.GetContext())
             {
                 var presences = db.QueueAgentAvailabilities.Where(a => a.QueueID == queue.QueueId).OrderBy(a => a.ID).ToList();
                 presences[0].Timestamp = hour.AddMinutes(10);
                 presences[1].Timestamp = hour.AddMinutes(40);
                 presences[2].Timestamp = hour.AddHours(-27);
-                var guids = new[] { answered, declined, ignored, killed, completed, deflected, abroad };
+                var guids = new[] { answered, declined, ignored, killed, completed, deflected, abroad, deflectedThere };
                 for (var i = 0; i < guids.Length; i++)
                 {
                     db.Sessions.Single(s => s.SessionsGUID == guids[i]).SessionStartTime = hour.AddMinutes(15 + 5 * i).AddSeconds(i == 0 ? 0 : 7);
                 }
                 db.Sessions.Single(s => s.SessionsGUID == deflected).SessionStartTime = hour.AddHours(1).AddMilliseconds(-3);
+                db.Sessions.Single(s => s.SessionsGUID == atStop).SessionStartTime = hour.AddHours(2);
                 db.Sessions.Single(s => s.SessionsGUID == completed).SessionEndTime = null; // still open when the manager completes it
                 var bot = new BotRegistry { BotName = "Faq bot", BotId = answered, BotSecret = "", Description = "", CreatedUtc = hour };
                 db.BotRegistries.InsertOnSubmit(bot);
@@ -85,6 +89,7 @@ namespace Chime.Tests.Reports
             var both = new ReportParams(new System.Collections.Generic.Dictionary<string, object> { ["start"] = hour, ["stop"] = hour.AddHours(2) }, "ChatsByLocaleTag_Global");
             both.QueueIds.AddRange(new[] { queue.QueueId, other.QueueId });
             var dayBefore = ReportParams.Create(queue.QueueId, hour.AddHours(-26), hour.AddHours(-2));
+            var dayBeforeInKolkata = new ReportParams(new System.Collections.Generic.Dictionary<string, object> { ["start"] = dayBefore.StartTime, ["stop"] = hour.AddHours(-2), ["queueId"] = queue.QueueId, ["zone"] = "Asia/Kolkata" }, string.Empty);
             var agentName = queue.AgentUri.Substring(4).Split('@')[0] + " Tester";
             var managerName = queue.CreatorUri.Substring(4).Split('@')[0] + " Tester";
             var availability = Series(new AvailableVsChatDuration().Queue(p), agentName);
@@ -93,6 +98,8 @@ namespace Chime.Tests.Reports
             var operation = ReportDownloadManager.Instance.QueueDrilldownRequest(DrillDown(accepted[0]) + ";csv", new AbandonedVsAcceptedByAgent().DrillDown);
             var csv = ((DrilldownRequest)ReportDownloadManager.Instance.GetReport(operation)).ResultTask.Result.ToCsv();
             var performance = (GridResult)new ChatPerformanceByInterval().Queue(p);
+            var hourly = (GridResult)new ChatStatisticsSummaryHourly().Queue(p);
+            var deflections = (MultiSeriesChart)new DeflectedChatsByDeflectionType().Global(both);
             var overTarget = (MultiSeriesChart)new ChatsOverTargetASA().Queue(p);
             var invited = Series(new InvitedConversationsByAgent().Queue(p), managerName);
             var locales = (MultiSeriesChart)new ChatsByLocaleTag().Global(both);
@@ -113,7 +120,12 @@ namespace Chime.Tests.Reports
             // 1 incoming chats of the first hour (one at its last 3 ms); 2 agent-answered bot chat seconds at 0:15;
             // 3 the guest score shown; 4 answered within ASA; 5 the drill-down of the dropped chat's (empty) under-target
             // point; 6 connected chats by queue; 7 invited chats of the manager and the manager's accepted drill-down;
-            // 8 chats killed or completed by a manager (not the declined one, which had ended); 9 the day-long offline span; 10 the French chats under each queue, linked
+            // 8 chats killed or completed by a manager (a Complete on an ended chat is not); 9 the day-long offline span;
+            // 10 the French chats under each queue, linked; at the report's stop: 11 the first hour's chats in the hourly
+            // statistics (one at its last 3 ms), 12 a chat at a day's end not in that day's last hour, which the next period counts;
+            // 13 the day-long offline span for a viewer in Kolkata; 14 the manager's in-chat drill-down (he was only
+            // invited); 15 the other queue's deflections by reason, under each queue; 16 answered chats of the transferred
+            // chats report from the first one's start
             var figures = string.Join(" ", new object[]
             {
                 availability[0].Value, availability[1].Value, declines[0].Value,
@@ -131,9 +143,16 @@ namespace Chime.Tests.Reports
                 invited[1].Value, new ConversationsByAgent().DrillDown(DrillDown(invited[2])).data.Count(),
                 ((GridResult)new CompletedByManager().Queue(p)).data.Count(),
                 Field(new AvailableVsChatDuration().DrillDown(DrillDown(Series(new AvailableVsChatDuration().Queue(dayBefore), agentName)[0])).data.Single(), "Duration"),
-                string.Join(",", french.Select(d => d.Value)), french.Last().Link.Contains(";" + other.QueueId + ";")
+                string.Join(",", french.Select(d => d.Value)), french.Last().Link.Contains(";" + other.QueueId + ";"),
+                ((ChatStatisticSummaryData)hourly.data.First()).TotalChats,
+                ((ChatStatisticSummaryData)((GridResult)new ChatStatisticsSummaryHourly().Queue(ReportParams.Create(queue.QueueId, hour.AddHours(-22), hour.AddHours(2)))).data.Last()).TotalChats,
+                ((MultiSeriesChart)new NumInboundChats().Queue(ReportParams.Create(queue.QueueId, hour.AddHours(2), hour.AddHours(3)))).Datasets[0].Data.Sum(d => int.Parse(d.Value)),
+                Field(new AvailableVsChatDuration().DrillDown(DrillDown(Series(new AvailableVsChatDuration().Queue(dayBeforeInKolkata), agentName)[0])).data.Single(), "Duration"),
+                new AvailableVsChatDuration().DrillDown(DrillDown(Series(new AvailableVsChatDuration().Queue(p), managerName)[1])).data.Count(),
+                string.Join(",", deflections.Datasets.Single(d => d.SeriesName == "No Agents").Data.Select(d => d.Value)),
+                ((Chart)new TransferedChats().Queue(ReportParams.Create(queue.QueueId, hour.AddMinutes(15), hour.AddHours(2)))).ChartData.Single(d => d.Label == "Answered").Value
             });
-            Assert.Equal("1800 360 2 1 6 0 3 3 True True 6 30.0 60.00 % 3 0 3 1 0 2 24:00:00 0,1 True", figures);
+            Assert.Equal("1800 360 2 1 6 0 3 3 True True 6 30.0 60.00 % 3 0 3 1 0 2 24:00:00 0,1 True 6 0 1 24:00:00 0 0,1 2", figures);
         }
 
         private static DradazoReportData Row(GridResult grid, int index)
@@ -158,12 +177,13 @@ namespace Chime.Tests.Reports
             return multi.Datasets.Select(d => d.Data[index]).ToArray();
         }
 
-        private static string LogSession(TestQueue queue, Action<int> routing, SessionState end, string locale = "en-US")
+        private static string LogSession(TestQueue queue, Action<int> routing, SessionState end, string locale = "en-US", string deflectionReason = "")
         {
             var guid = Guid.NewGuid().ToString();
             var seeker = SeekerFactory.CreateSeeker("guest@web.chime.test", new System.Collections.Generic.Dictionary<string, string>
             {
-                { "webVisitor", "true" }, { "firstName", "Grace" }, { "lastName", "Guest" }, { "email", "grace@example.com" }, { "question", "Printer jam" }, { "locale", locale }
+                { "webVisitor", "true" }, { "firstName", "Grace" }, { "lastName", "Guest" }, { "email", "grace@example.com" }, { "question", "Printer jam" }, { "locale", locale },
+                { "DeflectionReason", deflectionReason }
             });
             var log = SessionLoggingData.Instance;
             seeker.SetSeekerId(log.LogCreateOrUpdateSeeker(seeker));

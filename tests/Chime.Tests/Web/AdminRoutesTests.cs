@@ -47,6 +47,8 @@ namespace Chime.Tests.Web
                 var saved = JObject.Parse(await client.GetStringAsync($"Queue/{id}/textresources"))["Resources"];
                 Assert.Equal("Welcome to the walk-in desk", (string)saved["WelcomeMessage"]["Text"]);
                 Assert.Equal("The guest has left", (string)saved["SeekerLeft"]["Text"]);
+                var preview = await client.PostAsync("Queues/PreviewText", TeamsBotTests.Json(new { textResource = "Hi @Model.NoSuchVariable" }));
+                Assert.Matches("^200 <div style=\"color:red\">[^<]*does not contain a definition for 'NoSuchVariable'", $"{(int)preview.StatusCode} {JToken.Parse(await preview.Content.ReadAsStringAsync())}");
 
                 Assert.All(JObject.Parse(await client.GetStringAsync("Queue/options"))["licenses"], l => Assert.True((bool)l["expired"]));
                 Assert.True((bool)JObject.Parse(await client.GetStringAsync($"Queue/{licensed.QueueId}/details"))["license"]["expired"]);

@@ -1,15 +1,14 @@
 using System;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using Chime.Settings;
+using Chime.Tests.Bots;
 using Chime.Tests.DataLayer;
 using Chime.Tests.HealthMonitor;
 using DataLayer;
 using DataLayer.DTOs;
 using Microsoft.Owin.Hosting;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -42,7 +41,7 @@ namespace Chime.Tests.Web
             using (SignedInStartup.Start(url, queue))
             using (var client = new HttpClient { BaseAddress = new Uri(url) })
             {
-                Func<string, object, Task<string>> post = async (path, body) => await (await client.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync();
+                Func<string, object, Task<string>> post = async (path, body) => await (await client.PostAsync(path, TeamsBotTests.Json(body))).Content.ReadAsStringAsync();
                 var endpoint = ChimeSettings.TextAnalytics.TextAnalyticsEndpoint;
                 Assert.Contains("\"success\":true", await post("Admin/Settings/TextAnalytics/Validate", new { EndpointUrl = endpoint, SubscriptionKey = ChimeSettings.TextAnalytics.TextAnalyticsSubscriptionKey }));
                 Assert.Contains("\"success\":false", await post("Admin/Settings/TextAnalytics/Validate", new { EndpointUrl = endpoint, SubscriptionKey = "wrong-key" }));

@@ -4,9 +4,11 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Chime.Settings;
+using Chime.Tests.Bots;
 using DataLayer;
 using DataLayer.DTOs;
 using Microsoft.Owin.Hosting;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Chime.Tests.Web
@@ -45,6 +47,8 @@ namespace Chime.Tests.Web
                 login = await guest.GetAsync("Login");
                 await guest.GetAsync((await SignInForm(guest, login.Headers.Location, "gus.guest@chimelocal.onmicrosoft.com", "Gus-pass-1")).Headers.Location);
                 Assert.Equal(HttpStatusCode.Forbidden, (await guest.GetAsync("Admin/GetSmtpSettings")).StatusCode);
+                var user = JObject.Parse(await guest.GetStringAsync("User"));
+                Assert.Equal(new[] { "Gus Guest", "gus.guest@chimelocal.onmicrosoft.com" }, new[] { (string)user["DisplayName"], (string)user["Email"] });
             }
         }
 
@@ -60,7 +64,7 @@ namespace Chime.Tests.Web
                 var answer = (await SignInForm(tab, authorize, Admin, "Ada-pass-1")).Headers.Location.Fragment;
                 var idToken = answer.Substring(answer.IndexOf("id_token=") + 9).Split('&')[0];
 
-                var signedIn = await tab.PostAsync("SignInWithToken", new StringContent("{\"idToken\":\"" + idToken + "\"}", System.Text.Encoding.UTF8, "application/json"));
+                var signedIn = await tab.PostAsync("SignInWithToken", TeamsBotTests.Json(new { idToken }));
                 Assert.Equal(HttpStatusCode.OK, signedIn.StatusCode);
                 Assert.Contains("\"SmtpPort\":", await tab.GetStringAsync("Admin/GetSmtpSettings"));
             }

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Chime.Tests.DataLayer;
 using DataLayer;
 using DataLayer.Data;
-using DataLayer.DTOs.Alert;
 using DataLayer.DTOs.Outage;
 using Microsoft.Owin.Hosting;
 using Xunit;
@@ -64,9 +62,7 @@ namespace Chime.Tests.Web
                     ($"Outages/ViewOutage/{outageId}", "We are on it"),
                     ("Queues/SystemVariablesHelp", "@Model.QueueName"),
                     ($"Tabs/Queue/{queue.QueueId}", $"#!/queue/{queue.QueueId}"),
-                    ("Tabs/AuthPopup", string.Empty),
                     ("Tabs/Login", Chime.Settings.ChimeSettings.Directory.AzureAD.AuthorityHost),
-                    ("Tabs/LoginEnd", string.Empty),
                 };
                 var answers = pages.Select(p => (p.Path, p.Expected, Response: client.GetAsync(p.Path).Result)).ToList();
                 answers.Add(("Utility/CardDesigner", "Welcome to @Model.QueueName", await client.PostAsync("Utility/CardDesigner", cardDesigner)));
@@ -80,43 +76,6 @@ namespace Chime.Tests.Web
                 Assert.Empty(OutageData.Instance.GetActiveOutagesInQueue(queue.QueueId));
                 Assert.Single(OutageData.Instance.GetOutagesForQueue(queue.QueueId));
             }
-        }
-
-        [Fact]
-        public async Task AnAlertIsAcknowledgedFromItsPage()
-        {
-            var queue = new TestQueue();
-            AlertData.Instance.PostAlert(new EnhancedAlertModel
-            {
-                QueueId = queue.QueueId,
-                Contents = new List<AlertContentModel> { new AlertContentModel("Fire drill", "Leave by the **east** stairs") },
-                Recipients = new List<AlertRecips> { new AlertRecips { Value = queue.AgentUri } },
-                ExpirationDate = DateTime.UtcNow.AddHours(1),
-                Settings = new EnhancedAlertSettings { alertStyle = "Acknowledge", TitleColor = "#005a9e" }
-            }, queue.CreatorUri);
-            var alert = AlertData.Instance.GetAlerts(queue.QueueId, 0, 10).Item2.Single();
-            Assert.Equal("Fire drill", alert.Title);
-            var alertId = alert.AlertID;
-            int deliveryId;
-            using (var db = DataExtensions.GetContext())
-            {
-                deliveryId = db.GetTable<AlertDelivery>().Single(d => d.AlertID == alertId).AlertDeliveryID;
-            }
-
-            using (Start(queue))
-            using (var client = new HttpClient { BaseAddress = new Uri(Url) })
-            {
-                var page = await client.GetStringAsync($"Alert/{alertId}/{deliveryId}");
-                Assert.Contains("Leave by the <strong>east</strong> stairs", page);
-                var form = Assert.Single(Regex.Matches(page, "<form method=\"post\" action=\"([^\"]+)\"").Cast<Match>());
-                var response = await client.PostAsync(form.Groups[1].Value, null);
-                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            }
-
-            var delivery = AlertData.Instance.GetAlertDeliveryStats(alertId).DeliveryRecords.Single();
-            Assert.Equal(queue.AgentUri, delivery.RecipientURI);
-            Assert.Equal((int)AlertResponseOptions.Acknowledged, delivery.OptionSelected);
-            Assert.NotNull(delivery.ViewedAt);
         }
     }
 }

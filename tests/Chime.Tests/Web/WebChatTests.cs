@@ -1,106 +1,109 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
-using System.Runtime.Serialization;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Chime.Enums;
-using Chime.IPC;
 using Chime.Settings;
 using Chime.Tests.Bots;
 using Chime.Tests.DataLayer;
+using Chime.Tests.HealthMonitor;
 using Chime.Tests.QueueHost;
-using Chime.Utils;
-using ChimeSH;
 using ChimeSH.Modules;
 using DataLayer;
 using DataExtensions = DataLayer.Data.DataExtensions;
-using DataLayer.DTOs.Queue;
-using LyncOnlineQueue;
-using Microsoft.Owin.Hosting;
 using Newtonsoft.Json.Linq;
-using QueueBot.Core;
-using QueueBot.Interfaces;
 using SessionState = Chime.Enums.SessionState;
 using Xunit;
 
 namespace Chime.Tests.Web
 {
     /// <summary>
-    /// A web guest's chat as the web chat page has it: a Direct Line token from Chime, the guest's activities through
-    /// the Microsoft cloud stand-in's Direct Line to Chime's bot endpoint (the Help Desk bot's messaging endpoint,
-    /// https://127.0.0.1:8443/Chime/) and the queue, and the offline form mailed to the queue.
+    /// A web guest's chat as the web chat page has it: the page's pre-chat form, a Direct Line token from Chime, the
+    /// guest's activities through the Microsoft cloud stand-in's Direct Line to Chime's bot endpoint (the Help Desk bot's
+    /// messaging endpoint, https://127.0.0.1:8443/Chime/) and the queue host (run as LiveQueue runs it), the survey card
+    /// read back and answered, and the transcript mailed to the guest under the name she gave; with the queue host
+    /// down, the offline form mailed to the queue.
     /// </summary>
     [Collection("Settings")]
     public class WebChatTests
     {
-        private const string Bot = "5d6e7f80-1a2b-4c3d-8e9f-0a1b2c3d4e5f";
         private const string ChimeUrl = "https://127.0.0.1:8443/Chime/";
 
-        /// <summary>
-        /// The queue is started in this process behind its licence check (the test hands it a licence object after
-        /// the check) and joined to Chime through its pipe, as QueueController does for the queue host it starts.
-        /// </summary>
         [Fact]
-        public async Task AWebGuestsMessageReachesTheQueueThroughDirectLineAndTheOfflineFormIsMailed()
+        public async Task AWebGuestChatsThroughDirectLineAndGetsTheTranscriptUnderHerNameAndTheOfflineFormIsMailed()
         {
-            var test = new TestQueue(withBot: true, botId: Bot, botSecret: "help-desk-bot-secret");
-            var sink = Directory.CreateDirectory("/tmp/chime-mail/new");
+            var live = new LiveQueue(ChimeUrl);
+            var queueId = live.Test.QueueId;
             using (var db = DataExtensions.GetContext())
             {
-                var bot = db.Channels.Single(c => c.URI == Bot);
+                var bot = db.Channels.Single(c => c.URI == LiveQueue.Bot);
                 bot.Domain = "help-desk-webchat-secret";
-                db.Queues.Where(q => q.ChannelsID == bot.ChannelID && q.QueueID != test.QueueId).ToList().ForEach(q => q.ChannelsID = 1);
+                db.Queues.Where(q => q.ChannelsID == bot.ChannelID && q.QueueID != queueId).ToList().ForEach(q => q.ChannelsID = 1);
+                db.Queues.Single(q => q.QueueID == queueId).EnableChatTranscripts = true;
+                db.WebClients.ToList().ForEach(w => w.UsePrechatForm = true);
                 db.SubmitChanges();
             }
-            var settings = QueueData.Instance.GetAdvancedQueueSettings(test.QueueId);
+            var settings = QueueData.Instance.GetAdvancedQueueSettings(queueId);
             settings.queueEmail = "helpdesk@chime.test";
-            QueueData.Instance.SetAdvancedQueueSettings(test.QueueId, settings);
-            var texts = new global::DataLayer.DTOs.TextResourceDetails().Resources;
-            texts[nameof(TextResourceTypes.SearchingForExpert)] = TextResourceValue.PlainText(TextResourceTypes.SearchingForExpert, "We are finding an expert for you");
-            QueueData.Instance.SetTextResourceForQueue(test.QueueId, new QueueTextResource { Resources = texts });
+            QueueData.Instance.SetAdvancedQueueSettings(queueId, settings);
+            live.UseDefaultTexts();
+            var mails = new SmtpSink();
+            (ChimeSettings.Smtp.SmtpServer, ChimeSettings.Smtp.SmtpPort) = ("127.0.0.1", mails.Port);
             typeof(ChatModule).GetMethod("SetupSMTP", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-            var options = new StartOptions();
-            options.Urls.Add(ChimeUrl);
-            using (WebApp.Start<ChimeSH.Startup.Startup>(options))
-            using (var chime = new HttpClient { BaseAddress = new Uri(ChimeUrl) })
+            var guid = Guid.NewGuid().ToString();
             using (var directLine = new HttpClient { BaseAddress = new Uri(new Uri(ChimeSettings.WebServer.DirectLineUrl), "v3/directline/") })
             {
-                Assert.Contains("webclient/offlineform", await chime.GetStringAsync($"webclient?id={test.QueueId}"));
-                var question = "Offline question " + Guid.NewGuid();
-                await chime.PostAsync("webclient/offlineform", new FormUrlEncodedContent(new Dictionary<string, string> { { "queue", test.QueueId.ToString() }, { "name", "Grace" }, { "seekeremail", "grace@example.com" }, { "question", question } }));
-                await QueueFlowTests.Until(() => sink.GetFiles().Any(f => File.ReadAllText(f.FullName).Contains(question)));
-                Assert.Contains(sink.GetFiles().Select(f => File.ReadAllText(f.FullName)), m => m.Contains(question) && m.Contains("helpdesk@chime.test"));
-
-                IpcSender.SendMessage = m => { };
-                var queue = await LiveQueue.Licensed(test.QueueId);
-                var host = await LiveQueue.Join(test.QueueId);
-                var program = FormatterServices.GetUninitializedObject(typeof(LyncOnlineQueue.LyncOnlineQueue));
-                program.GetType().GetField("_queue", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, queue);
-                program.GetType().GetField("_activityHandler", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(program, Activator.CreateInstance(typeof(PipeIpcClient).Assembly.GetType("LyncOnlineQueue.ActivityHandler"), queue));
-                host.ActivityRecieved += (s, a) => program.GetType().GetMethod("DispatchActivity", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(program, new object[] { a });
-                // Chime keeps the queues' bot credentials for 15 s: as in a Chime started after the queue was made, none of an earlier test's
-                ((System.Runtime.Caching.MemoryCache)typeof(DashboardCacheHelper).GetField("_memoryCache", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(DashboardCacheHelper.Instance)).Remove("queueLogins");
                 try
                 {
-                    var token = JObject.Parse(await (await chime.PostAsync($"webclient/{test.QueueId}/GetToken", null)).Content.ReadAsStringAsync());
+                    await live.Start();
+                    // the page's pre-chat form, filled in under the names of its fields
+                    var page = await live.Chime.GetStringAsync($"webclient?id={queueId}");
+                    var answers = new Dictionary<string, string> { ["SeekerDN"] = "Wendy Web", ["firstName"] = "Wendy", ["lastName"] = "Web", ["email"] = "wendy@example.com", ["question"] = "My printer jams" };
+                    var form = Regex.Matches(page, @"\{ type: '\w+', label: '[^']+', name: '(\w+)'").Cast<Match>().ToDictionary(m => m.Groups[1].Value, m => answers[m.Groups[1].Value]);
+                    await live.Chime.PostAsync("webclient/SeekerData/" + guid, TeamsBotTests.Json(new { SeekerData = form }));
+                    var token = JObject.Parse(await (await live.Chime.PostAsync($"webclient/{queueId}/GetToken", null)).Content.ReadAsStringAsync());
                     directLine.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", (string)token["Token"]);
                     var conversation = JObject.Parse(await (await directLine.PostAsync("conversations", null)).Content.ReadAsStringAsync());
                     var activities = $"conversations/{conversation["conversationId"]}/activities";
-                    await directLine.PostAsync(activities, TeamsBotTests.Json(new { type = "message", from = new { id = Guid.NewGuid().ToString(), name = "Grace" }, text = "My printer jams" }));
+                    Task Send(string text, JToken value = null) => directLine.PostAsync(activities, TeamsBotTests.Json(new { type = "message", from = new { id = guid, name = "Wendy Web" }, text, value, channelData = new { ChimeWebClient = "true", platform = "Web", referrerURL = ChimeUrl } }));
+                    async Task<JToken> Read(string text)
+                    {
+                        JToken read = null;
+                        await QueueFlowTests.Until(() => (read = JObject.Parse(directLine.GetStringAsync(activities).Result)["activities"].LastOrDefault(a => (string)a["from"]["id"] == "28:" + LiveQueue.Bot && a.ToString().Contains(text))) != null);
+                        Assert.NotNull(read);
+                        return read;
+                    }
 
-                    JArray read = null;
-                    await QueueFlowTests.Until(() => (read = (JArray)JObject.Parse(directLine.GetStringAsync(activities).Result)["activities"]).Any(a => (string)a["type"] == "message" && (string)a["from"]["id"] == "28:" + Bot));
-                    Assert.Contains(read, a => (string)a["text"] == "We are finding an expert for you");
-                    Assert.Equal(SessionState.Waiting, queue.SessionList.GetSession(new ChatID((string)conversation["conversationId"])).State);
+                    var session = await live.Waiting(async () => { await Send(form["question"]); return (string)conversation["conversationId"]; });
+                    live.SignInAs(agent: true);
+                    await live.Post($"Dashboard/{queueId}/PickSession", new { guid = session.SessionGuid });
+                    await QueueFlowTests.Until(() => session.State == SessionState.Connected);
+                    Assert.Equal(SessionState.Connected, session.State);
+                    await Send("It shows error E42");
+                    await QueueFlowTests.Until(() => DashboardData.Instance.GetSessionDetails(session.SessionID).ChatMessages.Any(m => m.Message == "It shows error E42"));
+                    await live.Post("Session/EndSession", new { sessionId = session.SessionID, guid = session.SessionGuid });
+                    var survey = (JObject)(await Read("seekerRating")).SelectToken("$..actions[?(@.type == 'Action.Submit')].data") ?? new JObject();
+                    (survey["seekerRating"], survey["seekerComment"], survey["IsResolved"]) = ("5", "Thanks", "true");
+                    await Send(null, survey);
+
+                    await QueueFlowTests.Until(() => mails.Messages.Any(m => m.Contains("To: wendy@example.com")));
+                    var transcript = Assert.Single(mails.Messages, m => m.Contains("To: wendy@example.com"));
+                    Assert.Contains("- Wendy Web: It shows error E42", transcript);
+                    Assert.Equal(5, DashboardData.Instance.GetSessionDetails(session.SessionID).SeekerRating);
+
+                    LiveQueue.Leave(queueId); // the queue host is down
+                    Assert.Contains("webclient/offlineform", await live.Chime.GetStringAsync($"webclient?id={queueId}"));
+                    var question = "Offline question " + Guid.NewGuid();
+                    await live.Chime.PostAsync("webclient/offlineform", new FormUrlEncodedContent(new Dictionary<string, string> { { "queue", queueId.ToString() }, { "name", "Grace" }, { "seekeremail", "grace@example.com" }, { "question", question } }));
+                    await QueueFlowTests.Until(() => mails.Messages.Any(m => m.Contains(question)));
+                    Assert.Contains(mails.Messages, m => m.Contains(question) && m.Contains("helpdesk@chime.test"));
                 }
                 finally
                 {
-                    LiveQueue.Leave(test.QueueId);
-                    host.Dispose();
-                    await queue.Stop();
+                    DatabaseFixture.PointAtTestDatabase();
+                    await live.Stop();
                 }
             }
         }
