@@ -107,8 +107,7 @@ namespace ChimeSH.Hubs
                 }
                 else
                 {
-                    // only a session that is still open (no end recorded) is completed by the manager
-                    if (expertId >= 0 && DashboardData.Instance.GetSessionDetails(sessionGuid).SessionEndTime == default(DateTime))
+                    if (expertId >= 0)
                     {
                         SessionLoggingData.Instance.LogSessionCompletedBy(sessionGuid, expertId);
                     }

@@ -671,6 +671,11 @@ namespace DataLayer
                             // programming error, not going to bother catching
                             throw new ArgumentException("No session found for session GUID " + sessionGuid, "sessionGuid");
                         }
+                        if (session.SessionEndTime != null)
+                        {
+                            // a session that has ended is not completed by the manager
+                            return;
+                        }
 
                         var expert = db.Experts.FirstOrDefault(e => e.ExpertID == expertId);
                         if (expert == null)

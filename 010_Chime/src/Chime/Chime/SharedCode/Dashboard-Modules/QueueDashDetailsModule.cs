@@ -185,8 +185,7 @@ namespace ChimeSH.Modules.Dashboard
                 var session = this.Bind<KillSessionPostModel>();
                 Log.Warn($"Completing session: {session.Guid}");
                 int expertID = ExpertData.Instance.GetExpertIdLoginName(NancyUtils.GetUsername(Context));
-                // only a session that is still open (no end recorded) is completed by the manager
-                if (expertID >= 0 && DashboardData.Instance.GetSessionDetails(session.Guid).SessionEndTime == default(DateTime))
+                if (expertID >= 0)
                 {
                     SessionLoggingData.Instance.LogSessionCompletedBy(session.Guid, expertID);
                 }
