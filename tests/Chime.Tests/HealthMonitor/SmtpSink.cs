@@ -36,9 +36,11 @@ namespace Chime.Tests.HealthMonitor
             using (var reader = new StreamReader(stream))
             using (var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" })
             {
-                await writer.WriteLineAsync("220 sink");
-                string line;
-                while ((line = await reader.ReadLineAsync()) != null && !line.StartsWith("QUIT"))
+                // A client that speaks before the greeting (the status page's check) reads the greeting and the answer to its EHLO at once
+                var first = reader.ReadLineAsync();
+                var early = await Task.WhenAny(first, Task.Delay(200)) == first;
+                await writer.WriteLineAsync(early ? "220 sink\r\n250 ok" : "220 sink");
+                for (var line = early ? await reader.ReadLineAsync() : await first; line != null && !line.StartsWith("QUIT"); line = await reader.ReadLineAsync())
                 {
                     if (!line.StartsWith("DATA"))
                     {

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Chime.Settings;
 using Chime.Tests.Bots;
 using Chime.Tests.DataLayer;
+using Chime.Tests.HealthMonitor;
 using Chime.Utils;
 using DataLayer;
 using Microsoft.Owin.Hosting;
@@ -85,14 +86,23 @@ namespace Chime.Tests.Web
         [Fact]
         public async Task TheStatusPageReportsTheDatabaseDirectoryServiceAccountAndSmtpChecksPassing()
         {
-            await AsAdministratorOf(new TestQueue(), async client =>
+            var (server, port) = (ChimeSettings.Smtp.SmtpServer, ChimeSettings.Smtp.SmtpPort);
+            (ChimeSettings.Smtp.SmtpServer, ChimeSettings.Smtp.SmtpPort) = ("127.0.0.1", new SmtpSink().Port);
+            try
             {
-                var status = JObject.Parse(await client.GetStringAsync("Admin/Health"));
-                Assert.True((bool)status["SQLConnectionHealthy"], (string)status["DBError"]);
-                Assert.True((bool)status["DirectoryConnected"], (string)status["DirectoryError"]);
-                Assert.True((bool)status["ServiceAccountHealthy"], (string)status["ServiceAccountError"]);
-                Assert.True((bool)status["SmtpValid"]);
-            });
+                await AsAdministratorOf(new TestQueue(), async client =>
+                {
+                    var status = JObject.Parse(await client.GetStringAsync("Admin/Health"));
+                    Assert.True((bool)status["SQLConnectionHealthy"], (string)status["DBError"]);
+                    Assert.True((bool)status["DirectoryConnected"], (string)status["DirectoryError"]);
+                    Assert.True((bool)status["ServiceAccountHealthy"], (string)status["ServiceAccountError"]);
+                    Assert.True((bool)status["SmtpValid"]);
+                });
+            }
+            finally
+            {
+                (ChimeSettings.Smtp.SmtpServer, ChimeSettings.Smtp.SmtpPort) = (server, port);
+            }
         }
 
         [Fact]
