@@ -125,7 +125,8 @@ namespace Chime.Tests.Reports
             // statistics (one at its last 3 ms), 12 a chat at a day's end not in that day's last hour, which the next period counts;
             // 13 the day-long offline span for a viewer in Kolkata; 14 the manager's in-chat drill-down (he was only
             // invited); 15 the other queue's deflections by reason, under each queue; 16 answered chats of the transferred
-            // chats report from the first one's start
+            // chats report from the first one's start; 17 the queue's English chats listed by the drill-down of Chats by
+            // Locale Tag, the chat at the report's stop not among them
             var figures = string.Join(" ", new object[]
             {
                 availability[0].Value, availability[1].Value, declines[0].Value,
@@ -150,9 +151,10 @@ namespace Chime.Tests.Reports
                 Field(new AvailableVsChatDuration().DrillDown(DrillDown(Series(new AvailableVsChatDuration().Queue(dayBeforeInKolkata), agentName)[0])).data.Single(), "Duration"),
                 new AvailableVsChatDuration().DrillDown(DrillDown(Series(new AvailableVsChatDuration().Queue(p), managerName)[1])).data.Count(),
                 string.Join(",", deflections.Datasets.Single(d => d.SeriesName == "No Agents").Data.Select(d => d.Value)),
-                ((Chart)new TransferedChats().Queue(ReportParams.Create(queue.QueueId, hour.AddMinutes(15), hour.AddHours(2)))).ChartData.Single(d => d.Label == "Answered").Value
+                ((Chart)new TransferedChats().Queue(ReportParams.Create(queue.QueueId, hour.AddMinutes(15), hour.AddHours(2)))).ChartData.Single(d => d.Label == "Answered").Value,
+                new ChatsByLocaleTag().DrillDown(DrillDown(locales.Datasets.Single(d => d.SeriesName == "en").Data[0])).data.Count()
             });
-            Assert.Equal("1800 360 2 1 6 0 3 3 True True 6 30.0 60.00 % 3 0 3 1 0 2 24:00:00 0,1 True 6 0 1 24:00:00 0 0,1 2", figures);
+            Assert.Equal("1800 360 2 1 6 0 3 3 True True 6 30.0 60.00 % 3 0 3 1 0 2 24:00:00 0,1 True 6 0 1 24:00:00 0 0,1 2 6", figures);
         }
 
         private static DradazoReportData Row(GridResult grid, int index)
