@@ -86,7 +86,6 @@ namespace Chime.Tests.Web
         [Fact]
         public async Task TheStatusPageReportsTheDatabaseDirectoryServiceAccountAndSmtpChecksPassing()
         {
-            var (server, port) = (ChimeSettings.Smtp.SmtpServer, ChimeSettings.Smtp.SmtpPort);
             (ChimeSettings.Smtp.SmtpServer, ChimeSettings.Smtp.SmtpPort) = ("127.0.0.1", new SmtpSink().Port);
             try
             {
@@ -101,7 +100,7 @@ namespace Chime.Tests.Web
             }
             finally
             {
-                (ChimeSettings.Smtp.SmtpServer, ChimeSettings.Smtp.SmtpPort) = (server, port);
+                DatabaseFixture.PointAtTestDatabase();
             }
         }
 
