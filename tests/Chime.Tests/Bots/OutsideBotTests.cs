@@ -4,8 +4,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Chime.Settings;
 using Chime.Tests.QueueHost;
-using ChimeSH;
-using DataLayer;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using SessionState = Chime.Enums.SessionState;
@@ -37,9 +35,7 @@ namespace Chime.Tests.Bots
                 var texts = new { Resources = new { ChatBotMessage = new { Type = "ChatBotMessage", ContentType = "text/plain", Text = "@Model.BotName: @Model.Text" } } };
                 Assert.True((await live.Post($"Queue/{live.Test.QueueId}/textresource", texts)).IsSuccessStatusCode);
                 var bot = JArray.Parse(await live.Chime.GetStringAsync("Admin/bots")).Single(b => (string)b["Description"] == "Printer FAQ" + tag);
-                // no route attaches a bot to a queue (QueueExpertsModule.AddBot is not routed): the calls that its handler makes
-                VirtualAgentData.Instance.AddBot(live.Test.QueueId, AdminData.Instance.GetExpertID(live.Test.CreatorUri), DateTime.UtcNow, AdminData.Instance.GetBot((int)bot["RegistryId"]));
-                IpcPipes.Instance.UpdateVirtualAgents(live.Test.QueueId);
+                Assert.Contains("Success", await (await live.Post($"Queue/{live.Test.QueueId}/Bot", bot)).Content.ReadAsStringAsync());
                 await QueueFlowTests.Until(() => live.Queue.Bots.Any()); // the host handles the pipe's commands in order: the texts first
 
                 Task BotWrites(string text, string conversationId) => cloud.PostAsync("stand-in/directline/bot-messages", TeamsBotTests.Json(new { bot = faq, text, conversationId }));

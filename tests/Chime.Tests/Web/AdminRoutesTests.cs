@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -53,6 +54,21 @@ namespace Chime.Tests.Web
 
                 Assert.All(JObject.Parse(await client.GetStringAsync("Queue/options"))["licenses"], l => Assert.True((bool)l["expired"]));
                 Assert.True((bool)JObject.Parse(await client.GetStringAsync($"Queue/{licensed.QueueId}/details"))["license"]["expired"]);
+            });
+        }
+
+        [Fact]
+        public async Task AnAgentAddedToAQueueIsListedAndIsRemovedByHisGuid()
+        {
+            var queue = new TestQueue();
+            var agentId = new TestQueue().AgentId;
+            await AsAdministratorOf(queue, async client =>
+            {
+                Assert.True((await client.PostAsync($"Queue/AddExpert/{queue.QueueId}", TeamsBotTests.Json(new[] { new { id = agentId } }))).IsSuccessStatusCode);
+                var added = JObject.Parse(await client.GetStringAsync($"Queue/GetAgents/{queue.QueueId}"))["experts"].Single(e => (int)e["id"] == agentId);
+
+                Assert.True((await client.PostAsync($"Queue/removeexpert/{queue.QueueId}/{added["Guid"]}", TeamsBotTests.Json(new { }))).IsSuccessStatusCode);
+                Assert.DoesNotContain(JObject.Parse(await client.GetStringAsync($"Queue/GetAgents/{queue.QueueId}"))["experts"], e => (int)e["id"] == agentId);
             });
         }
 

@@ -35,6 +35,23 @@ namespace ChimeSH.Modules.Queues
 			GetExpertIdFromGuid = getExpertFromGuid;
 		}
 
+		public QueueExpertsModule() : this( ExpertData.Instance.GetExpertIdFromGuid )
+		{
+			Get["/Queue/GetAgents/{id}"] = GetQueueExperts;
+			Get["/Queue/SearchExperts/{id}"] = SearchExperts;
+			Post["/Queue/AddExpert/{id}"] = AddQueueExperts;
+			Post["/Queue/SetUpdateExpertProperties/{id}"] = SetUpdateExpertProperties;
+			Post["/Queue/removeexpert/{id}/{expertID}"] = RemoveExpert;
+			Get["/Queue/{id}/AvailableVirtualAgents"] = GetAvailableVirtualAgents;
+			Get["/Queue/{id}/VirtualAgents"] = GetQueueVirtualAgents;
+			Post["/Queue/{id}/VirtualAgents"] = SetVirtualAgentProperties;
+			Post["/Queue/{queueId}/Bot"] = AddBot;
+			Delete["/Queue/{queueId}/Bot/{botId}"] = RemoveBot;
+			Post["/Queue/{queueId}/BotStage/{stage}"] = SetBotStage;
+			Post["/Queue/{queueId}/RefreshPresence"] = ForcePresenceRefresh;
+			Post["/Queue/{queueId}/RefreshPresence/{expertId}"] = ForceExpertPresenceRefresh;
+		}
+
 		private object ForcePresenceRefresh( dynamic parameters )
 		{
 			var queueId = ( int ) parameters.queueId;
