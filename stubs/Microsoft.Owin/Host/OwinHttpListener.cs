@@ -19,7 +19,7 @@ namespace Microsoft.Owin.Host.HttpListener
     /// </summary>
     public sealed class OwinHttpListener : IDisposable
     {
-        private System.Net.HttpListener _listener = new System.Net.HttpListener();
+        private System.Net.HttpListener _listener;
         private readonly CancellationTokenSource _stopping = new CancellationTokenSource();
         private int _maxAccepts = 5 * Environment.ProcessorCount;
         private int _maxRequests = int.MaxValue;
@@ -163,7 +163,7 @@ namespace Microsoft.Owin.Host.HttpListener
             _stopping.Cancel();
             try
             {
-                _listener.Close();
+                _listener?.Close();
             }
             catch (ObjectDisposedException)
             {
