@@ -67,7 +67,9 @@ namespace Chime.Tests.Bots
                 var agentReads = await Connect(live.Test.AgentUri);
                 var outsiderReads = await Connect(outsider);
                 AlertData.Instance.PostAlert(Alert("Fire drill", DateTime.UtcNow.AddHours(1), live.Test.AgentUri, outsider), live.Test.CreatorUri);
-                var shown = await outsiderReads();
+                var outsiderRead = outsiderReads();
+                Assert.True(await Task.WhenAny(outsiderRead, Task.Delay(30000)) == outsiderRead, "the expert who is not an agent of the queue is not alerted");
+                var shown = await outsiderRead;
                 Assert.Equal(("Fire drill", outsider.Substring(4)), ((string)shown["Title"], (string)shown["Recipient"]));
                 shown = await agentReads();
                 var page = await live.Chime.GetStringAsync(new Uri((string)shown["ViewUrl"]).AbsolutePath.Substring("/Chime/".Length));
