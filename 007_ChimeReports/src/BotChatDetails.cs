@@ -42,7 +42,7 @@ namespace Chime.Reports.Bot
 			{
 				List<DataLayer.DTOs.QueueSessionDetails> queueSessionDetails = DashboardData.Instance.GetQueueSessionDetailsWithTags(p.QueueIds, p.StartTime, p.EndTime, SessionStateFilter.InProgress | SessionStateFilter.EntryDequeued);
 				var botSessions = dc.BotSessionDeflections
-                                    .Where(s => s.QueueId == p.QueueId && s.TimestampUtc >= p.StartTime && s.TimestampUtc < p.EndTime)
+                                    .Where(s => s.QueueId == p.QueueId && s.TimestampUtc >= p.StartTime && s.TimestampUtc <= p.EndTime)
                                     .Select(s => new { s.SessionId, s.BotRegistry.BotName, s.StartedTimestampUtc, s.TimestampUtc, s.WasDeflected }).ToList();
 
 				var list = new List<DataLayer.DTOs.QueueSessionDetails>();

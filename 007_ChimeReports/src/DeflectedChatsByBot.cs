@@ -48,7 +48,7 @@ namespace Chime.Reports.Bot
                 var totalAnswered = dc.Sessions.InQueue(p.QueueId).Between(p.StartTime, p.EndTime).WithState(SessionState.Answered).Count();
 
 				var botSessions = dc.BotSessionDeflections
-                                    .Where(s => s.QueueId == p.QueueId && s.TimestampUtc >= p.StartTime && s.TimestampUtc < p.EndTime && s.WasDeflected)
+                                    .Where(s => s.QueueId == p.QueueId && s.TimestampUtc >= p.StartTime && s.TimestampUtc <= p.EndTime && s.WasDeflected)
                                     .Select(s => new { s.BotRegistry.BotName, s.DeflectedByBotId }).ToList();
 
                 string title = Title + " for " + queueName + " between " + p.StartTimeFormatted + " and " + p.EndTimeFormatted;
@@ -85,7 +85,7 @@ namespace Chime.Reports.Bot
                 {
                     var queueSessionDetails = DashboardData.Instance.GetQueueSessionDetailsWithTags(args.Ids, args.StartTime, args.EndTime, SessionStateFilter.InProgress | SessionStateFilter.EntryDequeued);
                     var botSessions = dc.BotSessionDeflections
-                                        .Where(s => s.QueueId == args.Ids.FirstOrDefault() && s.TimestampUtc >= args.StartTime && s.TimestampUtc < args.EndTime && s.DeflectedByBotId == botId && s.WasDeflected)
+                                        .Where(s => s.QueueId == args.Ids.FirstOrDefault() && s.TimestampUtc >= args.StartTime && s.TimestampUtc <= args.EndTime && s.DeflectedByBotId == botId && s.WasDeflected)
                                         .Select(s => new { s.SessionId, s.BotRegistry.BotName, s.StartedTimestampUtc, s.TimestampUtc, s.WasDeflected }).ToList();
                     foreach (var botSession in botSessions)
                     {

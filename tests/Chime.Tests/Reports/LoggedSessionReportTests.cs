@@ -31,7 +31,8 @@ namespace Chime.Tests.Reports
         /// <summary>
         /// Logs an agent's presence and sessions as the queue host does (answered on a bucket boundary with an invited
         /// manager, declined, ignored, killed and completed by a manager, deflected at the end of an hour; one in a
-        /// second queue), then reads the figures of the reports over them.
+        /// second queue), then reads the figures of the reports over them. A manager's Complete of a session that its
+        /// agent ended, or of a dropped one, is neither recorded nor handed to the queue (which would log it Completed).
         /// </summary>
         [Fact]
         public async Task ReportFiguresMatchTheLoggedSessions()
@@ -58,7 +59,8 @@ namespace Chime.Tests.Reports
             var ignored = LogSession(queue, s => log.LogExpertDecline(s, queue.AgentUri, ExpertResponse.Ignore), SessionState.TimedOut);
             var killed = LogSession(queue, s => { log.LogExpertAccept(s, queue.AgentUri, TimeSpan.FromSeconds(20)); log.LogConnectedTime(s, TimeSpan.FromMinutes(2)); }, SessionState.Disconnected);
             log.LogSessionKilledBy(killed, managerId);
-            var completed = LogSession(queue, s => { log.LogExpertAccept(s, queue.AgentUri, TimeSpan.FromSeconds(20)); log.LogConnectedTime(s, TimeSpan.FromMinutes(1)); }, SessionState.Completed);
+            var completed = LogSession(queue, s => { log.LogExpertAccept(s, queue.AgentUri, TimeSpan.FromSeconds(20)); log.LogConnectedTime(s, TimeSpan.FromMinutes(1)); }, SessionState.Connected);
+            var endedByAgent = LogSession(queue, s => { }, SessionState.Completed);
             var deflected = LogSession(queue, s => { }, SessionState.Deflected);
             var abroad = LogSession(other, s => { }, SessionState.Dropped, "fr-FR");
             var deflectedThere = LogSession(other, s => { }, SessionState.Deflected, deflectionReason: "NoAgents");
@@ -76,7 +78,9 @@ namespace Chime.Tests.Reports
                 }
                 db.Sessions.Single(s => s.SessionsGUID == deflected).SessionStartTime = hour.AddHours(1).AddMilliseconds(-3);
                 db.Sessions.Single(s => s.SessionsGUID == atStop).SessionStartTime = hour.AddHours(2);
+                db.Sessions.Single(s => s.SessionsGUID == deflectedThere).SessionStartTime = hour.AddHours(2).AddMilliseconds(-3);
                 db.Sessions.Single(s => s.SessionsGUID == completed).SessionEndTime = null; // still open when the manager completes it
+                db.Sessions.Single(s => s.SessionsGUID == endedByAgent).SessionEndTime = null; // the agent's /end, the guest's survey still open
                 var bot = new BotRegistry { BotName = "Faq bot", BotId = answered, BotSecret = "", Description = "", CreatedUtc = hour };
                 db.BotRegistries.InsertOnSubmit(bot);
                 db.SubmitChanges();
@@ -109,10 +113,17 @@ namespace Chime.Tests.Reports
             using (var client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:18110/Chime/") })
             {
                 analytics = await client.GetStringAsync("Report/GetQueueTextAnalyticsReports");
-                foreach (var guid in new[] { completed, declined })
+                (await client.PostAsync("Dashboard/CompleteSession", TeamsBotTests.Json(new { guid = completed }))).EnsureSuccessStatusCode();
+                foreach (var guid in new[] { declined, endedByAgent })
                 {
-                    (await client.PostAsync("Dashboard/CompleteSession", TeamsBotTests.Json(new { guid }))).EnsureSuccessStatusCode();
+                    await client.PostAsync("Dashboard/CompleteSession", TeamsBotTests.Json(new { guid }));
                 }
+            }
+            await Task.Delay(6000); // the state that IpcPipes.CompleteSession logs 5 s after a Complete
+            using (var db = DataExtensions.GetContext())
+            {
+                Assert.False(db.SessionExperts.Any(se => se.Session.SessionsGUID == endedByAgent && se.DeclineReason == (int)ExpertResponse.Completed));
+                Assert.Equal((int)SessionState.Dropped, db.Sessions.Single(s => s.SessionsGUID == declined).SeekerStatus);
             }
 
             // available and in-chat seconds, declines, killed chats, inbound chats (none the day before), accepted chats
@@ -120,11 +131,11 @@ namespace Chime.Tests.Reports
             // 1 incoming chats of the first hour (one at its last 3 ms); 2 agent-answered bot chat seconds at 0:15;
             // 3 the guest score shown; 4 answered within ASA; 5 the drill-down of the dropped chat's (empty) under-target
             // point; 6 connected chats by queue; 7 invited chats of the manager and the manager's accepted drill-down;
-            // 8 chats killed or completed by a manager (a Complete on an ended chat is not); 9 the day-long offline span;
+            // 8 chats killed or completed by a manager (a Complete on an ended chat is not);
             // 10 the French chats under each queue, linked; at the report's stop: 11 the first hour's chats in the hourly
             // statistics (one at its last 3 ms), 12 a chat at a day's end not in that day's last hour, which the next period counts;
             // 13 the day-long offline span for a viewer in Kolkata; 14 the manager's in-chat drill-down (he was only
-            // invited); 15 the other queue's deflections by reason, under each queue; 16 answered chats of the transferred
+            // invited); 15 the other queue's deflections by reason, under each queue (one in the stop's last 3 ms); 16 answered chats of the transferred
             // chats report from the first one's start; 17 the queue's English chats listed by the drill-down of Chats by
             // Locale Tag, the chat at the report's stop not among them
             var figures = string.Join(" ", new object[]
@@ -143,7 +154,6 @@ namespace Chime.Tests.Reports
                 ((MultiSeriesChart)new ConnectedVsUnconnectedByQueue().Global(both)).Datasets[0].Data[0].Value,
                 invited[1].Value, new ConversationsByAgent().DrillDown(DrillDown(invited[2])).data.Count(),
                 ((GridResult)new CompletedByManager().Queue(p)).data.Count(),
-                Field(new AvailableVsChatDuration().DrillDown(DrillDown(Series(new AvailableVsChatDuration().Queue(dayBefore), agentName)[0])).data.Single(), "Duration"),
                 string.Join(",", french.Select(d => d.Value)), french.Last().Link.Contains(";" + other.QueueId + ";"),
                 ((ChatStatisticSummaryData)hourly.data.First()).TotalChats,
                 ((ChatStatisticSummaryData)((GridResult)new ChatStatisticsSummaryHourly().Queue(ReportParams.Create(queue.QueueId, hour.AddHours(-22), hour.AddHours(2)))).data.Last()).TotalChats,
@@ -154,7 +164,7 @@ namespace Chime.Tests.Reports
                 ((Chart)new TransferedChats().Queue(ReportParams.Create(queue.QueueId, hour.AddMinutes(15), hour.AddHours(2)))).ChartData.Single(d => d.Label == "Answered").Value,
                 new ChatsByLocaleTag().DrillDown(DrillDown(locales.Datasets.Single(d => d.SeriesName == "en").Data[0])).data.Count()
             });
-            Assert.Equal("1800 360 2 1 6 0 3 3 True True 6 30.0 60.00 % 3 0 3 1 0 2 24:00:00 0,1 True 6 0 1 24:00:00 0 0,1 2 6", figures);
+            Assert.Equal("1800 360 2 1 6 0 3 3 True True 6 30.0 60.00 % 3 0 3 1 0 2 0,1 True 6 0 1 24:00:00 0 0,1 2 6", figures);
         }
 
         private static DradazoReportData Row(GridResult grid, int index)

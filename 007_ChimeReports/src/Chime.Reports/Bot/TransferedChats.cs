@@ -30,7 +30,7 @@ namespace Chime.Reports.Bot
             {
                 // Gets a list of all the queues because we need them to generate the report data
                 var queues = QueueData.Instance.GetQueues().ToDictionary(q => q.id, q => q.name);
-                var questions = dc.Sessions.Where(s => s.SessionStartTime >= p.StartTime && s.SessionStartTime < p.EndTime && s.QueueID == p.QueueId).ToList();
+                var questions = dc.Sessions.Where(s => s.SessionStartTime >= p.StartTime && s.SessionStartTime <= p.EndTime && s.QueueID == p.QueueId).ToList();
 
                 // Initialize the answered and deflected values for the chat "bars" on the chart
                 var summarized = new Dictionary<string, int>

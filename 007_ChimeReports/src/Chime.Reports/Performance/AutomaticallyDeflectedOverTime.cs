@@ -58,7 +58,7 @@ namespace Chime.Reports.Performance
             var formatAndIntervals = ReportTimeUtilities.GetFormatAndIntervals(p.StartTime, p.EndTime, p.Offset);
             using (var db = DataExtensions.GetContext())
             {
-                var query = db.Sessions.Where(s => p.QueueIds.Contains(s.QueueID) && s.SessionStartTime >= p.StartTime && s.SessionStartTime < p.EndTime)
+                var query = db.Sessions.Where(s => p.QueueIds.Contains(s.QueueID) && s.SessionStartTime >= p.StartTime && s.SessionStartTime <= p.EndTime)
                     .Where(s => s.SeekerStatus == (int)SessionState.Deflected);
 
                 var tempQuery = query.Select(s => new { s.SessionStartTime, s.MetaData }).ToList();

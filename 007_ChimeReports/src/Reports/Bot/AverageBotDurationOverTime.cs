@@ -50,7 +50,7 @@ namespace Chime.Reports.Bot
 
             using (QMLyncDataContext db = DataLayer.Data.DataExtensions.GetContext())
             {
-                var botDeflections = db.BotSessionDeflections.Where(s => s.QueueId == p.QueueId && s.TimestampUtc >= p.StartTime && s.TimestampUtc < p.EndTime);
+                var botDeflections = db.BotSessionDeflections.Where(s => s.QueueId == p.QueueId && s.TimestampUtc >= p.StartTime && s.TimestampUtc <= p.EndTime);
 
                 var Results = botDeflections.Select(s => new
                 {

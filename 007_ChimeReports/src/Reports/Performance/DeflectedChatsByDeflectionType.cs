@@ -52,7 +52,7 @@ namespace Chime.Reports.Performance
                     var counts = db.Sessions
                         .Where(s => s.QueueID == queueId &&
                                     s.SessionStartTime >= p.StartTime &&
-                                    s.SessionStartTime < p.EndTime &&
+                                    s.SessionStartTime <= p.EndTime &&
                        s.SeekerStatus == (int)SeekerStatus.Deflected)
                        .Select(s => s.MetaData)
                        .ToList()
@@ -96,7 +96,7 @@ namespace Chime.Reports.Performance
                 var counts = db.Sessions
                        .Where(s => s.QueueID == p.QueueId &&
                        s.SessionStartTime >= p.StartTime &&
-                       s.SessionStartTime < p.EndTime && s.SeekerStatus == (int)SeekerStatus.Deflected)
+                       s.SessionStartTime <= p.EndTime && s.SeekerStatus == (int)SeekerStatus.Deflected)
                        .Select(s => s.MetaData)
                        .ToList()
                         .Select(s => new SeekerDataDictionary(s))

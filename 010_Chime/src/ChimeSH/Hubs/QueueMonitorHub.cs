@@ -107,6 +107,10 @@ namespace ChimeSH.Hubs
                 }
                 else
                 {
+                    if (!SessionLoggingData.Instance.IsSessionOpen(sessionGuid))
+                    {
+                        return false;
+                    }
                     if (expertId >= 0)
                     {
                         SessionLoggingData.Instance.LogSessionCompletedBy(sessionGuid, expertId);

@@ -23,6 +23,7 @@ namespace DataLayer
         void LogExpertDecline(int sessionId, string expertUri, ExpertResponse declineReason);
         void LogSessionKilledBy(string sessionGuid, int expertId);
         void LogSessionCompletedBy(string sessionGuid, int expertId);
+        bool IsSessionOpen(string sessionGuid);
         void LogTryAppendSeekerQuestion(int sessionId, string q);
         void LogSessionState(int sessionId, int seekerState);
         void LogSessionState(string sessionGuid, int seekerState);

@@ -40,7 +40,7 @@ namespace Chime.Reports.Performance
 						where
 							p.QueueIds.Contains(s.QueueID) &&
 							s.SessionStartTime >= p.StartTime &&
-							s.SessionStartTime < p.EndTime &&
+							s.SessionStartTime <= p.EndTime &&
 							(s.SeekerStatus == (int)ChimeSessionState.EndedBySeeker || s.SeekerStatus == (int)ChimeSessionState.EndedByExpert)
 								&& s.SessionExperts.Any(se => se.Participated)
 						select new { id = s.SessionID, expertMessages = s.Messages.Count(m => m.SessionExpertID != null) };

@@ -47,7 +47,7 @@ namespace Chime.Reports.Analytics
                         (from s in context.Sessions
                          where s.QueueID == queueId &&
                                s.SessionStartTime >= p.StartTime &&
-                               s.SessionStartTime < p.EndTime
+                               s.SessionStartTime <= p.EndTime
                          select s.MetaData)
                         .ToList()
                         .Select(s => new SeekerDataDictionary(s)));
@@ -78,7 +78,7 @@ namespace Chime.Reports.Analytics
                     (from s in context.Sessions
                      where s.QueueID == p.QueueId &&
                            s.SessionStartTime >= p.StartTime &&
-                           s.SessionStartTime < p.EndTime
+                           s.SessionStartTime <= p.EndTime
                      select s.MetaData)
                     .ToList()
                     .Select(s => new SeekerDataDictionary(s)));

@@ -671,11 +671,6 @@ namespace DataLayer
                             // programming error, not going to bother catching
                             throw new ArgumentException("No session found for session GUID " + sessionGuid, "sessionGuid");
                         }
-                        if (session.SessionEndTime != null)
-                        {
-                            // a session that has ended is not completed by the manager
-                            return;
-                        }
 
                         var expert = db.Experts.FirstOrDefault(e => e.ExpertID == expertId);
                         if (expert == null)
@@ -764,6 +759,15 @@ namespace DataLayer
                         // EngineData tables, but it's never impossible
                         db.TryResolveConflicts();
                     }
+                }
+            }
+
+            public bool IsSessionOpen(string sessionGuid)
+            {
+                using (var db = DataExtensions.GetContext())
+                {
+                    // still waiting (negative states) or connected with an agent
+                    return db.GetSession(sessionGuid)?.SeekerStatus <= (int)SessionState.Initialized;
                 }
             }
 

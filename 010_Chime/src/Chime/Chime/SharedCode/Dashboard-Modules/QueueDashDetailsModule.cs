@@ -184,6 +184,10 @@ namespace ChimeSH.Modules.Dashboard
             {
                 var session = this.Bind<KillSessionPostModel>();
                 Log.Warn($"Completing session: {session.Guid}");
+                if (!SessionLoggingData.Instance.IsSessionOpen(session.Guid))
+                {
+                    return this.FailureResponse("The session has ended").WithStatusCode(HttpStatusCode.BadRequest);
+                }
                 int expertID = ExpertData.Instance.GetExpertIdLoginName(NancyUtils.GetUsername(Context));
                 if (expertID >= 0)
                 {
