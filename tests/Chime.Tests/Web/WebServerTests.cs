@@ -32,6 +32,8 @@ namespace Chime.Tests.Web
                 var admin = await client.GetAsync("Admin/GetTRGs");
                 Assert.False(admin.IsSuccessStatusCode);
                 Assert.Contains("not authenticated", await admin.Content.ReadAsStringAsync());
+                var agents = await client.GetAsync($"Queue/GetAgents/{queue.QueueId}");
+                Assert.EndsWith("/oauth2/authorize", agents.RequestMessage.RequestUri.AbsolutePath); // sent to sign in
             }
         }
     }

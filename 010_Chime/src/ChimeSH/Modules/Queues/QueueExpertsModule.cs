@@ -7,6 +7,7 @@ using log4net;
 using Nancy;
 using Nancy.Extensions;
 using Nancy.ModelBinding;
+using Nancy.Security;
 
 using DataLayer;
 using DataLayer.DTOs;
@@ -37,6 +38,8 @@ namespace ChimeSH.Modules.Queues
 
 		public QueueExpertsModule() : this( ExpertData.Instance.GetExpertIdFromGuid )
 		{
+			this.RequiresMSOwinAuthentication();
+
 			Get["/Queue/GetAgents/{id}"] = GetQueueExperts;
 			Get["/Queue/SearchExperts/{id}"] = SearchExperts;
 			Post["/Queue/AddExpert/{id}"] = AddQueueExperts;
