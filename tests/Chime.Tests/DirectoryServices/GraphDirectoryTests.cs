@@ -81,7 +81,7 @@ namespace Chime.Tests.DirectoryServices
             using (var client = SignIn(new TestQueue(), out var server))
             using (server)
             {
-                var response = await client.PostAsync("Admin/CreateExpertADGroup", TeamsBotTests.Json(new { adGroupName = "Help Desk", maxDay = 20, maxConcur = 2, organizationName = "Default" }));
+                var response = await client.PostAsync("Admin/CreateExpertADGroup", TeamsBotTests.Json(new { adGroupName = "Support Staff", maxDay = 20, maxConcur = 2, organizationName = "Default" }));
                 Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
             }
 
