@@ -36,8 +36,9 @@ namespace ChimeSH.Model.User
         }
 
         /// <summary>A user who is not an expert, with the name and e-mail the directory has for him.</summary>
-        public static UserData FromGuest(string username, SeekerInformation directory)
+        public static UserData FromGuest(string username)
         {
+            var directory = new SeekerInformation(username);
             var name = (directory.firstName + " " + directory.lastName).Trim();
             return new UserData
             {

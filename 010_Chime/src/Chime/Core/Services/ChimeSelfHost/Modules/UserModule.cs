@@ -45,8 +45,8 @@ namespace ChimeSH.Modules
                 return NancyUtils.JsonResponse(user);
             }
 
+            user = UserData.FromGuest(username);
             SeekerInformation seekerInformation = new SeekerInformation(username);
-            user = UserData.FromGuest(username, seekerInformation);
             if (string.IsNullOrEmpty(seekerInformation.email))
             {
                 ClaimsIdentity userObject = NancyUtils.GetUser(Context) as ClaimsIdentity;
