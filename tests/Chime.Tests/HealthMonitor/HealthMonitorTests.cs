@@ -8,6 +8,7 @@ using System.Threading;
 using Chime.Settings;
 using Chime.Tests.DataLayer;
 using Microsoft.Owin.Hosting;
+using Newtonsoft.Json.Linq;
 using QueueBot.Base;
 using Xunit;
 
@@ -19,10 +20,12 @@ namespace Chime.Tests.HealthMonitor
         /// <summary>
         /// The health monitor asks Chime's health API; the database unreachable is a problem, mailed to the settings'
         /// recipients (the administrators' addresses can't be read) when it is seen again, and not again while it repeats.
+        /// Before, with the database reachable, a disabled queue is no problem of the health status.
         /// </summary>
         [Fact]
         public void AProblemChimeReportsIsMailedOnce()
         {
+            var disabled = new TestQueue();
             var sink = new SmtpSink();
             ChimeSettings.Smtp.SmtpServer = "127.0.0.1";
             ChimeSettings.Smtp.SmtpPort = sink.Port;
@@ -36,6 +39,8 @@ namespace Chime.Tests.HealthMonitor
             {
                 using (WebApp.Start<ChimeSH.Startup.Startup>(options))
                 {
+                    var health = new HttpClient().GetAsync(url + "Chime/API/Health/Status/HealthMonitor").Result.Content.ReadAsStringAsync().Result;
+                    Assert.DoesNotContain(JObject.Parse(health)["Queues"], q => (int)q["QueueId"] == disabled.QueueId);
                     ChimeSettings.DB.ConnectionString = new SqlConnectionStringBuilder(ChimeSettings.DB.ConnectionString) { DataSource = "127.0.0.1,1", ConnectTimeout = 1 }.ToString();
                     monitor.GetField("_chimeUrl", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Uri(url));
                     monitor.GetField("_httpClient", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new HttpClient { BaseAddress = new Uri(url) });
