@@ -151,6 +151,7 @@ namespace QueueBot.VirtualAgents
                 if (!await VATimeoutHelpers.RunTimedOperation(() => state = va.GetState(), timeout))
                 {
                     TimeoutHandler(nameof(IVirtualAgent.GetState), vaId, sessionId, timeout);
+                    return false;
                 }
                 else if (state != VirtualAgentState.Online)
                 {
@@ -163,6 +164,7 @@ namespace QueueBot.VirtualAgents
                 if (!await VATimeoutHelpers.RunTimedOperation(() => success = va.SeekerConnected(sessionId), timeout))
                 {
                     TimeoutHandler(nameof(IVirtualAgent.SeekerConnected), vaId, sessionId, timeout);
+                    return false;
                 }
                 else if (!success)
                 {
@@ -214,6 +216,7 @@ namespace QueueBot.VirtualAgents
                 if (!await VATimeoutHelpers.RunTimedOperation(() => state = va.GetState(), timeout))
                 {
                     TimeoutHandler(nameof(IVirtualAgent.GetState), vaId, sessionId, timeout);
+                    return false;
                 }
                 else if (state != VirtualAgentState.Online)
                 {
@@ -226,6 +229,7 @@ namespace QueueBot.VirtualAgents
                 if (!await VATimeoutHelpers.RunTimedOperation(() => msgReceived = va.ReceiveMessage(sessionId, email, message), timeout))
                 {
                     TimeoutHandler(nameof(IVirtualAgent.ReceiveMessage), vaId, sessionId, timeout);
+                    return false;
                 }
                 else if (!msgReceived)
                 {
@@ -268,6 +272,7 @@ namespace QueueBot.VirtualAgents
                 if (!await VATimeoutHelpers.RunTimedOperation(() => state = veeay.GetState(), timeout))
                 {
                     TimeoutHandler(nameof(IVirtualAgent.GetState), vaId, sessionId, timeout);
+                    return false;
                 }
                 else if (state != VirtualAgentState.Online)
                 {
