@@ -17,6 +17,7 @@ namespace QueueBot.VirtualAgents
             var task = Task.Run(operation);
             var delay = Task.Delay(timeoutMillis);
             var result = await Task.WhenAny(task, delay);
+            if (task == result) await task;
 
             return (task == result);
         }
