@@ -341,7 +341,8 @@ namespace Configuration_Wizard
                     switch (cbChimeSQLAuth.SelectedIndex)
                     {
                         case 0:
-                            RunWindowsAuth(txtChimeSQLUser.Text, txtChimeSQLPass.Text, () => { ExecuteBatchNonQuery(script, BuildConnString(InitialCat)); return true; });
+                            if (!RunWindowsAuth(txtChimeSQLUser.Text, txtChimeSQLPass.Text, () => { ExecuteBatchNonQuery(script, BuildConnString(InitialCat)); return true; }))
+                                return;
                             break;
                         case 1:
                             ExecuteBatchNonQuery(script, BuildConnString(InitialCat));
@@ -366,6 +367,7 @@ namespace Configuration_Wizard
             using (var connection = new SqlConnection(connStrBuilder.ToString()))
             {
                 var sqlBatch = string.Empty;
+                Exception failure = null;
                 var cmd = new SqlCommand(string.Empty, connection);
                 connection.Open();
 
@@ -388,6 +390,7 @@ namespace Configuration_Wizard
                         {
                             Log.Error($"Exception in {ex.TargetSite.Name}", ex);
                             sqlBatch = string.Empty;
+                            failure = failure ?? ex;
                         }
                     }
                     else
@@ -395,6 +398,9 @@ namespace Configuration_Wizard
                         sqlBatch += line + "\n";
                     }
                 }
+
+                if (failure != null)
+                    throw failure;
             }
         }
         private void chkShowPw_CheckedChanged(object sender, EventArgs e)

@@ -65,7 +65,9 @@ namespace Chime.Tests.ConfigurationWizard
 
                     Assert.True((bool)Call(form, "CheckDatabaseExists", connection));
                     Assert.True((bool)Call(form, "CheckTablesExist", connection));
-                    Call(form, "ExecuteBatchNonQuery", "CREATE TABLE [dbo].[WizardCheck] ([Id] INT NOT NULL)\nGO\nINSERT INTO [dbo].[WizardCheck] ([Id]) VALUES (7)\ngo\nSELECT * FROM [dbo].[NoSuchTable]\nGO\nINSERT INTO [dbo].[WizardCheck] ([Id]) VALUES (8)", connection);
+                    // A failed batch is reported, after the batches after it have run
+                    var failed = Assert.Throws<TargetInvocationException>(() => Call(form, "ExecuteBatchNonQuery", "CREATE TABLE [dbo].[WizardCheck] ([Id] INT NOT NULL)\nGO\nINSERT INTO [dbo].[WizardCheck] ([Id]) VALUES (7)\ngo\nSELECT * FROM [dbo].[NoSuchTable]\nGO\nINSERT INTO [dbo].[WizardCheck] ([Id]) VALUES (8)", connection));
+                    Assert.Contains("NoSuchTable", failed.InnerException.Message);
                     using (var sql = new SqlConnection(connection.ToString()))
                     {
                         sql.Open();
