@@ -26,6 +26,8 @@ namespace QueueBot.SessionStateMachine.States
 
             //if the deflection reason was bot resolved, set that as the sys var for the drop message
             //we store this information in the Seeker Data
+            try
+            {
             var seekerData = Seeker.GetSeekerData();
             if (seekerData.TryGetValue("DeflectionReason", out string deflectionReason) && !string.IsNullOrEmpty(deflectionReason))
             {
@@ -44,10 +46,13 @@ namespace QueueBot.SessionStateMachine.States
                     await Session.SendTextResourceToSeeker(TextResourceTypes.DroppedMessage, sysVars);
                 }
             }
-
+            }
+            finally
+            {
             Logger.LogSessionState(SessionState.Dropped);
             await Session.Disconnect(false);   //disconnect silently no LOG
             await NextState();
+            }
         }
     }
 }
