@@ -260,11 +260,11 @@ namespace Chime.Reports.Analytics
             var args = new DrillDownArgs2(parameters);
             var sessions = DashboardData.Instance.GetQueueSessionDetailsWithTags(args.Ids, args.StartTime, args.EndTime).ToList();
 
-            var categoryAndType = args.FilterParam.Split(new[] { " - " }, StringSplitOptions.RemoveEmptyEntries);
+            var categoryAndType = args.FilterParam.Split(new[] { " - " }, StringSplitOptions.None);
             var category = categoryAndType.FirstOrDefault();
             var enquiryType = categoryAndType.LastOrDefault();
 
-            sessions = sessions.Where(s => s.SeekerData.Get("EnquiryCategory") == category && s.SeekerData.Get("EnquiryTypeSelect") == enquiryType).ToList();
+            sessions = sessions.Where(s => s.SeekerData.Get("EnquiryCategory") == category && (s.SeekerData.Get("EnquiryTypeSelect") ?? "") == enquiryType).ToList();
             
             return DetailsWithMetadata.MakeGrid(sessions
                 .Select(s => new ApacGridRow(s))
