@@ -277,8 +277,7 @@ namespace Chime.Reports.Performance
 
         private static bool IntervalContainsChat(Tuple<DateTime, DateTime> interval, DateTimeInterval chat)
         {
-            return (chat.Start >= interval.Item1 && chat.Start <= interval.Item2) ||
-                   (chat.End >= interval.Item1 && chat.End <= interval.Item2);
+            return chat.Start <= interval.Item2 && chat.End >= interval.Item1;
         }
     }
     public class DeflectedChatDetails : IQueueReport, IReport, IGlobalReport
