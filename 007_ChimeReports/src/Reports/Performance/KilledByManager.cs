@@ -36,7 +36,7 @@ namespace Chime.Reports.Performance
 
         public ChartBase Global(ReportParams p)
         {
-            var rows = DataLayer.DashboardData.Instance.GetQueueSessionDetailsWithTags(p.QueueIds, p.StartTime, p.EndTime, SessionStateFilter.Disconnected, s => s.SessionExperts.Any(se => se.DeclineReason == (int)ExpertDeclineReason.ExpertKill)
+            var rows = DataLayer.DashboardData.Instance.GetQueueSessionDetailsWithTags(p.QueueIds, p.StartTime, p.EndTime, SessionStateFilter.Disconnected, s => s.SessionExperts.Any(se => se.DeclineReason == (int)ExpertDeclineReason.ExpertKill || se.DeclineReason == (int)ExpertDeclineReason.Kill)
 );
             rows = rows.OrderBy(r => r.id).ToList();
             if(p.IsCsv)
