@@ -149,7 +149,7 @@ namespace Chime.Reports.Performance
 				dradazoReportData.AgentConcurrencyPctIntervalDay = agentData.Aggregate(string.Empty, (string s, ConcurrentChatData chatData) => s + string.Format("{0}: {1:f1}%\r\n", chatData.Label, (chatData.TotalChats > 0) ? ((double)chatData.ConcurrentChats / (double)chatData.TotalChats * 100.0) : 0.0));
 				dradazoReportData.AgentCumulativeChatCounts = agentData.Aggregate(string.Empty, (string s, ConcurrentChatData chatData) => s + $"{chatData.Label}: {chatData.TotalChats}\r\n");
 				dradazoReportData.AsaForInterval = FormatTimespan((sessions.Count() > 0 ? TimeSpan.FromSeconds(sessions.Average((QueueSessionDetails s) => s.WaitTime.TotalSeconds)) : TimeSpan.Zero));
-				List<QueueSessionDetails> sessionsForDay = allChats.Where((QueueSessionDetails s) => s.SessionStartTime <= interval.Item2).ToList();
+				List<QueueSessionDetails> sessionsForDay = allChats.Where((QueueSessionDetails s) => s.SessionStartTime >= p.StartTime && s.SessionStartTime <= interval.Item2).ToList();
 				dradazoReportData.AsaCumulativeDay = FormatTimespan((sessionsForDay.Count > 0 ? TimeSpan.FromSeconds(sessionsForDay.Average((QueueSessionDetails s) => s.WaitTime.TotalSeconds)) : TimeSpan.Zero));
 				Dictionary<string, TimeSpan> avgs = new Dictionary<string, TimeSpan>();
 				foreach (int num3 in agentsInInterval) {
