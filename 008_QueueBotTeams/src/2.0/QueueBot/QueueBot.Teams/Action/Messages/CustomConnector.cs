@@ -101,7 +101,7 @@ namespace QueueBot.Teams
 				}
 				catch (ErrorResponseException e)
 				{
-					if (e.Body.Error?.Code == "BadArgument")
+					if (e.Body?.Error?.Code == "BadArgument")
 					{
 						if (e.Body.Error?.Message == "Unknown attachment type")
 						{
