@@ -52,7 +52,11 @@ namespace QueueBot.Teams
 						continue;
 					}
 
-					var last = kv.Value.LastOrDefault()?.Timestamp;
+					DateTimeOffset? last;
+					lock (kv.Value)
+					{
+						last = kv.Value.LastOrDefault()?.Timestamp;
+					}
 					if (last?.UtcDateTime < staleTime)
 					{
 						sb.AppendLine($"Session {kv.Key}, last activity: {last}");
@@ -97,7 +101,11 @@ namespace QueueBot.Teams
 					var sessionId = cd.SessionID;
 					if (sessionId != 0)
 					{
-						_activitiesBySessionId.GetOrAdd(sessionId, new List<Activity>()).Add(activity);
+						var sessionActivities = _activitiesBySessionId.GetOrAdd(sessionId, _ => new List<Activity>());
+						lock (sessionActivities)
+						{
+							sessionActivities.Add(activity);
+						}
 						Log.Debug($"{nameof(Enqueue)}() - Enqueuing message activity for Session {sessionId}");
 
 						// Fire and forget
@@ -118,7 +126,10 @@ namespace QueueBot.Teams
 				return new List<Activity>();
 			}
 
-			activities = activities.ToList();
+			lock (activities)
+			{
+				activities = activities.ToList();
+			}
 			return sipUri == null
 				       ? activities.OrderBy(a => a.Timestamp).ToList()
 						// Only return this sessions activities that are meant for me, the recipient. Ignore everything else.
