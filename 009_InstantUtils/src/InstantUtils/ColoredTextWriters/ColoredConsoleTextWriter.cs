@@ -14,7 +14,9 @@ namespace InstantUtils
     {
       lock (_consoleSync)
       {
-        Console.ForegroundColor = (ConsoleColor)Enum.Parse(typeof(ConsoleColor), color.Name);
+        ConsoleColor consoleColor;
+        if (Enum.TryParse(color.Name, out consoleColor))
+          Console.ForegroundColor = consoleColor;
         Console.WriteLine(value);
       }
     }
