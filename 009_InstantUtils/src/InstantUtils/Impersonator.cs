@@ -22,16 +22,37 @@ namespace InstantUtils
       var token = IntPtr.Zero;
       var tokenDup = IntPtr.Zero;
 
-      if (nativeMethods.LogonUser(username, Environment.UserDomainName, pw,
-              LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, ref token) != 0)
+      try
       {
-        if (nativeMethods.DuplicateToken(token, SecurityImpersonation, ref tokenDup) != 0)
+        if (nativeMethods.LogonUser(username, Environment.UserDomainName, pw,
+                LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, ref token) != 0)
         {
-          _identity = IdentityFactory(tokenDup);
-          _ictx = _identity.Impersonate();
+          if (nativeMethods.DuplicateToken(token, SecurityImpersonation, ref tokenDup) != 0)
+          {
+            _identity = IdentityFactory(tokenDup);
+            _ictx = _identity.Impersonate();
+          }
+          else
+          {
+            throw new InvalidOperationException("Unable to duplicate the logon token.");
+          }
+        }
+        else
+        {
+          throw new InvalidOperationException("Unable to log on the specified user.");
         }
       }
+      finally
+      {
+        if (tokenDup != IntPtr.Zero)
+          CloseHandle(tokenDup);
+        if (token != IntPtr.Zero)
+          CloseHandle(token);
+      }
     }
+
+    [DllImport("kernel32.dll")]
+    private static extern bool CloseHandle(IntPtr handle);
 
     internal static Func<IntPtr, IWindowsIdentity> IdentityFactory = (token) => new WindowsIdentityImpl(token);
 
