@@ -191,6 +191,7 @@ namespace ChimeSH
                             else
                             {
                                 Log.Warn($"ChimeQueueHost.exe (PID={p.Id}) for queue {queueID} has exited.  This does not appear to be the correct PID for the queue");
+                                return;
                             }
                         }
                         qRec.StartupStatus = qRec.StartupStatus ?? StartupStatus.Failed(queueID, "Terminated during startup");
