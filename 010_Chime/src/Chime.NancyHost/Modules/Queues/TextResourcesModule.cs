@@ -253,6 +253,8 @@ namespace ChimeSH.Modules.Queues
             return this.TryCatchJson(parameters,
                 this.BindModel<PreviewTextModel>((model, o) =>
                 {
+                    if (ChimeRoleProvider.GetMaximumRoleForUser(NancyUtils.GetUsername(this.Context)) < MaxRolePermissions.ReadWrite)
+                        return this.NotAuthorizedJson();
                     if (string.IsNullOrEmpty(model.textResource)) return NancyUtils.JsonResponse(string.Empty);
                     string rslt = model.textResource;
                     string cacheKey = model.textResource.GetHashCode().ToString();
