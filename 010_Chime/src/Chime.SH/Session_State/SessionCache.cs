@@ -36,8 +36,10 @@ namespace ChimeSH
 
         }
 
-        internal List<SessionCacheRecord> AllSessions =>
-            _sessionsByQueue.Values.SelectMany(s => s).ToList();
+        internal List<SessionCacheRecord> AllSessions
+        {
+            get { lock (_syncRoot) return _sessionsByQueue.Values.SelectMany(s => s).ToList(); }
+        }
 
         public void Update(SessionStateChangedEventArgs args)
         {
@@ -111,6 +113,7 @@ namespace ChimeSH
 
         public int WaitingSessionCount(int queueId)
         {
+            lock (_syncRoot)
             // is there anything that would cause the cache to have no entry for a valid queue?
             if (_sessionsByQueue.ContainsKey(queueId))
             {
@@ -135,6 +138,7 @@ namespace ChimeSH
 
         public int ConnectedSessionCount(int queueId)
         {
+            lock (_syncRoot)
             // is there anything that would cause the cache to have no entry for a valid queue?
             if (_sessionsByQueue.ContainsKey(queueId))
             {
@@ -151,6 +155,7 @@ namespace ChimeSH
 
         public int ActiveSessionCount(int queueId, SipUri dispatcherUri)
         {
+            lock (_syncRoot)
             // is there anything that would cause the cache to have no entry for a valid queue?
             if (_sessionsByQueue.ContainsKey(queueId))
             {
@@ -170,6 +175,7 @@ namespace ChimeSH
         }
         public int TotalSessionCount(int queueId)
         {
+            lock (_syncRoot)
             // is there anything that would cause the cache to have no entry for a valid queue?
             if (_sessionsByQueue.ContainsKey(queueId))
             {
@@ -184,21 +190,31 @@ namespace ChimeSH
             }
         }
 
-        public IReadOnlyList<int> ConnectedSessionIds =>
-            _sessionsByQueue.SelectMany(q => q.Value
-                    .Where(s => s.CurrentState == SessionState.Connected)
-                    .Select(s => s.SessionID))
-                .ToList();
+        public IReadOnlyList<int> ConnectedSessionIds
+        {
+            get
+            {
+                lock (_syncRoot)
+                    return _sessionsByQueue.SelectMany(q => q.Value
+                            .Where(s => s.CurrentState == SessionState.Connected)
+                            .Select(s => s.SessionID))
+                        .ToList();
+            }
+        }
 
         public SessionState? GetSessionState(int queueId, int sessionId)
         {
-            if (!_sessionsByQueue.TryGetValue(queueId, out var q))
-                return null;
-            return q.FirstOrDefault(s => s.SessionID == sessionId)?.CurrentState;
+            lock (_syncRoot)
+            {
+                if (!_sessionsByQueue.TryGetValue(queueId, out var q))
+                    return null;
+                return q.FirstOrDefault(s => s.SessionID == sessionId)?.CurrentState;
+            }
         }
 
         public SessionState? GetSessionState(int sessionId)
         {
+            lock (_syncRoot)
             foreach(var q in _sessionsByQueue.Values)
             {
                 var item = q.FirstOrDefault(s => s.SessionID == sessionId);
