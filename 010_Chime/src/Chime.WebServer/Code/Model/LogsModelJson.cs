@@ -57,7 +57,7 @@ namespace ChimeSH.Model.Logs
             this.O365Queues = QueueData.Instance.GetLyncOnlineQueueIdsAndNames();
             this.LogFiles = Directory.GetFiles(LogPath, "*.log*").Where(f => f.Contains('#') == false).Where(f => new FileInfo(f).Length > 0).OrderByDescending(File.GetLastWriteTime).Take(100).Select(Path.GetFileName).ToList();
             this.Logs = Directory.GetFiles(LogPath, "*.log*").Where(f => f.Contains('#') == false).Select(f => new FileInfo(f)).Where(f => f.Length > 100).Select(fi => new LogFileJson(fi, this.O365Queues)).OrderByDescending(l => l.CreatedUTC).Take(100).ToList();
-            var messages = LogsModelJson.GetLogEntries("./logs/" + fileName);
+            var messages = LogsModelJson.GetLogEntries("./logs/" + Path.GetFileName(fileName));
             this.Counts = new LogCounts(messages);
             this.LogMessages = messages;
             this.QueueId = queueId;
