@@ -105,6 +105,8 @@ namespace ChimeSH.QueueChatRooms
         /// <param name="connectionMap">Chat room to add user to, manager or queue expert chat room</param>
         private void ConnectExpertToChatRoom(int queueId, string expertName, ExpertChatRoomConnection expertChatRoomConnection, IDictionary<int, HashSet<ExpertChatRoomConnection>> connectionMap)
         {
+            lock (connectionMap)
+            {
             if (!connectionMap.ContainsKey(queueId))
             {
                 connectionMap[queueId] = new HashSet<ExpertChatRoomConnection>();
@@ -123,6 +125,7 @@ namespace ChimeSH.QueueChatRooms
             }
 
             connectionMap[queueId].Add(expertChatRoomConnection);
+            }
         }
         
         /// <summary>
@@ -155,6 +158,8 @@ namespace ChimeSH.QueueChatRooms
         /// <param name="connectionMap">Chat room to remove user from, manager or queue expert chat room</param>
         private void DisconnectExpertFromChatRoom(int queueId, string connectionId, string expertName, IDictionary<int, HashSet<ExpertChatRoomConnection>> connectionMap)
         {
+            lock (connectionMap)
+            {
             // Remove the expert's connection ID from the list of connections in the queue
             if (connectionMap.ContainsKey(queueId))
             {
@@ -177,6 +182,7 @@ namespace ChimeSH.QueueChatRooms
                 {
                     Clients.Clients(connectedUsers).ExpertLeft(expertId, expertDN);
                 }
+            }
             }
         }
         
