@@ -36,7 +36,7 @@ namespace ChimeSH.Modules.Alerts
                     model.FixUp();
                     model.Recipients.ForEach(ar => { recipients += ar.Value + ";"; });
 
-                    var alertId = AlertData.Instance.SaveTemplate(model.QueueId, model.Contents, model.IsHighPriority, recipients, model.Settings);
+                    var alertId = AlertData.Instance.SaveTemplate(queue, model.Contents, model.IsHighPriority, recipients, model.Settings);
                     return NancyUtils.JsonResponse(new
                     {
                         success = true,
