@@ -35,6 +35,7 @@ namespace ChimeSH.Modules.Dashboard
 
         private dynamic GetSeekerChatHistory(dynamic parameters)
         {
+            this.RequiresMSOwinAuthentication();
             return this.TryCatchJson((object)parameters, p =>
             {
                 int seekerId = NancyUtils.GetQueryParam(Request, "seekerID", -1);
@@ -45,6 +46,7 @@ namespace ChimeSH.Modules.Dashboard
 
         private dynamic GetSeekerData(dynamic parameters)
         {
+            this.RequiresMSOwinAuthentication();
             return this.TryCatchJson((object)parameters, p =>
             {
                 int seekerId = NancyUtils.GetQueryParam(Request, "seekerID", -1);
@@ -55,6 +57,7 @@ namespace ChimeSH.Modules.Dashboard
 
         private dynamic GetSeekerChart(dynamic parameters)
         {
+            this.RequiresMSOwinAuthentication();
             return this.TryCatchJson((object)parameters, p =>
             {
                 int seekerId = NancyUtils.GetQueryParam(Request, "seekerID", -1);
