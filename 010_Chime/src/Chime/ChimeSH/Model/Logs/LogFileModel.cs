@@ -18,7 +18,7 @@ namespace ChimeSH.Model.Logs
 
         public LogFileModel(Request request) 
         {
-            LogFile = (string)request.Query["filename"] ?? TodaysMainLog();
+            LogFile = Path.GetFileName((string)request.Query["filename"] ?? TodaysMainLog());
         }
 
         public Response GetResponse()
