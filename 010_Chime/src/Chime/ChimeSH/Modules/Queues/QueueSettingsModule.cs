@@ -73,6 +73,11 @@ namespace ChimeSH.Modules.Queues
                 .MinRoleInQueueJson((int)parameters.id, MaxRolePermissions.QueueAdmin, (p) =>
                 {
                     var settings = this.Bind<QueueBasicSettings>();
+                    if (settings.id != (int)parameters.id)
+                    {
+                        Log.Error($"Incorrect QueueID - mismatch between route and post body: {parameters.id} != {settings.id}");
+                        throw new InvalidOperationException("Incorrect QueueID");
+                    }
                     // Non-admins cannot change dispatcherID, which is always -1 for non-admins.
                     if (!ChimeRoleProvider.IsUserAdmin(NancyUtils.GetUsername(Context)))
                         settings.dispatcherID = -1;
@@ -271,6 +276,11 @@ namespace ChimeSH.Modules.Queues
             return this.TryCatchJson2((object)parameters, this.MinRoleInQueueJson((int)parameters.id, MaxRolePermissions.QueueAdmin, (o) =>
             {
                 var model = this.Bind<SetQueueScheduleModel>();
+                if (model.queueId != (int)parameters.id)
+                {
+                    Log.Error($"Incorrect QueueID - mismatch between route and post body: {parameters.id} != {model.queueId}");
+                    throw new InvalidOperationException("Incorrect QueueID");
+                }
                 // schedule object can be null if 'alwaysOn' is specified
 
                 if (model.isScheduled && !model.schedule.IsValid)
@@ -354,6 +364,7 @@ namespace ChimeSH.Modules.Queues
                         {
                             throw new InvalidOperationException("Invalid username/password for SMTP account", se);
                         }
+                        throw;
                     }
 
                     Log.Debug("Sent test email to: " + recipients);
