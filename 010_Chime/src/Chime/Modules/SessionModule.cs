@@ -210,6 +210,7 @@ namespace ChimeSH.Modules
             // Wait for session data to be available
 
             SessionToolsData sessionData;
+            var waitDeadline = DateTime.UtcNow.AddSeconds(30);
             do
             {
                 try
@@ -230,6 +231,10 @@ namespace ChimeSH.Modules
 
                 if (sessionData.ExpertId == -1)
                 {
+                    if (DateTime.UtcNow > waitDeadline)
+                    {
+                        throw new TimeoutException($"No expert assigned to session {sessionGuid}");
+                    }
                     Thread.Sleep(10);
                 }
             } while (sessionData.ExpertId == -1);
