@@ -406,6 +406,13 @@ namespace ChimeSH.Hubs
 		{
 			try
 			{
+				var agent = Context.User?.Identity?.Name;
+				var role = ChimeRoleProvider.GetMaximumRoleForUserInQueue(agent, queueId);
+				if ((int)role < (int)MaxRolePermissions.Seeker) {
+					Log.Error($"{nameof(GetQueueMonitoringDetails)}: Could not get monitoring details - user {agent} only has role {role} in queue {queueId}");
+					return new List<DataLayer.DTOs.Monitoring.MonitorSession>();
+				}
+
 				var sessions = Model.Dashboard.MonitorSessionRepo.GetMonitoringSessions(new List<int> { queueId });
 				SessionCache.Instance.PatchMonitorSessionStates(sessions);
 
