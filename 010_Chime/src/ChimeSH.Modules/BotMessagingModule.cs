@@ -81,7 +81,7 @@ namespace ChimeSH.Modules
                     return HttpStatusCode.BadRequest;
                 }
 
-                if (activity.ChannelId != "ChimeHttp")
+                if (activity.ChannelId != "ChimeHttp" || !Request.IsLocal())
                 {
                     if (ChimeBotAuthentication.IsValidRequest(Request.Headers.Authorization, activity).Result == false)
                     {
