@@ -44,7 +44,22 @@ namespace ChimeSH.Modules.Queues
         }
         private object GetStandardReply(dynamic parameters)
         {
-            return NancyModuleExtensions.TryCatchJson(this, (object) parameters, _ => NancyUtils.JsonResponse(QueueData.Instance.GetStandardReply(parameters.replyID)));
+            return this.TryCatchJson2((object) parameters, this.MinRoleInQueueJson((int) parameters.id, MaxRolePermissions.Advanced, _ =>
+                                                                                                                            {
+                                                                                                                                if (!ReplyBelongsToQueue(parameters))
+                                                                                                                                {
+                                                                                                                                    return this.FailureResponse($"No standard reply with ID {parameters.replyID} in queue {parameters.id}", "Invalid standard reply ID");
+                                                                                                                                }
+
+                                                                                                                                return NancyUtils.JsonResponse(QueueData.Instance.GetStandardReply(parameters.replyID));
+                                                                                                                            }));
+        }
+
+        private static bool ReplyBelongsToQueue(dynamic parameters)
+        {
+            List<QueueStandardReply> replies = QueueData.Instance.GetStandardRepliesForQueue(parameters.id);
+            int replyId = (int) parameters.replyID;
+            return replies.Any(r => r.id == replyId);
         }
 
         private object SaveStandardReply(dynamic parameters)
@@ -61,6 +76,11 @@ namespace ChimeSH.Modules.Queues
         {
             return this.TryCatchJson2((object) parameters, this.MinRoleInQueueJson((int) parameters.id, MaxRolePermissions.Admin, _ =>
                                                                                                                        {
+                                                                                                                           if (!ReplyBelongsToQueue(parameters))
+                                                                                                                           {
+                                                                                                                               return this.FailureResponse($"No standard reply with ID {parameters.replyID} in queue {parameters.id}", "Invalid standard reply ID");
+                                                                                                                           }
+
                                                                                                                            QueueData.Instance.DeleteStandardReply(parameters.replyID);
 
                                                                                                                            return this.SuccessResponse();
