@@ -114,10 +114,16 @@ namespace ChimeSH.Hubs
 
         public IEnumerable<string> GetConnections(TKey key)
         {
-            HashSet<string> connections;
-            if (_connections.TryGetValue(key, out connections))
+            lock (_connections)
             {
-                return connections;
+                HashSet<string> connections;
+                if (_connections.TryGetValue(key, out connections))
+                {
+                    lock (connections)
+                    {
+                        return connections.ToList();
+                    }
+                }
             }
 
             return Enumerable.Empty<string>();
