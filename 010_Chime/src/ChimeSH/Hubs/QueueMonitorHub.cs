@@ -91,7 +91,8 @@ namespace ChimeSH.Hubs
             try
             {
                 var agent = Context.User?.Identity?.Name;
-                if (ChimeRoleProvider.GetMaximumRoleForUser(agent) < MaxRolePermissions.ReportViewer)
+                var queueId = DashboardData.Instance.GetSessionDetails(sessionGuid).QueueID;
+                if (ChimeRoleProvider.GetMaximumRoleForUserInQueue(agent, queueId) < MaxRolePermissions.ReportViewer)
                 {
                     return false;
                 }
