@@ -120,7 +120,7 @@ namespace ChimeSH.Model.Admin
                 try
                 {
                     store.Open(OpenFlags.ReadOnly);
-                    X509Certificate2Collection certs = store.Certificates.Find(X509FindType.FindByThumbprint, foundThumbprint, true);
+                    X509Certificate2Collection certs = store.Certificates.Find(X509FindType.FindByThumbprint, foundThumbprint, false);
                     if (certs.Count == 1)
                     {
                         return certs[0];
