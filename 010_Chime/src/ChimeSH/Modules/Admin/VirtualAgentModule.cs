@@ -53,7 +53,7 @@ namespace ChimeSH.Modules.Admin
         /// <returns></returns>
         private dynamic SetTimeout(dynamic parameters)
         {
-            return this.TryCatchJson2((object) parameters, this.MinRoleJson(MaxRolePermissions.View, p =>
+            return this.TryCatchJson2((object) parameters, this.MinRoleJson(MaxRolePermissions.SuperAdmin, p =>
             {
                 var id = (int) parameters.id;
                 var timeout = (int) parameters.timeout;
@@ -117,7 +117,7 @@ namespace ChimeSH.Modules.Admin
         /// <returns></returns>
         private dynamic SetVirtualAgentStatus(dynamic parameters)
         {
-            return this.TryCatchJson2((object) parameters, this.MinRoleJson(MaxRolePermissions.View, this.BindModel<VirtualAgentStatusModel>((model, o) =>
+            return this.TryCatchJson2((object) parameters, this.MinRoleJson(MaxRolePermissions.SuperAdmin, this.BindModel<VirtualAgentStatusModel>((model, o) =>
             {
                 VirtualAgentProps virtualAgent = VirtualAgentData.Instance.GetVirtualAgent(model.vaid);
                 if (virtualAgent.FileName.Equals(""))
@@ -146,7 +146,7 @@ namespace ChimeSH.Modules.Admin
         /// <returns></returns>
         private dynamic SetGlobalVirtualAgentStatus(dynamic parameters)
         {
-            return this.TryCatchJson2((object) parameters, this.MinRoleJson(MaxRolePermissions.View,
+            return this.TryCatchJson2((object) parameters, this.MinRoleJson(MaxRolePermissions.SuperAdmin,
                 this.BindModel<VirtualAgentGlobalModel>((model, o) =>
                 {
                     var enableVirtualAgents = model.setStatus;
@@ -198,7 +198,7 @@ namespace ChimeSH.Modules.Admin
         /// <returns></returns>
         private dynamic ReloadVirtualAgents(dynamic parameters)
         {
-            return this.TryCatchJson2((object) parameters, this.MinRoleJson(MaxRolePermissions.View, p =>
+            return this.TryCatchJson2((object) parameters, this.MinRoleJson(MaxRolePermissions.SuperAdmin, p =>
             {
                 var success = ReloadVirtualAgents();
                 if (!success)
