@@ -73,6 +73,11 @@ namespace ChimeSH.Modules
             try
             {
                 /// Assigns a single tag to a user
+                var denied = ManagerRoleDenied((object)parameters);
+                if (denied != null)
+                {
+                    return denied;
+                }
                 var model = this.Bind<BestMatchTagModel>();
                 var expertId = GetExpertIdFromParameters(parameters);
 
@@ -96,6 +101,11 @@ namespace ChimeSH.Modules
 
         }
 
+        private object ManagerRoleDenied(object parameters)
+        {
+            return this.MinRoleJson(MaxRolePermissions.Manager, o => null)(parameters);
+        }
+
         private static int GetExpertIdFromParameters(dynamic parameters)
         {
             int expertId;
@@ -114,7 +124,7 @@ namespace ChimeSH.Modules
 
         private object SetAgentTags(dynamic parameters)
         {
-            return this.TryCatchJson2((object)parameters, o =>
+            return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.Manager, o =>
             {
                 var expertId = GetExpertIdFromParameters(parameters);
 
@@ -134,7 +144,7 @@ namespace ChimeSH.Modules
                 IpcPipes.Instance.UpdateExpertPools();
 
                 return NancyUtils.JsonResponse(new { success = true, data = new { applied = applied, skipped = skipped } });
-            });
+            }));
         }
 
         private object RemoveTag(dynamic parameters)
@@ -142,6 +152,11 @@ namespace ChimeSH.Modules
             /// Removes a single tag from an agent
             try
             {
+                var denied = ManagerRoleDenied((object)parameters);
+                if (denied != null)
+                {
+                    return denied;
+                }
                 var model = this.Bind<BestMatchTagModel>();
                 var expertId = GetExpertIdFromParameters(parameters);
 
