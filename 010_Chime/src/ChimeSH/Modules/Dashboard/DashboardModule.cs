@@ -254,6 +254,10 @@ namespace ChimeSH.Modules.Dashboard
 			return this.TryCatchJson2((object)parameters, p => {
 				string alias = (string)parameters.uri;
 				int queue = (int)parameters.queue;
+				if (ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), queue) < ObjectRole.SUPER)
+				{
+					return this.NotAuthorizedJson();
+				}
 				var credentials = AlertData.Instance.GetAliasCredsFor(alias);
 				var isValid = new ValidateDispatcherModel
 				{
