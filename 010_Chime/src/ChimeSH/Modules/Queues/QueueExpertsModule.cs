@@ -100,7 +100,7 @@ namespace ChimeSH.Modules.Queues
 		// GET: Queue/GetAgents
 		private object GetQueueExperts( dynamic parameters )
 		{
-			return this.TryCatchJson2( ( object ) parameters, p =>
+			return this.TryCatchJson2( ( object ) parameters, this.MinRoleInQueueJson( ( int ) parameters.id, MaxRolePermissions.Reader, p =>
 			{
 				var queueId = ( int ) parameters.id;
 
@@ -135,7 +135,7 @@ namespace ChimeSH.Modules.Queues
 					queueLicense = DataLayer.QueueData.Instance.GetQueueLicense( queueId ), //Used to populate the Manager experts dropdowns
 					history = GetQueueMembershipHistory( queueId )
 				} );
-			} );
+			} ) );
 		}
 
 		private static List<QueueMembershipHistoryItem> GetQueueMembershipHistory( int queueId )
