@@ -350,6 +350,7 @@ namespace ChimeSH.Modules
                     return NancyUtils.JsonResponse($"Sorry, we only support JPEG, PNG, BMP and GIF images");
                 }
 
+                fileName = Path.GetFileName(fileName);
                 var previousFiles = Directory.GetFiles(BackgroundImageDirectory, fileName);
                 foreach (var previousFile in previousFiles)
                 {
