@@ -112,7 +112,7 @@ namespace ChimeSH.Model
             try
             {
                 TimeSpan time = ExpertData.Instance.TotalChatDurationForAgent(userID, queueID, startTime, endTime);
-                return time.ToString(@"hh\:mm\:ss");
+                return ((int)time.TotalHours).ToString("00", CultureInfo.InvariantCulture) + time.ToString(@"\:mm\:ss");
             }
             catch (FormatException ex)
             {
