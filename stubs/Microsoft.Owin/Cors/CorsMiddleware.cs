@@ -3,37 +3,52 @@ using System.Threading.Tasks;
 
 namespace Microsoft.Owin.Cors
 {
-    /// <summary>Answers preflight requests and marks cross-origin responses as allowed (the CorsOptions.AllowAll policy).</summary>
+    /// <summary>Answers preflight requests and marks cross-origin responses from an origin that the options' policy allows as allowed.</summary>
     internal class CorsMiddleware : OwinMiddleware
     {
+        private readonly CorsOptions _options;
+
         public CorsMiddleware(OwinMiddleware next, CorsOptions options)
             : base(next)
         {
+            _options = options;
         }
 
-        public override Task Invoke(IOwinContext context)
+        public override async Task Invoke(IOwinContext context)
         {
             var request = context.Request;
             var origin = request.Headers["Origin"];
             if (origin == null)
             {
-                return Next.Invoke(context);
+                await Next.Invoke(context);
+                return;
             }
+            var policy = await _options.PolicyProvider.PolicyResolver(request);
+            var allowed = policy.AllowAnyOrigin || policy.Origins.Contains(origin);
             var headers = context.Response.Headers;
-            headers["Access-Control-Allow-Origin"] = origin;
-            headers["Access-Control-Allow-Credentials"] = "true";
+            if (allowed)
+            {
+                headers["Access-Control-Allow-Origin"] = origin;
+                if (policy.SupportsCredentials)
+                {
+                    headers["Access-Control-Allow-Credentials"] = "true";
+                }
+            }
             var method = request.Headers["Access-Control-Request-Method"];
             if (request.Method != "OPTIONS" || method == null)
             {
-                return Next.Invoke(context);
+                await Next.Invoke(context);
+                return;
             }
-            headers["Access-Control-Allow-Methods"] = method;
-            if (request.Headers["Access-Control-Request-Headers"] != null)
+            if (allowed && policy.AllowAnyMethod)
+            {
+                headers["Access-Control-Allow-Methods"] = method;
+            }
+            if (allowed && policy.AllowAnyHeader && request.Headers["Access-Control-Request-Headers"] != null)
             {
                 headers["Access-Control-Allow-Headers"] = request.Headers["Access-Control-Request-Headers"];
             }
             context.Response.StatusCode = 200;
-            return Task.FromResult(0);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
+using System.Web.Cors;
 using Chime.DirectoryServices.GraphApi;
 using Chime.Settings;
 using Microsoft.AspNet.SignalR;
@@ -207,13 +208,24 @@ Default Http server rate limits:
                 app.Map("/signalr", map =>
                 {
                     // Setup the CORS middleware to run before SignalR.
-                    // By default this will allow all origins. You can 
+                    // This allows only the server's own origin. You can 
                     // configure the set of origins and/or http verbs by
                     // providing a cors options with a different policy.
-                    map.UseCors(CorsOptions.AllowAll);
+                    map.UseCors(new CorsOptions
+                    {
+                        PolicyProvider = new CorsPolicyProvider
+                        {
+                            PolicyResolver = context =>
+                            {
+                                var policy = new CorsPolicy { AllowAnyHeader = true, AllowAnyMethod = true, SupportsCredentials = true };
+                                policy.Origins.Add("https://" + ChimeSettings.WebServer.GetFQDN());
+                                return Task.FromResult(policy);
+                            }
+                        }
+                    });
                     var hubConfiguration = new HubConfiguration
                     {
-                        EnableJSONP = true,
+                        EnableJSONP = false,
                         EnableDetailedErrors = true,
                         EnableJavaScriptProxies = true,
                     };
