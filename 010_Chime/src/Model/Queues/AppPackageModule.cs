@@ -75,12 +75,19 @@ namespace ChimeSH.Modules.Queues
                 var def = this.Bind<Manifest>();
 
                 string manifestJson = JsonConvert.SerializeObject(def, Formatting.Indented);
+                if (!IsPlainFileName(def.Id))
+                    return this.FailureResponse("Invalid package id", null);
                 string filename = Path.Combine(TeamAppManifestPath, def.Id + ".json");
                 Log.Info("Saving manifest as " + filename);
                 File.WriteAllText(filename, manifestJson);
 
                 return this.SuccessResponse();
             }));
+        }
+
+        private static bool IsPlainFileName(string name)
+        {
+            return name == Path.GetFileName(name);
         }
 
         private object GetStatus(dynamic parameters)
@@ -271,6 +278,8 @@ namespace ChimeSH.Modules.Queues
 
             return this.TryCatchJson((object)parameters, this.MinRoleInQueueJson(queueId, MaxRolePermissions.CanManageQueue, (p) =>
             {
+                if (!IsPlainFileName(packageId))
+                    return NancyUtils.JsonResponse("Invalid package id");
                 return UploadPhoto(TeamAppManifestPath, packageId + "_color.png");
             }));
         }
@@ -282,6 +291,8 @@ namespace ChimeSH.Modules.Queues
 
             return this.TryCatchJson((object)parameters, this.MinRoleInQueueJson(queueId, MaxRolePermissions.CanManageQueue, (p) =>
             {
+                if (!IsPlainFileName(packageId))
+                    return NancyUtils.JsonResponse("Invalid package id");
                 return UploadPhoto(TeamAppManifestPath, packageId + "_outline.png");
             }));
         }
