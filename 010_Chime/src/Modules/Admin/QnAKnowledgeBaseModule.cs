@@ -65,7 +65,7 @@ namespace ChimeSH.Modules.Admin
 
         private object ValidateKnowledgeBase(dynamic arg)
         {
-            return this.TryCatchJson2((object)arg,
+            return this.TryCatchJson2((object)arg, this.MinRoleJson(MaxRolePermissions.ADMIN,
                 this.BindModel<QnAKnowledgeBaseInfo>((info, o) =>
                 {
                     var response = string.Empty;
@@ -92,7 +92,7 @@ namespace ChimeSH.Modules.Admin
                     Log.Debug(response);
 
                     return this.SuccessResponse();
-                })
+                }))
                 );
         }
 
