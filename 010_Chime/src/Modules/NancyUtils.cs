@@ -120,7 +120,7 @@ namespace ChimeSH.Modules
         {
             using (new MemoryStream())
             {
-                var file = new FileStream(path, FileMode.Open);
+                var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
                 var filename = Path.GetFileName(path);
 
