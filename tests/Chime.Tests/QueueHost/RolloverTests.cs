@@ -1,12 +1,15 @@
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Chime.Tests.Bots;
 using Chime.Tests.DataLayer;
+using Chime.Tests.Web;
 using ChimeSH;
 using DataLayer;
 using DataLayer.Data;
 using Microsoft.Bot.Schema;
+using Newtonsoft.Json.Linq;
 using QueueBot.Interfaces;
 using Xunit;
 using SessionState = Chime.Enums.SessionState;
@@ -63,6 +66,41 @@ namespace Chime.Tests.QueueHost
                 LiveQueue.Leave(rollover.QueueId);
                 host?.Dispose();
                 await live.Stop();
+            }
+        }
+
+        /// <summary>The web client's status shows a closed queue open while its rollover queue is open, and closed with it.</summary>
+        [Fact]
+        public async Task AClosedQueueIsShownOpenOnlyWhileItsRolloverQueueIsOpen()
+        {
+            var closed = new TestQueue();
+            var rollover = new TestQueue();
+            var routing = QueueData.Instance.GetRoutingSettingsForQueue(closed.QueueId);
+            routing.RolloverQueueId = rollover.QueueId;
+            QueueData.Instance.UpdateRoutingSettingsForQueue(closed.QueueId, routing);
+            var hosts = new[] { await LiveQueue.Join(closed.QueueId), await LiveQueue.Join(rollover.QueueId) };
+            try
+            {
+                using (SignedInStartup.Start("http://127.0.0.1:18087/Chime/", closed))
+                using (var client = new HttpClient { BaseAddress = new System.Uri("http://127.0.0.1:18087/Chime/") })
+                {
+                    async Task<bool> ShownOpen() => (bool)JArray.Parse(await client.GetStringAsync("webclient/GetStatus")).Single(q => (int)q["Item1"] == closed.QueueId)["Item3"];
+                    QueueController.SetQueueAvailability(closed.QueueId, false);
+                    QueueController.SetQueueAvailability(rollover.QueueId, true);
+                    Assert.True(await ShownOpen());
+
+                    QueueController.SetQueueAvailability(rollover.QueueId, false);
+                    Assert.False(await ShownOpen());
+                }
+            }
+            finally
+            {
+                LiveQueue.Leave(closed.QueueId);
+                LiveQueue.Leave(rollover.QueueId);
+                foreach (var host in hosts)
+                {
+                    host.Dispose();
+                }
             }
         }
     }

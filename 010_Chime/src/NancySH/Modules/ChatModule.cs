@@ -183,8 +183,9 @@ namespace ChimeSH.Modules
 			// Only consider a queue as closed if it and its rollover queue are closed
 			foreach (int queueId in availabilities.Keys.ToList())
 			{
-				var hasRollover = QueueData.Instance.GetRoutingSettingsForQueue(queueId).RolloverQueueId != null;
-				availabilities[queueId] = availabilities[queueId] || hasRollover;
+				var rolloverId = QueueData.Instance.GetRoutingSettingsForQueue(queueId).RolloverQueueId;
+				var rolloverOpen = rolloverId != null && QueueController.IsQueueOnline((int)rolloverId);
+				availabilities[queueId] = availabilities[queueId] || rolloverOpen;
 			}
 
 			var queues = QueueData.Instance.GetQueues();
