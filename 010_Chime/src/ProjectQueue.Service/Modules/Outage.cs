@@ -81,6 +81,9 @@ namespace ChimeSH.Modules
         {
             return this.TryCatchJson2((object)parameters, delegate (dynamic p)
             {
+                var outage = OutageData.Instance.GetOutage(parameters.outageID);
+                if (outage != null && ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), outage.QueueID) < MaxRolePermissions.QUEUE_ADMIN)
+                    return this.NotAuthorizedJson();
                 OutageData.Instance.DeleteOutage(parameters.outageID);
                 return this.SuccessResponse();
             });
@@ -94,6 +97,8 @@ namespace ChimeSH.Modules
                 if (ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), model.queueid) < MaxRolePermissions.QUEUE_ADMIN)
                     return this.NotAuthorizedJson();
                 var outageIDs = model.outages.Select(co => co.id).ToList();
+                if (outageIDs.Select(id => OutageData.Instance.GetOutage(id)).Any(outage => outage != null && ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), outage.QueueID) < MaxRolePermissions.QUEUE_ADMIN))
+                    return this.NotAuthorizedJson();
                 OutageData.Instance.DeleteOutages(outageIDs);
                 return this.SuccessResponse();
             }));
