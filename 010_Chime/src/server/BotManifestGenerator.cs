@@ -178,11 +178,11 @@ namespace ChimeSH.Model.Queues
 
 			var manifest = File.ReadAllText( ManifestTemplatePath );
 			manifest = manifest.Replace( "$BOTID$", creds.BotId );
-			manifest = manifest.Replace( "$PACKAGE$", botAppName.Replace(" ", "") );
-			manifest = manifest.Replace( "$BOTNAME$", botAppName );
+			manifest = manifest.Replace( "$PACKAGE$", JsonEscape( botAppName.Replace(" ", "") ) );
+			manifest = manifest.Replace( "$BOTNAME$", JsonEscape( botAppName ) );
 
 			var shortBotAppName = botAppName.Substring( 0, Math.Min( botAppName.Length, 30 ) );
-			manifest = manifest.Replace( "$BOTNAME_SHORT$", shortBotAppName );
+			manifest = manifest.Replace( "$BOTNAME_SHORT$", JsonEscape( shortBotAppName ) );
 
 			var description = "Queue: " + queueDef.Name + "\r\n" +
 							  "Associated Team: " + queueDef.TeamsChannel?.ChannelName + "\r\n" +
@@ -190,12 +190,12 @@ namespace ChimeSH.Model.Queues
 							  "Bot ID: " + creds.BotId + "\r\n" +
 							  "\r\n";
 			description += !string.IsNullOrEmpty( queueDef.Description ) ? queueDef.Description : botAppName;
-			description = description.Replace( "\r\n", "\\r\\n" );
+			description = JsonEscape( description );
 
 			var shortDescription = botAppName + " (" + creds.BotId + ")";
 			shortDescription = shortDescription.Substring( 0, Math.Min( shortDescription.Length, 80 ) );
 
-			manifest = manifest.Replace("$DESCRIPTION_SHORT$", shortDescription);
+			manifest = manifest.Replace("$DESCRIPTION_SHORT$", JsonEscape( shortDescription ));
 			manifest = manifest.Replace( "$DESCRIPTION$", description );
 
 			var appVersion = version.ToString(3) + "." + nowTicks.ToString();
@@ -240,6 +240,13 @@ namespace ChimeSH.Model.Queues
 
 			return manifest;
 		}
+
+		private static string JsonEscape ( string value )
+		{
+			var quoted = JsonConvert.ToString( value ?? string.Empty );
+			return quoted.Substring( 1, quoted.Length - 2 );
+		}
+
 		private static void CreateBotOutline ( ZipArchive zip, int queueId, string manifestId )
 		{
 			using ( var zipEntryStream = zip.CreateEntry( OutlineIconFilename ).Open() )
@@ -264,6 +271,7 @@ namespace ChimeSH.Model.Queues
 				image = MakeMonochrome(image);
 
 				//save it for next time
+				Directory.CreateDirectory("Content/Images/Queues_Icons");
 				image.Save(Path.Combine("Content/Images/Queues_Icons", String.Format("{0}.png", queueId)));
 			}
 			return image;

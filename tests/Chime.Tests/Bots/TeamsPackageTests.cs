@@ -6,6 +6,7 @@ using Chime.Tests.DataLayer;
 using Chime.Tests.QueueHost;
 using Chime.Tests.Web;
 using DataLayer;
+using DataLayer.Data;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -25,6 +26,11 @@ namespace Chime.Tests.Bots
         {
             new SignInTests(); // the directory's administrator is Chime's
             var test = new TestQueue(withBot: true);
+            using (var db = DataExtensions.GetContext())
+            {
+                db.Queues.Single(q => q.QueueID == test.QueueId).Name = "Help \"desk\" " + test.QueueId; // quotes that the manifest's JSON escapes
+                db.SubmitChanges();
+            }
             var bot = AlertData.Instance.GetLoginCredentialsForQueue(test.QueueId).BotId;
             var routing = QueueData.Instance.GetRoutingSettingsForQueue(test.QueueId);
             routing.TeamsChannel = new global::DataLayer.DTOs.TeamsChannel { TeamId = Team, ChannelId = "19:general-helpdesk@thread.tacv2" };
