@@ -32,7 +32,10 @@ namespace ChimeSH.Model.Logs
 			Log.Debug($"Queueing log download for operation {operationId} filename: {model.ZipFileName}");
 
 			Task<Response> zipResponseTask = Task.Run(() => NancyUtils.ZipResponse(model.CreateZip(), model.ZipFileName));
-			_pendingZipResponses.Add(operationId, zipResponseTask);
+			lock (_pendingZipResponses)
+			{
+				_pendingZipResponses.Add(operationId, zipResponseTask);
+			}
 			zipResponseTask.ContinueWith(task1 => Task.Delay(DownloadTimeout).ContinueWith(task2 =>
 			{
 				RemoveQueuedDownload(operationId);
@@ -43,7 +46,7 @@ namespace ChimeSH.Model.Logs
 
 		public bool CheckForCompletion(Guid operationId)
 		{
-			if (_pendingZipResponses.TryGetValue(operationId, out Task<Response> responseTask))
+			if (TryGetPending(operationId, out Task<Response> responseTask))
 			{
 				if (responseTask.IsCompleted)
 				{
@@ -59,7 +62,7 @@ namespace ChimeSH.Model.Logs
 
 		public Response GetDownload(Guid operationId)
 		{
-			if (_pendingZipResponses.TryGetValue(operationId, out Task<Response> responseTask))
+			if (TryGetPending(operationId, out Task<Response> responseTask))
 			{
 				if (responseTask.IsCompleted)
 				{
@@ -77,9 +80,22 @@ namespace ChimeSH.Model.Logs
 			}
 		}
 
+		private bool TryGetPending(Guid operationId, out Task<Response> responseTask)
+		{
+			lock (_pendingZipResponses)
+			{
+				return _pendingZipResponses.TryGetValue(operationId, out responseTask);
+			}
+		}
+
 		private void RemoveQueuedDownload(Guid operationId)
 		{
-			if (_pendingZipResponses.Remove(operationId))
+			bool removed;
+			lock (_pendingZipResponses)
+			{
+				removed = _pendingZipResponses.Remove(operationId);
+			}
+			if (removed)
 			{
 				Log.Debug($"Removed queued log download for operation {operationId}");
 			}
