@@ -453,6 +453,7 @@ namespace DataLayer
                 catch (Exception e)
                 {
                     Log.ErrorFormat("Exception {0}: {1}", e.Message, e);
+                    throw;
                 }
             }
 
