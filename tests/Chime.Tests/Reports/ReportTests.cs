@@ -5,6 +5,7 @@ using Chime.Enums;
 using Chime.FusionCharts;
 using Chime.ReportUtilities;
 using Chime.Tests.DataLayer;
+using DataLayer;
 using DataLayer.Data;
 using Xunit;
 
@@ -54,6 +55,19 @@ namespace Chime.Tests.Reports
                 "2026-Mar-11,1,1,1,0,0,100.00,100.00,0.00,0.00,00:03:00,00:00:20,00:00:00",
                 "Totals,3,3,3,0,0,100.00,100.00,0.00,0.00,00:03:00,00:00:20,00:00:00"
             }, rows);
+        }
+
+        /// <summary>Queue Availability shows an always-on queue that logged no availability as online.</summary>
+        [Fact]
+        public void QueueAvailabilityShowsAnAlwaysOnQueueOnline()
+        {
+            var queue = new TestQueue();
+            QueueData.Instance.SetScheduleForQueue(queue.QueueId, false, null, true);
+            var day = DateTime.UtcNow.Date.AddDays(-2);
+
+            var csv = new Chime.Reports.Basic.QueueAvailability().Queue(new ReportParams(new Dictionary<string, object> { ["start"] = day, ["stop"] = day.AddDays(1), ["queueId"] = queue.QueueId }, "QueueAvailabilitycsv")).ToCsv();
+
+            Assert.Equal(new[] { "Online", "Online" }, csv.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(r => r.Split(',')[1]));
         }
 
         /// <summary>A grid's CSV has the same columns in its heading and its rows: no link column, no hidden one.</summary>

@@ -177,7 +177,7 @@ namespace DataLayer.DTOs.Report
                 if (AlwaysOn)
                 {
                     this.AvailabilityEvents.Add(new QueueAvailabilityRecord(queueId, startTime,
-                        this.PreviousAvailability?.Available ?? false));
+                        this.PreviousAvailability?.Available ?? true));
                 }
 
                 //if it is still empty then only happens if enabled is false in init as well
