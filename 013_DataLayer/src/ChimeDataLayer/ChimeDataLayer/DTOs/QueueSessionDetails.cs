@@ -131,7 +131,7 @@ namespace DataLayer.DTOs
         public string SeekerEmail => seeker?.SeekerEmail;
 
         /// <summary>Gets or sets seeker phone.</summary>
-        public string SeekerPhone => _seekerDataDictionary.Get("Phone");
+        public string SeekerPhone => _seekerDataDictionary?.Get("Phone");
 
         /// <summary>Gets or sets a value indicating whether web seeker.</summary>
         public bool WebSeeker { get; set; }
@@ -139,26 +139,26 @@ namespace DataLayer.DTOs
         public int? RolledOverTo { get; set; }
 
         /// <summary>Gets or sets deflection reason.</summary>
-        public string DeflectionReason => _seekerDataDictionary.Get("DeflectionReason");
+        public string DeflectionReason => _seekerDataDictionary?.Get("DeflectionReason");
 
         /// <summary>Gets or sets deflection comment.</summary>
-        public string DeflectionComment => _seekerDataDictionary.Get("AutoDeflectComment");
+        public string DeflectionComment => _seekerDataDictionary?.Get("AutoDeflectComment");
 
-        public string Locale => _seekerDataDictionary.Get("locale");
+        public string Locale => _seekerDataDictionary?.Get("locale");
 
         public string CombinedSessionComments { get; set; } = string.Empty;
         public string ChatType
         {
             get
             {
-                var chatType = _seekerDataDictionary.Get("chatType");
+                var chatType = _seekerDataDictionary?.Get("chatType");
                 if (!string.IsNullOrEmpty(chatType))
                     return chatType;
 
                 if (WebSeeker)
                 {
-                    var platform = _seekerDataDictionary.Get("platform");
-                    var referrer = SeekerDataProps.GetReferrerUrl(_seekerDataDictionary);
+                    var platform = _seekerDataDictionary?.Get("platform");
+                    var referrer = _seekerDataDictionary == null ? null : SeekerDataProps.GetReferrerUrl(_seekerDataDictionary);
 
                     return string.IsNullOrEmpty(platform) && string.IsNullOrEmpty(referrer) ? "Bot" : "WebClient";
                 }
