@@ -96,8 +96,8 @@ namespace DataLayer.DTOs
         public string ToHtml()
         {
             var sb = new StringBuilder();
-            sb.Append("<strong>" + Title + "</strong><br/>");
-            sb.Append("<span>" + Body + "</span><br/>");
+            sb.Append("<strong>" + System.Net.WebUtility.HtmlEncode(Title) + "</strong><br/>");
+            sb.Append("<span>" + System.Net.WebUtility.HtmlEncode(Body) + "</span><br/>");
             var localZone = TimeZone.CurrentTimeZone.IsDaylightSavingTime(DateTime.Now)
                 ? TimeZone.CurrentTimeZone.DaylightName
                 : TimeZone.CurrentTimeZone.StandardName;
