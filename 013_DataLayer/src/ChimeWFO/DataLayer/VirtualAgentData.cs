@@ -308,10 +308,11 @@ namespace DataLayer
         {
             using (var context = DataExtensions.GetContext())
             {
-                QueueBot bot = context.QueueBots.FirstOrDefault(b => b.QueueId == queueId);
-                if (bot == null)
+                List<QueueBot> bots = context.QueueBots.Where(b => b.QueueId == queueId).ToList();
+                if (bots.Count == 0)
                     return;
-                bot.ConversationStage = (int)stage;
+                foreach (QueueBot bot in bots)
+                    bot.ConversationStage = (int)stage;
                 context.SubmitChanges();
             }
         }
