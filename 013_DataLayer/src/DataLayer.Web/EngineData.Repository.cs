@@ -348,7 +348,7 @@ END";
             {
                 using (var db = Data.DataExtensions.GetContext())
                 {
-                    return db.Sessions.Any(s => s.SessionsGUID == guid);
+                    return !db.Sessions.Any(s => s.SessionsGUID == guid);
                 }
             }
 
