@@ -5,13 +5,16 @@ using System.Text;
 
 namespace DataLayer.DTOs.Dashboard {
 	public class HtmlSessionDetailsGenerator {
-		private readonly IRazorEngineService _razorEngine;
+		private static readonly IRazorEngineService _razorEngine;
 
 		public SessionDetails Details { get; }
 		public bool ShowPrintButton { get; set; }
 
 		public HtmlSessionDetailsGenerator(SessionDetails details) {
 			Details = details;
+		}
+
+		static HtmlSessionDetailsGenerator() {
 			ResolvePathTemplateManager templateManager = new ResolvePathTemplateManager(new[] { "Content" });
 			TemplateServiceConfiguration config = new TemplateServiceConfiguration {
 				TemplateManager = templateManager
