@@ -40,7 +40,7 @@ namespace DataLayer.DTOs.Queue
             }
 
             var routeEndpoint = ChimeSettings.ChimeHub.EngineID ?? string.Empty;
-            var webUrl = Path.Combine(serverUrl, "chat", routeEndpoint, queue.QueueID.ToString(CultureInfo.InvariantCulture));
+            var webUrl = string.Join("/", new[] { serverUrl.TrimEnd('/'), "chat", routeEndpoint, queue.QueueID.ToString(CultureInfo.InvariantCulture) }.Where(s => s.Length > 0));
 
             this.id = queue.QueueID;
             this.webUrl = webUrl;
