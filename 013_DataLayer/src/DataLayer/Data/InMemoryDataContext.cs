@@ -50,7 +50,7 @@ namespace DataLayer.Data
 
         public void DeleteAll<T>(IQueryable<T> items) where T : class
         {
-            foreach (var i in items)
+            foreach (var i in items.ToList())
             {
                 _inMemoryStore.Remove(i);
             }
