@@ -66,20 +66,22 @@ namespace DataLayer.Data
                 if (attribute == null)
                     return true;
                 if (attribute.IsForeignKey == false)
-                    return true;
+                    return false;
                 return false;
             }
 
             //Make sure the entities collection is materialized to avoid multiple iterations
             entities = entities.ToArray();
 
-            SqlConnection connection = new SqlConnection(ChimeSettings.DB.GetConnectionString().ToString());
+            using (SqlConnection connection = new SqlConnection(ChimeSettings.DB.GetConnectionString().ToString()))
+            {
             connection.Open();
             var tableAttribute = (TableAttribute) typeof (T).GetCustomAttributes(typeof (TableAttribute), false).Single();
-            SqlBulkCopy bulkCopy = new SqlBulkCopy(connection)
+            using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection)
                                        {
                                            DestinationTableName = tableAttribute.Name
-                                       };
+                                       })
+            {
 
             var properties = typeof (T).GetProperties().Where(EventTypeFilter).ToArray();
             var table = new DataTable();
@@ -100,7 +102,9 @@ namespace DataLayer.Data
             }
 
             bulkCopy.WriteToServer(table);
+            }
             connection.Close();
+            }
         }
 
         public void DeleteAll<T>(IQueryable<T> items) where T : class
