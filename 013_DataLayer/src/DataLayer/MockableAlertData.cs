@@ -703,7 +703,7 @@ namespace DataLayer
                         .Where(
                             a =>
                                 a.QueueID == queueId &&
-                                a.ExpirationDate > DateTime.UtcNow &&
+                                (a.ExpirationDate == null || a.ExpirationDate.Value > DateTime.UtcNow) &&
                                 a.StartDate <= DateTime.UtcNow &&
                                 a.AlertDeliveries.Any(d => d.DeliveryTime == null))
                         .ToList()
