@@ -123,7 +123,7 @@ namespace DataLayer.DTOs.Expert
                         }
                         if (tcard.Contains("GetSessionFile"))
                         {
-                            tcard = Regex.Replace(tcard, @"href='(.*)GetSessionFile\?FileID=\d+'", "href='javascript:void(0);'");
+                            tcard = Regex.Replace(tcard, @"href='([^']*)GetSessionFile\?FileID=\d+'", "href='javascript:void(0);'");
                         }
                         msg.Message = tcard;
                     }
