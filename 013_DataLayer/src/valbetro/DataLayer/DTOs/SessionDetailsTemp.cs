@@ -149,6 +149,7 @@ namespace DataLayer.DTOs
             this.GuestAggregateSentimentScore = se.Session.GuestAggregateSentimentScore;
             this.AgentAggregateSentimentScore = se.Session.AgentAggregateSentimentScore;
             this.Resolved = se.Session.Resolved;
+            this.Webseeker = se.Session.IsWebSeeker.GetValueOrDefault();
             this.RolledOverTo = se.Session.TransferedToQueueID;
         }
 
