@@ -7,6 +7,7 @@ using Chime.IPC;
 using Chime.IPC.Commands;
 using Chime.Tests.DataLayer;
 using ChimeSH;
+using DataLayer;
 using LyncOnlineQueue;
 using QueueBot.Core;
 using QueueBot.Interfaces;
@@ -78,6 +79,33 @@ namespace Chime.Tests.QueueHost
 
             Assert.Contains("License", refused.Message, StringComparison.OrdinalIgnoreCase);
             Assert.False(queue.QueueListener.Running);
+        }
+
+        /// <summary>
+        /// The queue host's expert list follows an agent's disabling and enabling in the queue when Chime asks it to
+        /// update (IpcPipes' UpdateExpertList): the agent enabled again is no longer disabled.
+        /// </summary>
+        [Fact]
+        public async Task AnAgentEnabledAgainIsNoLongerDisabledWhenTheExpertListUpdates()
+        {
+            var test = new TestQueue(withBot: true);
+            IpcSender.SendMessage = m => { };
+            ExpertPool.Instance.UpdatePool();
+            var queue = await LiveQueue.Licensed(test.QueueId);
+            try
+            {
+                ExpertData.Instance.DisableExpert(test.AgentId, test.QueueId);
+                queue.UpdateExpertList();
+                Assert.True(queue.ExpertList.IsDisabled(test.AgentUri));
+
+                ExpertData.Instance.EnableExpert(test.AgentId, test.QueueId);
+                queue.UpdateExpertList();
+                Assert.False(queue.ExpertList.IsDisabled(test.AgentUri));
+            }
+            finally
+            {
+                await queue.Stop();
+            }
         }
     }
 }

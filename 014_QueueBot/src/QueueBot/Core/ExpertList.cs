@@ -100,8 +100,13 @@ namespace QueueBot.Core
 				}
 				foreach (var expert in queueRecord.QueueExperts)
 				{
+					var e = _expertPool.Get(expert.Uri);
+					if (e == null)
+						continue;
 					if (expert.IsDisabled)
-						_disabledExperts.Add(_expertPool.Get(expert.ID));
+						_disabledExperts.Add(e);
+					else
+						_disabledExperts.Remove(e);
 				}
 			}
 			catch (ArgumentException ex)
@@ -195,6 +200,17 @@ namespace QueueBot.Core
 				else
 					_noChatExperts.RemoveWhere(e => string.Equals(e.Uri, expertUri, StringComparison.InvariantCultureIgnoreCase));
 
+				if (expert != null)
+				{
+					var memberships = ExpertData.Instance.GetExpertMembershipsLoginName(expert.LoginName);
+					_reviewers.Remove(expert);
+					_managers.Remove(expert);
+					if (memberships.ManagerOfQueues.Contains(Info.ID))
+						_managers.Add(expert);
+					else if (memberships.ReadonlyManagerOfQueues.Contains(Info.ID))
+						_reviewers.Add(expert);
+				}
+
 				var newPriority = EngineData.Instance.GetPriorityForExpertInQueue(expertUri, Info.ID);
 				try
 				{
@@ -230,13 +246,6 @@ namespace QueueBot.Core
 				{
 					Log.Error("Exception in " + ex.TargetSite.Name, ex);
 				}
-				var memberships = ExpertData.Instance.GetExpertMembershipsLoginName(expert.LoginName);
-				_reviewers.Remove(expert);
-				_managers.Remove(expert);
-				if (memberships.ManagerOfQueues.Contains(Info.ID))
-					_managers.Add(expert);
-				else if (memberships.ReadonlyManagerOfQueues.Contains(Info.ID))
-					_reviewers.Add(expert);
 			}
 			catch (Exception ex)
 			{
