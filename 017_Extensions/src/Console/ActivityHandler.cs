@@ -29,7 +29,7 @@ namespace LyncOnlineQueue
         private readonly BlockingCollection<Activity> _activityQueue = new BlockingCollection<Activity>();
         private Thread _processingThread;
 
-        private List<QueueLoginCredentials> _cachedBotCredentials;
+        private List<QueueLoginCredentials> _cachedBotCredentials = new List<QueueLoginCredentials>();
         private DateTime _credentialsCachedAtUTC;
         private static readonly TimeSpan MinimumTimeBetweenReloads = TimeSpan.FromMinutes(5);
 
@@ -83,7 +83,7 @@ namespace LyncOnlineQueue
 
         }
 
-        private async void ProcessActivities()
+        private void ProcessActivities()
         {
             while (true)
             {
@@ -99,10 +99,10 @@ namespace LyncOnlineQueue
                     switch (activity.Type)
                     {
                         case ActivityTypes.ConversationUpdate:
-                            await HandleConversationUpdate(activity);
+                            HandleConversationUpdate(activity).GetAwaiter().GetResult();
                             break;
                         case ActivityTypes.Message:
-                            await HandleMessage(activity);
+                            HandleMessage(activity).GetAwaiter().GetResult();
                             break;
                     }
                 }
