@@ -1125,7 +1125,14 @@ namespace LyncOnlineQueue
                 _queue.Routing.TeamsChannel = settings.TeamsChannel;
                 ThreadPool.QueueUserWorkItem(async state =>
                 {
-                    await _queue.Routing.TeamsChannel.TeamPrimaryChannelTeamsId(true);
+                    try
+                    {
+                        await _queue.Routing.TeamsChannel.TeamPrimaryChannelTeamsId(true);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error($"Exception in {nameof(UpdateQueueRouting)}(): {ex.Message}", ex);
+                    }
                 });
             }
 
