@@ -213,8 +213,15 @@ namespace Chime.FusionCharts
                 writer.WriteField(measured);
                 var capacity = Datasets[0].Data[i].Value;
                 writer.WriteField(capacity);
-                var backlog = Datasets[1].Data[i].Value;
-                writer.WriteField(backlog);
+                if (Datasets.Length > 1)
+                {
+                    var backlog = Datasets[1].Data[i].Value;
+                    writer.WriteField(backlog);
+                }
+                else
+                {
+                    writer.WriteField(string.Empty);
+                }
                 writer.NextRecord();
             }
             return builder.ToString();
