@@ -10,6 +10,7 @@ using AdaptiveCards.Rendering.Html;
 using AdaptiveCards;
 using log4net;
 using System.Reflection;
+using System.Net;
 using Microsoft.Bot.Schema.Teams;
 
 namespace QueueBot.Interfaces.HubInterfaces
@@ -117,7 +118,7 @@ namespace QueueBot.Interfaces.HubInterfaces
                             var btns = renderedCard.Html.FindChildren("ac-action-openUrl");
                             foreach (var item in btns)
                             {
-                                item.Attributes["onclick"] = "window.open('" + item.Attributes["data-ac-url"] + "', '_blank')";
+                                item.Attributes["onclick"] = "window.open(" + JsonConvert.ToString(item.Attributes["data-ac-url"], '\'', StringEscapeHandling.EscapeHtml) + ", '_blank')";
                             }
 
                             return renderedCard.Html.ToString();
@@ -130,11 +131,11 @@ namespace QueueBot.Interfaces.HubInterfaces
                     }
                     else if (attachment.ContentType.Contains("image/"))
                     {
-                        return "<div><a href=\"" + attachment.ContentUrl + "\" target=\"_blank\">" + attachment.Name + "</a><br/><img src=\"" + attachment.ContentUrl + "\" alt=\"" + attachment.Name + "\"></img></div>";
+                        return "<div><a href=\"" + WebUtility.HtmlEncode(attachment.ContentUrl) + "\" target=\"_blank\">" + WebUtility.HtmlEncode(attachment.Name) + "</a><br/><img src=\"" + WebUtility.HtmlEncode(attachment.ContentUrl) + "\" alt=\"" + WebUtility.HtmlEncode(attachment.Name) + "\"></img></div>";
                     }
                     else
                     {
-                        return "<div><a href=\"" + attachment.ContentUrl + "\" target=\"_blank\">" + attachment.Name + "</a></div>";
+                        return "<div><a href=\"" + WebUtility.HtmlEncode(attachment.ContentUrl) + "\" target=\"_blank\">" + WebUtility.HtmlEncode(attachment.Name) + "</a></div>";
                     }
                 }
                 return activity.Text;
