@@ -19,7 +19,11 @@ namespace Chime.Utils
         public static IEnumerable<T> DistinctBy<T, TKey>(this IEnumerable<T> items, System.Func<T, TKey> key)
         {
             var seen = new HashSet<TKey>();
-            return items.Where(i => seen.Add(key(i)));
+            foreach (var i in items)
+            {
+                if (seen.Add(key(i)))
+                    yield return i;
+            }
         }
     }
 }
