@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Reflection;
 using log4net;
 using Newtonsoft.Json;
@@ -48,7 +49,11 @@ namespace Chime.Utils
 
             try
             {
-                var data = JObject.Parse(json);
+                JObject data;
+                using (var reader = new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None })
+                {
+                    data = JObject.Load(reader);
+                }
                 foreach (var property in data.Properties())
                 {
                     this[property.Name] = ValueToString(property.Value);
