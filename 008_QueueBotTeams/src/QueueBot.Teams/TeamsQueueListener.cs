@@ -306,7 +306,7 @@ namespace QueueBot.Teams
 						catch (ErrorResponseException rex)
 						{
 							Log.Error($"Exception in {rex.TargetSite.Name}", rex);
-							if (rex.Body.Error != null)
+							if (rex.Body?.Error != null)
 							{
 								Log.Error($"{rex.Body.Error.Code}: {rex.Body.Error.Message}");
 							}

@@ -119,7 +119,7 @@ namespace QueueBot.Routing
                     catch (ErrorResponseException erEx)
                     {
                         Log.Error("Exception in " + erEx.TargetSite.Name, erEx);
-                        if (erEx.Body.Error != null)
+                        if (erEx.Body?.Error != null)
                         {
                             Log.Error($"{erEx.Body.Error.Code}: {erEx.Body.Error.Message}");
                         }
@@ -422,7 +422,7 @@ namespace QueueBot.Routing
                         Log.Error(
                             $"Session {session.SessionID}: Error connecting {response.Expert.Uri} to bot {aliasCreds.MicrosoftAppId} - check that bot is added to Teams for the user!");
                         Log.Error(
-                            $"Session {session.SessionID}:{erEx.Body.Error.Code}: {erEx.Body.Error.Message}\r\n{erEx.Body.Error.InnerHttpError?.Body}",
+                            $"Session {session.SessionID}:{erEx.Body?.Error?.Code}: {erEx.Body?.Error?.Message}\r\n{erEx.Body?.Error?.InnerHttpError?.Body}",
                             erEx);
                         return RoutingResult.RoutingError;
                     }
