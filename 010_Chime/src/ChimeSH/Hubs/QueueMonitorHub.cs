@@ -49,6 +49,10 @@ namespace ChimeSH.Hubs
         {
             try
             {
+                if (ChimeRoleProvider.GetMaximumRoleForUserInQueue(Context.User?.Identity?.Name, queueId) < MaxRolePermissions.AgentLevel)
+                {
+                    return new List<MonitorSession>();
+                }
                 var sessions = Model.Dashboard.MonitorSessionRepo.GetMonitoringSessions(new List<int> { queueId });
                 SessionCache.Instance.PatchMonitorSessionStates(sessions);
                 return sessions;

@@ -74,6 +74,10 @@ namespace ChimeSH.Modules.Dashboard
             return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.AgentLevel, p =>
             {
                 QueueDetailsParams args = new QueueDetailsParams(Request, true);
+                if (ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), args.Id) < MaxRolePermissions.AgentLevel)
+                {
+                    return this.NotAuthorizedJson();
+                }
                 return NancyUtils.JsonResponse(GetQueueMonitorDetails(args));
             }));
         }
@@ -160,6 +164,10 @@ namespace ChimeSH.Modules.Dashboard
             return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.ReportViewer, p =>
             {
                 var session = this.Bind<KillSessionPostModel>();
+                if (ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), DashboardData.Instance.GetSessionDetails(session.Guid).QueueID) < MaxRolePermissions.ReportViewer)
+                {
+                    return this.NotAuthorizedJson();
+                }
                 string user = NancyUtils.GetUsername(Context);
                 int expertID = ExpertData.Instance.GetExpertIdLoginName(user);
                 Log.Warn($"Manager {user} Killing session: {session.Guid}");
@@ -183,6 +191,10 @@ namespace ChimeSH.Modules.Dashboard
             return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.ReportViewer, p =>
             {
                 var session = this.Bind<KillSessionPostModel>();
+                if (ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), DashboardData.Instance.GetSessionDetails(session.Guid).QueueID) < MaxRolePermissions.ReportViewer)
+                {
+                    return this.NotAuthorizedJson();
+                }
                 Log.Warn($"Completing session: {session.Guid}");
                 if (!SessionLoggingData.Instance.IsSessionOpen(session.Guid))
                 {
