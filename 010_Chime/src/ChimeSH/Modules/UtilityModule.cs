@@ -470,7 +470,7 @@ namespace ChimeSH.Modules
                 int fileID = NancyUtils.GetQueryParam(Request, "fileID", -1);
 
                 string filePath = UploadFileData.Instance.GetFilePath(fileID);
-                FileStream file = new FileStream(filePath, FileMode.Open);
+                FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 string fileName = UploadFileData.Instance.GetFileName(fileID);
 
                 return new StreamResponse(() => file, Nancy.MimeTypes.GetMimeType(fileName)).AsAttachment(fileName);
