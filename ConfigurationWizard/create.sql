@@ -1,5 +1,5 @@
 -- Chime database schema (SQL Server). Generated from the LINQ to SQL mapping in DataLayer.Data
--- (013_DataLayer/src/EPPlus.DataLayer/Data/Dbml and the other entity classes): one table per entity,
+-- (src/DataLayer.Data and the other entity classes): one table per entity,
 -- the columns with the entities' DbTypes, primary keys, and a foreign key for each mapped association.
 -- Run by the Configuration Wizard in batches split at the lines GO, on the database it connects to.
 
