@@ -44,7 +44,7 @@ namespace ChimeSH.Modules
         {
             using (var context = DataLayer.Data.DataExtensions.GetContext())
             {
-                List<DataLayer.Data.FenmeVan> updateHistory = context.FenmeVan.ToList();
+                List<DataLayer.Data.UpdateHistory> updateHistory = context.UpdateHistory.ToList();
 
                 var table = new ConsoleTable("Chime Version", "Install Date");
                 foreach (var update in updateHistory)

@@ -208,13 +208,13 @@ namespace ChimeSH
             var versionString = version.ToString(3);
             using (var db = DataExtensions.GetContext())
             {
-                var recordExists = db.FenmeVan.FirstOrDefault(v => v.UpdateVersion == versionString) != null;
+                var recordExists = db.UpdateHistory.FirstOrDefault(v => v.UpdateVersion == versionString) != null;
                 if (!recordExists)
                 {
                     Log.Debug($"Writing update record for version {versionString}");
                      
-                    db.FenmeVan.InsertOnSubmit(
-                        new FenmeVan
+                    db.UpdateHistory.InsertOnSubmit(
+                        new UpdateHistory
                         {
                             Timestamp = DateTime.UtcNow,
                             UpdateVersion = versionString

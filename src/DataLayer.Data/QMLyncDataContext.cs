@@ -23,7 +23,7 @@ namespace DataLayer.Data
         public Table<ChatRoomMessage> ChatRoomMessages => GetTable<ChatRoomMessage>();
         public Table<DispatcherType> DispatcherTypes => GetTable<DispatcherType>();
         public Table<Expert> Experts => GetTable<Expert>();
-        public Table<FenmeVan> FenmeVan => GetTable<FenmeVan>();
+        public Table<UpdateHistory> UpdateHistory => GetTable<UpdateHistory>();
         public Table<Interview> Interviews => GetTable<Interview>();
         public Table<InterviewNode> InterviewNodes => GetTable<InterviewNode>();
         public Table<Language> Languages => GetTable<Language>();
