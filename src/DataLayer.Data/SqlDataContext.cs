@@ -60,7 +60,7 @@ namespace DataLayer.Data
         
         public void BulkInsertAll<T>(IEnumerable<T> entities)
         {
-            bool EventTypeFilter(PropertyInfo p)
+            bool IsNotAssociation(PropertyInfo p)
             {
                 var attribute = Attribute.GetCustomAttribute(p, typeof(AssociationAttribute)) as AssociationAttribute;
                 if (attribute == null)
@@ -83,7 +83,7 @@ namespace DataLayer.Data
                                        })
             {
 
-            var properties = typeof (T).GetProperties().Where(EventTypeFilter).ToArray();
+            var properties = typeof (T).GetProperties().Where(IsNotAssociation).ToArray();
             var table = new DataTable();
             foreach (var property in properties)
             {
@@ -98,7 +98,7 @@ namespace DataLayer.Data
 
             foreach (var entity in entities)
             {
-                table.Rows.Add(properties.Select(property => tb<T>(property.GetValue(entity, null))).ToArray());
+                table.Rows.Add(properties.Select(property => ValueOrDBNull<T>(property.GetValue(entity, null))).ToArray());
             }
 
             bulkCopy.WriteToServer(table);
@@ -117,7 +117,7 @@ namespace DataLayer.Data
             _context.Dispose();
         }
 
-        internal static object tb<T>(object o)
+        internal static object ValueOrDBNull<T>(object o)
         {
             if (o == null)
                 return DBNull.Value;
