@@ -30,8 +30,8 @@ namespace DataLayer.Data
 
         public static int? HighestPriority(this IQueryable<Suggestion> suggestions, int queueId)
         {
-            var status = suggestions.UnArchived().InQueue(queueId);
-            return status.Select(s => s.Priority).OrderByDescending(x => x).FirstOrDefault();
+            var activeInQueue = suggestions.UnArchived().InQueue(queueId);
+            return activeInQueue.Select(s => s.Priority).OrderByDescending(x => x).FirstOrDefault();
         }
 
         public static IQueryable<Suggestion> NotThisSuggestion(this IQueryable<Suggestion> suggestions, Suggestion suggestion)

@@ -143,9 +143,9 @@ namespace DataLayer.Eventing
         {
             try
             {
-                var textAnalyticsConv = QueueTextAnalytics.GetTextAnalyticsForQueue(e.QueueId);
+                var taSettings = QueueTextAnalytics.GetTextAnalyticsForQueue(e.QueueId);
 
-                if (textAnalyticsConv.EnableSentimentAnalysisForGuestComments && !this._sentErrorNotification)
+                if (taSettings.EnableSentimentAnalysisForGuestComments && !this._sentErrorNotification)
                 {
                     Log.Debug($"Getting sentiment rating for comment on session: {e.SessionId}");
 
@@ -180,7 +180,7 @@ namespace DataLayer.Eventing
             {
                 if (!ChimeSettings.DB.DoNotLogMessages && !this._sentErrorNotification)
                 {
-                    var textAnalyticsConv = QueueTextAnalytics.GetTextAnalyticsForQueue(e.QueueId);
+                    var taSettings = QueueTextAnalytics.GetTextAnalyticsForQueue(e.QueueId);
 
                     string subscriptionKey = this._textAnalyticsSubscriptionKey;
                     string endpoint = this._textAnalyticsEndpoint;
@@ -195,7 +195,7 @@ namespace DataLayer.Eventing
                     switch (e.SenderType)
                     {
                         case MessageSenderType.Agent:
-                            if (textAnalyticsConv.EnableAfterChatAgentMsgSentiment)
+                            if (taSettings.EnableAfterChatAgentMsgSentiment)
                             {
                                 Log.Debug($"Getting sentiment rating for agent message: {e.Message}");
 
@@ -207,7 +207,7 @@ namespace DataLayer.Eventing
                             break;
 
                         case MessageSenderType.Guest:
-                            if (textAnalyticsConv.EnableAfterChatGuestMsgSentiment)
+                            if (taSettings.EnableAfterChatGuestMsgSentiment)
                             {
                                 Log.Debug($"Getting sentiment rating for seeker message: {e.Message}");
 

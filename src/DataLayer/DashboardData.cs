@@ -300,10 +300,10 @@ namespace DataLayer
                                                                   DateTime endDate) {
                 using (var dc = DataExtensions.GetContext()) {
                     // convert the list of session integers to session objects from the database and return them as a list 
-                    var test = dc.Sessions.InQueues(queueIds).Between(startDate, endDate).OrderBy(s => s.SessionStartTime)
+                    var sessionDetails = dc.Sessions.InQueues(queueIds).Between(startDate, endDate).OrderBy(s => s.SessionStartTime)
                         .GetTempDetails().ToList() 
                         .Select(qs => new QueueSessionDetails(qs)).ToList();
-                    foreach (var sessionRecord in test) {
+                    foreach (var sessionRecord in sessionDetails) {
                         var sessionComments = dc.SessionComments.Where(c => c.SessionID == sessionRecord.id).Select(c => new {
                             Expert = c.Expert.FirstName + " " + c.Expert.LastName,
                             c.Comment
@@ -312,7 +312,7 @@ namespace DataLayer
                             (s, comment) => s + comment.Expert + ": " + comment.Comment + "\r\n");
                     }
 
-                    return test;
+                    return sessionDetails;
                 }
                   
             }

@@ -407,8 +407,8 @@ END";
                         throw new ArgumentException("No queue with id " + queueId, "queueId");
                     }
 
-                    var expertUris = db.QueueExperts.Where(qe => (qe.QueueID == queueId) && !qe.IsArchived).ToList();
-                    return expertUris.Select(e => e.Expert.URI.ToLowerInvariant()).ToList();
+                    var queueExperts = db.QueueExperts.Where(qe => (qe.QueueID == queueId) && !qe.IsArchived).ToList();
+                    return queueExperts.Select(e => e.Expert.URI.ToLowerInvariant()).ToList();
                 }
             }
 

@@ -160,18 +160,18 @@ namespace DataLayer
                     var s = db.GetSession(sessionID);
                     if (s != null)
                     {
-                        var seeker = new ConversationMessage(s);
+                        var questionMessage = new ConversationMessage(s);
 
-                        var lastMessage = conv.FirstOrDefault();
+                        var firstMessage = conv.FirstOrDefault();
 
-                        if (lastMessage != null && !lastMessage.Message.Contains(seeker.Message) &&
-                            !seeker.Message.Contains(lastMessage.Message))
+                        if (firstMessage != null && !firstMessage.Message.Contains(questionMessage.Message) &&
+                            !questionMessage.Message.Contains(firstMessage.Message))
                         {
-                            conv.Insert(0, seeker);
+                            conv.Insert(0, questionMessage);
                         }
 
-                        if (lastMessage != null && lastMessage.Message.StartsWith(lastMessage.metadata.Get("SeekerDN")) &&
-                            lastMessage.SentBySeeker)
+                        if (firstMessage != null && firstMessage.Message.StartsWith(firstMessage.metadata.Get("SeekerDN")) &&
+                            firstMessage.SentBySeeker)
                         {
                             conv.RemoveAt(0);
                         }

@@ -680,8 +680,8 @@ namespace DataLayer
 						defaultResources = textResource.BuildFrom();
 					}
 
-					var lyncId = dc.GetExpert(creatorUri)?.ExpertID ?? dc.Experts.First().ExpertID;
-					Queue queue = settings.CreateNew(channel, organization, defaultResources, lyncId);
+					var creatorId = dc.GetExpert(creatorUri)?.ExpertID ?? dc.Experts.First().ExpertID;
+					Queue queue = settings.CreateNew(channel, organization, defaultResources, creatorId);
 
 					dc.Queues.InsertOnSubmit(queue);
 					dc.SubmitChanges();

@@ -563,13 +563,13 @@ namespace DataLayer
                             throw new ArgumentException($"No queue with id={queueId}", nameof(queueId));
                         }
 
-                        var queue = dbQueue.Name;
+                        var queueName = dbQueue.Name;
                         var queueSessions = db.Sessions.InQueue(queueId).Between(startTime, endTime).ToList().AsQueryable();
 
-                        var active = queueSessions.WithState(SeekerState.Inactive).ToList();
+                        var closed = queueSessions.WithState(SeekerState.Inactive).ToList();
                         var halted = queueSessions.WithState(0).Where(s => s.ConnectedTime != null).ToList();
                         var connected = queueSessions.WithStateConnected().ToList();
-                        var asaSessions = active.Union(halted).Union(connected).Where(s => s.SessionExperts.Any(se => se.Participated)).ToList();
+                        var asaSessions = closed.Union(halted).Union(connected).Where(s => s.SessionExperts.Any(se => se.Participated)).ToList();
                         var queued = queueSessions.WithState(-1, -2).ToList();
                         var dropped = queueSessions.WithState(SeekerState.Dropped).ToList();
                         var timedOut = queueSessions.WithState(SeekerState.TimedOut).ToList();
@@ -601,7 +601,7 @@ namespace DataLayer
                         }
                         return new QueueTrafficStats()
                         {
-                            QueueName = queue,
+                            QueueName = queueName,
                             QueueId = queueId,
                             Answered = asaSessions.Count,
                             Dropped = dropped.Count,
@@ -772,10 +772,10 @@ namespace DataLayer
                 var dic = new Dictionary<string, List<float>>();
                 foreach (var agent in agents)
                 {
-                    var session = queueSessions.AsQueryable().WithExpert(agent.ExpertID).ToList();
-                    if (session.Any(s => s.Rating.HasValue))
+                    var agentSessions = queueSessions.AsQueryable().WithExpert(agent.ExpertID).ToList();
+                    if (agentSessions.Any(s => s.Rating.HasValue))
                     {
-                        var ratings = session
+                        var ratings = agentSessions
                             .Where(s => s.Rating.HasValue)
                             .Select(s => (float)s.Rating.GetValueOrDefault())
                             .ToList();
@@ -1063,15 +1063,15 @@ namespace DataLayer
 
                             var suggestionList = new List<SuggestionVotes>();
 
-                            foreach (var suggeBestMatchJoin in group)
+                            foreach (var suggestionBestMatchJoin in group)
                             {
-                                var votes = suggeBestMatchJoin.Suggestion.SuggestionVotes.AsQueryable()
+                                var votes = suggestionBestMatchJoin.Suggestion.SuggestionVotes.AsQueryable()
                                     .Between(startTime, endTime);
 
                                 var upVotes = votes.Count(sg => sg.IsUpVote);
                                 var downVotes = votes.Count(sg => !sg.IsUpVote);
 
-                                suggestionList.Add(new SuggestionVotes(suggeBestMatchJoin.Suggestion.Name, upVotes, downVotes));
+                                suggestionList.Add(new SuggestionVotes(suggestionBestMatchJoin.Suggestion.Name, upVotes, downVotes));
                             }
 
                             fullSuggestionsList.Add(new BestMatchTagSuggestionsReport(queueBestMatchJoin?.BestMatch.Text, suggestionList));
