@@ -124,7 +124,7 @@ namespace DataLayer.DTOs.Queue {
 			if (distinctTags.Count != tags.Count){
 				var duplicateTags = tags.Except(distinctTags);
 				StringBuilder builder = new StringBuilder("Invalid Queue Routing Tags. Values cannot contain duplicate BestMatch IDs: ");
-				builder.AppendFormat(duplicateTags.Select(kvp => kvp.BestMatchID.ToString()).Aggregate((next, workingSentence) => workingSentence + ", " + next));
+				builder.AppendFormat(duplicateTags.Select(kvp => kvp.BestMatchID.ToString()).Aggregate((workingSentence, next) => next + ", " + workingSentence));
 				throw new ArgumentException(builder.ToString());
 			}
 		}

@@ -26,7 +26,7 @@ namespace DataLayer.DTOs
             {
                 var duplicates = this.SuggestionPriority.Except(suggestionList);
                 StringBuilder message = new StringBuilder("Suggestion priorities contain duplicate suggestion IDs: ");
-                message.AppendFormat(duplicates.Select(s => s.SuggestionId.ToString()).Aggregate((next, workingSentence) => workingSentence + ", " + next));
+                message.AppendFormat(duplicates.Select(s => s.SuggestionId.ToString()).Aggregate((workingSentence, next) => next + ", " + workingSentence));
                 throw new ArgumentException(message.ToString());
             }
         }
