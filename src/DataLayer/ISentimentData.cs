@@ -14,7 +14,7 @@ namespace DataLayer
         List<TextAnalyticsMessageData> GetMessageSentimentsAndTimes(int sessionId, bool isSeeker);
         List<TextAnalyticsSessionData> GetQueueSentimentDrilldownData(List<int> queueIds, DateTime startTime, DateTime endTime);
         void AddGuestCommentSentimentScore(int sessionId, double sentimentScore);
-        void AddMessageSentimentScore(int sessionId, double sentimentScore);
+        void AddMessageSentimentScore(int messageId, double sentimentScore);
         void AddGuestAggregateSentimentScore(int sessionId, double sentimentScore);
         void AddAgentAggregateSentimentScore(int sessionId, double sentimentScore);
     }

@@ -94,7 +94,7 @@ namespace DataLayer
         void DeleteAllkbJoins(int kbid);
         List<QueueKnowledgebaseJoinsInfo> GetQueueKnowledgeBaseJoin(int queueid);
         Task<string> GetQnAResponseAsync(int kbid, string question, CancellationToken cancellationToken, int top);
-        Task<string> GetQnAResponseAsync(QnAKnowledgeBaseInfo kb1, string question, CancellationToken cancellationToken, int top = 1);
+        Task<string> GetQnAResponseAsync(QnAKnowledgeBaseInfo kb, string question, CancellationToken cancellationToken, int top = 1);
     }
 
     public interface IAgentAvailabilityData
