@@ -115,17 +115,17 @@ namespace DataLayer.DTOs.Expert
                     {
                         var parseResult = AdaptiveCards.AdaptiveCard.FromJson(msg.StrippedMessage);
                         var renderedCard = renderer.RenderCard(parseResult.Card);
-                        var tcard = renderedCard.Html.ToString();
-                        if (tcard.Contains("data-ac-url"))
+                        var cardHtml = renderedCard.Html.ToString();
+                        if (cardHtml.Contains("data-ac-url"))
                         {
-                            tcard = Regex.Replace(tcard, "data-ac-url=\"[^\"]+\"", string.Empty);
-                            tcard = Regex.Replace(tcard, "data-ac-url='[^']+'", string.Empty);
+                            cardHtml = Regex.Replace(cardHtml, "data-ac-url=\"[^\"]+\"", string.Empty);
+                            cardHtml = Regex.Replace(cardHtml, "data-ac-url='[^']+'", string.Empty);
                         }
-                        if (tcard.Contains("GetSessionFile"))
+                        if (cardHtml.Contains("GetSessionFile"))
                         {
-                            tcard = Regex.Replace(tcard, @"href='([^']*)GetSessionFile\?FileID=\d+'", "href='javascript:void(0);'");
+                            cardHtml = Regex.Replace(cardHtml, @"href='([^']*)GetSessionFile\?FileID=\d+'", "href='javascript:void(0);'");
                         }
-                        msg.Message = tcard;
+                        msg.Message = cardHtml;
                     }
                     catch (Exception e)
                     {
@@ -136,8 +136,8 @@ namespace DataLayer.DTOs.Expert
                 {
                     try
                     {
-                        var mkd = _marked.Parse(msg.Message);
-                        msg.Message = mkd.Replace("&lt;br/&gt;", "<br/>");
+                        var html = _marked.Parse(msg.Message);
+                        msg.Message = html.Replace("&lt;br/&gt;", "<br/>");
                        msg.Message= msg.Message.Replace(@"\_","_");
 
                     }

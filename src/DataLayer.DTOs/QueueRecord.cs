@@ -91,23 +91,23 @@ namespace DataLayer.DTOs
 
         private static Dictionary<int, string> FixRoutingTags(List<KeyValuePair<int, string>> tags)
         {
-            Dictionary<int, string> fxd = new Dictionary<int, string>();
+            Dictionary<int, string> fixedTags = new Dictionary<int, string>();
 
             foreach (KeyValuePair<int, string> tag in tags)
             {
-                if (!fxd.ContainsKey(tag.Key))
+                if (!fixedTags.ContainsKey(tag.Key))
                 {
-                    fxd.Add(tag.Key, tag.Value);
+                    fixedTags.Add(tag.Key, tag.Value);
                 }
                 else
                 {
                     int newKey = tag.Key + 1;
-                    for (; fxd.ContainsKey(newKey); ++newKey) ;
-                    fxd.Add(newKey, tag.Value);
+                    for (; fixedTags.ContainsKey(newKey); ++newKey) ;
+                    fixedTags.Add(newKey, tag.Value);
                 }
             }
 
-            return fxd;
+            return fixedTags;
         }
 
         private static QueueRecordExpert MakeQueueRecordExpert (Data.QueueExpert qe)
