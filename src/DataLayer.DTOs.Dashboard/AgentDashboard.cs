@@ -92,7 +92,7 @@ namespace DataLayer.DTOs.Dashboard {
 		public bool BecameAvailable { get; set; }
 		public int? IMPresence { get; set; }
 		public string IMPresenceStr => IMPresence == null ? 
-			((PresenceAvailability)PresenceAvailability.Unknown).ToString() :
+			PresenceAvailability.Unknown.ToString() :
 			((PresenceAvailability)IMPresence.Value).ToString();
 		public string QueueName { get; set; }
 

@@ -10,25 +10,25 @@ namespace DataLayer
         {
             switch (seekerStatus)
             {
-                case (int) SeekerState.Closed:
+                case SeekerState.Closed:
                     return SessionState.Completed;
-                case (int) SeekerState.Waiting when connectedTime != null:
+                case SeekerState.Waiting when connectedTime != null:
                     return SessionState.Completed;
-                case (int) SeekerState.Waiting:
+                case SeekerState.Waiting:
                     return SessionState.Waiting;
-                case (int) SeekerState.RolledOver:
+                case SeekerState.RolledOver:
                     return SessionState.RolledOver;
-                case (int) SeekerState.TimedOut:
+                case SeekerState.TimedOut:
                     return SessionState.TimedOut;
-                case (int) SeekerState.Aborted:
+                case SeekerState.Aborted:
                     return SessionState.Aborted;
-                case (int) SeekerState.Assigned:
+                case SeekerState.Assigned:
                     return SessionState.Active;
-                case (int) SeekerState.QueueFull:
+                case SeekerState.QueueFull:
                     return SessionState.QueueFull;
-                case (int) SeekerState.QueueUnavailable:
+                case SeekerState.QueueUnavailable:
                     return SessionState.QueueUnavailable;
-                case (int) SeekerState.Interrupted:
+                case SeekerState.Interrupted:
                     return SessionState.Interrupted;
                 default:
                     return SessionState.Invalid;
