@@ -113,14 +113,10 @@ namespace DataLayer
 			{
 				using (QMLyncDataContext dataContext = DataExtensions.GetContext())
 				{
-					return (from q in dataContext.Queues
-							.NonArchived()
-							.ToList()
-						select q)
-						.Select((q) =>
-						{
-							return new QueueGridData(q);
-						}).ToList();
+					return dataContext.Queues
+						.NonArchived()
+						.ToList()
+						.Select(q => new QueueGridData(q)).ToList();
 				}
 			}
 
