@@ -57,8 +57,7 @@ namespace DataLayer.DTOs.Expert
             {
                 var message = Message.Replace("<br/>", "\r\n");
 
-                var t1 = new CsQuery.CQ(message).Text();
-                return t1;
+                return new CsQuery.CQ(message).Text();
             }
         }
 

@@ -93,8 +93,7 @@ namespace DataLayer.DTOs
             if (DateTime.TryParse(input, out var time))
             {
                 Log.Debug("DateTime Kind: " + time.Kind.ToString());
-                time = time.ToUniversalTime();
-                return time;
+                return time.ToUniversalTime();
             }
 
             return null;

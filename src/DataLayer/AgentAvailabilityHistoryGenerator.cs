@@ -106,8 +106,7 @@ namespace DataLayer
                 .GroupBy(qaa => qaa.QueueID)
                 .ForEach(grouping =>
                 {
-                    var firstOrDefault = grouping.FirstOrDefault();
-                    ret.Add(firstOrDefault);
+                    ret.Add(grouping.FirstOrDefault());
 
                 });
 
