@@ -248,7 +248,7 @@ namespace DataLayer.DTOs.Queue
             else
             {
                 this.id = -1;
-                this.mode = 0;
+                this.mode = ScheduleModes.Availability;
             }
         }
 

@@ -78,7 +78,7 @@ namespace DataLayer.DTOs.Queue {
 			RouteMethods rm =  Chime.Enums.RoutingUtils.ParseRoutingParameters(RoutingMethod, RouteByPriority);
 
 			if (RoutingTagMenuTimeout <=0 ) {
-				RoutingTagMenuTimeout = 60;
+				RoutingTagMenuTimeout = RoutingTagMenuSettings.DefaultRoutingTagMenuTimeout;
 			}
             
 			queue.SeekerTimeOut = this.SeekerTimeoutSeconds ?? 300;

@@ -104,7 +104,7 @@ namespace DataLayer.DTOs
         public void Assign(Data.Queue queue)
         {
             var qs = queue.QueueSchedule ?? new QueueSchedule();
-            qs.ScheduleMode = 1;
+            qs.ScheduleMode = ScheduleModes.Scheduled;
             qs.MondayOn = ConvertScheduleDate(mondayOn);
             qs.MondayOff = ConvertScheduleDate(mondayOff);
             qs.TuedayOn = ConvertScheduleDate(tuesdayOn);

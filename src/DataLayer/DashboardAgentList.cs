@@ -123,20 +123,20 @@ namespace DataLayer
 				
 				if (!IsQueueEnabled)
 				{
-					return 2;
+					return DTOs.ExpertStatus.Unavailable;
 				}
 
 				if (NoChats)
 				{
-					return 3;
+					return DTOs.ExpertStatus.NoChats;
 				}
 
 				if (availableExperts.ContainsKey(ExpertID) && availableExperts[ExpertID])
 				{
-					return 0;
+					return DTOs.ExpertStatus.Available;
 				}
 
-				return 2;
+				return DTOs.ExpertStatus.Unavailable;
 			}
 
 			public MaxRolePermissions GetRole()

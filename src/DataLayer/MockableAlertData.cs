@@ -307,7 +307,7 @@ namespace DataLayer
                     {
                         delivery.DeliverAfter = DateTime.UtcNow.AddSeconds(failedAlertRetryPeriod);
                         delivery.PresenceTimestamp = DateTime.UtcNow;
-                        delivery.LastIMPresence = 8;
+                        delivery.LastIMPresence = (int)Chime.Enums.PresenceAvailability.Offline;
                     }
                 }
 

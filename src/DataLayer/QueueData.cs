@@ -689,7 +689,7 @@ namespace DataLayer
 						LanguageID = 1,
 						QueueID = queue.QueueID,
 						Name = "Teams Conference Link",
-						TypeID = 2
+						TypeID = ReplyType.Text
 					};
 					dc.StandardReplies.InsertOnSubmit(teamsLink);
 					dc.SubmitChanges();

@@ -297,7 +297,7 @@ namespace DataLayer
                     BotRegistryId = info.RegistryId,
                     AddedBy = userId,
                     AddedUtc = creationTime,
-                    ConversationStage =  1
+                    ConversationStage =  (int)BotStage.BeforeWelcomeMessage
                 };
                 context.QueueBots.InsertOnSubmit(bot);
                 context.SubmitChanges();
