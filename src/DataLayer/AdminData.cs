@@ -935,7 +935,7 @@ namespace DataLayer
                 using (var db = DataExtensions.GetContext())
                 {
                     var spuriousSessions =
-                    db.Sessions.Where(s => s.SessionStartTime < dateFilter && (s.SeekerStatus == -1 || s.SeekerStatus == 0)).ToList();
+                    db.Sessions.Where(s => s.SessionStartTime < dateFilter && (s.SeekerStatus == (int)SessionState.Waiting || s.SeekerStatus == (int)SessionState.Connected)).ToList();
 
                     if (queueId > 0)
                     {

@@ -12,10 +12,10 @@ namespace DataLayer
     public static class SessionExtensions
     {
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        private static readonly int[] TerminalStates = { 1, 5, 7, 6, 2, 4, 3 };
+        private static readonly int[] TerminalStates = { (int)SessionState.Dropped, (int)SessionState.Disconnected, (int)SessionState.Deflected, (int)SessionState.QueueUnavailable, (int)SessionState.TimedOut, (int)SessionState.Completed, (int)SessionState.RolledOver };
         public static void SetState(this Session session, int seekerState)
         {
-            if (seekerState == 0)
+            if (seekerState == (int)SessionState.Connected)
             {
                 int currentState = session.SeekerStatus;
                 if (TerminalStates.Contains(currentState))
