@@ -281,7 +281,7 @@ namespace DataLayer
                 var id = -1;
                 using (var db = DataExtensions.GetContext())
                 {
-                    const int ROLLOVER_STATUS = -2;
+                    const int INITIAL_STATUS = -2;
                     try
                     {
                         // Has to exist, defensive programming??
@@ -337,7 +337,7 @@ namespace DataLayer
                             IsWebSeeker = seeker.IsWebSeeker,
                             TransferedFromQueueID = transQueueId,
                             TransferredFromSessionID = transferedFromSessionId,
-                            SeekerStatus = ROLLOVER_STATUS,
+                            SeekerStatus = INITIAL_STATUS,
 
                         };
 
