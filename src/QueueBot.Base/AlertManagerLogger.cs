@@ -9,7 +9,6 @@ using DataLayer;
 using DataLayer.DTOs.Alert;
 using log4net;
 using QueueBot.Interfaces;
-using EnvironmentNewLine = System.Environment;
 
 namespace QueueBot.Base
 {
@@ -161,7 +160,7 @@ namespace QueueBot.Base
                         storyToAppend.AppendFormat("\t\t\t{0}\n", timeToGetPresenceInfo);
                         storyToAppend.AppendFormat("\t\t{0}\n", timeElapsedInfo);
                         Log.DebugFormat("Successfully sent alert ID = {0}, {1} {3}{2} {4}{2} {5}/{6} recipients processed",
-                            alertId, alertInfo, EnvironmentNewLine.NewLine, timeToGetPresenceInfo, timeElapsedInfo, alertWaitingTimes.ProcessedRecipients, alertWaitingTimes.TotalRecipients);
+                            alertId, alertInfo, Environment.NewLine, timeToGetPresenceInfo, timeElapsedInfo, alertWaitingTimes.ProcessedRecipients, alertWaitingTimes.TotalRecipients);
                         alertWaitingTimes.AppendToLoggingStory(storyToAppend.ToString());
                     }
                 } else if (alertWrapper.Failure != null)
@@ -198,18 +197,18 @@ namespace QueueBot.Base
             try
             {
                 var resultInfo = new StringBuilder($"Results of AlertManager processing loop for Queue {_queue.ID} {_queue.QueueName}");
-                resultInfo.AppendFormat("{0}\tTime elapsed: {1}", EnvironmentNewLine.NewLine, elapsedTime);
+                resultInfo.AppendFormat("{0}\tTime elapsed: {1}", Environment.NewLine, elapsedTime);
 
                 if (recipients > 0)
                 {
-                    resultInfo.AppendFormat("{0}\t{1} recipients had {2} pending alerts", EnvironmentNewLine.NewLine, recipients, pendingAlerts);
+                    resultInfo.AppendFormat("{0}\t{1} recipients had {2} pending alerts", Environment.NewLine, recipients, pendingAlerts);
                     if (0 < recipients)
                     {
-                        resultInfo.AppendFormat("{0}\tTime to get presence: {1}", EnvironmentNewLine.NewLine, timeToGetPresence);
-                        resultInfo.AppendFormat("{0}\t{1} recipients were signed in", EnvironmentNewLine.NewLine, signedInRecipients);
+                        resultInfo.AppendFormat("{0}\tTime to get presence: {1}", Environment.NewLine, timeToGetPresence);
+                        resultInfo.AppendFormat("{0}\t{1} recipients were signed in", Environment.NewLine, signedInRecipients);
                         if (0 < signedInRecipients)
                         {
-                            resultInfo.AppendFormat("{0}\t{1}/{2} pending alerts for online recipients are queued to be sent", EnvironmentNewLine.NewLine, _alertManager.QueuedAlerts.Count, pendingAlerts);
+                            resultInfo.AppendFormat("{0}\t{1}/{2} pending alerts for online recipients are queued to be sent", Environment.NewLine, _alertManager.QueuedAlerts.Count, pendingAlerts);
                         }
                     }
 
@@ -242,7 +241,7 @@ namespace QueueBot.Base
                         RemoveAndLogUnactiveAlert(alertId, "Alert with SMTP notification expired");
                     }
 
-                    resultInfo.AppendFormat("{0}\t alert ID = {1} expired for {2} pending recipients", EnvironmentNewLine.NewLine, g.Key, recipients);
+                    resultInfo.AppendFormat("{0}\t alert ID = {1} expired for {2} pending recipients", Environment.NewLine, g.Key, recipients);
                 }
                 Log.Info(resultInfo.ToString());
             }

@@ -1,5 +1,4 @@
 using System;
-using SystemDateTime = System.DateTime;
 using System.Linq;
 using QueueBot.Interfaces;
 namespace QueueBot.Base
@@ -63,12 +62,12 @@ namespace QueueBot.Base
             NumberOfAgentsConnected = session.SessionExperts.Count;
             ConnectedAgents = session.SessionExperts.AllExperts;
             OtherAgents = session.SessionExperts.ExceptExpert(expert);
-            PopulateQueueCounts(session.IMQueue.SessionList, session.StartedRoutingAt ?? SystemDateTime.UtcNow);
+            PopulateQueueCounts(session.IMQueue.SessionList, session.StartedRoutingAt ?? DateTime.UtcNow);
         }
 
         public SystemVariables2(IIMQueue queue, Activity activity)
         {
-            PopulateQueueCounts(queue.SessionList, SystemDateTime.UtcNow);
+            PopulateQueueCounts(queue.SessionList, DateTime.UtcNow);
             Custom = new BetterExpando(true, true, null);
             ChatID = string.Empty;
             PopulateQueueConfig(queue);
@@ -118,8 +117,8 @@ namespace QueueBot.Base
         private void PopulateQueueConfig(IIMQueue queue)
         {
             this.AvailableExpertsCount = queue.ExpertList.AvailableExpertCount;
-            CurrentDate = SystemDateTime.Now.ToShortDateString();
-            CurrentTime = SystemDateTime.Now.ToShortTimeString();
+            CurrentDate = DateTime.Now.ToShortDateString();
+            CurrentTime = DateTime.Now.ToShortTimeString();
             QueueName = queue.QueueName;
             QueueID = queue.ID;
             RolloverQueueName = queue.RolloverQueue?.Name ?? string.Empty;
@@ -155,7 +154,7 @@ namespace QueueBot.Base
             ExpectedWaitTimeLastHour = SeekerAverageWaitTimeLastHourMinutes - SeekerTimeWaitingMinutes;
             ExpectedWaitTimeSecondsLastHour = (int)ExpectedWaitTimeLastHour.TotalSeconds;
         }
-        private void PopulateQueueCounts(ISessionList sessionList, SystemDateTime startedRouting)
+        private void PopulateQueueCounts(ISessionList sessionList, DateTime startedRouting)
         {
             TotalSessionCount = sessionList.Count;
             ConnectedSessionCount = sessionList.ConnectedSessionCount;
