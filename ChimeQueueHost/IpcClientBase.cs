@@ -217,10 +217,10 @@ namespace LyncOnlineQueue
             PresencesRecieved.Raise(sender, cmd);
         }
 
-        public event EventHandler<EndSeekerSessionCommand> EndSeekerSeekerSession; // We have been told that a seeker has been disconnected abruptly.
+        public event EventHandler<EndSeekerSessionCommand> EndSeekerSession; // We have been told that a seeker has been disconnected abruptly.
         protected void RaiseEndSeekerSession(object sender, EndSeekerSessionCommand cmd)
         {
-            EndSeekerSeekerSession.Raise(sender, cmd);
+            EndSeekerSession.Raise(sender, cmd);
         }
 
         public event EventHandler<QueueAvailabilityCommand> OtherQueueAvailabilityChanged;

@@ -440,7 +440,7 @@ namespace LyncOnlineQueue
             ipcClient.PresencesRecieved += (sender, command) => HandlePresences(command);
 
             // watch for queue procs notifying us that a seeker has hung up
-            ipcClient.EndSeekerSeekerSession += (sender, command) => HandleSeekerSessionEnded(command);
+            ipcClient.EndSeekerSession += (sender, command) => HandleSeekerSessionEnded(command);
 
             // watch for statuses of other queue processes
             ipcClient.OtherQueueAvailabilityChanged +=
@@ -796,12 +796,12 @@ namespace LyncOnlineQueue
 
                     if (_queue != null)
                     {
-                        var q = QueueData.Instance.GetBasicQueueSettings(_queueId);
+                        var basicSettings = QueueData.Instance.GetBasicQueueSettings(_queueId);
                         Log.Info($"Updating queue\n\tName: {qName}\n\tDescription: {qDescription}\n\tenableChatTranscripts: {enableChatTranscripts}");
                         _queue.Info.QueueName = qName;
                         _queue.Description = qDescription;
                         _queue.SendChatTranscriptToSeeker = enableChatTranscripts;
-                        _queue.SendChatTranscriptsByDefault = q.sendTranscriptsByDefault;
+                        _queue.SendChatTranscriptsByDefault = basicSettings.sendTranscriptsByDefault;
 
                         await _queue.QueueListener.UpdateAliasDispatchers();
 
@@ -960,14 +960,14 @@ namespace LyncOnlineQueue
                     Log.Warn($"Completing session with GUID {sessionGuid} SessionID = {session.SessionID}");
                     if (session.State == SessionState.SeekerChat)
                     {
-                        var ssession = (Session)session;
+                        var concreteSession = (Session)session;
 
                         var systemVariableValues = new SystemVariables2(session);
 
                         await session.SendTextResourceToSeeker(
                             TextResourceTypes.SessionDonePostChat, systemVariableValues);
 
-                        await ssession.StateMachine.CurrentState.ConnectionTerminated(false);
+                        await concreteSession.StateMachine.CurrentState.ConnectionTerminated(false);
                     }
                     else
                     {
@@ -1258,7 +1258,7 @@ namespace LyncOnlineQueue
 
             var queueName = $"{_queue.ID} ({_queue.QueueName})";
             hm.RunHealthCheck(Routing, $"Queue {queueName} Routing", ref hm.Routing);
-            hm.RunHealthCheck(Theads, $"Queue {queueName} IM Connection", ref hm.IMConnection);
+            hm.RunHealthCheck(IMConnection, $"Queue {queueName} IM Connection", ref hm.IMConnection);
             hm.RunHealthCheck(Alerting, $"Queue {queueName} Alerting", ref hm.Alerting);
             hm.RunHealthCheck(Scheduler, $"Queue {queueName} Scheduler", ref hm.Scheduler);
             hm.RunHealthCheck(Smtp, $"Queue {queueName} SMTP service", ref hm.Smtp);
@@ -1269,7 +1269,7 @@ namespace LyncOnlineQueue
         }
 
         bool Routing() => _queue.HealthMonitor_Routing();
-        bool Theads() => _queue.QueueListener.Running;
+        bool IMConnection() => _queue.QueueListener.Running;
         bool Alerting() => _queue.AlertManager.CheckHealth();
         bool Scheduler() => _queue.Scheduler.Running;
         bool Smtp() => !String.IsNullOrEmpty(ChimeSettings.Smtp.SmtpServer) ? ((!string.IsNullOrEmpty(ChimeSettings.Smtp.SmtpServer)) && (_queue.SmtpHelper != null) && _queue.SmtpHelper.Running) : true;

@@ -103,7 +103,7 @@ namespace LyncOnlineQueue
                     case LockAgentCommand lockAgentCommand: RaiseLockAgent(this, lockAgentCommand.Arg); break;
                     case PushSeekerDataCommand pushSeekerData: RaiseSeekerDataReceived(this, pushSeekerData.SeekerGuid, pushSeekerData.SeekerData); break;
                     case ReloadScheduleCommand _: RaiseReloadSchedule(this); break;
-                    case RestartAliasCommand restartWindowCommand: RaiseRestartAlias(this, restartWindowCommand.AliasUri); break;
+                    case RestartAliasCommand restartAliasCommand: RaiseRestartAlias(this, restartAliasCommand.AliasUri); break;
                     case SendCustomStandardReplyCommand sendCustomStandardReplyCommand: RaiseSendCustomStandardReply(this, new SendCustomStandardReplyEventArgs(sendCustomStandardReplyCommand.SessionGuid, sendCustomStandardReplyCommand.Text, sendCustomStandardReplyCommand.ReplyId)); break;
                     case SendSessionFileCommand sendSessionFileCommand: RaiseSendSessionFile(this, new SendSessionFileEventArgs(sendSessionFileCommand.SessionGuid, sendSessionFileCommand.FileName, sendSessionFileCommand.FileUrl)); break;
                     case SendStandardReplyCommand sendStandardReplyCommand: RaiseSendStandardReply(this, new SendStandardReplyEventArgs(sendStandardReplyCommand.SessionGuid, sendStandardReplyCommand.ReplyId)); break;
