@@ -71,10 +71,10 @@ namespace ChimeHealthMonitor
                 List<DispatcherCheckStatus> results = new List<DispatcherCheckStatus>();
                 var queueNames = QueueData.Instance.QueueNames();
 
-                var q = QueueData.Instance.GetQueueIds(QueueFilter.Disabled)
+                var credentials = QueueData.Instance.GetQueueIds(QueueFilter.Disabled)
                     .SelectMany(id => AlertData.Instance.GetAliasesFor(id).Append(AlertData.Instance.GetLoginCredentialsForQueue(id)));
 
-                foreach(var cred in q) 
+                foreach(var cred in credentials) 
                 {
                     string resultMessage = await (new ValidateDispatcherModel
                     {
@@ -398,22 +398,22 @@ namespace ChimeHealthMonitor
             using (var httpClient = new HttpClient())
             {
                 httpClient.DefaultRequestHeaders.Add("x-functions-key", ChimeSettings.WebServer.BotValidationKey);
-                var resultMessage = httpClient.PostAsync(ChimeSettings.WebServer.BotValidationUrl, new StringContent(JsonConvert.SerializeObject(new
+                var response = httpClient.PostAsync(ChimeSettings.WebServer.BotValidationUrl, new StringContent(JsonConvert.SerializeObject(new
                 {
                     botEndpoint = $"https://{ChimeSettings.WebServer.GetFQDN()}/Chime/bot/api/messages",
                 }), UTF8Encoding.UTF8, "application/json")).Result;
-                if (!resultMessage.IsSuccessStatusCode)
+                if (!response.IsSuccessStatusCode)
                 {
-                    var result = resultMessage.Content.ReadAsStringAsync().Result;
-                    Log.Warn($"Request to {ChimeSettings.WebServer.BotValidationUrl}: {resultMessage.StatusCode} {resultMessage.ReasonPhrase}: {result}");
-                    if (resultMessage.StatusCode == HttpStatusCode.Unauthorized)
+                    var result = response.Content.ReadAsStringAsync().Result;
+                    Log.Warn($"Request to {ChimeSettings.WebServer.BotValidationUrl}: {response.StatusCode} {response.ReasonPhrase}: {result}");
+                    if (response.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         Log.Error($"Invalid Key for Instant Bot Validation API");
                         return $"Invalid Key for Instant Bot Validation API";
                     }
                     else if (string.IsNullOrEmpty(result))
                     {
-                        return $"{resultMessage.StatusCode} {resultMessage.ReasonPhrase}";
+                        return $"{response.StatusCode} {response.ReasonPhrase}";
                     }
                     else
                     {
