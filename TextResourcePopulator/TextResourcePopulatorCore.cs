@@ -57,23 +57,23 @@ namespace TextResourcePopulator
                     {
                         try
                         {
-                            var textStr = JsonConvert.DeserializeObject<TextResourceDetails>(r.ReadToEnd());
-                            var text = AdminData.Instance.GetTextResource(textStr.name);
-                            if (text != null)
+                            var resource = JsonConvert.DeserializeObject<TextResourceDetails>(r.ReadToEnd());
+                            var existing = AdminData.Instance.GetTextResource(resource.name);
+                            if (existing != null)
                             {
-                                textStr.id = text.id;
-                                if (!textStr.AreSame(text) && MessageBox.Show("Text resource template " + textStr.name + 
+                                resource.id = existing.id;
+                                if (!resource.AreSame(existing) && MessageBox.Show("Text resource template " + resource.name + 
                                         " exists.\r\nWould you like to update it?\r\n\r\nNOTE: This will overwrite any customizations that have been made to the template.\r\nIt will not change any queue text resources.",
                                     "Update Text Resource Template?", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes)
                                 {
-                                    AdminData.Instance.UpdateTextResource(textStr);
-                                    Console.WriteLine("Updated text resource " + textStr.name);
+                                    AdminData.Instance.UpdateTextResource(resource);
+                                    Console.WriteLine("Updated text resource " + resource.name);
                                 }
                             }
                             else
                             {
-                                AdminData.Instance.CreateTextResource(textStr);
-                                Console.WriteLine("Created text resource " + textStr.name);
+                                AdminData.Instance.CreateTextResource(resource);
+                                Console.WriteLine("Created text resource " + resource.name);
                             }
                         }
                         catch (Exception e)
