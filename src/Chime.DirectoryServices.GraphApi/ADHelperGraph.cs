@@ -52,28 +52,28 @@ namespace Chime.DirectoryServices.GraphApi
 		
 		private static GraphServiceClient GetClient(string azureADTenantID, string azureADClientID, X509Certificate2 cert)
 		{
-			var publicClientApp = ConfidentialClientApplicationBuilder
+			var confidentialClientApp = ConfidentialClientApplicationBuilder
 				.Create(azureADClientID)
 				.WithCertificate(cert)
 				.WithAuthority($"{ChimeSettings.Directory.AzureAD.AuthorityHost}/{azureADTenantID}", false)
 				.Build();
 			
 			  return new GraphServiceClient(new DelegateAuthenticationProvider(async (request) => {
-  					var result = await publicClientApp.AcquireTokenForClient(new[] { "https://graph.microsoft.com/.default" }).ExecuteAsync();
+  					var result = await confidentialClientApp.AcquireTokenForClient(new[] { "https://graph.microsoft.com/.default" }).ExecuteAsync();
   					request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", result.AccessToken);
 				})) { BaseUrl = ChimeSettings.Directory.AzureAD.GraphApiEndpoint };
 		}
 
 		private static GraphServiceClient GetClient(string azureADTenantID, string azureADClientID, string azureADSecret)
 		{
-			var publicClientApp = ConfidentialClientApplicationBuilder
+			var confidentialClientApp = ConfidentialClientApplicationBuilder
 				.Create(azureADClientID)
 				.WithAuthority($"{ChimeSettings.Directory.AzureAD.AuthorityHost}/{azureADTenantID}", false)
 				.WithClientSecret(azureADSecret)
 				.Build();
 
 			return new GraphServiceClient(new DelegateAuthenticationProvider(async (request) => {
-				var result = await publicClientApp.AcquireTokenForClient(new[] { "https://graph.microsoft.com/.default" }).ExecuteAsync();
+				var result = await confidentialClientApp.AcquireTokenForClient(new[] { "https://graph.microsoft.com/.default" }).ExecuteAsync();
 				request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", result.AccessToken);
 			})) { BaseUrl = ChimeSettings.Directory.AzureAD.GraphApiEndpoint };
 		}
@@ -571,16 +571,16 @@ namespace Chime.DirectoryServices.GraphApi
 
 			string filter = GetEqualsFilter(lookupProperty, name);
 
-			var userPage = client
+			var groupPage = client
 				.Groups
 				.Request()
 				.Filter(filter)
 				.GetAsync().Result;
 
-			if (userPage.Count == 1)
+			if (groupPage.Count == 1)
 			{
-				var user = userPage.First();
-				var property = user.GetProperty(desiredProperty);
+				var group = groupPage.First();
+				var property = group.GetProperty(desiredProperty);
 				return property;
 			}
 

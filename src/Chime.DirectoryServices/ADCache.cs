@@ -21,17 +21,17 @@ namespace Chime.DirectoryServices
         public static Dictionary<string, string> CheckCache(MultiKeyDictionary<string, string, string> cache, string lookupKey, params NameProperty[] desiredProperties)
         {
             var cloned = new Dictionary<string, string>();
-            var index = 0;
+            var foundCount = 0;
             foreach (var prop in desiredProperties)
             {
                 if (cache.ContainsKeys(lookupKey, prop.Display))
                 {
                     cloned[prop.Display] = cache[lookupKey][prop.Display];
-                    index++;
+                    foundCount++;
                 }
             }
 
-            return index != desiredProperties.Length
+            return foundCount != desiredProperties.Length
                 ? null
                 : cloned;
         }
