@@ -33,14 +33,14 @@ namespace Chime.IPC.Messages
 
         public int ChimeSessionId { get; set; }
 
-        public AgentChannelStartedMessage(string chatId, int queueId, AgentChannelType type, IExpert agent, int sessiondId)
+        public AgentChannelStartedMessage(string chatId, int queueId, AgentChannelType type, IExpert agent, int sessionId)
         {
             ChatId    = chatId;
             QueueId   = queueId;
             AgentID   = agent.ID;
             AgentUpn  = agent.LoginName;
             Type      = type;
-            ChimeSessionId = sessiondId;
+            ChimeSessionId = sessionId;
         }
 
         [Obsolete("Only for JSON serialization", true)]

@@ -20,8 +20,8 @@ namespace Chime.IPC.Messages
             {
                 try
                 {
-                    var parsedText = enq.GetActivity();
-                    return JsonConvert.SerializeObject(parsedText, Formatting.Indented, SkipNullJsonSettings);
+                    var parsedActivity = enq.GetActivity();
+                    return JsonConvert.SerializeObject(parsedActivity, Formatting.Indented, SkipNullJsonSettings);
                 }
                 catch (Exception ex)
                 {

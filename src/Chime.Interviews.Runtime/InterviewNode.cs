@@ -268,10 +268,10 @@ namespace Chime.Interviews.Runtime
             node.CacheKey = GetCacheKey(dbNode);
             node.ChoiceStyle = (InterviewChoiceStyle)dbNode.ChoiceStyle;
 
-            var root = AdaptiveCard.FromJson(@"{""type"": ""AdaptiveCard"",""body"": " + dbNode.CardBody + @",""version"": """ +
+            var parseResult = AdaptiveCard.FromJson(@"{""type"": ""AdaptiveCard"",""body"": " + dbNode.CardBody + @",""version"": """ +
                                              ChimeSettings.Engine.AdaptiveCardVersion + @"""}");
 
-            AdaptiveCard card = root.Card;
+            AdaptiveCard card = parseResult.Card;
 
             node.Body = card.Body.ToList();
             node.SubmitLabel = dbNode.SubmitLabel ?? "Submit";
