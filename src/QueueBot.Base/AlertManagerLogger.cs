@@ -288,7 +288,7 @@ namespace QueueBot.Base
                 if (_queuedAlertTimings.TryRemove(unActiveAlertId, out var alertWaitingTimes))
                 {
                     var pendingRecipients = alertWaitingTimes.PendingRecipients();
-                    var disposeOf = $"Logging un-active alert:\n{message} at {alertWaitingTimes.End}";
+                    var logHeader = $"Logging un-active alert:\n{message} at {alertWaitingTimes.End}";
                     lock (RemoveAndLogUnactiveAlertsStringBuilderLock)
                     {
                         var detailedFailures = new StringBuilder();
@@ -326,7 +326,7 @@ namespace QueueBot.Base
                         detailedFailures.AppendFormat("Total time to get presence = {0}\n", alertWaitingTimes.TotalTimeGettingPresence);
                         detailedFailures.AppendFormat("Total elapsed time = {0}\n", alertWaitingTimes.Elapsed);
                         alertWaitingTimes.AppendToLoggingStory(detailedFailures.ToString());
-                        AlertSummaryLog.InfoFormat("{0}\n{1}", disposeOf, alertWaitingTimes.GetLoggingStory());
+                        AlertSummaryLog.InfoFormat("{0}\n{1}", logHeader, alertWaitingTimes.GetLoggingStory());
                     }
                 }
             }

@@ -28,8 +28,8 @@ namespace QueueBot.Core
         {
             while (Count > count)
             {
-                var expert = ActiveSessions.Keys.OrderByDescending(c => c.TimestampUTC).Last();
-                ActiveSessions.TryRemove(expert, out _);
+                var session = ActiveSessions.Keys.OrderByDescending(c => c.TimestampUTC).Last();
+                ActiveSessions.TryRemove(session, out _);
             }
         }
 
@@ -74,9 +74,9 @@ namespace QueueBot.Core
 
         public void RemoveAllForQueue(int queueID)
         {
-            foreach (var expert in ActiveSessions.Keys.Where(k => k.QueueID == queueID).ToList())
+            foreach (var session in ActiveSessions.Keys.Where(k => k.QueueID == queueID).ToList())
             {
-                ActiveSessions.TryRemove(expert, out _);
+                ActiveSessions.TryRemove(session, out _);
             }
         }
     }

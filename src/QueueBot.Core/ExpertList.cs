@@ -81,14 +81,14 @@ namespace QueueBot.Core
 			try
 			{
 				var queueRecord = EngineData.Instance.GetQueueDefinition(Info.ID);
-				var newExpertIds = queueRecord.QueueExperts.Select(qe => qe.Uri).ToList();
-				var currentExpertIds = _experts.Select(e => e.Uri).ToList();
-				var deletedExpertUris = currentExpertIds.Except(newExpertIds);
-				var addedExpertUris = newExpertIds.Except(currentExpertIds);
-				var updatedExpertUris = currentExpertIds.Intersect(newExpertIds).ToList();
-				foreach (var expertId in addedExpertUris)
+				var newExpertUris = queueRecord.QueueExperts.Select(qe => qe.Uri).ToList();
+				var currentExpertUris = _experts.Select(e => e.Uri).ToList();
+				var deletedExpertUris = currentExpertUris.Except(newExpertUris);
+				var addedExpertUris = newExpertUris.Except(currentExpertUris);
+				var updatedExpertUris = currentExpertUris.Intersect(newExpertUris).ToList();
+				foreach (var expertUri in addedExpertUris)
 				{
-					AddExpertToQueue(expertId);
+					AddExpertToQueue(expertUri);
 				}
 				foreach (var expertUri in deletedExpertUris)
 				{
