@@ -21,7 +21,6 @@ using log4net;
 using Microsoft.Bot.Connector.Authentication;
 using Microsoft.Bot.Schema.Teams;
 using Microsoft.Bot.Schema;
-using Mentions = Chime.Enums.RoutingOptions;
 
 namespace QueueBot.Routing
 {
@@ -134,7 +133,7 @@ namespace QueueBot.Routing
                     
                     PromptAgentSession[] promptAgentSessions = _routingSessions.Values.OrderByDescending(s => s.WaitTime.Elapsed())
                         .Select(s => new PromptAgentSession(s, DateTime.UtcNow.AddSeconds(Router.RoutingSettings.ExpertTimeOutSeconds),
-                            Router.RoutingSettings.WebUIOnly, Router.RoutingOptions.HasFlag(Mentions.PromptMentions))).ToArray();
+                            Router.RoutingSettings.WebUIOnly, Router.RoutingOptions.HasFlag(RoutingOptions.PromptMentions))).ToArray();
                     Router.OnAgentPrompted(new PromptAgentEventArgs(Router.Info.ID, promptAgentSessions));
                 }
             }
@@ -159,15 +158,15 @@ namespace QueueBot.Routing
                 .OrderByDescending(s => s.WaitTime.Elapsed()).Take(MaxPromptSessions).ToList())
             {
                 var sessionContainer = new AdaptiveContainer();
-                TextResourceValue textResource1 = session.IMQueue.QueueTextResourceTemplater.GenerateTextResource(
+                TextResourceValue textResource = session.IMQueue.QueueTextResourceTemplater.GenerateTextResource(
                     TextResourceTypes.NextSessionCrd,
                     new SystemVariables2(session));
                 List<AdaptiveElement> containerItems;
-                if (textResource1.ContentType == "text/plain")
+                if (textResource.ContentType == "text/plain")
                 {
                     containerItems = new List<AdaptiveElement>
                     {
-                        new AdaptiveTextBlock(textResource1.Text)
+                        new AdaptiveTextBlock(textResource.Text)
                         {
                             Wrap = true,
                         }
@@ -175,10 +174,10 @@ namespace QueueBot.Routing
                 }
                 else
                 {
-                    string cardJson = textResource1.Text;
-                    if (textResource1.ContentType == "application/vnd.microsoft.card.hero")
+                    string cardJson = textResource.Text;
+                    if (textResource.ContentType == "application/vnd.microsoft.card.hero")
                     {
-                        HeroCard activityHeroCard = Newtonsoft.Json.JsonConvert.DeserializeObject<HeroCard>(textResource1.Text); 
+                        HeroCard activityHeroCard = Newtonsoft.Json.JsonConvert.DeserializeObject<HeroCard>(textResource.Text); 
                         cardJson = MessageUtilities.ConvertHeroCardToAdaptiveCardJson(activityHeroCard);
                     }
 
@@ -392,20 +391,20 @@ namespace QueueBot.Routing
                     {
                         // Create a 1:1 conversation with the agent
                         var botUser = new ChannelAccount("28:" + aliasCreds.MicrosoftAppId);
-                        var agentId = response.AgentChannel.AsTeamsChannelAccount();
+                        var agentAccount = response.AgentChannel.AsTeamsChannelAccount();
                         if (!response.WebOnly)
-                            agentId = await GetAgentIdForBot(connectorClient, response.PromptChatId, agentId, response.Expert);
+                            agentAccount = await GetAgentIdForBot(connectorClient, response.PromptChatId, agentAccount, response.Expert);
 
                         // With the UX changes, we no longer need to send the agent a message to get the chat
                         // Instead, a new 1:1 conversation is created, so only the agent sees it and gets a push notification, then it shows in their Chats list
 
-                        var conversationResourceResponse = await connectorClient.CreateOrGetDirectConversation(botUser, agentId, response.TenantId);
+                        var conversationResourceResponse = await connectorClient.CreateOrGetDirectConversation(botUser, agentAccount, response.TenantId);
                         IpcSender.SendMessage(new AgentChannelStartedMessage(conversationResourceResponse.Id, session.QueueID, AgentChannelType.TeamsConversation, response.Expert, session.SessionID));
                         var conversation = new ConversationAccount { Id = conversationResourceResponse.Id };
-                        Activity botMessage = MakeAgentPrompt(session, botUser, agentId, response.ServiceUrl, conversation);
+                        Activity botMessage = MakeAgentPrompt(session, botUser, agentAccount, response.ServiceUrl, conversation);
                         // Optionally @mention the user in the message text
-                        if (session.IMQueue.Router.RoutingOptions.HasFlag(Mentions.AtMentions))
-                            botMessage.AddMentionToText(agentId);
+                        if (session.IMQueue.Router.RoutingOptions.HasFlag(RoutingOptions.AtMentions))
+                            botMessage.AddMentionToText(agentAccount);
                         await connectorClient.SendToConversationAsync(botMessage);
                         var agentBotSession = new AgentBotSession(botMessage, aliasCreds, response.WebOnly, session.SessionID, response.Expert.ID);
             #region Session Counting
@@ -469,15 +468,15 @@ namespace QueueBot.Routing
             return agentChannel;
         }
 
-        private static Activity MakeAgentPrompt(ISession session, ChannelAccount botId, TeamsChannelAccount agentId, string serviceUrl, ConversationAccount conversation)
+        private static Activity MakeAgentPrompt(ISession session, ChannelAccount botAccount, TeamsChannelAccount agentAccount, string serviceUrl, ConversationAccount conversation)
         {
             IMessageActivity agentPrompt = Activity.CreateMessageActivity();
-            agentPrompt.From = botId;
-            agentPrompt.Recipient = agentId;
+            agentPrompt.From = botAccount;
+            agentPrompt.Recipient = agentAccount;
             agentPrompt.Conversation = conversation;
             agentPrompt.ServiceUrl = serviceUrl;
-            agentPrompt.ChannelData = new ChimeContextData(session, "sip:" + agentId.UserPrincipalName);
-            if (!agentId.Id.StartsWith("29:"))
+            agentPrompt.ChannelData = new ChimeContextData(session, "sip:" + agentAccount.UserPrincipalName);
+            if (!agentAccount.Id.StartsWith("29:"))
                 agentPrompt.ChannelId = "ChimeHttp";
 
             TeamsMessageUtilities.AddResourceToMessage(session.IMQueue.QueueTextResourceTemplater.GenerateTextResource(TextResourceTypes.NextSessionInqCrd,
@@ -485,7 +484,7 @@ namespace QueueBot.Routing
 
             try
             {
-                Log.Info($"Sending ExpertConnected to {Newtonsoft.Json.JsonConvert.SerializeObject(agentId)}:\r\n " + Newtonsoft.Json.JsonConvert.SerializeObject(agentPrompt, Newtonsoft.Json.Formatting.Indented));
+                Log.Info($"Sending ExpertConnected to {Newtonsoft.Json.JsonConvert.SerializeObject(agentAccount)}:\r\n " + Newtonsoft.Json.JsonConvert.SerializeObject(agentPrompt, Newtonsoft.Json.Formatting.Indented));
             }
             catch (Exception ex)
             {
