@@ -211,9 +211,9 @@ namespace QueueBot.Teams
 
                     Log.Warn( $"Session {_session.SessionID}: WebSocket to {conversation.StreamUrl} for bot {Bot.BotName} closed - Cancelled? {cancelSource.IsCancellationRequested}" );
                 }
-                catch (Exception e2)
+                catch (Exception ex)
                 {
-                    Log.Error($"Session {_session.SessionID}: Exception in {e2.TargetSite.Name}", e2);
+                    Log.Error($"Session {_session.SessionID}: Exception in {ex.TargetSite.Name}", ex);
                 }
             }).ContinueWith(async task =>  // this is a critical failure for the websocket, just reconnect
             {
@@ -462,9 +462,9 @@ namespace QueueBot.Teams
             message.ChannelData = new BotSeekerInfo( _session.InboundConnection as TeamsInboundConnection );
 
             Log.Debug( $"Session {_session.SessionID}: Posting message to directline: {JsonConvert.SerializeObject( message, Formatting.Indented, SkipNullJsonSettings )}" );
-            var r2 = await _result.Client.Conversations.PostActivityAsync( _result.Conversation.ConversationId, (Activity)message, CancellationTokenSource.Token );
+            var response = await _result.Client.Conversations.PostActivityAsync( _result.Conversation.ConversationId, (Activity)message, CancellationTokenSource.Token );
 
-            Log.Debug( $"Session {_session.SessionID}: message send response: {JsonConvert.SerializeObject( r2, Formatting.Indented )}" );
+            Log.Debug( $"Session {_session.SessionID}: message send response: {JsonConvert.SerializeObject( response, Formatting.Indented )}" );
         }
 
         public async Task SendMessage( string message, object value = null, List<Microsoft.Bot.Schema.Attachment> attachments = null )
@@ -487,9 +487,9 @@ namespace QueueBot.Teams
             seekerMessageToSend.Attachments = attachments.Select( a => new Microsoft.Bot.Connector.DirectLine.Attachment( a.ContentType, a.ContentUrl, a.Content, a.Name, a.ThumbnailUrl ) ).ToList();
             
             Log.Debug( $"Session {_session.SessionID}: Posting message to directline: {JsonConvert.SerializeObject( seekerMessageToSend, Formatting.Indented, SkipNullJsonSettings )}" );
-            var r2 = await _result.Client.Conversations.PostActivityAsync( _result.Conversation.ConversationId, seekerMessageToSend, CancellationTokenSource.Token );
+            var response = await _result.Client.Conversations.PostActivityAsync( _result.Conversation.ConversationId, seekerMessageToSend, CancellationTokenSource.Token );
 
-            Log.Debug( $"Session {_session.SessionID}: message send response: {JsonConvert.SerializeObject( r2, Formatting.Indented )}" );
+            Log.Debug( $"Session {_session.SessionID}: message send response: {JsonConvert.SerializeObject( response, Formatting.Indented )}" );
         }
 
         public void Dispose()

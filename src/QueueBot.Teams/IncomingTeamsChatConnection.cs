@@ -14,8 +14,8 @@ namespace QueueBot.Teams
     {
         public BotChatSession Session { get; }
 
-        public IncomingTeamsChatConnection(BotChatSession session, string queueQueueName, int queueID, string seekerUri) 
-            : base(queueQueueName, seekerUri, queueID)
+        public IncomingTeamsChatConnection(BotChatSession session, string queueName, int queueID, string seekerUri) 
+            : base(queueName, seekerUri, queueID)
         {
             Session = session;
             ChatSessionGuid = CheckForUniqueGuid(session.ChatId.ToString());

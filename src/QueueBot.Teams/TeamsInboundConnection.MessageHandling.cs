@@ -54,20 +54,20 @@ namespace QueueBot.Teams
                 };
                 base.SeekerMessageReceived(args);
 
-                var args2 = new MessageReceivedEventArgs(msg.Text, senderUri, MessageSenderType.Seeker, this.Queue.ID, this.Session.SessionID, msg.TimestampUtc, msg.Value);
+                var cardArgs = new MessageReceivedEventArgs(msg.Text, senderUri, MessageSenderType.Seeker, this.Queue.ID, this.Session.SessionID, msg.TimestampUtc, msg.Value);
                 var attachments = await this.AttachmentHandler.HandleAttachments(msg, msg.Attachments, this.SeekerSession.BotCredentials);
 
                 // if there is an adaptive card attachment, convert the attachment to a JSON string for the journal
                 foreach (var ca in attachments.Where(attachment => attachment.ContentType == "application/vnd.microsoft.card.adaptive"))
                 {
                     var card = ca.Content as AdaptiveCard ?? AdaptiveCard.FromJson(ca.Content.ToString()).Card;
-                    args2.Message = card.ToJson();
-                    base.SeekerMessageReceived(args2);
+                    cardArgs.Message = card.ToJson();
+                    base.SeekerMessageReceived(cardArgs);
                 }
 
-                var v = new SystemVariables2(this.Session, this.Seeker.SeekerDN);
+                var vars = new SystemVariables2(this.Session, this.Seeker.SeekerDN);
                 
-                if ((await this.SendToAgents(msg.Text, new ChimeAttachmentData(attachments), v)).Any(r => !r))
+                if ((await this.SendToAgents(msg.Text, new ChimeAttachmentData(attachments), vars)).Any(r => !r))
                 {
                     await this.SeekerSession.SendMessageToUser(FailedMsgDeliveryMessage, chimeContext: new ChimeContextData(this.Session, this.Seeker.InternalSipUri));
                 }

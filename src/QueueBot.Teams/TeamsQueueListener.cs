@@ -159,8 +159,8 @@ namespace QueueBot.Teams
 
 				if (mostRecent.Value != null)
 				{
-					var ssrating = await HandleSurveyPostback(session, mostRecent.Value);
-					if (ssrating)
+					var surveyHandled = await HandleSurveyPostback(session, mostRecent.Value);
+					if (surveyHandled)
 					{
 						await session.OnChatEnded(BotChatSessionEndedReason.SurveyPostBack);
 						return;
