@@ -133,7 +133,7 @@ namespace QueueBot.VirtualAgents
 
             try
             {
-                if (!OpenSessions.TryGetValue(sessionId, out VirtualAgentSession vas))
+                if (!OpenSessions.TryGetValue(sessionId, out VirtualAgentSession vaSession))
                 {
                     Log.Error($"Queue: {QueueName} Session: {sessionId} Action: {nameof(SeekerConnected)}: -SessionID not found in open sessions when seeker connected");
                     return false;
@@ -172,7 +172,7 @@ namespace QueueBot.VirtualAgents
                     return false;
                 }
                 
-                var seekerEmail = vas.Session.Seeker.Email;
+                var seekerEmail = vaSession.Session.Seeker.Email;
                 var queueName = QueueName;
                 Log.Debug($"Virtual Agent ({vaName}) Successfully CONNECTED WITH SEEKER {seekerEmail} in queue {queueName} with sessionId {sessionId}");
                 return true;
@@ -254,12 +254,12 @@ namespace QueueBot.VirtualAgents
 
             try
             {
-                if (!OpenSessions.TryGetValue(sessionId, out VirtualAgentSession va))
+                if (!OpenSessions.TryGetValue(sessionId, out VirtualAgentSession vaSession))
                 {
                     Log.Warn($"Queue: {QueueName} Session: {sessionId} Action: {nameof(BrokerSeekerDisconnected)}: -SessionID not found in open sessions when brokering session disconnected to Virtual Agent");
                     return false;
                 }
-                if (!_registry.TryGetVA(vaId, out IVirtualAgent veeay, $"Queue: {QueueName} Session: {sessionId} Action: {nameof(BrokerSeekerDisconnected)}: -"))
+                if (!_registry.TryGetVA(vaId, out IVirtualAgent va, $"Queue: {QueueName} Session: {sessionId} Action: {nameof(BrokerSeekerDisconnected)}: -"))
                 {
                     // If we couldn't find the Virtual Agent with that id, no point in going any further with this method
                     return false;
@@ -269,7 +269,7 @@ namespace QueueBot.VirtualAgents
 
                 // Check that Virtual Agent available
                 var state = VirtualAgentState.Offline;
-                if (!await VATimeoutHelpers.RunTimedOperation(() => state = veeay.GetState(), timeout))
+                if (!await VATimeoutHelpers.RunTimedOperation(() => state = va.GetState(), timeout))
                 {
                     TimeoutHandler(nameof(IVirtualAgent.GetState), vaId, sessionId, timeout);
                     return false;
@@ -280,13 +280,13 @@ namespace QueueBot.VirtualAgents
                     return false;
                 }
 
-                if (!await VATimeoutHelpers.RunTimedOperation(() => veeay.SeekerDisconnected(sessionId), timeout))
+                if (!await VATimeoutHelpers.RunTimedOperation(() => va.SeekerDisconnected(sessionId), timeout))
                 {
                     TimeoutHandler(nameof(IVirtualAgent.SeekerDisconnected), vaId, sessionId, timeout);
                 }
                 RemoveSession(sessionId);
                 var vaName = _registry.GetVirtualAgentName(vaId);
-                var seekerEmail = va.Session.Seeker.Email;
+                var seekerEmail = vaSession.Session.Seeker.Email;
                 Log.Debug($"Queue: {QueueName} Session: {sessionId} Action: {nameof(BrokerSeekerDisconnected)}: -Virtual Agent ({vaName}) DISCONNECTED WITH SEEKER {seekerEmail} in queue {QueueName} with sessionId {sessionId}");
                 return true;
             }

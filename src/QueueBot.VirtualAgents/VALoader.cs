@@ -117,7 +117,7 @@ namespace QueueBot.VirtualAgents
                             VirtualAgentData.Instance.UpdateVirtualAgent(result.ID, props, logField);
                         }
                     }
-                    catch (Exception mssqlNotEx)
+                    catch (Exception lookupEx)
                     {
                         if (updateDB)
                         {
@@ -133,7 +133,7 @@ namespace QueueBot.VirtualAgents
                         }
                         else
                         {
-                            Log.Error("Exception in " + mssqlNotEx.TargetSite.Name, mssqlNotEx);
+                            Log.Error("Exception in " + lookupEx.TargetSite.Name, lookupEx);
                         }
                     }
 
@@ -209,12 +209,12 @@ namespace QueueBot.VirtualAgents
         {
             VirtualAgentLoadResult ret = VirtualAgentLoadResult.Empty();
 
-            bool lValue = Task.Run(() =>
+            bool loadedInTime = Task.Run(() =>
             {
                 try 
                 {
-                    Tuple<bool, VirtualAgentProps> val = virtualAgent.Load();
-                    ret = new VirtualAgentLoadResult(val.Item1, virtualAgent, val.Item2);
+                    Tuple<bool, VirtualAgentProps> loaded = virtualAgent.Load();
+                    ret = new VirtualAgentLoadResult(loaded.Item1, virtualAgent, loaded.Item2);
                 }
                 catch(Exception e) 
                 {
@@ -222,7 +222,7 @@ namespace QueueBot.VirtualAgents
                 }
             }).Wait(ChimeSettings.VirtualAgent.VirtualAgentLoadTimeout);
 
-            if (lValue)
+            if (loadedInTime)
             {
                 Log.Info($"Loaded virtual agent " + virtualAgent.GetType().Name + " " + ret.VirtualAgentProps?.FileName);
             }

@@ -152,7 +152,7 @@ namespace QueueBot.VirtualAgents
         public List<string> GetChatMessagesClean(ISession session)
         {
             return GetChatMessages(session)
-                .Select(parser => ((CQ)parser).Text())
+                .Select(message => ((CQ)message).Text())
                 .Where(strippedMessage => strippedMessage != null)
                 .Select(m => m.Replace("\\_", "_")) // Issue with the way cook formats text messages. They get '\' appended to any '_' characters
                 .ToList();
@@ -440,12 +440,12 @@ namespace QueueBot.VirtualAgents
         /// <returns>A list of RoutingRecords; each one containing info on a routing attempt.</returns>
         public List<RoutingRecord> GetRoutingHistory(ISession session)
         {
-            return DB.GetSessionDetails(session.SessionID).RoutingHistory.Select(expADRecord => new RoutingRecord
+            return DB.GetSessionDetails(session.SessionID).RoutingHistory.Select(record => new RoutingRecord
             {
-                Time = expADRecord.Timestamp.Value,
-                ExpertName = expADRecord.ExpertName,
-                Accepted = expADRecord.Accepted,
-                DeclineReason = (RoutingRecord.ExpertResponse)expADRecord.DeclineReason
+                Time = record.Timestamp.Value,
+                ExpertName = record.ExpertName,
+                Accepted = record.Accepted,
+                DeclineReason = (RoutingRecord.ExpertResponse)record.DeclineReason
             }).ToList();
         }
 
