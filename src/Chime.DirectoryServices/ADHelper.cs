@@ -18,7 +18,7 @@ namespace Chime.DirectoryServices
         public static IDirectoryService Get(DirectoryServiceKind kind)
         {
             return kind == DirectoryServiceKind.GraphAPI
-                ? new ADHelperGraph() as IDirectoryService : throw new NotImplementedException("This option is no longer supported" + kind);
+                ? new ADHelperGraph() : throw new NotImplementedException("This option is no longer supported" + kind);
 
         }
     }

@@ -47,7 +47,7 @@ namespace Chime.IPC.Messages
         {
             TargetQueueID          = targetQueueId;
             OriginalQueueID        = fromSession.QueueID;
-            SeekerConversationID   = ((object)fromSession.ChatID).ToString();
+            SeekerConversationID   = fromSession.ChatID.ToString();
             SessionGuid            = fromSession.SessionGuid;
             OriginalSessionID      = fromSession.SessionID;
             Question               = fromSession.Question;

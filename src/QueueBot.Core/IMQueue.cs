@@ -303,7 +303,7 @@ namespace QueueBot.Core
             this._queueUri = queueDef.ChannelUri;
 
             this.SeekerNotificationInterval = queueDef.SeekerNotificationInterval;
-            this.RolloverQueueID = new int?(queueDef.RolloverQueueID.GetValueOrDefault(-1));
+            this.RolloverQueueID = queueDef.RolloverQueueID.GetValueOrDefault(-1);
             this.Description = queueDef.Description;
 
             this._licenseKey = LicenseKey.Parse(queueDef.LicenseKey);
@@ -478,7 +478,7 @@ namespace QueueBot.Core
                 else
                     SessionLoggingData.Instance.LogQueueAvailability(ID, false, QueueAvailabilityChangeReason.QueueStart);
 
-                this.QueueListener.AliasStateChanged += new EventHandler<AliasStateEventArgs>((sender, args) => { this.OnAliasStateChanged(args); });
+                this.QueueListener.AliasStateChanged += (sender, args) => { this.OnAliasStateChanged(args); };
                 await this.QueueListener.Start();
 
                 if (ChimeSettings.Debug.FlakyQueueStartup)

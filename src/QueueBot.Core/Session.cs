@@ -783,7 +783,7 @@ namespace QueueBot.Core
             {
                 Endpoint = Endpoint,
                 SessionID = SessionID,
-                AgentName = ((ISysVarExpert)Expert)?.ExpertDN,
+                AgentName = Expert?.ExpertDN,
                 WaitTimeSeconds = (int)Math.Round(WaitTime.Elapsed().TotalSeconds),
                 ConnectedTimeSeconds = (int)Math.Round(ConnectedTime.Elapsed().TotalSeconds)
             };

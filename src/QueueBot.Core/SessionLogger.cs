@@ -62,11 +62,11 @@ namespace QueueBot.Core
         public void LogExpertJoin(IExpert expert, DataLayer.DTOs.ExpertResponse reason)
         {
             if (expert == null) throw new ArgumentNullException(nameof(expert));
-            Log.Debug($"Expert joined {((ISysVarExpert)expert).Uri} session {_session.SessionID} reason={reason}");
+            Log.Debug($"Expert joined {expert.Uri} session {_session.SessionID} reason={reason}");
             try
             {
                 SessionLoggingData.Instance.LogExpertAccept(_session.SessionID
-                                              , ((ISysVarExpert)expert).Uri
+                                              , expert.Uri
                                               , _session.WaitTime.Elapsed()
                                               , reason);
             }
@@ -82,7 +82,7 @@ namespace QueueBot.Core
             if (declineReason == DataLayer.DTOs.ExpertResponse.Accept) throw new ArgumentOutOfRangeException(nameof(declineReason), $"{nameof(DataLayer.DTOs.ExpertResponse)}.{nameof(DataLayer.DTOs.ExpertResponse.Accept)} is not valid");
             try
             {
-                SessionLoggingData.Instance.LogExpertDecline(_session.SessionID, ((ISysVarExpert)expert).Uri, declineReason);
+                SessionLoggingData.Instance.LogExpertDecline(_session.SessionID, expert.Uri, declineReason);
             }
             catch (Exception e)
             {

@@ -17,7 +17,7 @@ namespace QueueBot.Interfaces
             IDictionary<string, object> expando = new ExpandoObject();
             foreach (PropertyDescriptor property in TypeDescriptor.GetProperties(value.GetType()))
                 expando.Add(property.Name, property.GetValue(value));
-            return (ExpandoObject)expando;
+            return expando;
         }
     }
     /// <summary>

@@ -271,7 +271,7 @@ namespace QueueBot.SessionStateMachine.States
 
             Log.Info($"Session {Session.SessionID}: Transferring chat to queue {transferQueueId}");
 
-            IpcSender.SendMessage.Invoke(new TransferChatMessage(transferQueueId, Session));
+            IpcSender.SendMessage(new TransferChatMessage(transferQueueId, Session));
 
             var sysVars = new SystemVariables2(Session)
             {
