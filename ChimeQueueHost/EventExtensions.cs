@@ -28,8 +28,7 @@ namespace LyncOnlineQueue
 
         public static void Raise<T>(this EventHandler<T> handler, object sender, T args)
         {
-            EventHandler<T> func = handler;
-            if (func == null)
+            if (handler == null)
             {
                 return;
             }
@@ -38,7 +37,7 @@ namespace LyncOnlineQueue
             {
                 try
                 {
-                    func(sender, args);
+                    handler(sender, args);
                 }
                 catch (Exception x)
                 {

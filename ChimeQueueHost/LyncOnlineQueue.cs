@@ -72,8 +72,7 @@ namespace LyncOnlineQueue
             if (_hasMutex)
             {
                 var queueBotProg = new LyncOnlineQueue(queueId, configFileName);
-                var start = queueBotProg.Start();
-                start.Wait();
+                queueBotProg.Start().Wait();
                 Queue = queueBotProg._queue;
 
                 while (Running)

@@ -192,8 +192,7 @@ namespace LyncOnlineQueue
 
         public override void Office365QueueStarted(bool success, string message)
         {
-            var msg = new QueueStartMessage() { Success = success, Message = message, QueueId = QueueId };
-            SendMessage(msg);
+            SendMessage(new QueueStartMessage() { Success = success, Message = message, QueueId = QueueId });
         }
 
         public override void SignalNewContextWindowTabs(string sessionId, List<ContextWindowTab> customTabs)
@@ -211,8 +210,7 @@ namespace LyncOnlineQueue
 
         public override void SignalQueueShuttingDown(int queueId, bool terminatingNormally)
         {
-            var msg = new QueueShutdownMessage() { QueueId = QueueId, TerminatingNormally = terminatingNormally };
-            SendMessage(msg);
+            SendMessage(new QueueShutdownMessage() { QueueId = QueueId, TerminatingNormally = terminatingNormally });
         }
 
         public override void AckHeartbeat(int queueId, QueueHealthMonitor healthMonitor)
