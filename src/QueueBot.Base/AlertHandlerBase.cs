@@ -58,14 +58,12 @@ namespace QueueBot.Base
 
         protected string AddFooterToAlert(string alertBody)
         {
-            var footer = Footer;
-
             if (string.IsNullOrEmpty(alertBody))
             {
-                return footer;
+                return Footer;
             }
 
-            return alertBody + "\n\n" + footer;
+            return alertBody + "\n\n" + Footer;
         }
 
         protected string GenerateAlertTitle()

@@ -199,10 +199,9 @@ namespace QueueBot.Base
         private Dictionary<SipUri, List<AlertIMAndTiming>> GetPendingAlerts()
         {
             var pendingAlerts = AlertData.Instance.GetPendingAlertsByRecipient(QueueId);
-            var imUsersInAlert = pendingAlerts.Select(kvp => new KeyValuePair<SipUri, List<AlertIMAndTiming>>((SipUri)kvp.Key, kvp.Value.Select(ai => new AlertIMAndTiming(ai)).ToList()))
-                                              .GroupBy(x => x.Key, (x, ys) => ys.First())
-                                              .ToDictionary(x => x.Key, x => x.Value);
-            return imUsersInAlert;
+            return pendingAlerts.Select(kvp => new KeyValuePair<SipUri, List<AlertIMAndTiming>>((SipUri)kvp.Key, kvp.Value.Select(ai => new AlertIMAndTiming(ai)).ToList()))
+                                .GroupBy(x => x.Key, (x, ys) => ys.First())
+                                .ToDictionary(x => x.Key, x => x.Value);
         }
 
         private void PostponeAlertsForOfflineRecipients(Dictionary<SipUri, List<AlertIMAndTiming>> alerts, List<SipUri> signedInRecipients)

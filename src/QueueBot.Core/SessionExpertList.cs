@@ -37,13 +37,7 @@ namespace QueueBot.Core
                 return Expert;
             }
 
-            var returnValue = ExpertsInChat.FirstOrDefault(e => e.Uri == uri);
-            if (returnValue != null)
-            {
-                return returnValue;
-            }
-
-            return null;
+            return ExpertsInChat.FirstOrDefault(e => e.Uri == uri);
         }
 
         public int Count
@@ -163,12 +157,11 @@ namespace QueueBot.Core
 
         public ConnectionTerminatedEventArgs RemoveExpert(string expertUri)
         {
-            var sipUri = expertUri;
-            var expertToRemove = ExpertsInChat.FirstOrDefault(expert => string.Equals(expert.Uri, sipUri, StringComparison.InvariantCultureIgnoreCase));
-            var count = ExpertsInChat.RemoveWhere(expert => string.Equals(expert.Uri, sipUri, StringComparison.InvariantCultureIgnoreCase));
-            var foundInNonExperts = NonExpertsInChat.Contains(sipUri);
+            var expertToRemove = ExpertsInChat.FirstOrDefault(expert => string.Equals(expert.Uri, expertUri, StringComparison.InvariantCultureIgnoreCase));
+            var count = ExpertsInChat.RemoveWhere(expert => string.Equals(expert.Uri, expertUri, StringComparison.InvariantCultureIgnoreCase));
+            var foundInNonExperts = NonExpertsInChat.Contains(expertUri);
             // Expert
-            if (Expert != null && string.Equals(sipUri, Expert.Uri, StringComparison.InvariantCultureIgnoreCase))
+            if (Expert != null && string.Equals(expertUri, Expert.Uri, StringComparison.InvariantCultureIgnoreCase))
             {
                 if (ExpertsInChat.Any() || NonExpertsInChat.Any()) // if there's anybody in the chat *after* we removed expert
                 {
@@ -195,8 +188,8 @@ namespace QueueBot.Core
                 // Participant NonExpert
                 if (foundInNonExperts)
                 {
-                    Log.Debug($"Session {_session.SessionID} Removing non-expert participant {sipUri}");
-                    NonExpertsInChat.Remove(sipUri);
+                    Log.Debug($"Session {_session.SessionID} Removing non-expert participant {expertUri}");
+                    NonExpertsInChat.Remove(expertUri);
                     Log.Debug($"Session {_session.SessionID} Expert == null {Expert == null}");
                     Log.Debug($"Session {_session.SessionID} !OtherExperts.Any() {!ExpertsInChat.Any()}");
                     Log.Debug($"Session {_session.SessionID} !NonExperts.Any() {!NonExpertsInChat.Any()}");

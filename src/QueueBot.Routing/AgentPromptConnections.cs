@@ -12,8 +12,7 @@ namespace QueueBot.Routing
 
         public IEnumerable<ConnectAgentArgs> TimedOutPrompts()
         {
-            var timedOut = _activeAgentConnections.Values.Where(s => DateTime.UtcNow > s.AcceptTimeout).ToList();
-            return timedOut;
+            return _activeAgentConnections.Values.Where(s => DateTime.UtcNow > s.AcceptTimeout).ToList();
         }
 
         public void RemoveAgentPrompt(ConnectAgentArgs args)

@@ -333,7 +333,6 @@ namespace QueueBot.Teams
                 // Only show messages that clients would otherwise see. In this case, ignore bot messages.
                 activities = activitySet.Activities
                     .Where( activity => IsFromBot( activity ) && HasContent( activity ) )
-                    .Select( activity => activity )
                     .OrderBy( a => a.Timestamp ).ToList();
             }
 
@@ -350,11 +349,9 @@ namespace QueueBot.Teams
         {
             if( activity == null ) return false;
 
-            var messageSentFromBot = activity.From.Id == Bot.BotId ||
-                                     activity.From.Id == activity.From.Name ||
-                                     Bot.BotName == activity.From.Id;
-
-            return messageSentFromBot;
+            return activity.From.Id == Bot.BotId ||
+                   activity.From.Id == activity.From.Name ||
+                   Bot.BotName == activity.From.Id;
         }
 
         /// <summary>

@@ -205,12 +205,10 @@ namespace QueueBot.Teams
             {
                 attachmentData = attachmentList.Any() ? new ChimeAttachmentData(attachmentList) : null;
             }
-            var result = await Task.WhenAll(this.AgentSessions.Select(async kv => 
+            return await Task.WhenAll(this.AgentSessions.Select(async kv => 
                     skipAgents?.Contains(kv.Value) == true || await kv.Value.SendMessageToUser(agentText, attachmentData, new ChimeContextData(this.Session, kv.Key.ToString()))
                 ).ToList()
             );
-
-            return result;
         }
 
         private async Task<bool> SendToSeeker(string msg, ChimeAttachmentData attachments, ISystemVariables vars)
@@ -235,8 +233,7 @@ namespace QueueBot.Teams
                 attachmentData = attachmentList.Any() ? new ChimeAttachmentData(attachmentList) : null;
             }
 
-            var result = await this.SeekerSession.SendMessageToUser(seekerText, attachmentData, new ChimeContextData(this.Session, this.Seeker.InternalSipUri));
-            return result;
+            return await this.SeekerSession.SendMessageToUser(seekerText, attachmentData, new ChimeContextData(this.Session, this.Seeker.InternalSipUri));
         }
 
         public override async Task Disconnect(bool keepAlive = false)
