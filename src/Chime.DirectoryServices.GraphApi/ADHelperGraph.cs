@@ -291,9 +291,7 @@ namespace Chime.DirectoryServices.GraphApi
 				if (userPage.Count == 1)
 				{
 					var user = userPage.First();
-					var property = user.GetProperty(desiredProperty);
-
-					return property;
+					return user.GetProperty(desiredProperty);
 				}
 			}
 			catch (Exception x)
@@ -474,8 +472,7 @@ namespace Chime.DirectoryServices.GraphApi
 					.Filter(filter)
 					.GetAsync();
 
-				var users = await response.PagedUserResults(user => user.GetProperty(desiredProperty));
-				return users;
+				return await response.PagedUserResults(user => user.GetProperty(desiredProperty));
 			}
 			catch (Exception x)
 			{
@@ -580,8 +577,7 @@ namespace Chime.DirectoryServices.GraphApi
 			if (groupPage.Count == 1)
 			{
 				var group = groupPage.First();
-				var property = group.GetProperty(desiredProperty);
-				return property;
+				return group.GetProperty(desiredProperty);
 			}
 
 			return null;
@@ -900,8 +896,7 @@ namespace Chime.DirectoryServices.GraphApi
 		private static string GetEqualsFilter(NameProperty lookupProperty, string name)
 		{
 			name = StripSip(name, lookupProperty);
-			string filter = $"{MapProp(lookupProperty)} eq '{Uri.EscapeDataString(name)}'";
-			return filter;
+			return $"{MapProp(lookupProperty)} eq '{Uri.EscapeDataString(name)}'";
 		}
 
 		private static string GetSearchFilter(NameProperty lookupProperty, string searchTerm)

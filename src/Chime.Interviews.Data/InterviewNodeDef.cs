@@ -51,8 +51,7 @@ namespace Chime.Interviews.Data
             ret.CardJson = card.ToJson();
 
             ret.SubmitLabel = dbNode.SubmitLabel ?? "Submit";
-            var map = JsonConvert.DeserializeObject<List<InterviewChoiceDef>>(dbNode.Choices);
-            ret.Choices = map;
+            ret.Choices = JsonConvert.DeserializeObject<List<InterviewChoiceDef>>(dbNode.Choices);
 
             return ret;
         }

@@ -277,9 +277,8 @@ namespace Chime.Interviews.Runtime
             node.SubmitLabel = dbNode.SubmitLabel ?? "Submit";
 
             var choicesDef = JsonConvert.DeserializeObject<List<InterviewChoiceDef>>(dbNode.Choices);
-            var choices = choicesDef.Select(InterviewChoice.FromDef).ToList();
 
-            node.Choices = choices;
+            node.Choices = choicesDef.Select(InterviewChoice.FromDef).ToList();
             return node;
         }
 

@@ -173,8 +173,7 @@ namespace QueueBot.VirtualAgents
                 }
                 
                 var seekerEmail = vaSession.Session.Seeker.Email;
-                var queueName = QueueName;
-                Log.Debug($"Virtual Agent ({vaName}) Successfully CONNECTED WITH SEEKER {seekerEmail} in queue {queueName} with sessionId {sessionId}");
+                Log.Debug($"Virtual Agent ({vaName}) Successfully CONNECTED WITH SEEKER {seekerEmail} in queue {QueueName} with sessionId {sessionId}");
                 return true;
             }
             catch (Exception e)

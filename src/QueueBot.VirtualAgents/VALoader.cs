@@ -200,9 +200,7 @@ namespace QueueBot.VirtualAgents
             // combine the two dictionaries. These should be disjoint sets by definition
             assemblyVas.AddRange(loadRes.VirtualAgents);
 
-            var errors = loadRes.Errors;
-
-            return new LoadResult(assemblyVas, errors);
+            return new LoadResult(assemblyVas, loadRes.Errors);
         }
 
         private static VirtualAgentLoadResult LoadVaInTask(IVirtualAgent virtualAgent)

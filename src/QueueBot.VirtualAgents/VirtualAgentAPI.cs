@@ -131,9 +131,7 @@ namespace QueueBot.VirtualAgents
         /// Result: Returns a list of all the best match skill Tags
         public List<string> GetBestMatchSkillTags()
         {
-            var allSkillTags = BestMatchDB.GetAllSkills();
-            var ret = allSkillTags.Select(st => st.Text).ToList();
-            return ret;
+            return BestMatchDB.GetAllSkills().Select(st => st.Text).ToList();
         }
 
         public List<string> GetChatMessages(ISession session)
@@ -275,8 +273,7 @@ namespace QueueBot.VirtualAgents
         {
             try
             {
-                string sessionGuid = session.SessionGuid;
-                DB.ResolveSession(sessionGuid, isResolved);
+                DB.ResolveSession(session.SessionGuid, isResolved);
             }
             catch(Exception e)
             {
