@@ -114,7 +114,7 @@ namespace QueueBot.Base
             _alertLogger.LogAndClearQueuedAlertTimings();
             if (_expiredAlertTimer != null)
             {
-                _expiredAlertTimer.Change(-1, -1);
+                _expiredAlertTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 _expiredAlertTimer.Dispose();
             }
         }

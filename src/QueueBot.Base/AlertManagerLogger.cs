@@ -59,7 +59,7 @@ namespace QueueBot.Base
                     var recipients = g.Count();
                     var last = g.Select(
                             alert => new KeyValuePair<string, PresenceAvailability>(alert.Alert.Recipient.Uri.ToLowerInvariant(),
-                                (PresenceAvailability) (-1)))
+                                PresenceAvailability.Unknown))
                         .Distinct()
                         .ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
 

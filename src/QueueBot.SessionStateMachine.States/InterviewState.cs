@@ -530,7 +530,7 @@ namespace QueueBot.SessionStateMachine.States
             ScheduleRecord? schedule = EngineData.Instance.GetScheduleForQueue(queueId);
 
             // Queue is always open, use map
-            if (schedule is not { ScheduleMode: 1 })
+            if (schedule is not { ScheduleMode: ScheduleModes.Scheduled })
             {
                 if (QueueAvailabilityMap.GetAvailability(queueId))
                     return true;
