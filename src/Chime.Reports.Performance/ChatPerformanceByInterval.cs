@@ -80,12 +80,12 @@ namespace Chime.Reports.Performance
 			list2.Add(new GridLabel("Agent ASA For Interval", "AgentAsaForInterval"));
 			list2.Add(new GridLabel("Agent ASA For Day", "AgentAsaCumulativeForDay"));
 			GridLabel[] columns = list2.ToArray();
-			List<DradazoReportData> list3 = new List<DradazoReportData>();
+			List<ChatPerformanceByIntervalData> list3 = new List<ChatPerformanceByIntervalData>();
 			foreach (Tuple<DateTime, DateTime> interval in list) {
 				List<QueueSessionDetails> sessions = (from s in allChats
 					where s.SessionStartTime >= interval.Item1 && s.SessionStartTime <= interval.Item2
 					select s).ToList();
-				DradazoReportData dradazoReportData = new DradazoReportData();
+				ChatPerformanceByIntervalData dradazoReportData = new ChatPerformanceByIntervalData();
 				dradazoReportData.IntervalStart = interval.Item1;
 				dradazoReportData.Interval = ReportTimeUtilities.FormatDateTimeWithOffset(interval.Item1, p.Offset, "h:mm tt");
 				dradazoReportData.IncomingChats = sessions.Count();

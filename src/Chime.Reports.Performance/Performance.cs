@@ -11,7 +11,7 @@ using DataLayer.DTOs.Report;
 
 namespace Chime.Reports.Performance
 {
-    public class DradazoReportData
+    public class ChatPerformanceByIntervalData
     {
         public DateTime IntervalStart {  get; set; }
         public string Interval { get; set; }

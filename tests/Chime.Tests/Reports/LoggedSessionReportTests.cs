@@ -167,9 +167,9 @@ namespace Chime.Tests.Reports
             Assert.Equal("1800 360 2 1 6 0 3 3 True True 6 30.0 60.00 % 3 0 3 1 0 2 0,1 True 6 0 1 24:00:00 0 0,1 2 6", figures);
         }
 
-        private static DradazoReportData Row(GridResult grid, int index)
+        private static ChatPerformanceByIntervalData Row(GridResult grid, int index)
         {
-            return (DradazoReportData)grid.data.ElementAt(index);
+            return (ChatPerformanceByIntervalData)grid.data.ElementAt(index);
         }
 
         private static object Field(object row, string name)
