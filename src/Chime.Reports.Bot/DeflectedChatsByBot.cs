@@ -6,7 +6,7 @@ using Chime.Reports.Basic;
 using Chime.ReportUtilities;
 using DataLayer;
 using DataLayer.Data;
-using SessionState = Chime.Enums.SeekerState;
+using SeekerState = Chime.Enums.SeekerState;
 using DataLayer.DTOs;
 
 namespace Chime.Reports.Bot
@@ -45,7 +45,7 @@ namespace Chime.Reports.Bot
             {
 				string queueName = QueueData.Instance.GetQueueName(p.QueueId);
 
-                var totalAnswered = dc.Sessions.InQueue(p.QueueId).Between(p.StartTime, p.EndTime).WithState(SessionState.Answered).Count();
+                var totalAnswered = dc.Sessions.InQueue(p.QueueId).Between(p.StartTime, p.EndTime).WithState(SeekerState.Answered).Count();
 
 				var botSessions = dc.BotSessionDeflections
                                     .Where(s => s.QueueId == p.QueueId && s.TimestampUtc >= p.StartTime && s.TimestampUtc <= p.EndTime && s.WasDeflected)

@@ -7,7 +7,7 @@ using Chime.ReportUtilities;
 using Chime.Utils;
 using DataLayer;
 using DataLayer.Data;
-using SessionState = Chime.Enums.SeekerState;
+using SeekerState = Chime.Enums.SeekerState;
 using DataLayer.DTOs;
 using DataLayer.DTOs.Queue;
 
@@ -35,8 +35,8 @@ namespace Chime.Reports.Bot
                 // Initialize the answered and deflected values for the chat "bars" on the chart
                 var summarized = new Dictionary<string, int>
                 {
-                    ["Answered"] = questions.Count(s => s.SeekerStatus == SessionState.Closed),
-                    ["Deflected"] = questions.Count(s => s.SeekerStatus == SessionState.AutoDeflected)
+                    ["Answered"] = questions.Count(s => s.SeekerStatus == SeekerState.Closed),
+                    ["Deflected"] = questions.Count(s => s.SeekerStatus == SeekerState.AutoDeflected)
                 };
 
                 // increment the count of the transfers for the corresponding chat bar, with these new key rollover values initialized to 0

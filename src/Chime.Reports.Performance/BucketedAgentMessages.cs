@@ -9,7 +9,7 @@ using DataLayer;
 using DataLayer.Data;
 using Chime.ReportUtilities;
 using log4net;
-using ChimeSessionState = Chime.Enums.SessionState;
+using SessionState = Chime.Enums.SessionState;
 
 namespace Chime.Reports.Performance
 {
@@ -41,7 +41,7 @@ namespace Chime.Reports.Performance
 							p.QueueIds.Contains(s.QueueID) &&
 							s.SessionStartTime >= p.StartTime &&
 							s.SessionStartTime <= p.EndTime &&
-							(s.SeekerStatus == (int)ChimeSessionState.EndedBySeeker || s.SeekerStatus == (int)ChimeSessionState.EndedByExpert)
+							(s.SeekerStatus == (int)SessionState.EndedBySeeker || s.SeekerStatus == (int)SessionState.EndedByExpert)
 								&& s.SessionExperts.Any(se => se.Participated)
 						select new { id = s.SessionID, expertMessages = s.Messages.Count(m => m.SessionExpertID != null) };
 
@@ -112,7 +112,7 @@ namespace Chime.Reports.Performance
 
             var sessionStateFilter = SessionStateFilter.Unknown;
             var data = DashboardData.Instance.GetQueueSessionDetailsWithTags(x.Ids, x.StartTime, x.EndTime, sessionStateFilter);
-            data = data.Where(s => ((s.SessionState == ChimeSessionState.EndedByExpert || s.SessionState == ChimeSessionState.Unknown || s.SessionState == ChimeSessionState.EndedBySeeker) && s.ExpertID.HasValue)).ToList();
+            data = data.Where(s => ((s.SessionState == SessionState.EndedByExpert || s.SessionState == SessionState.Unknown || s.SessionState == SessionState.EndedBySeeker) && s.ExpertID.HasValue)).ToList();
 
             using (var context = DataExtensions.GetContext())
             {

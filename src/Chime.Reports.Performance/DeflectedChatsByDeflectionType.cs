@@ -6,7 +6,7 @@ namespace Chime.Reports.Performance
     using DataLayer;
     using DataLayer.Data;
     using DataLayer.DTOs;
-    using SeekerStatus = Chime.Enums.SessionState;
+    using SessionState = Chime.Enums.SessionState;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -53,7 +53,7 @@ namespace Chime.Reports.Performance
                         .Where(s => s.QueueID == queueId &&
                                     s.SessionStartTime >= p.StartTime &&
                                     s.SessionStartTime <= p.EndTime &&
-                       s.SeekerStatus == (int)SeekerStatus.Deflected)
+                       s.SeekerStatus == (int)SessionState.Deflected)
                        .Select(s => s.MetaData)
                        .ToList()
                         .Select(s => new SeekerDataDictionary(s))
@@ -96,7 +96,7 @@ namespace Chime.Reports.Performance
                 var counts = db.Sessions
                        .Where(s => s.QueueID == p.QueueId &&
                        s.SessionStartTime >= p.StartTime &&
-                       s.SessionStartTime <= p.EndTime && s.SeekerStatus == (int)SeekerStatus.Deflected)
+                       s.SessionStartTime <= p.EndTime && s.SeekerStatus == (int)SessionState.Deflected)
                        .Select(s => s.MetaData)
                        .ToList()
                         .Select(s => new SeekerDataDictionary(s))
