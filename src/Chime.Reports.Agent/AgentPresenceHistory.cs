@@ -51,16 +51,16 @@ namespace Chime.Reports.Agent
         {
             var agents = _data.GetAgentsInQueue(p.QueueId);
             var logs = _data.PresenceHistoryForAgents(p.QueueId, agents, p.StartTime, p.EndTime);
-            var lst = new List<Temp>();
+            var lst = new List<PresenceSpan>();
             foreach (var agent in agents.Values)
             {
-                var tmpLst = new List<Temp>();
+                var tmpLst = new List<PresenceSpan>();
                 var records = logs[agent.ExpertId].OrderBy(h=>h.Timestamp).ToList();
                 if (records.Any(h => h.Timestamp > p.StartTime.AddDays(-1)))
                 {
                     foreach (var record in records.Where(h => h.Timestamp > p.StartTime.AddDays(-1)))
                     {
-                        var t = new Temp
+                        var t = new PresenceSpan
                                     {
                                         Agent = agent.DisplayName,
                                         State = record.IMPresenceStr,
@@ -94,7 +94,7 @@ namespace Chime.Reports.Agent
                                     }).ToList(), labels.ToArray());
         }
 
-        private class Temp
+        private class PresenceSpan
         {
             public string Agent;
             public string State;

@@ -45,14 +45,14 @@ namespace Chime.Reports.Agent
             var allSessions = DashboardData.Instance.GetQueueSessionDetails(p.QueueIds, p.StartTime, endTime,
                 SessionStateFilter.All);
 
-            var data = new Dictionary<DataLayer.DTOs.Dashboard.Agent, Temp>();
+            var data = new Dictionary<DataLayer.DTOs.Dashboard.Agent, AgentTimes>();
             foreach (var id in agents.Keys)
             {
-                var temp = new List<TempPresence>();
+                var temp = new List<PresenceSpan>();
                 var log = presences[id];
                 foreach (var item in log.OrderBy(h => h.Timestamp).ToList().Where(h => h.Timestamp > p.StartTime.AddDays(-1)))
                 {
-                    var a = new TempPresence { State = item.IMPresenceStr, StartTime = item.Timestamp < p.StartTime ? p.StartTime : item.Timestamp };
+                    var a = new PresenceSpan { State = item.IMPresenceStr, StartTime = item.Timestamp < p.StartTime ? p.StartTime : item.Timestamp };
                     temp.Add(a);
                 }
                 for (var i = 0; i < temp.Count - 1; i++)
@@ -72,7 +72,7 @@ namespace Chime.Reports.Agent
                 var agentSessions = allSessions.Where(s => s.ExpertID == id);
 
                 data[agents[id]] =
-                new Temp
+                new AgentTimes
                 {
                     ConnectedTime =
                             TimeSpan.FromSeconds(agentSessions.Sum(s => s.ConnectedTime.TotalSeconds)),
@@ -115,7 +115,7 @@ namespace Chime.Reports.Agent
                 var queueid = int.Parse(args.QueueIds.FirstOrDefault() ?? "0");
                 var log = DashboardData.Instance.AvailabilityHistoryForAgentInQueue(queueid, expertid, args.StartTime, args.EndTime);
 
-                var temp = new List<TempPresence>();
+                var temp = new List<PresenceSpan>();
 
                 var timestamps = log.OrderBy(h => h.Timestamp).ToList();
                 if (timestamps.Any(h => h.Timestamp > args.StartTime.AddDays(-1)))
@@ -126,7 +126,7 @@ namespace Chime.Reports.Agent
                         {
                             item.Timestamp = args.StartTime;
                         }
-                        var a = new TempPresence
+                        var a = new PresenceSpan
                         {
                             Agent = name,
                             State = item.IMPresenceStr,
@@ -153,14 +153,14 @@ namespace Chime.Reports.Agent
             return DrillDownHelpers.ByAgentSessions(parameters, AgentAcceptanceFilter.Accepted);
         }
 
-        private class TempPresence
+        private class PresenceSpan
         {
             public string Agent, State;
             public DateTime StartTime, EndTime;
             public TimeSpan Duration => EndTime - StartTime;
         }
 
-        private class Temp
+        private class AgentTimes
         {
             public TimeSpan AvailableTime, ConnectedTime;
         }

@@ -30,7 +30,7 @@ namespace Chime.Reports.Analytics
             get { return ReportCategory.Analytics; }
         }
 
-        private class Temp
+        private class SentimentRow
         {
             public int SessionId { get; }
             public string DetailsLink { get; set; }
@@ -40,7 +40,7 @@ namespace Chime.Reports.Analytics
             public string SeekerScore { get; }
             public string AgentScore { get; }
             public string seekerName { get; }
-            public Temp(int sessionid, string starttime, string question, string commentscore, string seekerscore,
+            public SentimentRow(int sessionid, string starttime, string question, string commentscore, string seekerscore,
                 string agentscore, string seekerName)
             {
                 SessionId = sessionid;
@@ -55,7 +55,7 @@ namespace Chime.Reports.Analytics
 
         public ChartBase Queue(ReportParams p)
         {
-            List<Temp> sessions = SentimentData.Instance.GetQueueSentimentDrilldownData(p.QueueIds, p.StartTime, p.EndTime)
+            List<SentimentRow> sessions = SentimentData.Instance.GetQueueSentimentDrilldownData(p.QueueIds, p.StartTime, p.EndTime)
                 .Select(info => {
                     int sessionid = info.SessionID;
                     string starttime;
@@ -70,7 +70,7 @@ namespace Chime.Reports.Analytics
                         starttime = info.SessionStartTime.ToString("o");
                     else
                         starttime = TimeZoneInfo.ConvertTime(info.SessionStartTime, TimeZoneInfo.Utc, p.Offset).ToString("o");
-                    return new Temp(sessionid, starttime, question, commentscore, seekerscore,
+                    return new SentimentRow(sessionid, starttime, question, commentscore, seekerscore,
                             agentscore, seekerName);
                 }).ToList();
 
@@ -108,14 +108,14 @@ namespace Chime.Reports.Analytics
             return GridHelpers.CustomGrid(sessions, headers);
         }
 
-        private static string CreateDetailsLink(Temp d)
+        private static string CreateDetailsLink(SentimentRow d)
         {
             return $@"<button class='btn btn-primary btn-xs view-session' data-sessionid='{d.SessionId}'><i class='glyphicons glyphicons-new-window'></i></button>";
         }
 
-        private static void AddDetailsLinks(IEnumerable<Temp> sessions)
+        private static void AddDetailsLinks(IEnumerable<SentimentRow> sessions)
         {
-            foreach (Temp d in sessions)
+            foreach (SentimentRow d in sessions)
             {
                 d.DetailsLink = CreateDetailsLink(d);
             }

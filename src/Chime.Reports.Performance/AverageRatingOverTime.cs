@@ -48,12 +48,12 @@ namespace Chime.Reports.Performance
 
                 if ( !xxx.Any() )
                 {
-                    return new Temp(formatted, 0, this.DrilldownLink(queueIdStr, interval.Item1, interval.Item2) );
+                    return new RatingPoint(formatted, 0, this.DrilldownLink(queueIdStr, interval.Item1, interval.Item2) );
                 }
 
                 var avgRating = xxx.Average(r => r.Rating);
 
-                return new Temp(formatted, avgRating, this.DrilldownLink(queueIdStr, interval.Item1, interval.Item2));
+                return new RatingPoint(formatted, avgRating, this.DrilldownLink(queueIdStr, interval.Item1, interval.Item2));
             }).ToList();
 
             var title = "Average Guest Rating between " + p.StartTimeFormatted + " and " + p.EndTimeFormatted;
@@ -72,13 +72,13 @@ namespace Chime.Reports.Performance
             return chart;
         }
 
-        private class Temp
+        private class RatingPoint
         {
             public readonly string Label;
             public readonly double AvgRating;
             public readonly string Link;
 
-            public Temp(string label, double avgRating, string link)
+            public RatingPoint(string label, double avgRating, string link)
             {
                 this.Label = label;
                 this.AvgRating = avgRating;

@@ -35,12 +35,12 @@ namespace Chime.Reports.Sentiment
             return GetMessageSentimentOverTime(p);
         }
 
-        private class Temp
+        private class SentimentPoint
         {
             public readonly string Label;
             public readonly double Score;
 
-            public Temp(string label, double score)
+            public SentimentPoint(string label, double score)
             {
                 Label = label;
                 Score = score;
@@ -49,7 +49,7 @@ namespace Chime.Reports.Sentiment
         private ChartBase GetMessageSentimentOverTime(ReportParams p)
         {
             var sessions = SentimentData.Instance.GetMessageSentimentsAndTimes(p.SessionId, true)
-                .Select(info => new Temp((p.IsCsv) ? p.ConvertDate(info.SentTime, "O") : info.SentTime.ToString("O"), Convert.ToDouble(info.SentimentScore)))
+                .Select(info => new SentimentPoint((p.IsCsv) ? p.ConvertDate(info.SentTime, "O") : info.SentTime.ToString("O"), Convert.ToDouble(info.SentimentScore)))
                 .ToList();
             
             var title = String.Format("Guest Sentiment Score For Session: {0}", p.SessionId);
