@@ -111,12 +111,12 @@ namespace Chime.FusionCharts
                 {
                     new ChartCategory(labs)
                 };
-            var opstitionCount = labs.Count;
+            var labelsCount = labs.Count;
             var dataSets = new ChartDataSet[2];
             var dataArray = data.ToArray();
-            var productionDataValues = new ChartDataSetValue[opstitionCount];
-            var backlogDataValues = new ChartDataSetValue[opstitionCount];
-            foreach (var i in Enumerable.Range(0, opstitionCount))
+            var productionDataValues = new ChartDataSetValue[labelsCount];
+            var backlogDataValues = new ChartDataSetValue[labelsCount];
+            foreach (var i in Enumerable.Range(0, labelsCount))
             {
                 var tuple = dataArray[i];
                 productionDataValues[i] = new ChartDataSetValue(tuple.Item1.value,

@@ -51,28 +51,28 @@ namespace Chime.Reports.Agent
         {
             var agents = _data.GetAgentsInQueue(p.QueueId);
             var logs = _data.PresenceHistoryForAgents(p.QueueId, agents, p.StartTime, p.EndTime);
-            var lst = new List<PresenceSpan>();
+            var spans = new List<PresenceSpan>();
             foreach (var agent in agents.Values)
             {
-                var tmpLst = new List<PresenceSpan>();
+                var agentSpans = new List<PresenceSpan>();
                 var records = logs[agent.ExpertId].OrderBy(h=>h.Timestamp).ToList();
                 if (records.Any(h => h.Timestamp > p.StartTime.AddDays(-1)))
                 {
                     foreach (var record in records.Where(h => h.Timestamp > p.StartTime.AddDays(-1)))
                     {
-                        var t = new PresenceSpan
+                        var span = new PresenceSpan
                                     {
                                         Agent = agent.DisplayName,
                                         State = record.IMPresenceStr,
                                         StartTime = record.Timestamp
                                     };
-                        tmpLst.Add(t);
+                        agentSpans.Add(span);
                     }
-                    for (var i = 0; i < tmpLst.Count - 1; i++)
-                        tmpLst[i].EndTime = tmpLst[i + 1].StartTime;
-                    tmpLst.Last().EndTime = p.EndTime;
+                    for (var i = 0; i < agentSpans.Count - 1; i++)
+                        agentSpans[i].EndTime = agentSpans[i + 1].StartTime;
+                    agentSpans.Last().EndTime = p.EndTime;
   
-                    lst.AddRange(tmpLst);
+                    spans.AddRange(agentSpans);
                 }
             }
             var labels = new[]
@@ -84,7 +84,7 @@ namespace Chime.Reports.Agent
                     new GridLabel("Duration","Duration")
                 };
             return GridHelpers.CustomGrid(
-                lst.Select(d => new
+                spans.Select(d => new
                                     {
                                         d.Agent,
                                         d.State,

@@ -48,22 +48,22 @@ namespace Chime.Reports.Agent
             var data = new Dictionary<DataLayer.DTOs.Dashboard.Agent, AgentTimes>();
             foreach (var id in agents.Keys)
             {
-                var temp = new List<PresenceSpan>();
+                var spans = new List<PresenceSpan>();
                 var log = presences[id];
                 foreach (var item in log.OrderBy(h => h.Timestamp).ToList().Where(h => h.Timestamp > p.StartTime.AddDays(-1)))
                 {
                     var a = new PresenceSpan { State = item.IMPresenceStr, StartTime = item.Timestamp < p.StartTime ? p.StartTime : item.Timestamp };
-                    temp.Add(a);
+                    spans.Add(a);
                 }
-                for (var i = 0; i < temp.Count - 1; i++)
+                for (var i = 0; i < spans.Count - 1; i++)
                 {
-                    if (temp[i].StartTime < p.StartTime)
+                    if (spans[i].StartTime < p.StartTime)
                     {
-                        temp[i].StartTime = p.StartTime;
+                        spans[i].StartTime = p.StartTime;
                     }
-                    temp[i].EndTime = temp[i + 1].StartTime;
+                    spans[i].EndTime = spans[i + 1].StartTime;
                 }
-                var last = temp.LastOrDefault();
+                var last = spans.LastOrDefault();
                 if (last != null)
                 {
                     last.EndTime = endTime;
@@ -78,7 +78,7 @@ namespace Chime.Reports.Agent
                             TimeSpan.FromSeconds(agentSessions.Sum(s => s.ConnectedTime.TotalSeconds)),
                     AvailableTime =
                             TimeSpan.FromSeconds(
-                                temp.Where(a => a.State == "Available").Sum(a => a.Duration.TotalSeconds))
+                                spans.Where(a => a.State == "Available").Sum(a => a.Duration.TotalSeconds))
                 };
             }
 
@@ -108,14 +108,14 @@ namespace Chime.Reports.Agent
             if (parameters.EndsWith("|presence"))
             {
                 var args = new DrillDownArgs2(parameters);
-                var mid = args.FilterParam.Split('|');
-                var name = mid[0];
-                var expertid = int.Parse(mid[1]);
-                var offset = int.Parse(mid[2]);
+                var parts = args.FilterParam.Split('|');
+                var name = parts[0];
+                var expertid = int.Parse(parts[1]);
+                var offset = int.Parse(parts[2]);
                 var queueid = int.Parse(args.QueueIds.FirstOrDefault() ?? "0");
                 var log = DashboardData.Instance.AvailabilityHistoryForAgentInQueue(queueid, expertid, args.StartTime, args.EndTime);
 
-                var temp = new List<PresenceSpan>();
+                var spans = new List<PresenceSpan>();
 
                 var timestamps = log.OrderBy(h => h.Timestamp).ToList();
                 if (timestamps.Any(h => h.Timestamp > args.StartTime.AddDays(-1)))
@@ -132,13 +132,13 @@ namespace Chime.Reports.Agent
                             State = item.IMPresenceStr,
                             StartTime = item.Timestamp.AddMinutes(offset)
                         };
-                        temp.Add(a);
+                        spans.Add(a);
                     }
-                    for (var i = 0; i < temp.Count - 1; i++)
+                    for (var i = 0; i < spans.Count - 1; i++)
                     {
-                        temp[i].EndTime = temp[i + 1].StartTime;
+                        spans[i].EndTime = spans[i + 1].StartTime;
                     }
-                    temp.Last().EndTime = args.EndTime.AddMinutes(offset);
+                    spans.Last().EndTime = args.EndTime.AddMinutes(offset);
                 }
                 var labels = new GridLabel[]
                 {
@@ -148,7 +148,7 @@ namespace Chime.Reports.Agent
                     new GridLabel("End Time", "EndTime"),
                     new GridLabel("Duration", "Duration"),
                 };
-                return GridHelpers.CustomGrid(temp.Select(d => new { d.Agent, d.State, StartTime = d.StartTime.ToString("hh:mm:ss tt"), EndTime = d.EndTime.ToString("hh:mm:ss tt"), Duration = ((int)d.Duration.TotalHours).ToString("00") + d.Duration.ToString(@"\:mm\:ss") }).ToList(), labels.ToArray());
+                return GridHelpers.CustomGrid(spans.Select(d => new { d.Agent, d.State, StartTime = d.StartTime.ToString("hh:mm:ss tt"), EndTime = d.EndTime.ToString("hh:mm:ss tt"), Duration = ((int)d.Duration.TotalHours).ToString("00") + d.Duration.ToString(@"\:mm\:ss") }).ToList(), labels.ToArray());
             }
             return DrillDownHelpers.ByAgentSessions(parameters, AgentAcceptanceFilter.Accepted);
         }

@@ -148,18 +148,18 @@ namespace Chime.Reports.Analytics
                 .GroupBy(s => s)
                 .ToDictionary(r => r.Key, r => r.Count());
 
-            foreach (var format in localeCounts.Keys.ToList())
+            foreach (var locale in localeCounts.Keys.ToList())
             {
-                if (format.Length > 2 && format[2] == '-')
+                if (locale.Length > 2 && locale[2] == '-')
                 {
-                    var language = format.Substring(0, 2).ToLowerInvariant();
+                    var language = locale.Substring(0, 2).ToLowerInvariant();
 
                     if (!localeCounts.ContainsKey(language))
                     {
                         localeCounts[language] = 0;
                     }
 
-                    localeCounts[language] += localeCounts[format];
+                    localeCounts[language] += localeCounts[locale];
                 }
             }
 

@@ -30,17 +30,17 @@ namespace Chime.Reports.Bot
             {
                 // Gets a list of all the queues because we need them to generate the report data
                 var queues = QueueData.Instance.GetQueues().ToDictionary(q => q.id, q => q.name);
-                var questions = dc.Sessions.Where(s => s.SessionStartTime >= p.StartTime && s.SessionStartTime <= p.EndTime && s.QueueID == p.QueueId).ToList();
+                var sessions = dc.Sessions.Where(s => s.SessionStartTime >= p.StartTime && s.SessionStartTime <= p.EndTime && s.QueueID == p.QueueId).ToList();
 
                 // Initialize the answered and deflected values for the chat "bars" on the chart
                 var summarized = new Dictionary<string, int>
                 {
-                    ["Answered"] = questions.Count(s => s.SeekerStatus == SeekerState.Closed),
-                    ["Deflected"] = questions.Count(s => s.SeekerStatus == SeekerState.AutoDeflected)
+                    ["Answered"] = sessions.Count(s => s.SeekerStatus == SeekerState.Closed),
+                    ["Deflected"] = sessions.Count(s => s.SeekerStatus == SeekerState.AutoDeflected)
                 };
 
                 // increment the count of the transfers for the corresponding chat bar, with these new key rollover values initialized to 0
-                foreach (var s in questions.Where(s => s.TransferedToQueueID != null))
+                foreach (var s in sessions.Where(s => s.TransferedToQueueID != null))
                 {
                     if (s.TransferedToQueueID.HasValue && queues.TryGetValue(s.TransferedToQueueID.Value, out var queueName))
                     {

@@ -30,10 +30,10 @@ namespace Chime.Reports.Global
                 summarized.Add(name, summary);
             }
             var desc = $"{Title} between {p.StartTimeFormatted} and {p.EndTimeFormatted}";
-            var asaByQueues = summarized.Select(kv =>
+            var durationByQueue = summarized.Select(kv =>
                 new ChartData(kv.Key.Item1, kv.Value.TotalSeconds.ToString(CultureInfo.InvariantCulture), this.DrilldownLink(kv.Key.Item2, p.StartTime, p.EndTime))).ToArray();
 
-            var chart = new Chart(ChartInfo.TimeScaled(desc), asaByQueues)
+            var chart = new Chart(ChartInfo.TimeScaled(desc), durationByQueue)
             {
                 LeaveLabelsAlone = true
             };

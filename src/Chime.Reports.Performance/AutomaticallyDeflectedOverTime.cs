@@ -61,30 +61,30 @@ namespace Chime.Reports.Performance
                 var query = db.Sessions.Where(s => p.QueueIds.Contains(s.QueueID) && s.SessionStartTime >= p.StartTime && s.SessionStartTime <= p.EndTime)
                     .Where(s => s.SeekerStatus == (int)SessionState.Deflected);
 
-                var tempQuery = query.Select(s => new { s.SessionStartTime, s.MetaData }).ToList();
-                var temp2 = tempQuery.Select(s => new { s.SessionStartTime, SeekerData = new SeekerDataDictionary(s.MetaData) })
+                var deflectedSessions = query.Select(s => new { s.SessionStartTime, s.MetaData }).ToList();
+                var autoDeflected = deflectedSessions.Select(s => new { s.SessionStartTime, SeekerData = new SeekerDataDictionary(s.MetaData) })
                     .Where(s => s.SeekerData.Get<bool>("AutoDeflected"));
                 var queueIdStr = p.QueueIds.ConcatQueueIds();
-                var counts = formatAndIntervals.Intervals.Select(
+                var conditionalCounts = formatAndIntervals.Intervals.Select(
                     r => new
                     {
                         label = r.Item1.ToString("O"),
-                        count = temp2.Count(s => s.SessionStartTime >= r.Item1 && s.SessionStartTime <= r.Item2 && s.SeekerData.Get("DeflectionReason") == DeflectionReason.Conditionally_Deflected.ToString()),
+                        count = autoDeflected.Count(s => s.SessionStartTime >= r.Item1 && s.SessionStartTime <= r.Item2 && s.SeekerData.Get("DeflectionReason") == DeflectionReason.Conditionally_Deflected.ToString()),
                         link = ReportExtensions.DrilldownLink(this, queueIdStr, r.Item1, r.Item2, DeflectionReason.Conditionally_Deflected.ToString())
                     }).ToArray();
 
-                var counts2 = formatAndIntervals.Intervals.Select(
+                var forcedCounts = formatAndIntervals.Intervals.Select(
                     r => new
                     {
                         label = r.Item1.ToString("O"),
-                        count = temp2.Count(s => s.SessionStartTime >= r.Item1 && s.SessionStartTime <= r.Item2 && s.SeekerData.Get("DeflectionReason") == DeflectionReason.Deflected.ToString()),
+                        count = autoDeflected.Count(s => s.SessionStartTime >= r.Item1 && s.SessionStartTime <= r.Item2 && s.SeekerData.Get("DeflectionReason") == DeflectionReason.Deflected.ToString()),
                         link = ReportExtensions.DrilldownLink(this, queueIdStr, r.Item1, r.Item2, DeflectionReason.Deflected.ToString())
                     }).ToArray();
 
                 var results = new Dictionary<string, List<Tuple<string, string>>>
                 {
-                    {"Conditionally Deflected", counts.Select(kv => new Tuple<string, string>(kv.count.ToString(CultureInfo.InvariantCulture), kv.link)).ToList()},
-                    {"Force Deflected", counts2.Select(kv => new Tuple<string, string>(kv.count.ToString(CultureInfo.InvariantCulture), kv.link)).ToList()}
+                    {"Conditionally Deflected", conditionalCounts.Select(kv => new Tuple<string, string>(kv.count.ToString(CultureInfo.InvariantCulture), kv.link)).ToList()},
+                    {"Force Deflected", forcedCounts.Select(kv => new Tuple<string, string>(kv.count.ToString(CultureInfo.InvariantCulture), kv.link)).ToList()}
                 };
 
                 var title = Title + " between " + p.StartTimeFormatted + " and " + p.EndTimeFormatted;

@@ -44,14 +44,14 @@ namespace Chime.Reports.Performance
             {
                 var formatted = p.IsCsv ? p.ConvertDate(interval.Item1, "O") : interval.Item1.ToString("O");
 
-                var xxx = ratings.Where(r => r.SessionStartTime >= interval.Item1 && r.SessionStartTime <= interval.Item2).ToList();
+                var intervalRatings = ratings.Where(r => r.SessionStartTime >= interval.Item1 && r.SessionStartTime <= interval.Item2).ToList();
 
-                if ( !xxx.Any() )
+                if ( !intervalRatings.Any() )
                 {
                     return new RatingPoint(formatted, 0, this.DrilldownLink(queueIdStr, interval.Item1, interval.Item2) );
                 }
 
-                var avgRating = xxx.Average(r => r.Rating);
+                var avgRating = intervalRatings.Average(r => r.Rating);
 
                 return new RatingPoint(formatted, avgRating, this.DrilldownLink(queueIdStr, interval.Item1, interval.Item2));
             }).ToList();
@@ -90,9 +90,9 @@ namespace Chime.Reports.Performance
         {
             var args = new DrillDownArgs(parameters);
             var data = DashboardData.Instance.GetQueueSessionDetailsWithRating(args.Ids, args.StartTime, args.EndTime).OrderBy(i => i.id).ToList();
-            var g = data.BasicDetailsGridWithRating();
-            args.QueueIds.Length.AddQueueNameColumnForGlobals(data, g);
-            return g;
+            var grid = data.BasicDetailsGridWithRating();
+            args.QueueIds.Length.AddQueueNameColumnForGlobals(data, grid);
+            return grid;
         }
     }
 }
