@@ -387,9 +387,9 @@ namespace Chime.FusionCharts
 			return new ChartInfo(title)
 			{
 				FormatNumberScale = 1,
-				DefaultNumberScale = "s",
-				NumberScaleValue = "60,60,24,7",
-				NumberScaleUnit = "min,hr,day,wk",
+				DefaultNumberScale = ChartConstants.TimeNumberScale,
+				NumberScaleValue = ChartConstants.TimeNumberScaleValue,
+				NumberScaleUnit = ChartConstants.TimeNumberScaleUnit,
 				ScaleRecursively = 1
 			};
 		}

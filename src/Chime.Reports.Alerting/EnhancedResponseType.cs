@@ -49,7 +49,7 @@ namespace Chime.Reports.Alerting
 				{
 					{ "Not Delivered Yet", deliveries.Count(d => !d.DeliveryTime.HasValue) },
 					{ "No Response", deliveries.Count(d => !d.OptionSelected.HasValue && d.DeliveryTime.HasValue) },
-					{ "OK", deliveries.Count(d => d.OptionSelected == 0)  }
+					{ "OK", deliveries.Count(d => d.OptionSelected == (int)AlertResponseOptions.OK)  }
 				};
 			}
 			else if (alert.EnhancedSettings.AlertStyle.HasFlag(AlertStyle.YesNo))
@@ -58,8 +58,8 @@ namespace Chime.Reports.Alerting
 				{
 					{ "Not Delivered Yet", deliveries.Count(d => !d.DeliveryTime.HasValue) },
 					{ "No Response", deliveries.Count(d => !d.OptionSelected.HasValue && d.DeliveryTime.HasValue) },
-					{ "Yes", deliveries.Count(d => d.OptionSelected == 1)  },
-					{ "No", deliveries.Count(d => d.OptionSelected == 2)  }
+					{ "Yes", deliveries.Count(d => d.OptionSelected == (int)AlertResponseOptions.Yes)  },
+					{ "No", deliveries.Count(d => d.OptionSelected == (int)AlertResponseOptions.No)  }
 				};
 			}
 			else if (alert.EnhancedSettings.AlertStyle.HasFlag(AlertStyle.Acknowledge))
@@ -68,7 +68,7 @@ namespace Chime.Reports.Alerting
 				{
 					{ "Not Delivered Yet", deliveries.Count(d => !d.DeliveryTime.HasValue) },
 					{ "No Response", deliveries.Count(d => !d.OptionSelected.HasValue && d.DeliveryTime.HasValue) },
-					{ "Acknolwedged", deliveries.Count(d => d.OptionSelected == 4) }
+					{ "Acknolwedged", deliveries.Count(d => d.OptionSelected == (int)AlertResponseOptions.Acknowledged) }
 				};
 			}
 			else if (alert.EnhancedSettings.AlertStyle.HasFlag(AlertStyle.NoButton))
@@ -77,7 +77,7 @@ namespace Chime.Reports.Alerting
 				{
 					{ "Not Delivered Yet", deliveries.Count(d => !d.DeliveryTime.HasValue) },
 					{ "No Response", deliveries.Count(d => !d.OptionSelected.HasValue && d.DeliveryTime.HasValue) },
-					{ "Viewed", deliveries.Count(d => d.OptionSelected == 3) }
+					{ "Viewed", deliveries.Count(d => d.OptionSelected == (int)AlertResponseOptions.Viewed) }
 				};
 			}
 

@@ -130,7 +130,7 @@ namespace Chime.Reports.Performance
 
         public ChartBase Global(ReportParams p)
         {
-            var data = DashboardData.Instance.GetQueueSessionDetailsWithTags(p.QueueIds, p.StartTime, p.EndTime, SessionStateFilter.Declined, s => s.SessionExperts.Any(se => se.DeclineReason == 8 || se.DeclineReason == 7));
+            var data = DashboardData.Instance.GetQueueSessionDetailsWithTags(p.QueueIds, p.StartTime, p.EndTime, SessionStateFilter.Declined, s => s.SessionExperts.Any(se => se.DeclineReason == (int)ExpertResponse.Completed || se.DeclineReason == (int)ExpertDeclineReason.ExpertKill));
             data = data.OrderBy(r => r.id).ToList();
 
             if (p.IsCsv)
@@ -151,7 +151,7 @@ namespace Chime.Reports.Performance
 
         public ChartBase Queue(ReportParams p)
         {
-            var data = DashboardData.Instance.GetQueueSessionDetailsWithTags(p.QueueIds, p.StartTime, p.EndTime, SessionStateFilter.Declined, s => s.SessionExperts.Any(se => se.DeclineReason == 8 || se.DeclineReason == 7));
+            var data = DashboardData.Instance.GetQueueSessionDetailsWithTags(p.QueueIds, p.StartTime, p.EndTime, SessionStateFilter.Declined, s => s.SessionExperts.Any(se => se.DeclineReason == (int)ExpertResponse.Completed || se.DeclineReason == (int)ExpertDeclineReason.ExpertKill));
 
             if (p.IsCsv)
             {
