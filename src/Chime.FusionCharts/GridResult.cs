@@ -76,7 +76,7 @@ namespace Chime.FusionCharts
 				foreach (var l in columns)
 				{
 					var lf = l.field;
-					var value = (object) string.Empty;
+					object value = string.Empty;
 					try
 					{
 						var kludge = d as IWeirdReportKludge;

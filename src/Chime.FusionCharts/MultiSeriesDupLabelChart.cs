@@ -78,9 +78,7 @@ namespace Chime.FusionCharts
                     }
                 }
 
-                var dataSet = new ChartDataSet(dataValues);
-                
-                dataSets[i] = dataSet;
+                dataSets[i] = new ChartDataSet(dataValues);
             }
 
             Datasets = dataSets;

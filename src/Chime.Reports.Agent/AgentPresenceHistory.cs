@@ -91,7 +91,7 @@ namespace Chime.Reports.Agent
                                         StartTime = d.StartTime.FormatDateTimeWithOffset(p.Offset, "MM/dd/yyyy h:mm tt"),
                                         EndTime = d.EndTime.FormatDateTimeWithOffset(p.Offset, "MM/dd/yyyy h:mm tt"),
                                         Duration = ((int)d.Duration.TotalHours).ToString("00") + d.Duration.ToString(@"\:mm\:ss")
-                                    }).ToList(), labels.ToArray());
+                                    }).ToList(), labels);
         }
 
         private class PresenceSpan

@@ -148,7 +148,7 @@ namespace Chime.Reports.Agent
                     new GridLabel("End Time", "EndTime"),
                     new GridLabel("Duration", "Duration"),
                 };
-                return GridHelpers.CustomGrid(spans.Select(d => new { d.Agent, d.State, StartTime = d.StartTime.ToString("hh:mm:ss tt"), EndTime = d.EndTime.ToString("hh:mm:ss tt"), Duration = ((int)d.Duration.TotalHours).ToString("00") + d.Duration.ToString(@"\:mm\:ss") }).ToList(), labels.ToArray());
+                return GridHelpers.CustomGrid(spans.Select(d => new { d.Agent, d.State, StartTime = d.StartTime.ToString("hh:mm:ss tt"), EndTime = d.EndTime.ToString("hh:mm:ss tt"), Duration = ((int)d.Duration.TotalHours).ToString("00") + d.Duration.ToString(@"\:mm\:ss") }).ToList(), labels);
             }
             return DrillDownHelpers.ByAgentSessions(parameters, AgentAcceptanceFilter.Accepted);
         }

@@ -62,7 +62,7 @@ namespace Chime.Reports.Basic
 
             }).ToArray();
 
-            var chart = new Chart(ChartInfo.TimeScaled(string.Empty), chartData.ToArray());
+            var chart = new Chart(ChartInfo.TimeScaled(string.Empty), chartData);
             if (isCsv)
             {
                 chart.CsvHeadings.Add("Date " + offset.DisplayName);
