@@ -127,16 +127,16 @@ namespace Chime.Tests.Reports
             }
 
             // available and in-chat seconds, declines, killed chats, inbound chats (none the day before), accepted chats
-            // and their CSV drill-down rows, Analytics listed; the items of issue 19 in turn:
-            // 1 incoming chats of the first hour (one at its last 3 ms); 2 agent-answered bot chat seconds at 0:15;
-            // 3 the guest score shown; 4 answered within ASA; 5 the drill-down of the dropped chat's (empty) under-target
-            // point; 6 connected chats by queue; 7 invited chats of the manager and the manager's accepted drill-down;
-            // 8 chats killed or completed by a manager (a Complete on an ended chat is not);
-            // 10 the French chats under each queue, linked; at the report's stop: 11 the first hour's chats in the hourly
-            // statistics (one at its last 3 ms), 12 a chat at a day's end not in that day's last hour, which the next period counts;
-            // 13 the day-long offline span for a viewer in Kolkata; 14 the manager's in-chat drill-down (he was only
-            // invited); 15 the other queue's deflections by reason, under each queue (one in the stop's last 3 ms); 16 answered chats of the transferred
-            // chats report from the first one's start; 17 the queue's English chats listed by the drill-down of Chats by
+            // and their CSV drill-down rows, Analytics listed; then in turn:
+            // incoming chats of the first hour (one at its last 3 ms); agent-answered bot chat seconds at 0:15;
+            // the guest score shown; answered within ASA; the drill-down of the dropped chat's (empty) under-target
+            // point; connected chats by queue; invited chats of the manager and the manager's accepted drill-down;
+            // chats killed or completed by a manager (a Complete on an ended chat is not);
+            // the French chats under each queue, linked; at the report's stop: the first hour's chats in the hourly
+            // statistics (one at its last 3 ms); a chat at a day's end not in that day's last hour, which the next period counts;
+            // the day-long offline span for a viewer in Kolkata; the manager's in-chat drill-down (he was only
+            // invited); the other queue's deflections by reason, under each queue (one in the stop's last 3 ms); answered chats of the transferred
+            // chats report from the first one's start; the queue's English chats listed by the drill-down of Chats by
             // Locale Tag, the chat at the report's stop not among them
             var figures = string.Join(" ", new object[]
             {
