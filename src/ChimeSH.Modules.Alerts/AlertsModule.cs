@@ -148,8 +148,8 @@ namespace ChimeSH.Modules.Alerts
             {
                 model.FixUp();
 
-                string qdan = NancyUtils.GetUsername(Context);
-                string uri = DataLayer.ExpertData.Instance.GetExpertUri(qdan);
+                string username = NancyUtils.GetUsername(Context);
+                string uri = DataLayer.ExpertData.Instance.GetExpertUri(username);
 
                 model.ValidateExpiration();
                 model.ValidateContent();
