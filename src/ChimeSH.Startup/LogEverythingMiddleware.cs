@@ -11,7 +11,7 @@ namespace ChimeSH.Startup
     public class LogEverythingMiddleware : OwinMiddleware
     {
         private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        private static readonly ILog Log2 = LogManager.GetLogger("HttpLogger");
+        private static readonly ILog HttpLogger = LogManager.GetLogger("HttpLogger");
 
         public LogEverythingMiddleware(OwinMiddleware next)
             : base(next)
@@ -54,7 +54,7 @@ namespace ChimeSH.Startup
                 sb.Append("\t\t" + responseHeader.Key + " : " + responseHeader.Value.Stringify() + "\n");
             }
 
-            Log2.Debug(string.Format("\nRESPONSE\n\tserver {0}:{1} {2} ", context.Request.LocalIpAddress,
+            HttpLogger.Debug(string.Format("\nRESPONSE\n\tserver {0}:{1} {2} ", context.Request.LocalIpAddress,
                 context.Request.LocalPort, context.Request.Method)
                 + string.Format("{0} {1} {2}\n", context.Response.StatusCode,
                     context.Response.ReasonPhrase, context.Request.Uri)
@@ -72,7 +72,7 @@ namespace ChimeSH.Startup
                 sb.Append("\t\t" + requestHeader.Key + " : " + requestHeader.Value.Stringify() + "\n");
             }
 
-            Log2.Debug(string.Format(
+            HttpLogger.Debug(string.Format(
                 "\nREQUEST\n\tserver {0}:{1} {2} {3}\n",
                 context.Request.LocalIpAddress,
                 context.Request.LocalPort,
