@@ -232,7 +232,7 @@ namespace ChimeSH.Modules.Dashboard
                 }
 
                 Log.Info($"{nameof(PickSession)} user {user} picking session: {args.Guid} in queue {queueId}");
-                PickChatResult pickResult = IpcPipes.Instance.PickSession(queueId, args.Guid, currentAgentID, pickSession: true);
+                PickChatResult pickResult = IpcPipes.Instance.PickSession(queueId, args.Guid, currentAgentID, isWeb: true);
 
                 if (pickResult.Result == PickChatResultCode.Success)
                 {
@@ -262,7 +262,7 @@ namespace ChimeSH.Modules.Dashboard
                 }
 
                 Log.Info($"{nameof(AssignSession)} manager {user} assigning session: {args.Guid} to user {agentId} in queue {queueId}");
-                PickChatResult pickResult = IpcPipes.Instance.PickSession(queueId, args.Guid, agentId, pickSession: false);
+                PickChatResult pickResult = IpcPipes.Instance.PickSession(queueId, args.Guid, agentId, isWeb: false);
 
                 if (pickResult.Result == PickChatResultCode.Success)
                 {

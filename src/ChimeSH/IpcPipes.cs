@@ -135,12 +135,12 @@ namespace ChimeSH
                 case SessionStateChangedMessage sessionStateChangedMessage:
                     HandleSessionStateChange(sessionStateChangedMessage);
                     break;
-                case SignalQueueAvailabilityMessage aqnm:
-                    Log.InfoFormat("Queue {0} is now {1}", aqnm.QueueId, aqnm.Online ? "Online" : "Offline");
-                    QueueController.SetQueueAvailability(aqnm.QueueId, aqnm.Online);
+                case SignalQueueAvailabilityMessage queueAvailability:
+                    Log.InfoFormat("Queue {0} is now {1}", queueAvailability.QueueId, queueAvailability.Online ? "Online" : "Offline");
+                    QueueController.SetQueueAvailability(queueAvailability.QueueId, queueAvailability.Online);
                     foreach (var otherQueue in OtherQueues(queueID))
                     {
-                        SendCommand(otherQueue, new QueueAvailabilityCommand { QueueId = aqnm.QueueId, IsAvailable = aqnm.Online });
+                        SendCommand(otherQueue, new QueueAvailabilityCommand { QueueId = queueAvailability.QueueId, IsAvailable = queueAvailability.Online });
                     }
                     break;
                 case AckHeartbeatMessage ackHeartbeat:
@@ -166,14 +166,14 @@ namespace ChimeSH
                         SendCommand(otherQueue, new LockAgentCommand { Arg = agentLocked.Arg });
                     }
                     break;
-                case EnqueueActivityMessage acm:
+                case EnqueueActivityMessage enqueueActivity:
                     try
                     {
-                        ConversationSink.Instance.Enqueue(acm.GetActivity());
+                        ConversationSink.Instance.Enqueue(enqueueActivity.GetActivity());
                     }
                     catch (Exception ex)
                     {
-                        Log.Error($"Exception in {ex.TargetSite.Name}: {ex.Message}\nError deserializing activity:\n{acm.ActivityJson}", ex);
+                        Log.Error($"Exception in {ex.TargetSite.Name}: {ex.Message}\nError deserializing activity:\n{enqueueActivity.ActivityJson}", ex);
                     }
 
                     break;
@@ -185,8 +185,8 @@ namespace ChimeSH
                 case TransferChatMessage transferChat:
                     BotMessagingModule.TransferChat(transferChat);
                     break;
-                case PickChatResult pc:
-                    _pickChatBuffer.SetResult(pc);
+                case PickChatResult pickChatResult:
+                    _pickChatBuffer.SetResult(pickChatResult);
                     break;
                 case AlertSentMessage alertSentMessage:
                     AlertHub.SendAlert(alertSentMessage.Alert);
@@ -392,7 +392,7 @@ namespace ChimeSH
             SendCommand(queueId, new PickChatCommand { SessionGuid = sessionGuid, ExpertId = userId, OperationID = token, IsDecline = true });
         }
 
-        public PickChatResult PickSession(int queueId, string sessionGuid, int userId, bool pickSession = true)
+        public PickChatResult PickSession(int queueId, string sessionGuid, int userId, bool isWeb = true)
         {
             var token = Guid.NewGuid();
             if (!PipeQueues.TryGetValue(queueId, out _))
@@ -401,7 +401,7 @@ namespace ChimeSH
                 return new PickChatResult { ExpertId = userId, SessionGuid = sessionGuid, OperationID = token, Result = PickChatResultCode.NotConnected };
             }
 
-            SendCommand(queueId, new PickChatCommand { SessionGuid = sessionGuid, ExpertId = userId, OperationID = token, IsWeb = pickSession });
+            SendCommand(queueId, new PickChatCommand { SessionGuid = sessionGuid, ExpertId = userId, OperationID = token, IsWeb = isWeb });
             _pickChatBuffer.AddItem(token);
             if (_pickChatBuffer.WaitForResult(token, ChimeSettings.Engine.PickChatTimeoutSeconds, out var pickChatResult))
             {
