@@ -99,9 +99,9 @@ namespace ChimeSH.Model
     {
         public DataLayer.DTOs.Dashboard.SessionDetails SessionDetails { get; set; }
 
-        public SessionChatModel(NancyContext context, SessionDetails history) : base(context)
+        public SessionChatModel(NancyContext context, SessionDetails sessionDetails) : base(context)
         {
-            SessionDetails = history;
+            SessionDetails = sessionDetails;
         }
     }
 
