@@ -116,8 +116,8 @@ namespace ChimeSH.Modules
         {
             return this.TryCatchView(parameters, this.BindModel<Model.Queues.PreviewTextModel>((incomingModel, o) =>
             {
-                var toShareModal = new CardEditorModel(incomingModel);
-                return View["Views/Shared/CardDesigner", toShareModal];
+                var cardEditorModel = new CardEditorModel(incomingModel);
+                return View["Views/Shared/CardDesigner", cardEditorModel];
             }));
         }
 
@@ -146,14 +146,14 @@ namespace ChimeSH.Modules
             return this.TryCatchJson2(parameters, (p) =>
             {
                 EnableDisableAgentModel enableDisableAgentModel = this.Bind<EnableDisableAgentModel>();
-                string disabledByUser = NancyUtils.GetUsername(Context);
-                int disabledByExpertID = ExpertData.Instance.GetExpertIdLoginName(disabledByUser);
+                string enabledByUser = NancyUtils.GetUsername(Context);
+                int enabledByExpertID = ExpertData.Instance.GetExpertIdLoginName(enabledByUser);
                 
-                Log.Debug($"{disabledByUser} Enabling Expert {enableDisableAgentModel.expertId} in queue {enableDisableAgentModel.queueId}");
+                Log.Debug($"{enabledByUser} Enabling Expert {enableDisableAgentModel.expertId} in queue {enableDisableAgentModel.queueId}");
 
                 // update the database
                 QueueController.EnableExpertInQueue(enableDisableAgentModel.queueId, enableDisableAgentModel.expertId);
-                ExpertData.Instance.EnableExpert(enableDisableAgentModel.expertId, enableDisableAgentModel.queueId, disabledByExpertID);
+                ExpertData.Instance.EnableExpert(enableDisableAgentModel.expertId, enableDisableAgentModel.queueId, enabledByExpertID);
 
                 // send the IPC to each queue
                 IpcPipes.Instance.EnableAgent(enableDisableAgentModel.queueId, enableDisableAgentModel.expertId);
