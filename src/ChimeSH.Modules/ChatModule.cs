@@ -206,7 +206,7 @@ namespace ChimeSH.Modules
 
 					QueueSettings queueSettings = DataLayer.QueueData.Instance.GetQueueSettings(model.queue);
 
-					MailMessage message2 = new MailMessage(model.seekeremail, queueSettings.QueueEmail,
+					MailMessage message = new MailMessage(model.seekeremail, queueSettings.QueueEmail,
 						$"Offline Queue Message for {queueSettings.name}",
 						$"{model.question}\n\nFrom:\t{model.name}\n\t{model.seekeremail}");
 
@@ -214,7 +214,7 @@ namespace ChimeSH.Modules
 					{
 						throw new InvalidOperationException($"Cannot send email at this time.");
 					}
-					_smtpHelper.SendEmailAsync(message2);
+					_smtpHelper.SendEmailAsync(message);
 
 					return View["Views/WebClient/_emailSent", new EmailSentModel("Your message has been received")];
 				}));
@@ -278,10 +278,10 @@ namespace ChimeSH.Modules
 				var variables = new WebClientSystemVariables(QueueData.Instance.GetQueueUri(queueId), String.Empty, new Dictionary<string, string>(),
 					schedule);
 				string offlineQueueMessage;
-				using (var qttemplater = new QueueTextResourceTemplater(qtr))
+				using (var templater = new QueueTextResourceTemplater(qtr))
 				{
 
-					offlineQueueMessage = qttemplater.GenerateTextResource(TextResourceTypes.WEBCHAT_OFFLINE, variables)
+					offlineQueueMessage = templater.GenerateTextResource(TextResourceTypes.WEBCHAT_OFFLINE, variables)
 						.RenderDisplayText();
 				}
 
