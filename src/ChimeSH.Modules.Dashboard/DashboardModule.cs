@@ -259,7 +259,7 @@ namespace ChimeSH.Modules.Dashboard
 					return this.NotAuthorizedJson();
 				}
 				var credentials = AlertData.Instance.GetAliasCredsFor(alias);
-				var isValid = new ValidateDispatcherModel
+				var validationResult = new ValidateDispatcherModel
 				{
 					domain = credentials.Domain,
 					sip = credentials.Uri,
@@ -268,9 +268,9 @@ namespace ChimeSH.Modules.Dashboard
 					server = credentials.ServerFQDN,
 					username = credentials.Username
 				}.Validate().Result;
-				isValid = isValid.Replace(Environment.NewLine, "<br/>");
-				var successful = isValid.Equals("Success");
-				var response = this.SuccessFailResponse(successful, isValid, null);
+				validationResult = validationResult.Replace(Environment.NewLine, "<br/>");
+				var successful = validationResult.Equals("Success");
+				var response = this.SuccessFailResponse(successful, validationResult, null);
 				if (!successful)
 				{
 					response = response.WithStatusCode(HttpStatusCode.BadRequest);
