@@ -43,8 +43,8 @@ namespace ChimeSH.Modules.API
 
             Get["/Status/Queue/{id}"] = o =>
             {
-                var task = new Func<bool>(() => { return QueueController.IsQueueProcessRunning(o.id); });
-                return HealthResponse(task, $"Queue {o.id} is not running");
+                var isRunning = new Func<bool>(() => { return QueueController.IsQueueProcessRunning(o.id); });
+                return HealthResponse(isRunning, $"Queue {o.id} is not running");
             };
 
             Get["/Status/Uptime"] = o =>
