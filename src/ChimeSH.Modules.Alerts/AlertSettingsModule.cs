@@ -64,14 +64,14 @@ namespace ChimeSH.Modules.Alerts
       return this.TryCatchJson((object)parameters, this.MinRoleInQueueJson(queueId, MaxRolePermissions.View, o =>
       {
         IpcPipes.Instance.HeartBeat(queueId);
-        var response = QueueData.Instance.GetAlertSettings(queueId);
+        var alertSettings = QueueData.Instance.GetAlertSettings(queueId);
         QueueHealthMonitor healthResponse;
         while (!HealthAPIModule.TryGetQueueHealthResponse(queueId, out healthResponse))
         {
           Thread.Sleep(100);
         }
-        response.AlertEngineStatus = healthResponse.Alerting;
-        return response.JsonResponse();
+        alertSettings.AlertEngineStatus = healthResponse.Alerting;
+        return alertSettings.JsonResponse();
       }));
     }
 
