@@ -41,12 +41,12 @@ namespace ChimeSH.Model.Dashboard
             {
                 var queues = context.Queues.Select(q => new { q.QueueID, q.Name }).ToDictionary(q => q.QueueID, q => q.Name);
 
-                var session = context.Sessions.InQueues(queueIds)
+                var sessionQuery = context.Sessions.InQueues(queueIds)
                                               .After(ChimeService.ServiceStartedAt)
                                               .FilterState(SessionStateFilter.Any);
 
                 sessions =
-                    ((from s in session
+                    ((from s in sessionQuery
                      select new
                      {
                          s.SessionID,
@@ -95,10 +95,10 @@ namespace ChimeSH.Model.Dashboard
         /// </summary>
         private static SeekerStub GetSeekerInfo(int seekerID, string seekerData)
         {
-            SeekerDataDictionary dic = new SeekerDataDictionary(seekerData);
+            SeekerDataDictionary seekerDataDictionary = new SeekerDataDictionary(seekerData);
 
-            string name = dic.Get("firstName") + " " + dic.Get("lastName");
-            string email = dic.Get("email");
+            string name = seekerDataDictionary.Get("firstName") + " " + seekerDataDictionary.Get("lastName");
+            string email = seekerDataDictionary.Get("email");
 
             return new SeekerStub { SeekerID = seekerID, SeekerName = name, SeekerEmail = email };
         }
