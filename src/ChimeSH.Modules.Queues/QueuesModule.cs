@@ -54,19 +54,19 @@ namespace ChimeSH.Modules.Queues
 				if (user == null)
 					return this.NotAuthenticatedJson();
 
-				var QueueIds = ChimeRoleProvider.GetRWQueueIdsForUser(user);
+				var queueIds = ChimeRoleProvider.GetRWQueueIdsForUser(user);
 
 				// first pull back just the data for the queues we know we can view
-				var queuesWePublish = QueueData.Instance.GetQueueGridData(QueueIds);
+				var queuesWePublish = QueueData.Instance.GetQueueGridData(queueIds);
 
 				for (var i = 0; i < queuesWePublish.Count(); i++)
 				{
 					queuesWePublish[i].QueueState = QueueController.IsQueueOnline(queuesWePublish[i].id);
 				}
 
-				var sortedQues = queuesWePublish.OrderByDescending(q => q.QueueState).ThenBy(q => q.isEnabled);
+				var sortedQueues = queuesWePublish.OrderByDescending(q => q.QueueState).ThenBy(q => q.isEnabled);
 
-				return NancyUtils.JsonResponse(sortedQues);
+				return NancyUtils.JsonResponse(sortedQueues);
 			});
 		}
 
