@@ -42,11 +42,11 @@ namespace ChimeSH.Modules.Dashboard
 
 				ConcurrentBag<SystemDashQueueStatus> queues;
 
-				var dataCheck = helper.TryRead<ConcurrentBag<SystemDashQueueStatus>>(username);
+				var cachedQueues = helper.TryRead<ConcurrentBag<SystemDashQueueStatus>>(username);
 
-				if (dataCheck != null)
+				if (cachedQueues != null)
 				{
-					queues = dataCheck;
+					queues = cachedQueues;
 				}
 				else
 				{
@@ -61,11 +61,11 @@ namespace ChimeSH.Modules.Dashboard
 					helper.Write(username, queues, 15d);
 				}
 
-				var json = queues.OrderByDescending(qs => qs.QueueState).ThenBy(qs => qs.QueueEnabled);
+				var sortedQueues = queues.OrderByDescending(qs => qs.QueueState).ThenBy(qs => qs.QueueEnabled);
 
 				return NancyUtils.JsonResponse(new
 				{
-					data = json.ToList()
+					data = sortedQueues.ToList()
 				});
 			});
 		}
