@@ -72,12 +72,12 @@ namespace ChimeSH.Modules.Queues
 
             return this.TryCatchJson2((object)parameters, this.MinRoleInQueueJson(queueId, MaxRolePermissions.CanManageQueue, (o) =>
             {
-                var def = this.Bind<Manifest>();
+                var manifest = this.Bind<Manifest>();
 
-                string manifestJson = JsonConvert.SerializeObject(def, Formatting.Indented);
-                if (!IsPlainFileName(def.Id))
+                string manifestJson = JsonConvert.SerializeObject(manifest, Formatting.Indented);
+                if (!IsPlainFileName(manifest.Id))
                     return this.FailureResponse("Invalid package id", null);
-                string filename = Path.Combine(TeamAppManifestPath, def.Id + ".json");
+                string filename = Path.Combine(TeamAppManifestPath, manifest.Id + ".json");
                 Log.Info("Saving manifest as " + filename);
                 File.WriteAllText(filename, manifestJson);
 
@@ -126,9 +126,9 @@ namespace ChimeSH.Modules.Queues
                 }
 
                 // Lastly, since the manifests may be loaded from cache, let's ensure that they always match the current version
-                foreach (var def in result)
+                foreach (var manifest in result)
                 {
-                    PatchManifestVersion(def);
+                    PatchManifestVersion(manifest);
                 }
 
                 return NancyUtils.JsonResponse(result);
@@ -154,9 +154,9 @@ namespace ChimeSH.Modules.Queues
             return manifestJson;
         }
 
-        private static void PatchManifestVersion(Manifest def)
+        private static void PatchManifestVersion(Manifest manifest)
         {
-            if (Version.TryParse(def.Version, out Version v))
+            if (Version.TryParse(manifest.Version, out Version v))
             {
                 if (v.Build != 3)
                     return;
@@ -165,7 +165,7 @@ namespace ChimeSH.Modules.Queues
                 Version ver = typeof(ChimeService).Assembly.GetName().Version;
                 if (ver.ToString(3) != v.ToString(3))
                 {
-                    def.Version = $"{ver.ToString(3)}.{v.Revision}";
+                    manifest.Version = $"{ver.ToString(3)}.{v.Revision}";
                 }
             }
         }
@@ -180,12 +180,12 @@ namespace ChimeSH.Modules.Queues
                     string appName = queueRecord.Name;
                     var credsForQueue = AlertData.Instance.GetLoginCredentialsForQueue(queueId);
                     string manifestJson = LoadManifest(credsForQueue, queueRecord, appName);
-                    var def = JsonConvert.DeserializeObject<Manifest>(manifestJson);
+                    var manifest = JsonConvert.DeserializeObject<Manifest>(manifestJson);
 
                     // we'll do this every time the manifest is pulled from cache
-                    PatchManifestVersion(def);
+                    PatchManifestVersion(manifest);
 
-                    return NancyUtils.JsonResponse(def);
+                    return NancyUtils.JsonResponse(manifest);
                 }));
         }
 
@@ -212,10 +212,10 @@ namespace ChimeSH.Modules.Queues
                 {
                     Log.Info("Loading manifest from " + filename);
                     string manifestJson = File.ReadAllText(filename);
-                    var def = JsonConvert.DeserializeObject<Manifest>(manifestJson);
+                    var manifest = JsonConvert.DeserializeObject<Manifest>(manifestJson);
 
-                    var zip = BotManifestGenerator.CreateBotPackage(queueId, manifestJson, def.Id);
-                    return NancyUtils.ZipResponse(zip, def.Name.Short + ".zip");
+                    var zip = BotManifestGenerator.CreateBotPackage(queueId, manifestJson, manifest.Id);
+                    return NancyUtils.ZipResponse(zip, manifest.Name.Short + ".zip");
                 }
                 return this.FailureResponse("No bot package for bot " + packageId, null);
             }));
