@@ -209,10 +209,10 @@ namespace ChimeSH.Model.Queues
 			// Insert static tabs if selected
 			if ( queueDef.Tabs != TeamsAppTabs.None )
 			{
-				var man = JsonConvert.DeserializeObject<Manifest>( manifest );
+				var parsedManifest = JsonConvert.DeserializeObject<Manifest>( manifest );
 				if ( (queueDef.Tabs & TeamsAppTabs.SeekerLandingPage) == TeamsAppTabs.SeekerLandingPage )
 				{
-					man.StaticTabs.Add( new StaticTab
+					parsedManifest.StaticTabs.Add( new StaticTab
 					{
 						EntityId = Guid.NewGuid().ToString(),
 						Name = "Landing Page",
@@ -224,7 +224,7 @@ namespace ChimeSH.Model.Queues
 
 				if ( ( queueDef.Tabs & TeamsAppTabs.ExpertGuestDashboard ) == TeamsAppTabs.ExpertGuestDashboard )
 				{
-					man.StaticTabs.Add( new StaticTab
+					parsedManifest.StaticTabs.Add( new StaticTab
 					{
 						EntityId = Guid.NewGuid().ToString(),
 						Name = "Chat History",
@@ -234,8 +234,8 @@ namespace ChimeSH.Model.Queues
 					} );
 				}
 
-				man.ValidDomains.Add( ChimeSettings.WebServer.GetFQDN() );
-				manifest = JsonConvert.SerializeObject( man, Formatting.Indented );
+				parsedManifest.ValidDomains.Add( ChimeSettings.WebServer.GetFQDN() );
+				manifest = JsonConvert.SerializeObject( parsedManifest, Formatting.Indented );
 			}
 
 			return manifest;
