@@ -228,7 +228,7 @@ namespace ChimeSH.Modules.API
                 var details = ExpertData.Instance.GetExpertDetails(expertId);
                 var user = AdminData.Instance.GetExpert(expertId);
 
-                var state = 0;
+                var activeSessionCount = 0;
                 var presenceState = "Unknown";
 
                 var e = ExpertPool.Instance.Get(expertId);
@@ -239,7 +239,7 @@ namespace ChimeSH.Modules.API
 
                 foreach (var queue in details.belongsToQueues)
                 {
-                    state += ExpertData.Instance.ActiveSessionGuidsForExpertInQueue(expertId, queue.id).Count;
+                    activeSessionCount += ExpertData.Instance.ActiveSessionGuidsForExpertInQueue(expertId, queue.id).Count;
 
                     queue.enabled = QueueController.IsExpertDisabledInQueue(queue.id, expertId) ?
                         QueueExpertDisabledState.Disabled :
@@ -256,7 +256,7 @@ namespace ChimeSH.Modules.API
                     sip = sip.ToString(),
                     expertId = details.id,
                     availability = presenceState,
-                    canSendAction = (state < user.maxConcur) && presenceState.Equals("Available", StringComparison.InvariantCultureIgnoreCase),
+                    canSendAction = (activeSessionCount < user.maxConcur) && presenceState.Equals("Available", StringComparison.InvariantCultureIgnoreCase),
                     photoLocation = string.Format("//{0}/Chime/Utility/GetExpertPhoto/{1}", ChimeSettings.WebServer.GetFQDN(), details.id)
                 });
 
