@@ -240,7 +240,7 @@ namespace ChimeSH.Modules
             } while (sessionData.ExpertId == -1);
 
 
-            var active = false;
+            var isExpert = false;
 
             var username = NancyUtils.GetUsername(Context);
             if (username != null)
@@ -250,7 +250,7 @@ namespace ChimeSH.Modules
                 {
                     Log.DebugFormat("ExpertID: {0}\t\tExpected: {1}", expertId, sessionData.ExpertId);
                 }
-                active = true;
+                isExpert = true;
             }
 
             string rollover = sessionData.SeekerData.Get<string>("rolloverFromSession");
@@ -261,7 +261,7 @@ namespace ChimeSH.Modules
             }
 
             var tabs = CustomCWETabList.GetCustomTabs(sessionData.SessionGuid);
-            var model = new SessionToolsModel(context, sessionData) {Active = isActive, CustomTabs = tabs, IsExpert = active};
+            var model = new SessionToolsModel(context, sessionData) {Active = isActive, CustomTabs = tabs, IsExpert = isExpert};
             RenderStandardReplyCards(model);
             return model;
         }
