@@ -62,11 +62,11 @@ namespace ChimeSH.Modules.Dashboard
                 var sessions = DashboardData.Instance.GetQueueSessionDetails(new List<int>{ args.Id }, args.StartDate, DateTime.UtcNow, args.Filter);
 
                 // Sort by id descending
-                var lowered = sessions.OrderByDescending(i => i.id).ToList();
-                int len = lowered.Count;
-                DashboardCacheHelper.Instance.Write(cacheKey, lowered, 15d);
+                var sortedSessions = sessions.OrderByDescending(i => i.id).ToList();
+                int len = sortedSessions.Count;
+                DashboardCacheHelper.Instance.Write(cacheKey, sortedSessions, 15d);
                 // Return results
-                return NancyUtils.JsonResponse(new QueueDetailsModel(len, lowered));
+                return NancyUtils.JsonResponse(new QueueDetailsModel(len, sortedSessions));
             }));
         }
         private dynamic GetMonitoringDetails(dynamic parameters)
@@ -101,12 +101,12 @@ namespace ChimeSH.Modules.Dashboard
             var sessions = DashboardData.Instance.GetQueueSessionDetails(new List<int> { args.Id }, args.StartDate, DateTime.UtcNow, args.Filter);
 
             // Sort by id descending
-            var list = sessions.OrderByDescending(i => i.id).ToList();
-            int count = list.Count;
+            var sortedSessions = sessions.OrderByDescending(i => i.id).ToList();
+            int count = sortedSessions.Count;
 
-            DashboardCacheHelper.Instance.Write(cacheKey, list, 15d);
+            DashboardCacheHelper.Instance.Write(cacheKey, sortedSessions, 15d);
 
-            return new QueueDetailsModel(count, list);
+            return new QueueDetailsModel(count, sortedSessions);
         }
 
         private dynamic GetAgentMonitoringDetails(dynamic parameters)
@@ -136,8 +136,8 @@ namespace ChimeSH.Modules.Dashboard
                 }
 
                 var sessions = DashboardData.Instance.GetQueueSessionDetails(queueIDs, args.StartDate, DateTime.UtcNow, args.Filter);
-                var lowered = sessions.OrderByDescending(i => i.id).ToList();
-                foreach (var s in lowered)
+                var sortedSessions = sessions.OrderByDescending(i => i.id).ToList();
+                foreach (var s in sortedSessions)
                 {
                     if (queueNames.TryGetValue(s.QueueId, out var qName))
                     {
@@ -145,10 +145,10 @@ namespace ChimeSH.Modules.Dashboard
                     }
                 }
 
-                int len = lowered.Count;
-                DashboardCacheHelper.Instance.Write(cacheKey, lowered, 15d);
+                int len = sortedSessions.Count;
+                DashboardCacheHelper.Instance.Write(cacheKey, sortedSessions, 15d);
                 // Return results
-                return NancyUtils.JsonResponse(new QueueDetailsModel(len, lowered));
+                return NancyUtils.JsonResponse(new QueueDetailsModel(len, sortedSessions));
             }));
         }
 
