@@ -203,10 +203,10 @@ namespace ChimeSH.Hubs
 
         public void NotificationDisplayed(int sessionId, Guid correlationID)
         {
-            string uri = Context.User?.Identity?.Name;
+            string loginName = Context.User?.Identity?.Name;
             string connectionID = Context.ConnectionId;
 
-            Log.Info($"{nameof(NotificationDisplayed)}: Front-end opened notification window for session {sessionId} for user {uri} connectionID: {connectionID}, correlationID: {correlationID}");
+            Log.Info($"{nameof(NotificationDisplayed)}: Front-end opened notification window for session {sessionId} for user {loginName} connectionID: {connectionID}, correlationID: {correlationID}");
         }
 
         public void NotificationDisplayed(NotificationAck response)
@@ -218,10 +218,10 @@ namespace ChimeSH.Hubs
         {
             var sessionId = response.sessionId;
             var correlationID = response.correlationID;
-            string uri = Context.User?.Identity?.Name;
+            string loginName = Context.User?.Identity?.Name;
             string connectionID = Context.ConnectionId;
             string reason = response.reasonNotOpened;
-            Log.Warn($"{nameof(NotificationNotDisplayed)}: Front-end did not open notification window for session {sessionId} for user {uri} connectionID: {connectionID}, correlationID: {correlationID}\r\n" +
+            Log.Warn($"{nameof(NotificationNotDisplayed)}: Front-end did not open notification window for session {sessionId} for user {loginName} connectionID: {connectionID}, correlationID: {correlationID}\r\n" +
                 $"\tBecause: " + reason);
         }
     }
