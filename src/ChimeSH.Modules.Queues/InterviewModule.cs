@@ -213,15 +213,15 @@ namespace ChimeSH.Modules.Queues
                 this.BindModel<InterviewNodeDef>((node, o) =>
                 {
                     RenderedCardResult result = new RenderedCardResult();
-                    var x = AdaptiveCard.FromJson(node.CardJson);
+                    var parseResult = AdaptiveCard.FromJson(node.CardJson);
 
-                    if (x.Warnings.Any())
+                    if (parseResult.Warnings.Any())
                     {
-                        result.Warnings = x.Warnings.Aggregate(string.Empty,
+                        result.Warnings = parseResult.Warnings.Aggregate(string.Empty,
                             (s, warning) => $"{s}{warning.Code}: {warning.Message}<br/>");
                     }
 
-                    AdaptiveCard card = x.Card;
+                    AdaptiveCard card = parseResult.Card;
 
                     // adorn the card with "Choice" inputs for the interview replies
                     if (node.Choices.Count > 1)
