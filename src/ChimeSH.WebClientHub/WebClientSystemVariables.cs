@@ -241,8 +241,8 @@ namespace ChimeSH.WebClientHub
 
             foreach (var item in experts)
             {
-                var x = ExpertPool.Instance.Get(item.id);
-                if (x != null && x.Available)
+                var expert = ExpertPool.Instance.Get(item.id);
+                if (expert != null && expert.Available)
                 {
                     ++availableAgentsInQueue;
                 }
