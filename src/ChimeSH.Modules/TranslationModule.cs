@@ -127,8 +127,8 @@ namespace ChimeSH.Modules
         HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, authTokenUrl);
         request.Headers.Add("Ocp-Apim-Subscription-Key", subscriptionKey);
 
-        HttpClient c = new HttpClient();
-        HttpResponseMessage response = c.SendAsync(request).Result;
+        HttpClient httpClient = new HttpClient();
+        HttpResponseMessage response = httpClient.SendAsync(request).Result;
         if (response.IsSuccessStatusCode)
         {
             return new { token = response.Content.ReadAsStringAsync().Result, cacheUtc = DateTime.UtcNow.ToString("O") };
