@@ -141,15 +141,15 @@ namespace ChimeSH.Modules.Admin
         {
             return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.BasicAdmin, p =>
             {
-                DateTime dt;
+                DateTime olderThan;
                 int queueID;
 
-                DateTime? dtn = NancyUtils.GetQueryParamUTCMaybe(Request, "dateFilter");
-                dt = dtn ?? DateTime.UtcNow.AddDays(-1);
+                DateTime? dateFilter = NancyUtils.GetQueryParamUTCMaybe(Request, "dateFilter");
+                olderThan = dateFilter ?? DateTime.UtcNow.AddDays(-1);
 
                 queueID = NancyUtils.GetQueryParam(Request, "queueId", -1);
-                string rMessage = AdminData.Instance.ClearOldSessions(queueID, dt);
-                return NancyUtils.JsonResponse(new {success = true, message = rMessage});
+                string message = AdminData.Instance.ClearOldSessions(queueID, olderThan);
+                return NancyUtils.JsonResponse(new {success = true, message = message});
             }));
         }
     }
