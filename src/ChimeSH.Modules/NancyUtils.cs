@@ -21,8 +21,7 @@ namespace ChimeSH.Modules
 
         public static string GetUsername(this NancyContext context)
         {
-            bool useless;
-            return GetUsername(context, out useless);
+            return GetUsername(context, out _);
         }
 
         public static string GetUsername(NancyContext context, out bool isApiKey)
