@@ -408,7 +408,7 @@ namespace ChimeSH.Hubs
 			{
 				var agent = Context.User?.Identity?.Name;
 				var role = ChimeRoleProvider.GetMaximumRoleForUserInQueue(agent, queueId);
-				if ((int)role < (int)MaxRolePermissions.Seeker) {
+				if (role < MaxRolePermissions.Seeker) {
 					Log.Error($"{nameof(GetQueueMonitoringDetails)}: Could not get monitoring details - user {agent} only has role {role} in queue {queueId}");
 					return new List<DataLayer.DTOs.Monitoring.MonitorSession>();
 				}
@@ -449,7 +449,7 @@ namespace ChimeSH.Hubs
 			try {
 				var agent = Context.User?.Identity?.Name;
 				var role = ChimeRoleProvider.GetMaximumRoleForUserInQueue(agent, args.QueueId);
-				if ((int)role < (int)MaxRolePermissions.Seeker) {
+				if (role < MaxRolePermissions.Seeker) {
 					Log.Error($"{nameof(PickSession)}: Could not pick session - user {agent} only has role {role}");
 					return PickChatResultCode.NotAlive;
 				}
@@ -482,7 +482,7 @@ namespace ChimeSH.Hubs
 			try {
 				var agent = Context.User?.Identity?.Name;
 				var role = ChimeRoleProvider.GetMaximumRoleForUserInQueue(agent, args.QueueId);
-				if ((int)role < (int)MaxRolePermissions.Seeker) {
+				if (role < MaxRolePermissions.Seeker) {
 					Log.Error($"{nameof(DeclineSession)}: Could not decline session - user {agent} only has role {role}");
 					return PickChatResultCode.NotAlive;
 				}

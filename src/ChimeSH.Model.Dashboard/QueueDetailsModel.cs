@@ -17,7 +17,7 @@ namespace ChimeSH.Model.Dashboard
             this.total = total;
             // QueueSessions doesn't track state of sessions once they are questioned, so select async sessions and get their "fake" state from chat queue
             QueueDetails = sessions.ToArray();
-            foreach (var session in QueueDetails.Where(s => (int)s.SessionState == (int)Chime.Enums.SessionState.AsyncMessageQueued))
+            foreach (var session in QueueDetails.Where(s => s.SessionState == Chime.Enums.SessionState.AsyncMessageQueued))
             {
                 var state = SessionCache.Instance.GetSessionState(session.QueueId, session.id);
                 if(state.HasValue)

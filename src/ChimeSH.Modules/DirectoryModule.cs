@@ -34,25 +34,25 @@ namespace ChimeSH.Modules
         [Obsolete]
         private object TestConnection(dynamic parameters)
         {
-            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => (dynamic)this.FailureResponse("Obsolete")));
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => this.FailureResponse("Obsolete")));
         }
 
         [Obsolete]
         private object DeleteConnection(dynamic parameters)
         {
-            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => (dynamic)this.FailureResponse("Obsolete")));
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => this.FailureResponse("Obsolete")));
         }
 
         [Obsolete]
         private object AddOrUpdateConnection(dynamic parameters)
         {
-            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => (dynamic)this.FailureResponse("Obsolete")));
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => this.FailureResponse("Obsolete")));
         }
 
         [Obsolete]
         private object GetConnections(dynamic parameters)
         {
-            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => (dynamic)this.FailureResponse("Obsolete")));
+            return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.Admin, o => this.FailureResponse("Obsolete")));
         }
 
         private object GetUsers(dynamic parameters)
@@ -137,7 +137,7 @@ namespace ChimeSH.Modules
                 Log.Error("Exception in " + ex.TargetSite.Name, ex);
                 return HttpUtility.HtmlEncode(ex.Message);
             }
-            if (queueId != 0 && (int)ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), queueId) < (int)MaxRolePermissions.Manager)
+            if (queueId != 0 && ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), queueId) < MaxRolePermissions.Manager)
             {
                 return this.NotAuthorizedJson();
             }
