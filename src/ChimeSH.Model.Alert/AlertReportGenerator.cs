@@ -22,7 +22,7 @@ namespace ChimeSH.Model.Alert
             }
             csv.NextRecord();
             foreach (var field in new[] { alert.AlertID.ToString(), alert.Contents.FirstOrDefault()?.Title, alert.ExpertName, Format(alert.CreatedAt),
-                Format(alert.ScheduledFor), Format(alert.ExpiresAt), alert.IsHighPriority.ToString(), (string)alert.Status, alert.TotalCount.ToString() })
+                Format(alert.ScheduledFor), Format(alert.ExpiresAt), alert.IsHighPriority.ToString(), alert.Status, alert.TotalCount.ToString() })
             {
                 csv.WriteField(field ?? string.Empty);
             }

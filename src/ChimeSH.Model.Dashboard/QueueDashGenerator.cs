@@ -35,7 +35,7 @@ namespace ChimeSH.Model.Dashboard
 
             public QueueSessionsData(List<SessionStates> sessionData)
             {
-                IEnumerable<SessionState> states = ((SessionState[])Enum.GetValues(typeof(SessionState))).Cast<SessionState>().Distinct();
+                IEnumerable<SessionState> states = ((SessionState[])Enum.GetValues(typeof(SessionState))).Distinct();
                 Counts = states.ToDictionary(s => s, s => sessionData.Count(qs => qs.SessionState == s));
             }
         }

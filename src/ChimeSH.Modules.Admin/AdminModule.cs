@@ -189,7 +189,7 @@ namespace ChimeSH.Modules.Admin
 
         private object GetChimeLanguages(object parameters)
         {
-            return this.TryCatchJson(parameters, p => NancyUtils.JsonResponse(((List<object>)AdminData.Instance.GetChimeLanguages()).FirstOrDefault()));
+            return this.TryCatchJson(parameters, p => NancyUtils.JsonResponse(AdminData.Instance.GetChimeLanguages().FirstOrDefault()));
         }
 
         private object CreateLanguage(object parameters)

@@ -58,7 +58,7 @@ namespace ChimeSH.Modules.Admin
 
             return this.TryCatchJson2((object)parameters, this.MinRoleJson(MaxRolePermissions.BasicAdmin, o =>
             {
-                AdminData.Instance.HardDeleteDispatcher((int)channelId);
+                AdminData.Instance.HardDeleteDispatcher(channelId);
                 return this.SuccessResponse();
             }));
         }

@@ -265,7 +265,7 @@ namespace ChimeSH.Modules
                     {
                         var result = d.ResultTask.Result;
                         result.SanitizeDrillDownGridForCSV();
-                        return NancyUtils.CsvResponse(((ChartBase)result).ToCsv(), "Drilldown-" + d.Params.Replace("\n", " ") + ".csv");
+                        return NancyUtils.CsvResponse(result.ToCsv(), "Drilldown-" + d.Params.Replace("\n", " ") + ".csv");
                     }
                     else
                     {
