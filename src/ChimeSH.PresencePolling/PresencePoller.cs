@@ -111,11 +111,11 @@ namespace ChimeSH.PresencePolling
 
                         changesList.Add(new AgentPresenceCommand
                         {
-                            AgentUri = (SipUri)((ISysVarExpert)change.Agent).Uri,
+                            AgentUri = (SipUri)change.Agent.Uri,
                             Presence = change.NewPresence
                         });
 
-                        PresenceHub.AgentPresenceUpdate(((ISysVarExpert)change.Agent).Uri, change.NewPresence);
+                        PresenceHub.AgentPresenceUpdate(change.Agent.Uri, change.NewPresence);
                     }
                 }
                 else
@@ -454,11 +454,11 @@ namespace ChimeSH.PresencePolling
 
                         changesList.Add(new AgentPresenceCommand
                         {
-                            AgentUri = (SipUri)((ISysVarExpert)change.Agent).Uri,
+                            AgentUri = (SipUri)change.Agent.Uri,
                             Presence = change.NewPresence
                         });
 
-                        PresenceHub.AgentPresenceUpdate(((ISysVarExpert)change.Agent).Uri, change.NewPresence);
+                        PresenceHub.AgentPresenceUpdate(change.Agent.Uri, change.NewPresence);
                     }
                 }
                 else

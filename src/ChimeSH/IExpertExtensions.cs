@@ -20,7 +20,7 @@ namespace ChimeSH
                 if (agent.PresenceState != presence)
                 {
                     if (broadcast)
-                        IpcPipes.Instance.SetPresenceForAgent((SipUri)((ISysVarExpert)agent).Uri, presence);
+                        IpcPipes.Instance.SetPresenceForAgent(agent.Uri, presence);
                     agent.ChangePresence(presenceState: presence);
                 }
             }
