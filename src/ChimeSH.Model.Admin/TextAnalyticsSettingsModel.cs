@@ -15,12 +15,11 @@ namespace ChimeSH.Model.Admin
 
         public static TextAnalyticsSettingsModel FromSettings()
         {
-            var model = new TextAnalyticsSettingsModel
+            return new TextAnalyticsSettingsModel
             {
                 EndpointUrl = ChimeSettings.TextAnalytics.TextAnalyticsEndpoint,
                 SubscriptionKey = ChimeSettings.TextAnalytics.TextAnalyticsSubscriptionKey
             };
-            return model;
         }
         
         public void SaveToSettings()

@@ -236,8 +236,7 @@ namespace ChimeSH.Model
             var times = ConcurrentChatChartHelpers.CalculateOverlappingSessions(chatIntervalsForExpert);
             var numerator = (double)times.Count;
             var denominator = (double)chatCount;
-            var ContentamountOverlap = numerator / denominator * 100;
-            return ContentamountOverlap;
+            return numerator / denominator * 100;
         }
     }
 }

@@ -248,7 +248,7 @@ namespace ChimeSH.Modules.API
 
                 var expertName = string.Format("{0} {1}", details.fName, details.lName);
 
-                var userPhoto = NancyUtils.JsonResponse(new
+                return NancyUtils.JsonResponse(new
                 {
                     firstName = details.fName,
                     lastName = details.lName,
@@ -259,8 +259,6 @@ namespace ChimeSH.Modules.API
                     canSendAction = (activeSessionCount < user.maxConcur) && presenceState.Equals("Available", StringComparison.InvariantCultureIgnoreCase),
                     photoLocation = string.Format("//{0}/Chime/Utility/GetExpertPhoto/{1}", ChimeSettings.WebServer.GetFQDN(), details.id)
                 });
-
-                return userPhoto;
             }
             catch (Exception ex)
             {

@@ -62,8 +62,7 @@ namespace ChimeSH.Modules.Admin
         private static int GetExpertIdFromParameter(dynamic parameter)
         {
             Guid guidOut;
-            int expertId = Guid.TryParse(parameter, out guidOut) ? ExpertData.Instance.GetExpertIdFromGuid(guidOut) : (int)parameter;
-            return expertId;
+            return Guid.TryParse(parameter, out guidOut) ? ExpertData.Instance.GetExpertIdFromGuid(guidOut) : (int)parameter;
         }
     }
 }

@@ -54,9 +54,8 @@ namespace ChimeSH.Modules.Dashboard
                 var cachedSessions = DashboardCacheHelper.Instance.TryRead<List<QueueSessionDetails>>(cacheKey);
                 if (cachedSessions != null)
                 {
-                    var sessionsLowered = cachedSessions;
-                    int cachedCount = sessionsLowered.Count;
-                    return NancyUtils.JsonResponse(new QueueDetailsModel(cachedCount, sessionsLowered));
+                    int cachedCount = cachedSessions.Count;
+                    return NancyUtils.JsonResponse(new QueueDetailsModel(cachedCount, cachedSessions));
                 }
 
                 var sessions = DashboardData.Instance.GetQueueSessionDetails(new List<int>{ args.Id }, args.StartDate, DateTime.UtcNow, args.Filter);
@@ -93,9 +92,8 @@ namespace ChimeSH.Modules.Dashboard
             var cachedSessions = DashboardCacheHelper.Instance.TryRead<List<QueueSessionDetails>>(cacheKey);
             if (cachedSessions != null)
             {
-                var lowered = cachedSessions;
-                int cachedCount = lowered.Count;
-                return new QueueDetailsModel(cachedCount, lowered);
+                int cachedCount = cachedSessions.Count;
+                return new QueueDetailsModel(cachedCount, cachedSessions);
             }
 
             var sessions = DashboardData.Instance.GetQueueSessionDetails(new List<int> { args.Id }, args.StartDate, DateTime.UtcNow, args.Filter);
@@ -130,9 +128,8 @@ namespace ChimeSH.Modules.Dashboard
                 var cachedSessions = DashboardCacheHelper.Instance.TryRead<List<QueueSessionDetails>>(cacheKey);
                 if (cachedSessions != null)
                 {
-                    var cachedList = cachedSessions;
-                    int cachedCount = cachedList.Count;
-                    return NancyUtils.JsonResponse(new QueueDetailsModel(cachedCount, cachedList));
+                    int cachedCount = cachedSessions.Count;
+                    return NancyUtils.JsonResponse(new QueueDetailsModel(cachedCount, cachedSessions));
                 }
 
                 var sessions = DashboardData.Instance.GetQueueSessionDetails(queueIDs, args.StartDate, DateTime.UtcNow, args.Filter);

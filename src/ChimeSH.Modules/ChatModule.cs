@@ -385,8 +385,7 @@ namespace ChimeSH.Modules
 						RetainCasing = true // Do NOT lower-case all props!
 					};
 
-					var data = js.Deserialize<SeekerDataModel>(stringified);
-					return data;
+					return js.Deserialize<SeekerDataModel>(stringified);
 				}
 			}
 

@@ -272,10 +272,9 @@ namespace ChimeSH.Modules
             {
                 try
                 {
-                    var renderer = CardRenderer;
                     var card = AdaptiveCards.AdaptiveCard.FromJson(reply.Body);
 
-                    var renderedCard = renderer.RenderCard(card.Card);
+                    var renderedCard = CardRenderer.RenderCard(card.Card);
                     reply.Body = renderedCard.Html.ToString();
                 }
                 catch (Exception e)
@@ -341,8 +340,7 @@ namespace ChimeSH.Modules
                 ConversationMessage.RenderCards(details.ChatMessages);
 
                 var reportBytes = SessionDetailsExporter.GenerateHtmlReport(details, true);
-                var response = new StreamResponse(() => new MemoryStream(reportBytes), "text/html");
-                return response;
+                return new StreamResponse(() => new MemoryStream(reportBytes), "text/html");
             });
         }
 

@@ -117,8 +117,7 @@ namespace ChimeSH.Modules
                 return this.FailureResponse("No Translation Service Subscription Key configured").WithStatusCode(HttpStatusCode.NotImplemented);
             }
 
-            object outRes = GetTranslationToken(authTokenUrl, subscriptionKey);
-            return NancyUtils.JsonResponse(outRes);
+            return NancyUtils.JsonResponse(GetTranslationToken(authTokenUrl, subscriptionKey));
         });
     }
 
