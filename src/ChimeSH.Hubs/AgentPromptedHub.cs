@@ -121,7 +121,6 @@ namespace ChimeSH.Hubs
 
         private static void PromptHunt(AgentPromptedMessage msg)
         {
-            StringBuilder sb = new StringBuilder();
             var session = msg.Sessions.FirstOrDefault();
             var acceptingAgent = session?.AgentUri;
             if (acceptingAgent != null)

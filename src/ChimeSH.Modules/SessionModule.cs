@@ -112,18 +112,15 @@ namespace ChimeSH.Modules
             return this.TryCatchView((object)parameters, p =>
             {
                 string sessionGuid = "-1";
-                bool active = false;
 
                 if (Request.Query["sessionGuid"] != null)
                 {
                     sessionGuid = Request.Query["sessionGuid"];
-                    active = true;
                 }
 
                 if (Request.Query["sessionID"] != null)
                 {
                     sessionGuid = DashboardData.Instance.GetSessionGuid(Request.Query["sessionID"]);
-                    active = false;
                 }
 
                 return Response.AsRedirect("~/#!/Session/cwe/" + sessionGuid);

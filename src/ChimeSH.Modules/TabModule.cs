@@ -42,19 +42,16 @@ namespace ChimeSH.Modules
 
         public object LoginStart(object parameters)
         {
-            dynamic queueId = ((dynamic)parameters).queueId;
             return this.TryCatchView(parameters, o => View["Views/Tabs/simple-start"]);
         }
 
         public object LoginEnd(object parameters)
         {
-            dynamic queueId = ((dynamic)parameters).queueId;
             return this.TryCatchView(parameters, o => View["Views/Tabs/simple-end"]);
         }
 
         public object AuthPopup(object parameters)
         {
-            dynamic queueId = ((dynamic)parameters).queueId;
             return this.TryCatchView(parameters, o => View["Views/Tabs/authPopup"]);
         }
 
