@@ -39,8 +39,7 @@ namespace ChimeSH.Model.Reporting
         public IReportRequest GetReport(Guid operationId)
         {
             var request = Find(operationId);
-            KeyValuePair<DateTime, IReportRequest> removed;
-            _requests.TryRemove(operationId, out removed);
+            _requests.TryRemove(operationId, out _);
             return request;
         }
 
@@ -59,8 +58,7 @@ namespace ChimeSH.Model.Reporting
             var cutoff = DateTime.UtcNow - Expiry;
             foreach (var old in _requests.Where(r => r.Value.Key < cutoff).ToList())
             {
-                KeyValuePair<DateTime, IReportRequest> removed;
-                _requests.TryRemove(old.Key, out removed);
+                _requests.TryRemove(old.Key, out _);
             }
             var operationId = Guid.NewGuid();
             _requests[operationId] = new KeyValuePair<DateTime, IReportRequest>(DateTime.UtcNow, request);

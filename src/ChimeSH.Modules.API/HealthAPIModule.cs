@@ -169,8 +169,7 @@ namespace ChimeSH.Modules.API
 
 		public static void ClearQueueHealthResponse(int queueId)
 		{
-			QueueHealthMonitor monitor;
-			QueueHealth.TryRemove(queueId, out monitor);
+			QueueHealth.TryRemove(queueId, out _);
 		}
 	}
 }
