@@ -233,7 +233,7 @@ namespace ChimeSH.Model.Logs
                 try
                 {
                     var definition = EngineData.Instance.GetQueueDefinition(queueId);
-                    definition.Password = "********";
+                    definition.Password = Constants.FakePassword;
                     var serialized = new MemoryStream();
                     var serializedModel = JsonConvert.SerializeObject(definition, Formatting.Indented);
                     using (var textWriter = new StreamWriter(serialized))

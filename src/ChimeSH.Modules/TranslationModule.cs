@@ -64,7 +64,7 @@ namespace ChimeSH.Modules
                 string subscriptionKey = ChimeSettings.Translation.SubscriptionKey;
                 if (!string.IsNullOrEmpty(subscriptionKey))
                 {
-                    subscriptionKey = "********";
+                    subscriptionKey = Constants.FakePassword;
                 }
                 return NancyUtils.JsonResponse(new TranslationSettingsModel() { AuthUrl = authUrl, SubscriptionKey = subscriptionKey });
             }));
