@@ -49,10 +49,10 @@ namespace ChimeSH.Model.Dashboard
         {
             // Start tasks
             ID = queueID;
-            var statusTask = Task.Run(() => DashboardModule.CachedItem(queueID, "status",
+            var statusTask = Task.Run(() => DashboardModule.CachedItem(queueID, DashboardModule.CacheKeys.Status,
                 () => DashboardData.Instance.GetQueueStatus(queueID), 30));
             var connectedCountTask = Task.Run(() => DashboardData.Instance.ExpertsConnectedInQueue(queueID));
-            var agentsTask = Task.Run(() => DashboardModule.CachedItem(queueID, "agentCount",
+            var agentsTask = Task.Run(() => DashboardModule.CachedItem(queueID, DashboardModule.CacheKeys.AgentCount,
                 () => QueueData.Instance.GetExpertsInQueue(queueID), 30));
 
             // wait for Task.Run results

@@ -113,7 +113,7 @@ namespace ChimeSH.Modules.API
 
         private static int AvailableAgentCountForQueue(int queue)
         {
-            var expertsInQueue = DashboardModule.CachedItem(queue, "agentCount", () => QueueData.Instance.GetExpertsInQueue(queue), 30)
+            var expertsInQueue = DashboardModule.CachedItem(queue, DashboardModule.CacheKeys.AgentCount, () => QueueData.Instance.GetExpertsInQueue(queue), 30)
                 .ToList();
 
             expertsInQueue.RemoveAll(a => QueueController.IsExpertDisabledInQueue(queue, a.id));

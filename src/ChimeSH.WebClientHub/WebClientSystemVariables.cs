@@ -232,7 +232,7 @@ namespace ChimeSH.WebClientHub
         /// <returns>how many agents are available to take a session</returns>
         private static int AvailableAgentCountForQueue(int queue)
         {
-            List<DataLayer.DTOs.Queue.QueueSettingsExpert> experts = DashboardModule.CachedItem(queue, "agentCount", () => QueueData.GetExpertsInQueue(queue), 30).ToList();
+            List<DataLayer.DTOs.Queue.QueueSettingsExpert> experts = DashboardModule.CachedItem(queue, DashboardModule.CacheKeys.AgentCount, () => QueueData.GetExpertsInQueue(queue), 30).ToList();
 
             //Filter out Disabled agents
             experts.RemoveAll(a => QueueController.IsExpertDisabledInQueue(queue, a.id));
