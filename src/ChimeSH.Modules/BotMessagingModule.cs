@@ -110,7 +110,7 @@ namespace ChimeSH.Modules
                 }
 
                 // ignore conversation updates on web chat channels
-                if (activity.ChannelId == "directline" || activity.ChannelId == "webchat")
+                if (activity.ChannelId == Channels.Directline || activity.ChannelId == Channels.Webchat)
                 {
                     if (activity.Type == ActivityTypes.ConversationUpdate)
                     {
