@@ -158,7 +158,7 @@ namespace ChimeSH.Modules.Queues
                             headerText = header.Text;
                         }
                         string cardJson = RoutingTagMenuSessionState.BuildMenuCard(textResource.Value.Text, headerText, submitString, queue.RoutingTags).ToJson();
-                        textResource.Value.DisplayText = MessageUtilities.RenderDisplayText(new TextResourceValue() { ContentType = "application/vnd.microsoft.card.adaptive", Text = cardJson });
+                        textResource.Value.DisplayText = MessageUtilities.RenderDisplayText(new TextResourceValue() { ContentType = AdaptiveCard.ContentType, Text = cardJson });
                     }
                     else if (textResource.Key == TextResourceTypes.BotName)
                     {
@@ -169,7 +169,7 @@ namespace ChimeSH.Modules.Queues
                             headerText = header.Text;
                         }
                         string cardJson = BotState.BuildBotChoiceCard(textResource.Value, headerText, submitString, queue.Bots).ToJson();
-                        textResource.Value.DisplayText = MessageUtilities.RenderDisplayText(new TextResourceValue() { ContentType = "application/vnd.microsoft.card.adaptive", Text = cardJson });
+                        textResource.Value.DisplayText = MessageUtilities.RenderDisplayText(new TextResourceValue() { ContentType = AdaptiveCard.ContentType, Text = cardJson });
                     }
                     else
                     {
@@ -289,7 +289,7 @@ namespace ChimeSH.Modules.Queues
                         }
                         break;
                     }
-                    if (model.type == 1 || model.ContentType == "application/vnd.microsoft.card.adaptive")
+                    if (model.type == 1 || model.ContentType == AdaptiveCard.ContentType)
                     {
                         try
                         {
@@ -321,7 +321,7 @@ namespace ChimeSH.Modules.Queues
                             return MakeParseErrorResponse(ex.Message, model);
                         }
                     }
-                    else if (model.ContentType == "application/vnd.microsoft.card.hero")
+                    else if (model.ContentType == HeroCard.ContentType)
                     {
                         try
                         {
