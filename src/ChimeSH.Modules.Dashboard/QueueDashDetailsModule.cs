@@ -161,7 +161,7 @@ namespace ChimeSH.Modules.Dashboard
             return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.ReportViewer, p =>
             {
                 var session = this.Bind<KillSessionPostModel>();
-                if (ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), DashboardData.Instance.GetSessionDetails(session.Guid).QueueID) < MaxRolePermissions.ReportViewer)
+                if (!IsReportViewerInSessionQueue(session.Guid))
                 {
                     return this.NotAuthorizedJson();
                 }
@@ -179,6 +179,12 @@ namespace ChimeSH.Modules.Dashboard
             }));
         }
 
+        /// <summary>Whether the signed-in user is a report viewer in the queue of the session.</summary>
+        private bool IsReportViewerInSessionQueue(string sessionGuid)
+        {
+            return ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), DashboardData.Instance.GetSessionDetails(sessionGuid).QueueID) >= MaxRolePermissions.ReportViewer;
+        }
+
         /// <summary>
         ///     Complete the Session. 
         ///     Marks the Session as COMPLETE to everyone who is involved
@@ -188,7 +194,7 @@ namespace ChimeSH.Modules.Dashboard
             return this.TryCatchJson((object)parameters, this.MinRoleJson(MaxRolePermissions.ReportViewer, p =>
             {
                 var session = this.Bind<KillSessionPostModel>();
-                if (ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), DashboardData.Instance.GetSessionDetails(session.Guid).QueueID) < MaxRolePermissions.ReportViewer)
+                if (!IsReportViewerInSessionQueue(session.Guid))
                 {
                     return this.NotAuthorizedJson();
                 }
