@@ -55,7 +55,7 @@ namespace ChimeSH.Modules.Alerts
             string chartAction = parameters.Chart;
             int alertId = parameters.alertId;
 
-            return this.TryCatchJson2((object)parameters, o => {
+            return this.TryCatchJson2((object)parameters, this.MinRoleInQueueJson(AlertData.Instance.GetAlertQueueId(alertId) ?? -1, MaxRolePermissions.AlertAdmin, o => {
                 if (IsCsvAction(chartAction))
                 {
                     chartAction = GetBaseAction(chartAction);
@@ -79,7 +79,7 @@ namespace ChimeSH.Modules.Alerts
                 }
 
                 return NancyUtils.JsonResponse(null);
-            });
+            }));
         }
 
         private static bool IsCsvAction(string chartAction)
@@ -99,6 +99,8 @@ namespace ChimeSH.Modules.Alerts
 
             return this.TryCatchView((object)parameters, this.MinRoleInQueueView(queueId, MaxRolePermissions.AlertAdmin, o =>
             {
+                if (AlertData.Instance.GetAlertQueueId(alertId) != queueId)
+                    return this.NotAuthorizedView();
                 AlertListRecord alert = AlertData.Instance.GetAlert(alertId);
                 alert.GetTimeToDelivers();
                 string report = AlertReportGenerator.GenerateAlertCsv(alert);

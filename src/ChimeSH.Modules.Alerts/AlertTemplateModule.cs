@@ -48,7 +48,8 @@ namespace ChimeSH.Modules.Alerts
         private object GetAlertTemplates(dynamic parameters)
         {
             var queue = (int)parameters.queue;
-            return this.TryCatchJson2((object)parameters, new Func<dynamic, object>(p =>
+            return this.TryCatchJson2((object)parameters, this.MinRoleInQueueJson(queue,
+                MaxRolePermissions.Responder, new Func<dynamic, object>(p =>
             {
                 return NancyUtils.JsonResponse(new
                 {
@@ -61,19 +62,20 @@ namespace ChimeSH.Modules.Alerts
                             settings = t.Settings != null
                         }).ToList()
                 });
-            }));
+            })));
         }
 
         private object GetTemplate(dynamic parameters)
         {
-            return this.TryCatchJson2((object)parameters, new Func<dynamic, object>(o =>
+            return this.TryCatchJson2((object)parameters, this.MinRoleInQueueJson((int)parameters.queue,
+                MaxRolePermissions.Responder, new Func<dynamic, object>(o =>
             {
                 var templateId = parameters.templateid;
                 AlertTemplateData template = AlertData.Instance.GetAlertTemplate(templateId);
                 var model = new EnhancedAlertModel(parameters.queue, template);
 
                 return NancyUtils.JsonResponse(model);
-            }));
+            })));
         }
 
         private object DeleteAlertTemplate(dynamic parameters)

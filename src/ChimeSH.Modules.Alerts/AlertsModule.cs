@@ -195,6 +195,8 @@ namespace ChimeSH.Modules.Alerts
 
             return this.TryCatchJson2((object)parameters, this.MinRoleInQueueJson(queueId, MaxRolePermissions.Manager, (o) =>
             {
+                if (DataLayer.AlertData.Instance.GetAlertQueueId(alertId) != queueId)
+                    return this.NotAuthorizedJson();
                 DataLayer.DTOs.Alert.AlertListRecord alert = DataLayer.AlertData.Instance.GetAlert(alertId);
                 alert.GetTimeToDelivers();
 
@@ -220,6 +222,8 @@ namespace ChimeSH.Modules.Alerts
 
             return this.TryCatchJson2((object)parameters, this.MinRoleInQueueJson(model.queueId, MaxRolePermissions.Manager, (o) =>
             {
+                if (DataLayer.AlertData.Instance.GetAlertQueueId(model.id) != model.queueId)
+                    return this.NotAuthorizedJson();
                 DataLayer.AlertData.Instance.DeleteAlert(model.id);
                 return this.SuccessResponse();
             }));
@@ -232,6 +236,8 @@ namespace ChimeSH.Modules.Alerts
             return this.TryCatchJson2((object)parameters, this.MinRoleInQueueJson(model.queueid, MaxRolePermissions.Manager, (o) =>
             {
                 List<int> alertIds = model.alerts.Select(a => a.id).ToList();
+                if (alertIds.Any(id => DataLayer.AlertData.Instance.GetAlertQueueId(id) != model.queueid))
+                    return this.NotAuthorizedJson();
                 DataLayer.AlertData.Instance.DeleteAlerts(alertIds);
                 return this.SuccessResponse();
             }));
@@ -243,6 +249,8 @@ namespace ChimeSH.Modules.Alerts
 
             return this.TryCatchJson2((object)parameters, this.MinRoleInQueueJson(queue, MaxRolePermissions.Manager, (o) =>
             {
+                if (DataLayer.AlertData.Instance.GetAlertQueueId((int)parameters.AlertID) != queue)
+                    return this.NotAuthorizedJson();
                 DataLayer.AlertData.Instance.StopAlert(parameters.AlertID);
 
                 return this.SuccessResponse();

@@ -27,7 +27,7 @@ namespace ChimeSH.Modules
 		private static readonly object Success = new { success = true };
 		private static readonly object Failure = new { success = false };
 
-		private static object NotAuthorizedView(this INancyModule module) => module.View["Views/Home/NotAuthorized", new ModelBase(module.Context)];
+		public static object NotAuthorizedView(this INancyModule module) => module.View["Views/Home/NotAuthorized", new ModelBase(module.Context)];
 
 		public static Response SuccessResponse(this INancyModule module) => NancyUtils.JsonResponse(Success);
 

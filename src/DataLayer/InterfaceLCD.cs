@@ -132,6 +132,7 @@ namespace DataLayer
         List<AlertInstance> GetExpiredAlerts(int queueId);
         AlertInstance GetAlertInstance(int alertId, int deliveryId);
         AlertListRecord GetAlert(int alertId);
+        int? GetAlertQueueId(int alertId);
         AlertDeliveryStatRecord GetAlertDeliveryStats(int alertId);
         void AckResponse(int alertId, int deliveryId, AlertResponseOptions response);
         List<AlertListRecord> GetAlertsForGuest(string recipientUri, int queueId);

@@ -795,6 +795,15 @@ namespace DataLayer
             }
         }
 
+        // the queue the alert was sent in, null when there is no such alert
+        public int? GetAlertQueueId(int alertId)
+        {
+            using (var db = this.GetContext())
+            {
+                return db.Repository<Alert>().FirstOrDefault(a => a.AlertID == alertId)?.QueueID;
+            }
+        }
+
         private static Dictionary<int, AlertRecipient> AllAlertRecipients(IDataContext db)
         {
             return db.Repository<AlertRecipient>().ToDictionary(ar => ar.AlertRecipientID, ar => ar);
