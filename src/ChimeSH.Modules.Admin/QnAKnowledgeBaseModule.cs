@@ -100,6 +100,8 @@ namespace ChimeSH.Modules.Admin
         {
             try
             {
+                if (ChimeRoleProvider.GetMaximumRoleForUser(NancyUtils.GetUsername(Context)) < MaxRolePermissions.ADMIN)
+                    return this.NotAuthorizedJson();
                 int kbid = (int)arg.kbid;
                 string question = (string)arg.question;
                 int top = NancyUtils.GetQueryParam(Request, "top", 1);

@@ -71,6 +71,8 @@ namespace ChimeSH.Modules
         {
             return this.TryCatchJson2((object)parameters, this.BindModel<MarkOutageModel>(delegate (MarkOutageModel model, dynamic o)
             {
+                if (ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), model.queueID) < MaxRolePermissions.QUEUE_ADMIN)
+                    return this.NotAuthorizedJson();
                 OutageData.Instance.MarkResolved(model);
                 return this.SuccessResponse();
             }));

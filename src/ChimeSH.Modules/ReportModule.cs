@@ -80,6 +80,8 @@ namespace ChimeSH.Modules
                 if (report is IDrillDownReport r)
                 {
                     string drilldownParams = ((string)Context.Request.Query["params"]);
+                    if (new DrillDownArgs(drilldownParams).Ids.Any(queueId => ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), queueId) < MaxRolePermissions.RO))
+                        return this.FailureResponse().WithStatusCode(HttpStatusCode.Forbidden);
 
                     Guid drilldownReportOperationId = ReportDownloadManager.Instance.QueueDrilldownRequest(drilldownParams, r.DrillDown);
 
@@ -123,6 +125,8 @@ namespace ChimeSH.Modules
                 if (report is IDrillDownReport r)
                 {
                     string drilldownParams = ((string)Context.Request.Query["params"]);
+                    if (new DrillDownArgs(drilldownParams).Ids.Any(queueId => ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), queueId) < MaxRolePermissions.RO))
+                        return this.FailureResponse().WithStatusCode(HttpStatusCode.Forbidden);
 
                     drilldownParams += ";csv";
 

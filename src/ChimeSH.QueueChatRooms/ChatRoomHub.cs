@@ -258,6 +258,11 @@ namespace ChimeSH.QueueChatRooms
                     HuddleResponse("Error obtaining Queue ID", Context.ConnectionId);
                     return;
                 }
+                if (ExpertPool.Instance.GetByLoginName(ChimeRoleProvider.Username(Context.User))?.ID != senderID)
+                {
+                    HuddleResponse("Error: a huddle can only be requested in your own name", Context.ConnectionId);
+                    return;
+                }
             
                 var baseUrl = Chime.Settings.ChimeSettings.WebServer.GetFQDN();
                 var chatLocation = $"{Context.Request.Url.Scheme}://{baseUrl}/Chime/home/{(managerRoom ? "managerroom": "ChatRoom")}/{queueId}";
