@@ -11,7 +11,8 @@ namespace Chime.IPC.Messages
         [JsonIgnore]
         private static readonly JsonSerializerSettings JsonSerializerSettings = new JsonSerializerSettings()
         {
-            TypeNameHandling = TypeNameHandling.All
+            TypeNameHandling = TypeNameHandling.All,
+            SerializationBinder = new IpcSerializationBinder()
         };
 
         public static IpcMessage Parse(string json)
