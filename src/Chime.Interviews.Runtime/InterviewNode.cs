@@ -286,6 +286,7 @@ namespace Chime.Interviews.Runtime
         {
             return new InterviewNode(def.ID)
             {
+                Body = AdaptiveCard.FromJson(def.CardJson).Card.Body.ToList(),
                 ChoiceStyle = def.ChoiceStyle,
                 Choices = def.Choices.Select(InterviewChoice.FromDef).ToList(),
                 SubmitLabel = def.SubmitLabel

@@ -58,7 +58,7 @@ namespace ChimeSH.Modules.Admin
                 {
                     QueueRecord qrecord = QueueController.GetQueue(onlineQueue.queueID);
 
-                    if (qrecord != null && qrecord.QueueProcess != null)
+                    if (qrecord != null && qrecord.QueueProcess != null && !qrecord.QueueProcess.HasExited)
                     {
                         onlineQueue.QueuePID = qrecord.QueueProcess.Id;
 

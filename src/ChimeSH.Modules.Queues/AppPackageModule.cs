@@ -158,7 +158,7 @@ namespace ChimeSH.Modules.Queues
         {
             if (Version.TryParse(manifest.Version, out Version v))
             {
-                if (v.Build != 3)
+                if (v.Revision == -1)
                     return;
 
                 // otherwise, build a new version from the service's 3-part version number and keep the manifest's revision

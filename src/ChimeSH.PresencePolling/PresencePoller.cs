@@ -352,8 +352,8 @@ namespace ChimeSH.PresencePolling
                         return;
                     }
 
+                    State.LastError = null; // cleared first: a poll that can't get its token records the error and returns no presences
                     await DoPresencePoll();
-                    State.LastError = null;
                 }
                 catch (Exception exception)
                 {

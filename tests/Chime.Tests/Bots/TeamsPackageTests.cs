@@ -52,6 +52,15 @@ namespace Chime.Tests.Bots
                         Assert.All(new[] { "color", "outline" }, icon => Assert.NotNull(package.GetEntry((string)manifest["icons"][icon])));
                     }
 
+                    // a manifest cached by an earlier version is given this version's number, keeping its revision
+                    await admin.GetStringAsync($"Queues/{test.QueueId}/Manifest");
+                    var cached = System.IO.Path.Combine(ChimeSH.Modules.Queues.AppPackageModule.TeamAppManifestPath, bot + ".json");
+                    var earlier = JObject.Parse(System.IO.File.ReadAllText(cached));
+                    earlier["version"] = "1.0.0.7";
+                    System.IO.File.WriteAllText(cached, earlier.ToString());
+                    var version = typeof(ChimeSH.ChimeService).Assembly.GetName().Version.ToString(3) + ".7";
+                    Assert.Equal(version, (string)JObject.Parse(await admin.GetStringAsync($"Queues/{test.QueueId}/Manifest"))["version"]);
+
                     var operation = JObject.Parse(await (await admin.PostAsync($"Queues/{test.QueueId}/InstallTeamsPackages", null)).Content.ReadAsStringAsync());
                     JToken progress = null; // null until the installation's first message
                     await QueueFlowTests.Until(() => (bool?)(progress = JToken.Parse(admin.GetStringAsync($"Queues/TeamsInstallProgress/{operation["operationId"]}").Result)).SelectToken("IsComplete") == true);

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -8,6 +9,7 @@ using Chime.Settings;
 using Chime.Tests.Bots;
 using Chime.Tests.DataLayer;
 using Chime.Tests.HealthMonitor;
+using Chime.Tests.QueueHost;
 using Chime.Utils;
 using DataLayer;
 using Microsoft.Owin.Hosting;
@@ -87,6 +89,28 @@ namespace Chime.Tests.Web
                 Assert.Equal(0, await Total("dropped"));
                 Assert.Equal(1, await Total("all"));
             });
+        }
+
+        [Fact]
+        public async Task TheControlPanelShowsAnEnabledQueueWhoseHostHasExitedAsStopped()
+        {
+            var queue = new TestQueue();
+            QueueData.Instance.SetEnabled(queue.QueueId, true);
+            var exited = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false });
+            exited.WaitForExit();
+            LiveQueue.Records[queue.QueueId] = new ChimeSH.QueueRecord(queue.QueueId, new int[0]) { QueueProcess = exited };
+            try
+            {
+                await AsAdministratorOf(queue, async client =>
+                {
+                    var panel = JArray.Parse(await client.GetStringAsync("Admin/GetControlPanel"));
+                    Assert.False((bool)panel.Single(q => (int)q["queueID"] == queue.QueueId)["status"]);
+                });
+            }
+            finally
+            {
+                LiveQueue.Records.TryRemove(queue.QueueId, out _);
+            }
         }
 
         [Fact]
