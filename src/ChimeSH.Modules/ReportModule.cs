@@ -80,7 +80,7 @@ namespace ChimeSH.Modules
                 if (report is IDrillDownReport r)
                 {
                     string drilldownParams = ((string)Context.Request.Query["params"]);
-                    if (new DrillDownArgs(drilldownParams).Ids.Any(queueId => ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), queueId) < MaxRolePermissions.RO))
+                    if (!IsReaderOfEachQueue(drilldownParams))
                         return this.FailureResponse().WithStatusCode(HttpStatusCode.Forbidden);
 
                     Guid drilldownReportOperationId = ReportDownloadManager.Instance.QueueDrilldownRequest(drilldownParams, r.DrillDown);
@@ -107,6 +107,12 @@ namespace ChimeSH.Modules
             }
         }
 
+        // the drill-down's queues (its parameters' second part) are each ones the user may read reports of
+        private bool IsReaderOfEachQueue(string drilldownParams)
+        {
+            return new DrillDownArgs(drilldownParams).Ids.All(queueId => ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), queueId) >= MaxRolePermissions.RO);
+        }
+
         private dynamic DrillDownCsv(dynamic parameters)
         {
             this.RequiresMSOwinAuthentication();
@@ -125,7 +131,7 @@ namespace ChimeSH.Modules
                 if (report is IDrillDownReport r)
                 {
                     string drilldownParams = ((string)Context.Request.Query["params"]);
-                    if (new DrillDownArgs(drilldownParams).Ids.Any(queueId => ChimeRoleProvider.GetMaximumRoleForUserInQueue(NancyUtils.GetUsername(Context), queueId) < MaxRolePermissions.RO))
+                    if (!IsReaderOfEachQueue(drilldownParams))
                         return this.FailureResponse().WithStatusCode(HttpStatusCode.Forbidden);
 
                     drilldownParams += ";csv";
